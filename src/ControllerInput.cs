@@ -32,14 +32,6 @@ namespace QoL_Unknown
         Generic
     }
 
-    internal enum DiscordPresenceField
-    {
-        Details,
-        State,
-        LargeImageText,
-        SmallImageText
-    }
-
     /// <summary>
     /// Face buttons are named by position (South, East, West, North), not by printed label.
     /// </summary>

@@ -13,13 +13,11 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using I2.Loc;
 using TMPro;
 using QoL_Unknown;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
-using Mirror;
 
 namespace QoL_Unknown
 {

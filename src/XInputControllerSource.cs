@@ -59,37 +59,37 @@ namespace QoL_Unknown
             return TryReadState(state, out rawState);
         }
 
-        private static bool TryGetConnectedState(int index, out XInputWrapper.XINPUT_STATE state)
+        private static bool TryGetConnectedState(int index, out XInputWrapper.XINPUT_GAMEPAD_STATE state)
         {
             return XInputWrapper.GetState(index, out state);
         }
 
-        private static bool TryReadState(XInputWrapper.XINPUT_STATE state, out RawControllerState rawState)
+        private static bool TryReadState(XInputWrapper.XINPUT_GAMEPAD_STATE state, out RawControllerState rawState)
         {
             rawState = default;
             rawState.LeftStick = XInputWrapper.GetLeftStick(state.Gamepad);
             rawState.RightStick = XInputWrapper.GetRightStick(state.Gamepad);
 
             // Face buttons
-            rawState.South = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_A);
-            rawState.East = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_B);
-            rawState.West = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_X);
-            rawState.North = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_Y);
+            rawState.South = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_A);
+            rawState.East = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_B);
+            rawState.West = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_X);
+            rawState.North = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_Y);
 
             // Menu buttons
-            rawState.Start = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_START);
-            rawState.Back = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_BACK);
+            rawState.Start = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_START);
+            rawState.Back = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_BACK);
 
             // Stick and shoulder buttons
-            rawState.L3 = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_LEFT_THUMB);
-            rawState.LB = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_LEFT_SHOULDER);
-            rawState.RB = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_RIGHT_SHOULDER);
+            rawState.L3 = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_LEFT_THUMB);
+            rawState.LB = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_LEFT_SHOULDER);
+            rawState.RB = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_RIGHT_SHOULDER);
 
             // D-pad
-            rawState.DpadUp = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_DPAD_UP);
-            rawState.DpadDown = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_DPAD_DOWN);
-            rawState.DpadLeft = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_DPAD_LEFT);
-            rawState.DpadRight = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_DPAD_RIGHT);
+            rawState.DpadUp = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_DPAD_UP);
+            rawState.DpadDown = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_DPAD_DOWN);
+            rawState.DpadLeft = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_DPAD_LEFT);
+            rawState.DpadRight = XInputWrapper.IsButtonPressed(state.Gamepad.wButtons, XInputWrapper.XINPUT_GAMEPAD_DPAD_RIGHT);
 
             // Triggers
             rawState.RT = state.Gamepad.bRightTrigger > TriggerThreshold;
