@@ -1,0 +1,76 @@
+// Stand-in for the game's Body (Assembly-CSharp): the vital values the presence code reads, skills, and the patched Start.
+using UnityEngine;
+
+public partial class Body : MonoBehaviour
+{
+    public bool alive = true;
+    public bool conscious = true;
+    public float brainHealth = 100f;
+    public float hunger = 100f;
+    public float thirst = 100f;
+    public float happiness = 50f;
+    public float consciousness = 100f;
+    public float energy = 100f;
+    public float stamina = 100f;
+    public float totalHappiness;
+    public float averagePain;
+    public float septicShock;
+    public float radiationSickness;
+    public float temperature = 37f;
+    public float sicknessAmount;
+    public bool inWater;
+    public float horrifiedLevel;
+    /// <summary>Blood lost per second, in the body's blood units.</summary>
+    public float totalBleedSpeed;
+    public Limb[] limbs = new Limb[0];
+    public MindWipe mindWipe;
+    public Skills skills = new Skills();
+
+    // Read by name through reflection.
+    public float oxygenAmount = 100f;
+    public float bloodAmount = 100f;
+    public float bloodPressure = 120f;
+    public float heartRate = 70f;
+    public float fibrillationProgress;
+    public bool fibrillationRising;
+    public float strokeAmount;
+    public bool inCardiacArrest;
+
+    private void Start()
+    {
+        limbs = GetComponentsInChildren<Limb>();
+        foreach (Limb limb in limbs)
+            limb.body = this;
+    }
+
+    /// <summary>Blood units to litres (100 units are 5 litres).</summary>
+    public float bloodToLiters(float amount) => amount * 0.05f;
+}
+
+/// <summary>Stand-in for the game's mind-wipe effect on a body.</summary>
+public partial class MindWipe : MonoBehaviour
+{
+    public bool active;
+}
+
+/// <summary>Stand-in for the game's skill levels and their experience boundaries.</summary>
+public partial class Skills
+{
+    public int STR = 1;
+    public int RES = 1;
+    public int INT = 1;
+    public float expSTR;
+    public float expRES;
+    public float expINT;
+    public float minSTR;
+    public float minRES;
+    public float minINT;
+
+    /// <summary>The experience a level starts at: 100 per level above 1.</summary>
+    public void UpdateExpBoundaries()
+    {
+        minSTR = (STR - 1) * 100f;
+        minRES = (RES - 1) * 100f;
+        minINT = (INT - 1) * 100f;
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the game's Limb (Assembly-CSharp): the injury values the presence code reads.
+using UnityEngine;
+
+public partial class Limb : MonoBehaviour
+{
+    public Body body;
+    public bool broken;
+    public bool hasShrapnel;
+    public bool dislocated;
+    public float infectionAmount;
+    public float muscleHealth = 100f;
+}

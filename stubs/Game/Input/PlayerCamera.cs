@@ -1,0 +1,44 @@
+// Stand-in for the game's PlayerCamera (Assembly-CSharp): only the members the presence, pause, exit and hover code use.
+using UnityEngine;
+
+public partial class PlayerCamera : MonoBehaviour
+{
+    public static PlayerCamera main;
+
+    public Body body;
+    public Canvas mainCanvas;
+    public bool radialOpen;
+    public SpriteRenderer hoverSquare;
+    /// <summary>The cursor sprite shown: 0 plain, 1 item, 2 building, 4 usable.</summary>
+    private int cursor;
+
+    private void Awake()
+    {
+        main = this;
+    }
+
+    private void Update()
+    {
+        UsableObject usableObject = null;
+        HandleWorldHover(ref usableObject);
+    }
+
+    /// <summary>Finds what the mouse is over; the stand-in world has nothing to hover, so it clears the hover.</summary>
+    private void HandleWorldHover(ref UsableObject usableObject)
+    {
+        cursor = 0;
+        if (hoverSquare != null) hoverSquare.enabled = false;
+    }
+
+    public static (string, string) ItemHoverDescription(Item item)
+        => item != null ? (item.name, string.Empty) : (string.Empty, string.Empty);
+
+    public void DoAlert(string text, bool sound = true)
+    {
+    }
+
+    public void ToMainMenu()
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+    }
+}
