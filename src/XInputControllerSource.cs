@@ -59,12 +59,12 @@ namespace QoL_Unknown
             return TryReadState(state, out rawState);
         }
 
-        private static bool TryGetConnectedState(int index, out XInputWrapper.XINPUT_GAMEPAD_STATE state)
+        private static bool TryGetConnectedState(int index, out XInputWrapper.XINPUT_STATE state)
         {
             return XInputWrapper.GetState(index, out state);
         }
 
-        private static bool TryReadState(XInputWrapper.XINPUT_GAMEPAD_STATE state, out RawControllerState rawState)
+        private static bool TryReadState(XInputWrapper.XINPUT_STATE state, out RawControllerState rawState)
         {
             rawState = default;
             rawState.LeftStick = XInputWrapper.GetLeftStick(state.Gamepad);

@@ -43,6 +43,14 @@ public partial class Body : MonoBehaviour
             limb.body = this;
     }
 
+    /// <summary>Holds the item in the given hand slot.</summary>
+    public void PickUpItem(Item item, int slot, bool force = false)
+    {
+        if (item == null) return;
+        item.transform.SetParent(transform);
+        item.transform.localPosition = Vector3.zero;
+    }
+
     /// <summary>Blood units to litres (100 units are 5 litres).</summary>
     public float bloodToLiters(float amount) => amount * 0.05f;
 }
