@@ -23,7 +23,7 @@ public partial class Body : MonoBehaviour
     /// <summary>Blood lost per second, in the body's blood units.</summary>
     public float totalBleedSpeed;
     public Limb[] limbs = new Limb[0];
-    public MindWipe mindWipe;
+    public MindwipeScript mindWipe;
     public Skills skills = new Skills();
 
     // Read by name through reflection.
@@ -56,7 +56,7 @@ public partial class Body : MonoBehaviour
 }
 
 /// <summary>Stand-in for the game's mind-wipe effect on a body.</summary>
-public partial class MindWipe : MonoBehaviour
+public partial class MindwipeScript : MonoBehaviour
 {
     public bool active;
 }
@@ -74,11 +74,11 @@ public partial class Skills
     public float minRES;
     public float minINT;
 
-    /// <summary>The experience a level starts at: 100 per level above 1.</summary>
+    /// <summary>The experience each current level starts at (50 x level squared).</summary>
     public void UpdateExpBoundaries()
     {
-        minSTR = (STR - 1) * 100f;
-        minRES = (RES - 1) * 100f;
-        minINT = (INT - 1) * 100f;
+        minSTR = 50f * STR * STR;
+        minRES = 50f * RES * RES;
+        minINT = 50f * INT * INT;
     }
 }

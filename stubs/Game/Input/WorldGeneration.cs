@@ -5,7 +5,7 @@ public partial class WorldGeneration : MonoBehaviour
 {
     public enum OverrideSceneType
     {
-        None,
+        Off,
         Tutorial,
         TestLevel
     }
