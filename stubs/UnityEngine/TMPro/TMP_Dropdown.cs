@@ -1,0 +1,73 @@
+// Stand-in for TextMeshPro's TMP_Dropdown: a list of OptionData and a selected index (clamped to the options; a change
+// raises onValueChanged, SetValueWithoutNotify does not); the caption shows the selected option. The list is never built.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
+    {
+        [Serializable]
+        public class OptionData
+        {
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+            public OptionData(Sprite image) { this.image = image; }
+            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
+            [field: SerializeField] public string text { get; set; }
+            [field: SerializeField] public Sprite image { get; set; }
+        }
+        [Serializable]
+        public class OptionDataList
+        {
+            [field: SerializeField] public List<OptionData> options { get; set; } = new List<OptionData>();
+        }
+        [Serializable] public class DropdownEvent : UnityEvent<int> { }
+
+        [SerializeField] private OptionDataList m_Options = new OptionDataList();
+        [SerializeField] private int m_Value;
+        [field: SerializeField] public RectTransform template { get; set; }
+        [field: SerializeField] public TMP_Text captionText { get; set; }
+        [field: SerializeField] public Image captionImage { get; set; }
+        [field: SerializeField] public Graphic placeholder { get; set; }
+        [field: SerializeField] public TMP_Text itemText { get; set; }
+        [field: SerializeField] public Image itemImage { get; set; }
+        [field: SerializeField] public float alphaFadeSpeed { get; set; } = 0.15f;
+        public List<OptionData> options { get => m_Options.options; set => m_Options.options = value; }
+        [field: SerializeField] public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        public bool IsExpanded { get; private set; }
+        public int value { get => m_Value; set => SetValue(value, true); }
+        public void SetValueWithoutNotify(int input) => SetValue(input, false);
+
+        private void SetValue(int input, bool sendCallback)
+        {
+            if (input == m_Value || options.Count == 0) return;
+            m_Value = Mathf.Clamp(input, placeholder != null ? -1 : 0, options.Count - 1);
+            RefreshShownValue();
+            if (sendCallback) onValueChanged.Invoke(m_Value);
+        }
+
+        public void RefreshShownValue()
+        {
+            var data = m_Value >= 0 && m_Value < options.Count ? options[m_Value] : null;
+            if (captionText != null) captionText.text = data?.text ?? string.Empty;
+            if (captionImage != null) { captionImage.sprite = data?.image; captionImage.enabled = captionImage.sprite != null; }
+            if (placeholder != null) placeholder.enabled = options.Count == 0 || m_Value == -1;
+        }
+
+        public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
+        public void AddOptions(List<string> options) { foreach (var o in options) this.options.Add(new OptionData(o)); RefreshShownValue(); }
+        public void AddOptions(List<Sprite> options) { foreach (var o in options) this.options.Add(new OptionData(o)); RefreshShownValue(); }
+        public void ClearOptions() { options.Clear(); m_Value = placeholder != null ? -1 : 0; RefreshShownValue(); }
+
+        public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
+        public void Hide() => IsExpanded = false;
+        public virtual void OnPointerClick(PointerEventData eventData) => Show();
+        public virtual void OnSubmit(BaseEventData eventData) => Show();
+        public virtual void OnCancel(BaseEventData eventData) => Hide();
+    }
+}

@@ -1,0 +1,44 @@
+// Stand-in for Unity UI's CanvasScaler and GraphicRaycaster: settings as values; the raycaster finds nothing itself
+// (EventSystem.RaycastAll reports what the host sets).
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(Canvas))]
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum Unit { Centimeters = 0, Millimeters = 1, Inches = 2, Points = 3, Picas = 4 }
+
+        [SerializeField] private float m_ScaleFactor = 1f;
+        [field: SerializeField] public ScaleMode uiScaleMode { get; set; }
+        [field: SerializeField] public float referencePixelsPerUnit { get; set; } = 100f;
+        public float scaleFactor
+        {
+            get => m_ScaleFactor;
+            set { m_ScaleFactor = Mathf.Max(0.01f, value); var c = GetComponent<Canvas>(); if (c != null) c.scaleFactor = m_ScaleFactor; }
+        }
+        [field: SerializeField] public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+        [field: SerializeField] public ScreenMatchMode screenMatchMode { get; set; }
+        [field: SerializeField] public float matchWidthOrHeight { get; set; }
+        [field: SerializeField] public Unit physicalUnit { get; set; } = Unit.Points;
+        [field: SerializeField] public float fallbackScreenDPI { get; set; } = 96f;
+        [field: SerializeField] public float defaultSpriteDPI { get; set; } = 96f;
+        [field: SerializeField] public float dynamicPixelsPerUnit { get; set; } = 1f;
+    }
+
+    [RequireComponent(typeof(Canvas))]
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
+        [field: SerializeField] public bool ignoreReversedGraphics { get; set; } = true;
+        [field: SerializeField] public BlockingObjects blockingObjects { get; set; }
+        public override Camera eventCamera
+        {
+            get { var c = GetComponent<Canvas>(); return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; }
+        }
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for Unity UI's mesh effects Shadow and Outline: their colour and offset as values.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public abstract class BaseMeshEffect : UIBehaviour
+    {
+        protected Graphic graphic => GetComponent<Graphic>();
+    }
+
+    public class Shadow : BaseMeshEffect
+    {
+        [field: SerializeField] public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        [field: SerializeField] public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+        [field: SerializeField] public bool useGraphicAlpha { get; set; } = true;
+    }
+
+    public class Outline : Shadow { }
+}
