@@ -1,7 +1,8 @@
 // Stand-in for Unity's Instantiate: deep clone of a GameObject hierarchy. As with Unity's serializer, public and
 // [SerializeField] fields (not readonly, not [NonSerialized]) are copied; references to objects inside the cloned
 // hierarchy are remapped to the clones, arrays/List<T>/[Serializable] classes are copied deeply, UnityEvents keep
-// their persistent listeners only, other fields keep the clone's own initial values. Awake/OnEnable run afterwards.
+// their persistent listeners only, other fields keep the clone's own initial values. Components of the engine stand-in
+// itself (this assembly: renderers, colliders, UI, TMP...) have all their fields copied. Awake/OnEnable run afterwards.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -93,10 +94,12 @@ namespace UnityEngine
         {
             for (var type = src.GetType(); type != null && !IsBaseType(type); type = type.BaseType)
             {
+                // The engine's own components keep their state as native serialized data: all their fields are copied.
+                bool all = allFields || type.Assembly == typeof(Object).Assembly;
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsInitOnly && !allFields) continue;
-                    if (!allFields && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && f.GetCustomAttribute<SerializeReference>() == null) continue;
+                    if (f.IsNotSerialized || f.IsInitOnly && !all) continue;
+                    if (!all && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && f.GetCustomAttribute<SerializeReference>() == null) continue;
                     var v = CopyValue(f.GetValue(src), map, depth);
                     if (!ReferenceEquals(v, Skip)) f.SetValue(dst, v);
                 }

@@ -67,14 +67,14 @@ namespace UnityEngine
         // Runs Awake/OnEnable (or OnDisable) down the hierarchy after activeInHierarchy changed to `now`.
         internal void Propagate(bool now)
         {
-            if (m_Destroyed || !m_ActiveSelf) return;
+            if (m_Destroyed) return;
             foreach (var c in m_Components.ToArray())
             {
                 if (!(c is Behaviour b) || c.m_Destroyed) continue;
                 if (now) b.OnBecameActive(); else b.OnBecameInactive();
             }
             foreach (var child in m_Transform.m_Children.ToArray())
-                if (!child.m_Destroyed) child.m_GameObject.Propagate(now);
+                if (!child.m_Destroyed && child.m_GameObject.m_ActiveSelf) child.m_GameObject.Propagate(now);
         }
 
         internal void MoveToScene(SceneData scene)
