@@ -80,6 +80,7 @@ namespace UnityEngine
             s_Destroy.Clear();
             s_Invokes.Clear();
             QuitRequested = false;
+            Application.OpenedUrls.Clear();
             Time.ResetTime();
             Input.ResetInput();
             SceneManager.ResetScenes();

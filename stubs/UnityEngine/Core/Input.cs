@@ -50,9 +50,9 @@ namespace UnityEngine
         public static bool GetKey(string name) => GetKey(KeyFromName(name));
         public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
         public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetMouseButton(int button) => HostInput.s_Held.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => HostInput.s_DownFrame.TryGetValue(KeyCode.Mouse0 + button, out var f) && f == CurrentFrame;
+        public static bool GetMouseButtonUp(int button) => HostInput.s_UpFrame.TryGetValue(KeyCode.Mouse0 + button, out var f) && f == CurrentFrame;
         public static bool anyKey => HostInput.s_Held.Count > 0;
         public static bool anyKeyDown { get { foreach (var kv in HostInput.s_DownFrame) if (kv.Value == CurrentFrame) return true; return false; } }
         public static Vector3 mousePosition => HostInput.MousePosition;
