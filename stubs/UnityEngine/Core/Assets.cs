@@ -300,6 +300,8 @@ namespace UnityEngine
 
     // An AssetBundle stand-in: the bytes are a placeholder, so asking for an asset of type T yields a fresh
     // named instance made by AssetFactory (TMPro registers one for TMP_FontAsset) or by T's parameterless constructor.
+    // If the placeholder bytes are plain text, each non-empty line not starting with '#' names one asset in it
+    // (LoadAllAssets yields one per name); otherwise the bundle holds one asset named after the bundle.
     public class AssetBundle : Object
     {
         static readonly List<AssetBundle> s_Loaded = new List<AssetBundle>();
@@ -330,6 +332,11 @@ namespace UnityEngine
         {
             if (binary == null || binary.Length == 0) return null;
             var b = new AssetBundle { Bytes = binary, name = "bundle" };
+            if (Array.IndexOf(binary, (byte)0) < 0)
+            {
+                var names = System.Text.Encoding.UTF8.GetString(binary).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
+                if (names.Length > 0 && names.All(n => n.All(ch => !char.IsControl(ch)))) b.AssetNames = names;
+            }
             s_Loaded.Add(b);
             return b;
         }

@@ -29,6 +29,12 @@ namespace UnityEngine
         }
 
         public static void Steps(int n, float deltaTime = 1f / 60f) { for (int i = 0; i < n; i++) Step(deltaTime); }
+        // Steps until the condition holds (checked before each frame); false if maxFrames ran without it.
+        public static bool StepUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / 60f)
+        {
+            for (int i = 0; i < maxFrames; i++) { if (condition()) return true; Step(deltaTime); }
+            return condition();
+        }
 
         public static void Step(float deltaTime = 1f / 60f)
         {
