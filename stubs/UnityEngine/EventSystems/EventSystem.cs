@@ -1,4 +1,5 @@
 // Stand-in for Unity's EventSystem: the current selection, and a raycast that reports the objects the host or a test says are under the pointer.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -18,11 +19,11 @@ namespace UnityEngine.EventSystems
 
         public bool sendNavigationEvents = true;
         public int pixelDragThreshold = 10;
-        [SerializeField] private GameObject m_FirstSelected;
+        private GameObject m_FirstSelected;
         public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
-        private GameObject m_CurrentSelected;
+        [NonSerialized] private GameObject m_CurrentSelected;
         public GameObject currentSelectedGameObject => m_CurrentSelected;
-        public bool alreadySelecting { get; private set; }
+        [field: NonSerialized] public bool alreadySelecting { get; private set; }
         public bool isFocused => true;
 
         protected override void OnEnable() { base.OnEnable(); m_EventSystems.Add(this); }

@@ -25,7 +25,7 @@ namespace UnityEngine.EventSystems
             public TriggerEvent callback = new TriggerEvent();
         }
 
-        [SerializeField] private List<Entry> m_Delegates;
+        private List<Entry> m_Delegates;
         public List<Entry> triggers { get => m_Delegates ??= new List<Entry>(); set => m_Delegates = value; }
 
         private void Execute(EventTriggerType id, BaseEventData eventData)

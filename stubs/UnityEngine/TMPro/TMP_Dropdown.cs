@@ -18,28 +18,28 @@ namespace TMPro
             public OptionData(string text) { this.text = text; }
             public OptionData(Sprite image) { this.image = image; }
             public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
-            [field: SerializeField] public string text { get; set; }
-            [field: SerializeField] public Sprite image { get; set; }
+            public string text { get; set; }
+            public Sprite image { get; set; }
         }
         [Serializable]
         public class OptionDataList
         {
-            [field: SerializeField] public List<OptionData> options { get; set; } = new List<OptionData>();
+            public List<OptionData> options { get; set; } = new List<OptionData>();
         }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
-        [SerializeField] private OptionDataList m_Options = new OptionDataList();
-        [SerializeField] private int m_Value;
-        [field: SerializeField] public RectTransform template { get; set; }
-        [field: SerializeField] public TMP_Text captionText { get; set; }
-        [field: SerializeField] public Image captionImage { get; set; }
-        [field: SerializeField] public Graphic placeholder { get; set; }
-        [field: SerializeField] public TMP_Text itemText { get; set; }
-        [field: SerializeField] public Image itemImage { get; set; }
-        [field: SerializeField] public float alphaFadeSpeed { get; set; } = 0.15f;
+        private OptionDataList m_Options = new OptionDataList();
+        private int m_Value;
+        public RectTransform template { get; set; }
+        public TMP_Text captionText { get; set; }
+        public Image captionImage { get; set; }
+        public Graphic placeholder { get; set; }
+        public TMP_Text itemText { get; set; }
+        public Image itemImage { get; set; }
+        public float alphaFadeSpeed { get; set; } = 0.15f;
         public List<OptionData> options { get => m_Options.options; set => m_Options.options = value; }
-        [field: SerializeField] public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-        public bool IsExpanded { get; private set; }
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        [field: NonSerialized] public bool IsExpanded { get; private set; }
         public int value { get => m_Value; set => SetValue(value, true); }
         public void SetValueWithoutNotify(int input) => SetValue(input, false);
 

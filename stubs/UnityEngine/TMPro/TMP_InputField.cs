@@ -21,22 +21,22 @@ namespace TMPro
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
         [Serializable] public class TextSelectionEvent : UnityEvent<string, int, int> { }
 
-        [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] private TMP_Text m_TextComponent;
-        [SerializeField] private Graphic m_Placeholder;
-        [SerializeField] private ContentType m_ContentType;
+        protected string m_Text = string.Empty;
+        private TMP_Text m_TextComponent;
+        private Graphic m_Placeholder;
+        private ContentType m_ContentType;
         private int m_CaretPosition, m_SelectionAnchor;
-        private bool m_Activating;
+        [NonSerialized] private bool m_Activating;
 
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        [field: SerializeField] public RectTransform textViewport { get; set; }
-        [field: SerializeField] public Scrollbar verticalScrollbar { get; set; }
-        [field: SerializeField] public float scrollSensitivity { get; set; } = 1f;
-        [field: SerializeField] public int characterLimit { get; set; }
-        [field: SerializeField] public LineType lineType { get; set; }
-        [field: SerializeField] public InputType inputType { get; set; }
-        [field: SerializeField] public CharacterValidation characterValidation { get; set; }
+        public RectTransform textViewport { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        public float scrollSensitivity { get; set; } = 1f;
+        public int characterLimit { get; set; }
+        public LineType lineType { get; set; }
+        public InputType inputType { get; set; }
+        public CharacterValidation characterValidation { get; set; }
         public ContentType contentType
         {
             get => m_ContentType;
@@ -55,32 +55,32 @@ namespace TMPro
             }
         }
         public bool multiLine => lineType != LineType.SingleLine;
-        [field: SerializeField] public bool readOnly { get; set; }
-        [field: SerializeField] public bool richText { get; set; } = true;
-        [field: SerializeField] public bool isRichTextEditingAllowed { get; set; }
-        [field: SerializeField] public bool onFocusSelectAll { get; set; } = true;
-        [field: SerializeField] public bool resetOnDeActivation { get; set; } = true;
-        [field: SerializeField] public bool restoreOriginalTextOnEscape { get; set; } = true;
-        [field: SerializeField] public bool shouldHideMobileInput { get; set; }
-        [field: SerializeField] public bool shouldHideSoftKeyboard { get; set; }
-        [field: SerializeField] public char asteriskChar { get; set; } = '*';
-        [field: SerializeField] public float caretBlinkRate { get; set; } = 0.85f;
-        [field: SerializeField] public int caretWidth { get; set; } = 1;
-        [field: SerializeField] public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        [field: SerializeField] public bool customCaretColor { get; set; }
-        [field: SerializeField] public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
+        public bool readOnly { get; set; }
+        public bool richText { get; set; } = true;
+        public bool isRichTextEditingAllowed { get; set; }
+        public bool onFocusSelectAll { get; set; } = true;
+        public bool resetOnDeActivation { get; set; } = true;
+        public bool restoreOriginalTextOnEscape { get; set; } = true;
+        public bool shouldHideMobileInput { get; set; }
+        public bool shouldHideSoftKeyboard { get; set; }
+        public char asteriskChar { get; set; } = '*';
+        public float caretBlinkRate { get; set; } = 0.85f;
+        public int caretWidth { get; set; } = 1;
+        public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
+        public bool customCaretColor { get; set; }
+        public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
         public TMP_FontAsset fontAsset { get => m_TextComponent != null ? m_TextComponent.font : null; set { if (m_TextComponent != null) m_TextComponent.font = value; } }
         public float pointSize { get => m_TextComponent != null ? m_TextComponent.fontSize : 0f; set { if (m_TextComponent != null) m_TextComponent.fontSize = value; } }
-        [field: SerializeField] public OnValidateInput onValidateInput { get; set; }
-        [field: SerializeField] public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        [field: SerializeField] public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        [field: SerializeField] public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        [field: SerializeField] public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        [field: SerializeField] public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
-        [field: SerializeField] public TextSelectionEvent onTextSelection { get; set; } = new TextSelectionEvent();
-        [field: SerializeField] public TextSelectionEvent onEndTextSelection { get; set; } = new TextSelectionEvent();
-        public bool isFocused { get; private set; }
-        public bool wasCanceled { get; private set; }
+        public OnValidateInput onValidateInput { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
+        public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
+        public TextSelectionEvent onTextSelection { get; set; } = new TextSelectionEvent();
+        public TextSelectionEvent onEndTextSelection { get; set; } = new TextSelectionEvent();
+        [field: NonSerialized] public bool isFocused { get; private set; }
+        [field: NonSerialized] public bool wasCanceled { get; private set; }
 
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);

@@ -10,44 +10,44 @@ namespace TMPro
 {
     public abstract class TMP_Text : MaskableGraphic
     {
-        [SerializeField] protected string m_text = string.Empty;
+        protected string m_text = string.Empty;
         private TMP_TextInfo m_TextInfo;
         private bool m_LayoutDirty = true;
-        [SerializeField] private float m_FontSize = 36f;
-        [SerializeField] private bool m_WordWrapping = true;
-        [SerializeField] private bool m_RichText = true;
-        [SerializeField] private Vector4 m_Margin;
+        private float m_FontSize = 36f;
+        private bool m_WordWrapping = true;
+        private bool m_RichText = true;
+        private Vector4 m_Margin;
 
         public virtual string text { get => m_text; set { value ??= string.Empty; if (m_text == value) return; m_text = value; SetVerticesDirty(); } }
         public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        [field: SerializeField] public TMP_FontAsset font { get; set; }
-        [field: SerializeField] public virtual Material fontSharedMaterial { get; set; }
+        public TMP_FontAsset font { get; set; }
+        public virtual Material fontSharedMaterial { get; set; }
         public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
-        [field: SerializeField] public TMP_SpriteAsset spriteAsset { get; set; }
+        public TMP_SpriteAsset spriteAsset { get; set; }
         public float fontSize { get => m_FontSize; set { m_FontSize = value; SetVerticesDirty(); } }
-        [field: SerializeField] public float fontSizeMin { get; set; }
-        [field: SerializeField] public float fontSizeMax { get; set; }
-        [field: SerializeField] public bool enableAutoSizing { get; set; }
-        [field: SerializeField] public FontStyles fontStyle { get; set; }
-        [field: SerializeField] public FontWeight fontWeight { get; set; } = FontWeight.Regular;
-        [field: SerializeField] public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public float fontSizeMin { get; set; }
+        public float fontSizeMax { get; set; }
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public FontWeight fontWeight { get; set; } = FontWeight.Regular;
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping { get => m_WordWrapping; set { m_WordWrapping = value; SetVerticesDirty(); } }
-        [field: SerializeField] public TextOverflowModes overflowMode { get; set; }
+        public TextOverflowModes overflowMode { get; set; }
         public bool richText { get => m_RichText; set { m_RichText = value; SetVerticesDirty(); } }
-        [field: SerializeField] public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
-        [field: SerializeField] public float outlineWidth { get; set; }
-        [field: SerializeField] public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
-        [field: SerializeField] public float characterSpacing { get; set; }
-        [field: SerializeField] public float wordSpacing { get; set; }
-        [field: SerializeField] public float lineSpacing { get; set; }
-        [field: SerializeField] public float paragraphSpacing { get; set; }
+        public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
+        public float outlineWidth { get; set; }
+        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
+        public float characterSpacing { get; set; }
+        public float wordSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public float paragraphSpacing { get; set; }
         public Vector4 margin { get => m_Margin; set { m_Margin = value; SetVerticesDirty(); } }
-        [field: SerializeField] public int maxVisibleCharacters { get; set; } = 99999;
-        [field: SerializeField] public int maxVisibleWords { get; set; } = 99999;
-        [field: SerializeField] public int maxVisibleLines { get; set; } = 99999;
-        [field: SerializeField] public bool isRightToLeftText { get; set; }
-        [field: SerializeField] public bool parseCtrlCharacters { get; set; } = true;
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public int maxVisibleWords { get; set; } = 99999;
+        public int maxVisibleLines { get; set; } = 99999;
+        public bool isRightToLeftText { get; set; }
+        public bool parseCtrlCharacters { get; set; } = true;
         public bool havePropertiesChanged { get => m_LayoutDirty; set { if (value) m_LayoutDirty = true; } }
 
         public override void SetVerticesDirty() => m_LayoutDirty = true;
@@ -153,7 +153,7 @@ namespace TMPro
 
     public class TextMeshPro : TMP_Text
     {
-        [field: SerializeField] public int sortingOrder { get; set; }
-        [field: SerializeField] public int sortingLayerID { get; set; }
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
     }
 }

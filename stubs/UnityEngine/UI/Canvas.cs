@@ -9,18 +9,18 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public static event System.Action willRenderCanvases;
-        [field: SerializeField] public RenderMode renderMode { get; set; }
-        [field: SerializeField] public Camera worldCamera { get; set; }
-        [field: SerializeField] public float scaleFactor { get; set; } = 1f;
-        [field: SerializeField] public float referencePixelsPerUnit { get; set; } = 100f;
-        [field: SerializeField] public float planeDistance { get; set; } = 100f;
-        [field: SerializeField] public bool pixelPerfect { get; set; }
-        [field: SerializeField] public bool overrideSorting { get; set; }
-        [field: SerializeField] public bool overridePixelPerfect { get; set; }
-        [field: SerializeField] public int sortingOrder { get; set; }
-        [field: SerializeField] public int sortingLayerID { get; set; }
-        [field: SerializeField] public string sortingLayerName { get; set; } = "Default";
-        [field: SerializeField] public int targetDisplay { get; set; }
+        public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public float planeDistance { get; set; } = 100f;
+        public bool pixelPerfect { get; set; }
+        public bool overrideSorting { get; set; }
+        public bool overridePixelPerfect { get; set; }
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public int targetDisplay { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
@@ -38,17 +38,17 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        [field: SerializeField] public float alpha { get; set; } = 1f;
-        [field: SerializeField] public bool interactable { get; set; } = true;
-        [field: SerializeField] public bool blocksRaycasts { get; set; } = true;
-        [field: SerializeField] public bool ignoreParentGroups { get; set; }
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
     {
         private Color m_Color = Color.white;
-        [field: SerializeField] public bool cull { get; set; }
-        [field: SerializeField] public bool cullTransparentMesh { get; set; }
+        public bool cull { get; set; }
+        public bool cullTransparentMesh { get; set; }
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) => m_Color.a = alpha;

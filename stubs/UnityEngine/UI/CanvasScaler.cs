@@ -12,29 +12,29 @@ namespace UnityEngine.UI
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
         public enum Unit { Centimeters = 0, Millimeters = 1, Inches = 2, Points = 3, Picas = 4 }
 
-        [SerializeField] private float m_ScaleFactor = 1f;
-        [field: SerializeField] public ScaleMode uiScaleMode { get; set; }
-        [field: SerializeField] public float referencePixelsPerUnit { get; set; } = 100f;
+        private float m_ScaleFactor = 1f;
+        public ScaleMode uiScaleMode { get; set; }
+        public float referencePixelsPerUnit { get; set; } = 100f;
         public float scaleFactor
         {
             get => m_ScaleFactor;
             set { m_ScaleFactor = Mathf.Max(0.01f, value); var c = GetComponent<Canvas>(); if (c != null) c.scaleFactor = m_ScaleFactor; }
         }
-        [field: SerializeField] public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        [field: SerializeField] public ScreenMatchMode screenMatchMode { get; set; }
-        [field: SerializeField] public float matchWidthOrHeight { get; set; }
-        [field: SerializeField] public Unit physicalUnit { get; set; } = Unit.Points;
-        [field: SerializeField] public float fallbackScreenDPI { get; set; } = 96f;
-        [field: SerializeField] public float defaultSpriteDPI { get; set; } = 96f;
-        [field: SerializeField] public float dynamicPixelsPerUnit { get; set; } = 1f;
+        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
+        public Unit physicalUnit { get; set; } = Unit.Points;
+        public float fallbackScreenDPI { get; set; } = 96f;
+        public float defaultSpriteDPI { get; set; } = 96f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
     }
 
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
         public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-        [field: SerializeField] public bool ignoreReversedGraphics { get; set; } = true;
-        [field: SerializeField] public BlockingObjects blockingObjects { get; set; }
+        public bool ignoreReversedGraphics { get; set; } = true;
+        public BlockingObjects blockingObjects { get; set; }
         public override Camera eventCamera
         {
             get { var c = GetComponent<Canvas>(); return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; }

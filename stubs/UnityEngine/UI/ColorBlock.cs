@@ -3,13 +3,13 @@ namespace UnityEngine.UI
 {
     public struct ColorBlock
     {
-        [field: SerializeField] public Color normalColor { get; set; }
-        [field: SerializeField] public Color highlightedColor { get; set; }
-        [field: SerializeField] public Color pressedColor { get; set; }
-        [field: SerializeField] public Color selectedColor { get; set; }
-        [field: SerializeField] public Color disabledColor { get; set; }
-        [field: SerializeField] public float colorMultiplier { get; set; }
-        [field: SerializeField] public float fadeDuration { get; set; }
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
         public static ColorBlock defaultColorBlock { get; } = new ColorBlock
         {
             normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255),
@@ -21,20 +21,20 @@ namespace UnityEngine.UI
     public struct Navigation
     {
         [System.Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-        [field: SerializeField] public Mode mode { get; set; }
-        [field: SerializeField] public bool wrapAround { get; set; }
-        [field: SerializeField] public Selectable selectOnUp { get; set; }
-        [field: SerializeField] public Selectable selectOnDown { get; set; }
-        [field: SerializeField] public Selectable selectOnLeft { get; set; }
-        [field: SerializeField] public Selectable selectOnRight { get; set; }
+        public Mode mode { get; set; }
+        public bool wrapAround { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnLeft { get; set; }
+        public Selectable selectOnRight { get; set; }
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public struct SpriteState
     {
-        [field: SerializeField] public Sprite highlightedSprite { get; set; }
-        [field: SerializeField] public Sprite pressedSprite { get; set; }
-        [field: SerializeField] public Sprite selectedSprite { get; set; }
-        [field: SerializeField] public Sprite disabledSprite { get; set; }
+        public Sprite highlightedSprite { get; set; }
+        public Sprite pressedSprite { get; set; }
+        public Sprite selectedSprite { get; set; }
+        public Sprite disabledSprite { get; set; }
     }
 }

@@ -14,19 +14,19 @@ namespace UnityEngine.UI
             public OptionData(string text) { this.text = text; }
             public OptionData(Sprite image) { this.image = image; }
             public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
-            [field: SerializeField] public string text { get; set; }
-            [field: SerializeField] public Sprite image { get; set; }
+            public string text { get; set; }
+            public Sprite image { get; set; }
         }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
-        [SerializeField] private int m_Value;
-        [field: SerializeField] public RectTransform template { get; set; }
-        [field: SerializeField] public Text captionText { get; set; }
-        [field: SerializeField] public Image captionImage { get; set; }
-        [field: SerializeField] public Text itemText { get; set; }
-        [field: SerializeField] public Image itemImage { get; set; }
-        [field: SerializeField] public List<OptionData> options { get; set; } = new List<OptionData>();
-        [field: SerializeField] public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        private int m_Value;
+        public RectTransform template { get; set; }
+        public Text captionText { get; set; }
+        public Image captionImage { get; set; }
+        public Text itemText { get; set; }
+        public Image itemImage { get; set; }
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public int value { get => m_Value; set => Set(value, true); }
         public void SetValueWithoutNotify(int input) => Set(input, false);
 

@@ -10,9 +10,9 @@ namespace UnityEngine.UI
 
     public class Shadow : BaseMeshEffect
     {
-        [field: SerializeField] public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        [field: SerializeField] public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        [field: SerializeField] public bool useGraphicAlpha { get; set; } = true;
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow { }

@@ -7,11 +7,11 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         public static Material defaultGraphicMaterial { get; set; }
-        [SerializeField] protected Color m_Color = Color.white;
-        [SerializeField] protected Material m_Material;
+        protected Color m_Color = Color.white;
+        protected Material m_Material;
         public virtual Color color { get => m_Color; set { if (m_Color != value) { m_Color = value; SetVerticesDirty(); } } }
-        [field: SerializeField] public virtual bool raycastTarget { get; set; } = true;
-        [field: SerializeField] public Vector4 raycastPadding { get; set; }
+        public virtual bool raycastTarget { get; set; } = true;
+        public Vector4 raycastPadding { get; set; }
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
         public virtual Material defaultMaterial => defaultGraphicMaterial;
         public virtual Material materialForRendering => material;
@@ -42,8 +42,8 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        [field: SerializeField] public bool maskable { get; set; } = true;
-        [field: SerializeField] public bool isMaskingGraphic { get; set; }
+        public bool maskable { get; set; } = true;
+        public bool isMaskingGraphic { get; set; }
         public virtual void RecalculateClipping() { }
         public virtual void RecalculateMasking() { }
     }

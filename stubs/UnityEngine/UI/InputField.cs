@@ -10,13 +10,13 @@ namespace UnityEngine.UI
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
 
-        [SerializeField] private string m_Text = string.Empty;
-        [field: SerializeField] public Text textComponent { get; set; }
-        [field: SerializeField] public Graphic placeholder { get; set; }
-        [field: SerializeField] public int characterLimit { get; set; }
-        public bool isFocused { get; private set; }
-        [field: SerializeField] public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        [field: SerializeField] public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        private string m_Text = string.Empty;
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public int characterLimit { get; set; }
+        [field: NonSerialized] public bool isFocused { get; private set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 

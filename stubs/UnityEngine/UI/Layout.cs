@@ -7,21 +7,21 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {
-        [field: SerializeField] public virtual bool ignoreLayout { get; set; }
-        [field: SerializeField] public virtual float minWidth { get; set; } = -1f;
-        [field: SerializeField] public virtual float minHeight { get; set; } = -1f;
-        [field: SerializeField] public virtual float preferredWidth { get; set; } = -1f;
-        [field: SerializeField] public virtual float preferredHeight { get; set; } = -1f;
-        [field: SerializeField] public virtual float flexibleWidth { get; set; } = -1f;
-        [field: SerializeField] public virtual float flexibleHeight { get; set; } = -1f;
-        [field: SerializeField] public virtual int layoutPriority { get; set; } = 1;
+        public virtual bool ignoreLayout { get; set; }
+        public virtual float minWidth { get; set; } = -1f;
+        public virtual float minHeight { get; set; } = -1f;
+        public virtual float preferredWidth { get; set; } = -1f;
+        public virtual float preferredHeight { get; set; } = -1f;
+        public virtual float flexibleWidth { get; set; } = -1f;
+        public virtual float flexibleHeight { get; set; } = -1f;
+        public virtual int layoutPriority { get; set; } = 1;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
-        [field: SerializeField] public RectOffset padding { get; set; } = new RectOffset();
-        [field: SerializeField] public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
         protected RectTransform rectTransform => transform as RectTransform;
         public virtual float minWidth => 0f;
         public virtual float preferredWidth => 0f;
@@ -38,14 +38,14 @@ namespace UnityEngine.UI
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        [field: SerializeField] public float spacing { get; set; }
-        [field: SerializeField] public bool childForceExpandWidth { get; set; } = true;
-        [field: SerializeField] public bool childForceExpandHeight { get; set; } = true;
-        [field: SerializeField] public bool childControlWidth { get; set; } = true;
-        [field: SerializeField] public bool childControlHeight { get; set; } = true;
-        [field: SerializeField] public bool childScaleWidth { get; set; }
-        [field: SerializeField] public bool childScaleHeight { get; set; }
-        [field: SerializeField] public bool reverseArrangement { get; set; }
+        public float spacing { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+        public bool childScaleWidth { get; set; }
+        public bool childScaleHeight { get; set; }
+        public bool reverseArrangement { get; set; }
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
@@ -56,20 +56,20 @@ namespace UnityEngine.UI
         public enum Corner { UpperLeft = 0, UpperRight = 1, LowerLeft = 2, LowerRight = 3 }
         public enum Axis { Horizontal = 0, Vertical = 1 }
         public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
-        [field: SerializeField] public Corner startCorner { get; set; }
-        [field: SerializeField] public Axis startAxis { get; set; }
-        [field: SerializeField] public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
-        [field: SerializeField] public Vector2 spacing { get; set; }
-        [field: SerializeField] public Constraint constraint { get; set; }
-        [field: SerializeField] public int constraintCount { get; set; } = 2;
+        public Corner startCorner { get; set; }
+        public Axis startAxis { get; set; }
+        public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
+        public Vector2 spacing { get; set; }
+        public Constraint constraint { get; set; }
+        public int constraintCount { get; set; } = 2;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
-        [field: SerializeField] public FitMode horizontalFit { get; set; }
-        [field: SerializeField] public FitMode verticalFit { get; set; }
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
         public virtual void SetLayoutHorizontal() { }
         public virtual void SetLayoutVertical() { }
     }
@@ -78,8 +78,8 @@ namespace UnityEngine.UI
     public class AspectRatioFitter : UIBehaviour
     {
         public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
-        [field: SerializeField] public AspectMode aspectMode { get; set; }
-        [field: SerializeField] public float aspectRatio { get; set; } = 1f;
+        public AspectMode aspectMode { get; set; }
+        public float aspectRatio { get; set; } = 1f;
         public virtual void SetLayoutHorizontal() { }
         public virtual void SetLayoutVertical() { }
     }

@@ -6,7 +6,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
-        [field: SerializeField] public bool showMaskGraphic { get; set; } = true;
+        public bool showMaskGraphic { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Graphic graphic => GetComponent<Graphic>();
         public virtual bool MaskEnabled() => IsActive() && graphic != null;
@@ -15,8 +15,8 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
-        [field: SerializeField] public Vector4 padding { get; set; }
-        [field: SerializeField] public Vector2Int softness { get; set; }
+        public Vector4 padding { get; set; }
+        public Vector2Int softness { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Rect canvasRect => rectTransform != null ? rectTransform.rect : default;
     }

@@ -13,22 +13,22 @@ namespace UnityEngine.UI
         public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        [SerializeField] private Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
-        [field: SerializeField] public RectTransform content { get; set; }
-        [field: SerializeField] public RectTransform viewport { get; set; }
-        [field: SerializeField] public bool horizontal { get; set; } = true;
-        [field: SerializeField] public bool vertical { get; set; } = true;
-        [field: SerializeField] public MovementType movementType { get; set; } = MovementType.Elastic;
-        [field: SerializeField] public float elasticity { get; set; } = 0.1f;
-        [field: SerializeField] public bool inertia { get; set; } = true;
-        [field: SerializeField] public float decelerationRate { get; set; } = 0.135f;
-        [field: SerializeField] public float scrollSensitivity { get; set; } = 1f;
-        [field: SerializeField] public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-        [field: SerializeField] public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        [field: SerializeField] public float horizontalScrollbarSpacing { get; set; }
-        [field: SerializeField] public float verticalScrollbarSpacing { get; set; }
-        [field: SerializeField] public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public Vector2 velocity { get; set; }
+        private Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float elasticity { get; set; } = 0.1f;
+        public bool inertia { get; set; } = true;
+        public float decelerationRate { get; set; } = 0.135f;
+        public float scrollSensitivity { get; set; } = 1f;
+        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public float horizontalScrollbarSpacing { get; set; }
+        public float verticalScrollbarSpacing { get; set; }
+        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
+        [field: NonSerialized] public Vector2 velocity { get; set; }
         public Scrollbar horizontalScrollbar
         {
             get => m_HorizontalScrollbar;

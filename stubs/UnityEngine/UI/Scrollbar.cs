@@ -10,12 +10,12 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
         [Serializable] public class ScrollEvent : UnityEvent<float> { }
 
-        [SerializeField] private float m_Value;
-        [SerializeField] private float m_Size = 0.2f;
-        [SerializeField] private int m_NumberOfSteps;
-        [field: SerializeField] public RectTransform handleRect { get; set; }
-        [field: SerializeField] public Direction direction { get; set; }
-        [field: SerializeField] public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
+        private float m_Value;
+        private float m_Size = 0.2f;
+        private int m_NumberOfSteps;
+        public RectTransform handleRect { get; set; }
+        public Direction direction { get; set; }
+        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
         public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
         public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value); } }
         public float value

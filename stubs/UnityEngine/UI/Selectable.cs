@@ -1,4 +1,5 @@
 // Stand-in for Unity UI's Selectable: interactable state, colours/sprites per state, pointer and selection state tracking.
+using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -13,12 +14,12 @@ namespace UnityEngine.UI
         public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
         public static int allSelectableCount => s_Selectables.Count;
 
-        [SerializeField] private bool m_Interactable = true;
-        [SerializeField] private Graphic m_TargetGraphic;
-        [field: SerializeField] public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        [field: SerializeField] public Transition transition { get; set; } = Transition.ColorTint;
-        [field: SerializeField] public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        [field: SerializeField] public SpriteState spriteState { get; set; }
+        private bool m_Interactable = true;
+        private Graphic m_TargetGraphic;
+        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
         public Image image { get => m_TargetGraphic as Image; set => targetGraphic = value; }
         public bool interactable
@@ -34,9 +35,9 @@ namespace UnityEngine.UI
             }
         }
 
-        protected bool isPointerInside { get; set; }
-        protected bool isPointerDown { get; set; }
-        protected bool hasSelection { get; set; }
+        [field: NonSerialized] protected bool isPointerInside { get; set; }
+        [field: NonSerialized] protected bool isPointerDown { get; set; }
+        [field: NonSerialized] protected bool hasSelection { get; set; }
 
         protected SelectionState currentSelectionState =>
             !IsInteractable() ? SelectionState.Disabled : isPointerDown ? SelectionState.Pressed :

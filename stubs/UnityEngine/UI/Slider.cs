@@ -10,14 +10,14 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
-        [SerializeField] private float m_MinValue;
-        [SerializeField] private float m_MaxValue = 1f;
-        [SerializeField] private bool m_WholeNumbers;
-        [SerializeField] protected float m_Value;
-        [field: SerializeField] public RectTransform fillRect { get; set; }
-        [field: SerializeField] public RectTransform handleRect { get; set; }
-        [field: SerializeField] public Direction direction { get; set; }
-        [field: SerializeField] public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        private float m_MinValue;
+        private float m_MaxValue = 1f;
+        private bool m_WholeNumbers;
+        protected float m_Value;
+        public RectTransform fillRect { get; set; }
+        public RectTransform handleRect { get; set; }
+        public Direction direction { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
         public float minValue { get => m_MinValue; set { if (m_MinValue != value) { m_MinValue = value; Set(m_Value); } } }
         public float maxValue { get => m_MaxValue; set { if (m_MaxValue != value) { m_MaxValue = value; Set(m_Value); } } }

@@ -12,8 +12,8 @@ namespace UnityEngine.UI
         public enum ToggleTransition { None = 0, Fade = 1 }
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
-        [SerializeField] private bool m_IsOn;
-        [SerializeField] private ToggleGroup m_Group;
+        private bool m_IsOn;
+        private ToggleGroup m_Group;
         public ToggleTransition toggleTransition = ToggleTransition.Fade;
         public Graphic graphic;
         public ToggleEvent onValueChanged = new ToggleEvent();
@@ -83,8 +83,8 @@ namespace UnityEngine.UI
 
     public class ToggleGroup : UIBehaviour
     {
-        private readonly List<Toggle> m_Toggles = new List<Toggle>();
-        [field: SerializeField] public bool allowSwitchOff { get; set; }
+        [NonSerialized] private readonly List<Toggle> m_Toggles = new List<Toggle>();
+        public bool allowSwitchOff { get; set; }
 
         public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
         {
