@@ -103,7 +103,8 @@ namespace UnityEngine
 
         public Vector3 localPosition { get => GetLocalPosition(); set { SetLocalPosition(value); hasChanged = true; } }
         public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        internal virtual Vector3 GetLocalScale() => m_LocalScale;
+        public Vector3 localScale { get => GetLocalScale(); set { m_LocalScale = value; hasChanged = true; } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 position
         {
@@ -116,7 +117,7 @@ namespace UnityEngine
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
+        public Vector3 lossyScale => m_Parent == null ? localScale : Vector3.Scale(m_Parent.lossyScale, localScale);
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.LookRotation(Vector3.Cross(value, Vector3.up)); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.Euler(0, 0, Mathf.Atan2(-value.x, value.y) * Mathf.Rad2Deg); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -176,7 +177,7 @@ namespace UnityEngine
             get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
             set { m_AnchoredPosition = value; m_LocalPosition.z = value.z; }
         }
-        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Changed(); } }
+        public Vector2 sizeDelta { get => DrivingCanvas() != null ? RootCanvasSize() : m_SizeDelta; set { m_SizeDelta = value; Changed(); } }
         public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Changed(); } }
         public Vector2 offsetMin
         {
@@ -208,12 +209,25 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb && mb.m_Awakened && !mb.m_Destroyed) Messages.Send(mb, "OnRectTransformDimensionsChange");
         }
 
+        // A root overlay Canvas drives its RectTransform, as in Unity: it covers the screen (size = screen / scaleFactor,
+        // scale = scaleFactor, centred on the screen), so its world coordinates are screen pixels.
+        Canvas DrivingCanvas()
+        {
+            if (m_Parent != null || m_GameObject == null) return null;
+            var c = m_GameObject.GetComponent<Canvas>();
+            return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c : null;
+        }
+        static float Factor(Canvas c) => c.scaleFactor > 0 ? c.scaleFactor : 1f;
+        Vector2 RootCanvasSize() => new Vector2(Screen.width, Screen.height) / Factor(DrivingCanvas());
+        internal override Vector3 GetLocalScale() { var c = DrivingCanvas(); return c != null ? Vector3.one * Factor(c) : m_LocalScale; }
+
         // Size of the parent rectangle: the parent RectTransform's rect, or the screen for a root.
         internal Vector2 ParentSize() => m_Parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
         public Rect rect
         {
             get
             {
+                if (DrivingCanvas() != null) { var s = RootCanvasSize(); return new Rect(-s.x / 2f, -s.y / 2f, s.x, s.y); }
                 var size = Vector2.Scale(ParentSize(), m_AnchorMax - m_AnchorMin) + m_SizeDelta;
                 return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
             }
@@ -227,7 +241,12 @@ namespace UnityEngine
             var a = new Vector2(Mathf.LerpUnclamped(m_AnchorMin.x, m_AnchorMax.x, m_Pivot.x), Mathf.LerpUnclamped(m_AnchorMin.y, m_AnchorMax.y, m_Pivot.y));
             return pr.min + Vector2.Scale(pr.size, a);
         }
-        internal override Vector3 GetLocalPosition() { var v = m_AnchoredPosition + AnchorReference(); return new Vector3(v.x, v.y, m_LocalPosition.z); }
+        internal override Vector3 GetLocalPosition()
+        {
+            if (DrivingCanvas() != null) return new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+            var v = m_AnchoredPosition + AnchorReference();
+            return new Vector3(v.x, v.y, m_LocalPosition.z);
+        }
         internal override void SetLocalPosition(Vector3 v) { m_AnchoredPosition = (Vector2)v - AnchorReference(); m_LocalPosition = v; }
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
