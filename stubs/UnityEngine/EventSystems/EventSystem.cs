@@ -1,4 +1,5 @@
-// Stand-in for Unity's EventSystem: the current selection, and a raycast that reports the objects the host or a test says are under the pointer.
+// Stand-in for Unity's EventSystem: the current selection, a raycast that reports the objects the host or a test says are under
+// the pointer, and a per-frame call of its input module (StandaloneInputModule) as Unity's EventSystem.Update does.
 using System;
 using System.Collections.Generic;
 
@@ -28,6 +29,12 @@ namespace UnityEngine.EventSystems
 
         protected override void OnEnable() { base.OnEnable(); m_EventSystems.Add(this); }
         protected override void OnDisable() { m_EventSystems.Remove(this); base.OnDisable(); }
+
+        private void Update()
+        {
+            var module = GetComponent<BaseInputModule>();
+            if (current == this && module != null && module.isActiveAndEnabled) { module.UpdateModule(); module.Process(); }
+        }
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
