@@ -15,7 +15,7 @@ namespace UnityEngine.EventSystems
         }
 
         // Stand-in only: nothing is rendered to hit-test, so RaycastAll reports these objects (topmost first,
-        // active ones only). The host or a test sets them; HostLoop.Reset does not know about them.
+        // active ones only). The host or a test sets them; destroyed ones drop out.
         public static readonly List<GameObject> HostPointerHits = new List<GameObject>();
 
         public bool sendNavigationEvents = true;
@@ -50,9 +50,10 @@ namespace UnityEngine.EventSystems
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            HostPointerHits.RemoveAll(go => go == null);
             foreach (var go in HostPointerHits)
                 if (go != null && go.activeInHierarchy)
-                    raycastResults.Add(new RaycastResult { gameObject = go, index = raycastResults.Count, screenPosition = eventData.position, depth = -raycastResults.Count });
+                    raycastResults.Add(new RaycastResult { gameObject = go, module = go.GetComponentInParent<BaseRaycaster>(), index = raycastResults.Count, screenPosition = eventData.position, depth = -raycastResults.Count });
         }
 
         public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
