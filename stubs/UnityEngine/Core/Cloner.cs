@@ -6,6 +6,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine.Events;
@@ -117,7 +118,15 @@ namespace UnityEngine
                 case Delegate _: return Skip;
             }
             var type = v.GetType();
-            if (type.IsPrimitive || type.IsEnum || type.IsValueType) return v;
+            if (type.IsPrimitive || type.IsEnum) return v;
+            if (type.IsValueType)
+            {
+                // Structs are copied by value; one holding references gets those fields copied like a class's.
+                if (type.Assembly == typeof(Object).Assembly || depth > 16 || !type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(f => !f.FieldType.IsValueType)) return v;
+                var boxed = s_MemberwiseClone.Invoke(v, null);
+                CopyFields(v, boxed, map, depth + 1, true);
+                return boxed;
+            }
             if (depth > 16) return Skip;
             if (v is Array arr && arr.Rank == 1)
             {

@@ -77,7 +77,7 @@ namespace UnityEngine
         // Destroys every object, clears scenes, time, input, coroutines (for tests).
         public static void Reset()
         {
-            foreach (var go in Object.s_All.OfType<GameObject>().Where(g => g.transform.m_Parent == null).ToArray())
+            foreach (var go in Object.s_All.ToArray().OfType<GameObject>().Where(g => g.transform.m_Parent == null).ToArray())
                 if (!go.m_Destroyed) go.DestroyNow();
             foreach (var o in Object.s_All.ToArray()) o.MarkDestroyed();
             Object.s_All.Clear();

@@ -18,7 +18,8 @@ namespace UnityEngine
     {
         static int s_NextId;
         // Every live object (scene objects, components and assets), in creation order.
-        internal static readonly List<Object> s_All = new List<Object>();
+        internal static readonly LinkedList<Object> s_All = new LinkedList<Object>();
+        LinkedListNode<Object> m_Node;
 
         int m_InstanceID;
         string m_Name = "";
@@ -30,7 +31,7 @@ namespace UnityEngine
         public Object()
         {
             m_InstanceID = -(++s_NextId) * 2;
-            s_All.Add(this);
+            m_Node = s_All.AddLast(this);
         }
 
         public string name { get => GetNameInternal(); set => SetNameInternal(value); }
@@ -74,7 +75,8 @@ namespace UnityEngine
         {
             if (m_Destroyed) return;
             m_Destroyed = true;
-            s_All.Remove(this);
+            if (m_Node != null && m_Node.List != null) s_All.Remove(m_Node);
+            m_Node = null;
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -127,7 +129,7 @@ namespace UnityEngine
             copy.m_InstanceID = -(++s_NextId) * 2;
             copy.m_Destroyed = false;
             copy.m_PendingDestroy = false;
-            s_All.Add(copy);
+            copy.m_Node = s_All.AddLast(copy);
             return copy;
         }
     }
