@@ -396,29 +396,29 @@ internal class ConsoleScriptPatcher
             "Set or view controller button bindings",
             (args) =>
             {
-                if (args.Length == 0)
+                if (args.Length <= 1)
                 {
                     ConsoleHelper.LogToConsole(ConsoleScript.instance, ControllerBindings.ListBindings());
                     return;
                 }
 
-                if (args.Length == 1)
+                if (args.Length == 2)
                 {
                     // Check for special keywords
-                    if (args[0].Equals("reset", StringComparison.OrdinalIgnoreCase))
+                    if (args[1].Equals("reset", StringComparison.OrdinalIgnoreCase))
                     {
                         ControllerBindings.ResetBindings();
                         ConsoleHelper.LogToConsole(ConsoleScript.instance, "<color=green>Controller bindings reset to defaults</color>");
                         return;
                     }
 
-                    if (args[0].Equals("actions", StringComparison.OrdinalIgnoreCase))
+                    if (args[1].Equals("actions", StringComparison.OrdinalIgnoreCase))
                     {
                         ConsoleHelper.LogToConsole(ConsoleScript.instance, ControllerBindings.ListActions());
                         return;
                     }
 
-                    if (args[0].Equals("info", StringComparison.OrdinalIgnoreCase))
+                    if (args[1].Equals("info", StringComparison.OrdinalIgnoreCase))
                     {
                         if (ControllerInputManager.Instance == null)
                         {
@@ -435,10 +435,10 @@ internal class ConsoleScriptPatcher
                     return;
                 }
 
-                if (args.Length == 2)
+                if (args.Length == 3)
                 {
-                    var button = args[0];
-                    var action = args[1];
+                    var button = args[1];
+                    var action = args[2];
 
                     if (ControllerBindings.SetBinding(button, action))
                     {

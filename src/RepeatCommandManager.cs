@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using DuloGames.UI;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -43,7 +43,7 @@ namespace QoL_Unknown
             Logger = logger;
 
             WorldSettingsRegistry.Initialize(logger);
-            WorldSettingsRegistry.Section(section: "qol_world_size", title: "World Size");
+            WorldSettingsRegistry.Section(id: "qol_world_size", label: "World Size");
 
             RegisterChunkSetting(ChunkWidthId, "Layer chunks (width)", VanillaWidthPref);
             RegisterChunkSetting(ChunkHeightId, "Layer chunks (height)", VanillaHeightPref);

@@ -1,0 +1,84 @@
+// Stand-in for the game's PlayerCamera (Assembly-CSharp): only the members the console, run and UI patches use.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public partial class PlayerCamera : MonoBehaviour
+{
+    public enum SpeedType { NORMAL, SPRINT, SUPERSPRINT }
+    public enum UISoundType { UI_ACCEPT_INCARTRIDGE }
+
+    public static PlayerCamera main;
+    public static float uiScale = 1f;
+
+    public Body body;
+    public GameObject tradeMenu;
+    public Item dragItem;
+    public Image dragImage;
+    public Canvas mainCanvas;
+    public Image selectedItemOverlay;
+    public GameObject craftButton;
+    public GameObject craftingPanel;
+    public Container currentContainer;
+
+    private void Awake()
+    {
+        main = this;
+    }
+
+    public void SetTimeScale(SpeedType speed, bool force, bool playSound)
+    {
+        Time.timeScale = speed == SpeedType.SUPERSPRINT ? 4f : speed == SpeedType.SPRINT ? 2f : 1f;
+    }
+
+    public void ToggleTradeMenu()
+    {
+        tradeMenu.SetActive(!tradeMenu.activeSelf);
+    }
+
+    private void OpenCraftScreen()
+    {
+        craftingPanel.SetActive(true);
+    }
+
+    private void SeeRecipesWithItem(Item item)
+    {
+    }
+
+    public bool TryPerformSpecialUIAction(RaycastResult hit)
+    {
+        return false;
+    }
+
+    public void HandleReleaseDragging(List<RaycastResult> uiCasts)
+    {
+        dragItem = null;
+    }
+
+    private void HandleWhileDragging()
+    {
+    }
+
+    public void RepopulateContainer()
+    {
+    }
+
+    public void UpdateWearables()
+    {
+    }
+
+    public void PlayUISound(UISoundType sound, float volume)
+    {
+    }
+
+    private void Update()
+    {
+        if (dragItem != null)
+            HandleWhileDragging();
+    }
+
+    private void LateUpdate()
+    {
+    }
+}

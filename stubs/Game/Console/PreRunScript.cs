@@ -1,0 +1,38 @@
+// Stand-in for the game's PreRunScript run screen (Assembly-CSharp): the intro lore and the chosen character; only what the plug-in uses.
+using System.Collections;
+using UnityEngine;
+
+public partial class PreRunScript : MonoBehaviour
+{
+    public static PreRunScript instance;
+    public static int characterSelected;
+    // Set by the console's fucklore: the next run start skips the lore once.
+    public static bool skipLore;
+    public const float LoreSeconds = 10f;
+
+    public GameObject loreScreen;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void Start()
+    {
+    }
+
+    /// <summary>The fullscreen intro lore shown when a new run starts.</summary>
+    public IEnumerator ShowLore()
+    {
+        if (skipLore)
+        {
+            skipLore = false;
+            yield break;
+        }
+        if (loreScreen != null)
+            loreScreen.SetActive(true);
+        yield return new WaitForSeconds(LoreSeconds);
+        if (loreScreen != null)
+            loreScreen.SetActive(false);
+    }
+}

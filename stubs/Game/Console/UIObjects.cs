@@ -1,0 +1,116 @@
+// Stand-in for game UI classes (Assembly-CSharp) the misc patches reach: only the members used.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public partial class InvButton : MonoBehaviour
+{
+    public Item item;
+    private Image image;
+
+    private void Awake()
+    {
+        image = GetComponent<Image>();
+    }
+
+    public Item GetItem()
+    {
+        return item;
+    }
+
+    public void UpdateGraphic()
+    {
+        if (image != null)
+            image.color = Color.white;
+    }
+}
+
+public static partial class UIUtil
+{
+    public static List<RaycastResult> GetEventSystemRaycastResults(Vector2? pos = null)
+    {
+        var results = new List<RaycastResult>();
+        if (EventSystem.current == null)
+            return results;
+        var data = new PointerEventData(EventSystem.current) { position = pos ?? (Vector2)Input.mousePosition };
+        EventSystem.current.RaycastAll(data, results);
+        return results;
+    }
+
+    /// <summary>The name and description of the first item button under the pointer.</summary>
+    public static (string name, string desc) GetUITooltip(List<RaycastResult> hits)
+    {
+        foreach (var hit in hits)
+        {
+            var button = hit.gameObject != null ? hit.gameObject.GetComponent<InvButton>() : null;
+            if (button != null && button.GetItem() != null)
+                return (button.GetItem().id, button.GetItem().Stats?.category ?? "");
+        }
+        return ("", "");
+    }
+}
+
+public partial class GlobalDark : MonoBehaviour
+{
+    public static float uiScale => Screen.height / 1080f;
+
+    public RectTransform tooltipRect;
+    public Canvas canvas;
+    public (string name, string desc) tooltipText;
+    public bool showTooltip;
+    public float distortionAmount;
+    public TextMeshProUGUI tooltipNameObj;
+    public TextMeshProUGUI tooltipDescObj;
+    public RectTransform hoverNameBackground;
+    public RectTransform hoverDescriptionBackground;
+
+    public string DistortStr(string text)
+    {
+        return text;
+    }
+
+    public void HandleTooltip()
+    {
+        tooltipText = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
+        showTooltip = !string.IsNullOrEmpty(tooltipText.name);
+        tooltipRect.gameObject.SetActive(showTooltip);
+        tooltipNameObj.text = tooltipText.name;
+        tooltipDescObj.text = tooltipText.desc;
+    }
+}
+
+public partial class WoundView : MonoBehaviour
+{
+    public static WoundView view;
+    public TextMeshProUGUI speciesText;
+    public Sprite[] headCharSprites;
+    public Image[] limbImages = new Image[0];
+
+    public void Update()
+    {
+    }
+}
+
+public partial class CustomItemBehaviour : MonoBehaviour
+{
+    public int state;
+
+    public void Update()
+    {
+    }
+}
+
+public partial class KeypadMinigame : MonoBehaviour
+{
+    public string current = "";
+    public string match = "";
+    public bool megalovania;
+
+    private void CheckForMegalovania()
+    {
+        if (current.Contains("2296"))
+            megalovania = true;
+    }
+}
