@@ -60,8 +60,6 @@ public partial class ConsoleScript : MonoBehaviour
         }
         if (Input.GetKeyDown(KeyCode.Tab))
             TryFinishCommandPart(input.text.Split(' '));
-        if (Input.GetKeyDown(KeyCode.Return))
-            EnterCommand(input.text);
     }
 
     public void HandleConsoleActiveState()
@@ -74,7 +72,7 @@ public partial class ConsoleScript : MonoBehaviour
         }
     }
 
-    /// <summary>What pressing Return does with the typed line; the host program calls it per stdin line.</summary>
+    /// <summary>The input line's onSubmit: runs the typed line (the host program submits each stdin line).</summary>
     public void EnterCommand(string line)
     {
         LogToConsole("> " + line);
