@@ -57,6 +57,7 @@ public partial class ConsoleScript : MonoBehaviour
         {
             lastInput = input.text;
             HandleDescriptionText(input.text.Split(' '));
+            descriptionBack.SetActive(descriptionText.text.Length > 0);
         }
         if (Input.GetKeyDown(KeyCode.Tab))
             TryFinishCommandPart(input.text.Split(' '));
@@ -129,7 +130,6 @@ public partial class ConsoleScript : MonoBehaviour
     {
         var command = args.Length > 0 ? SearchExact(args[0]) : null;
         descriptionText.text = command != null ? command.GetShortDescription(true) : "";
-        descriptionBack.SetActive(descriptionText.text.Length > 0);
     }
 
     public void TryFinishCommandPart(string[] args)
