@@ -229,7 +229,7 @@ internal class ConsoleScriptPatcher
                     ConsoleHelper.LogToConsole(ConsoleScript.instance, $"<color=green>Opened Nexus page: {url}</color>");
                 },
                 BuildNexusCommandAutofill(),
-                new("name or guid", "Mod name or BepInEx plugin GUID")
+                ("name or guid", "Mod name or BepInEx plugin GUID")
             ));
         }
 

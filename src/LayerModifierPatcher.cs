@@ -145,7 +145,7 @@ namespace QoL_Unknown
                     "Applies a layer modifier to the current layer.",
                     ApplyCommand,
                     null,
-                    new("int modifier", "Index or name of the modifier")
+                    ("int modifier", "Index or name of the modifier")
                 ));
             }
 

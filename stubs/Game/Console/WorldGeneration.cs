@@ -95,7 +95,7 @@ public partial class WorldGeneration : MonoBehaviour
         }
     }
 
-    private void Start()
+    public void Start()
     {
         StartCoroutine(GenerateWorld());
     }
@@ -213,7 +213,7 @@ public partial class WorldGeneration : MonoBehaviour
 
     private void GenerateCollapsedPods(float amt) => Place("LifepodCollapsed", amt);
 
-    private void GenerateOres() => Place("ore", 3f);
+    public void GenerateOres() => Place("ore", 3f);
 
     private void GenerateTree(Vector2Int pos) => placedEntities.Add("tree " + pos);
 
