@@ -170,7 +170,7 @@ public partial class ConsoleScript : MonoBehaviour
 
     public static List<string> SearchArgumentAutofill(string partial, List<string> autofill)
     {
-        return autofill.Where(a => a.IndexOf(partial, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+        return autofill.Where(a => a.StartsWith(partial, StringComparison.OrdinalIgnoreCase)).ToList();
     }
 
     public void RegisterAllCommands()

@@ -89,7 +89,7 @@ public partial class WorldGeneration : MonoBehaviour
         }
         if (entityPrefab == null)
         {
-            entityPrefab = new GameObject("caveticks");
+            entityPrefab = new GameObject("glowplant");
             entityPrefab.transform.SetParent(transform);
             entityPrefab.SetActive(false);
         }
