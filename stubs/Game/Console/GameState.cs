@@ -2,20 +2,19 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Settings : MonoBehaviour
+public partial class Settings
 {
-    // Setting id -> the setting.
-    public static Dictionary<string, Setting> all = new Dictionary<string, Setting>();
+    public static List<Setting> settings;
 
-    public static T Get<T>(string id) where T : Setting
+    public static T Get<T>(string name) where T : Setting
     {
-        return all.TryGetValue(id, out var setting) ? setting as T : null;
+        return settings?.Find(setting => setting != null && setting.name == name) as T;
     }
 }
 
-public partial class Setting : MonoBehaviour
+public partial class Setting
 {
-    public string id;
+    public string name;
 }
 
 public partial class SettingInt : Setting

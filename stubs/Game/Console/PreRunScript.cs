@@ -4,18 +4,12 @@ using UnityEngine;
 
 public partial class PreRunScript : MonoBehaviour
 {
-    public static PreRunScript instance;
     public static int characterSelected;
     // Set by the console's fucklore: the next run start skips the lore once.
     public static bool skipLore;
     public const float LoreSeconds = 10f;
 
     public GameObject loreScreen;
-
-    private void Awake()
-    {
-        instance = this;
-    }
 
     private void Start()
     {
