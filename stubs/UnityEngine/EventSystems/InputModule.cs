@@ -1,7 +1,7 @@
 // Stand-in for Unity's BaseInputModule and StandaloneInputModule (mouse only): each frame the EventSystem has its
 // module turn the host's mouse (Input, set through HostInput) over the objects EventSystem.RaycastAll reports into
 // pointer events, as Unity's module sends them: enter/exit, down/up/click for the left, right and middle buttons,
-// drag and scroll.
+// drag and scroll; the selected object first gets its update-selected event (a focused input field reads typing there).
 using System;
 using System.Collections.Generic;
 
@@ -33,6 +33,7 @@ namespace UnityEngine.EventSystems
         {
             var es = eventSystem;
             if (es == null) return;
+            if (es.currentSelectedGameObject != null) ExecuteEvents.Execute(es.currentSelectedGameObject, new BaseEventData(es), ExecuteEvents.updateSelectedHandler);
             Vector2 position = Input.mousePosition;
             var hits = new List<RaycastResult>();
             es.RaycastAll(new PointerEventData(es) { position = position }, hits);

@@ -1,4 +1,5 @@
-// Stand-in for TextMeshPro's TMP_InputField: text with its events, focus and caret as plain data; nothing reads the keyboard.
+// Stand-in for TextMeshPro's TMP_InputField: text with its events, focus and caret as plain data; while focused it takes the
+// frame's Input.inputString as typed text (sent by the input module's update-selected event).
 // Setting text raises onValueChanged on a change (SetTextWithoutNotify does not); the label shows the text. SubmitText is
 // a stand-in-only way for the host or a test to enter a line as if typed and confirmed with Enter.
 using System;
@@ -27,6 +28,7 @@ namespace TMPro
         private ContentType m_ContentType;
         private int m_CaretPosition, m_SelectionAnchor;
         [NonSerialized] private bool m_Activating;
+        [NonSerialized] private string m_OriginalText = string.Empty;
 
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
@@ -119,6 +121,7 @@ namespace TMPro
             if (m_Activating || isFocused || !IsActive() || !IsInteractable()) return;
             m_Activating = true;
             isFocused = true;
+            m_OriginalText = m_Text;
             wasCanceled = false;
             if (onFocusSelectAll) { m_SelectionAnchor = 0; m_CaretPosition = m_Text.Length; }
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
@@ -130,7 +133,7 @@ namespace TMPro
             if (!isFocused) return;
             isFocused = false;
             if (clearSelection) m_SelectionAnchor = m_CaretPosition;
-            if (!wasCanceled) onEndEdit.Invoke(m_Text);
+            onEndEdit.Invoke(m_Text);
         }
 
         // Stand-in only: enters value as if typed into the focused field and confirmed with Enter (onValueChanged,
@@ -170,6 +173,45 @@ namespace TMPro
             if (IsActive() && IsInteractable() && !isFocused) ActivateInputField();
         }
 
-        public virtual void OnUpdateSelected(BaseEventData eventData) { }
+        // Typing while focused: the frame's Input.inputString ('\b' deletes, '\n' or '\r' submits a single-line field), Escape cancels.
+        public virtual void OnUpdateSelected(BaseEventData eventData)
+        {
+            if (!isFocused) return;
+            if (Input.GetKeyDown(KeyCode.Escape))
+            {
+                wasCanceled = true;
+                if (restoreOriginalTextOnEscape) text = m_OriginalText;
+                DeactivateInputField();
+                return;
+            }
+            foreach (char c in Input.inputString)
+            {
+                if ((c == '\n' || c == '\r') && lineType != LineType.MultiLineNewline)
+                {
+                    onSubmit.Invoke(m_Text);
+                    DeactivateInputField();
+                    return;
+                }
+                if (readOnly) continue;
+                int from = Mathf.Min(m_CaretPosition, m_SelectionAnchor), to = Mathf.Max(m_CaretPosition, m_SelectionAnchor);
+                if (c == '\b')
+                {
+                    if (from == to && from > 0) from--;
+                    Replace(from, to, "");
+                }
+                else if (c >= ' ' || c == '\n' || c == '\t')
+                {
+                    char ch = onValidateInput != null ? onValidateInput(m_Text, from, c == '\r' ? '\n' : c) : c;
+                    if (ch != 0 && (characterLimit <= 0 || m_Text.Length - (to - from) < characterLimit)) Replace(from, to, ch.ToString());
+                }
+            }
+        }
+
+        private void Replace(int from, int to, string insert)
+        {
+            string value = m_Text.Substring(0, from) + insert + m_Text.Substring(to);
+            SetText(value);
+            m_CaretPosition = m_SelectionAnchor = Mathf.Min(from + insert.Length, m_Text.Length);
+        }
     }
 }
