@@ -152,6 +152,7 @@ namespace UnityEngine
             if (WriteToConsole)
             {
                 if (type == LogType.Log) Console.Out.WriteLine(text);
+                else if (type == LogType.Exception) Console.Error.WriteLine("[Exception] " + text + "\n" + stackTrace);
                 else Console.Error.WriteLine((type == LogType.Warning ? "[Warning] " : "[Error] ") + text);
             }
             Application.RaiseLog(text, stackTrace ?? "", type);
@@ -168,7 +169,11 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception?.GetType().Name + ": " + exception?.Message, exception?.StackTrace);
+        public static void LogException(Exception exception)
+        {
+            var e = exception is System.Reflection.TargetInvocationException t && t.InnerException != null ? t.InnerException : exception;
+            Write(LogType.Exception, e?.GetType().Name + ": " + e?.Message, e?.StackTrace);
+        }
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
