@@ -6,7 +6,7 @@ using UnityEngine;
 
 public partial class WorldGeneration : MonoBehaviour
 {
-    public enum OverrideSceneType { Off, Void }
+    public enum OverrideSceneType { Off, Void, Tutorial, TestLevel }
 
     public const int CHUNKSIZE = 64;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's Limb (Assembly-CSharp): the injury values the presence code reads.
+// Stand-in for the game's Limb (Assembly-CSharp): only the injury values the presence and hover code read.
 using UnityEngine;
 
 public partial class Limb : MonoBehaviour

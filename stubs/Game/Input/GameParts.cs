@@ -1,0 +1,185 @@
+// Stand-in for small game classes (Assembly-CSharp) that the input, presence, pause and menu files reach: only the members
+// they use that the other parts lack. Drop any member another area's stand-in already has.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class UsableObject : MonoBehaviour
+{
+    public float rangeMultiplier = 1f;
+    public string toggleString = string.Empty;
+}
+
+public partial class BuildingEntity : MonoBehaviour
+{
+    public string fullNameDisplay = string.Empty;
+    public string description = string.Empty;
+}
+
+public partial class GlobalDark : MonoBehaviour
+{
+    public static GlobalDark main;
+
+    private void Awake()
+    {
+        main = this;
+    }
+
+    public void SetTooltip((string, string) tip)
+    {
+        tooltipText = tip;
+    }
+}
+
+public partial class TutorialHandler : MonoBehaviour
+{
+    public static TutorialHandler main;
+    public TutorialCourse activeCourse;
+
+    private void Awake()
+    {
+        main = this;
+    }
+}
+
+public partial class TutorialCourse : ScriptableObject
+{
+    /// <summary>Stand-in only: the course id LocaleName gives (sandbox, basicscourse, ...).</summary>
+    public string courseName = string.Empty;
+
+    public string LocaleName() => courseName;
+}
+
+public partial class Talker : MonoBehaviour
+{
+    private string currentString = string.Empty;
+
+    /// <summary>Says the lines one after another; the first is on screen at once.</summary>
+    public void Talk(List<string> lines, Limb limb, bool force, bool important)
+    {
+        if (lines != null && lines.Count > 0)
+            currentString = lines[0];
+    }
+}
+
+public partial class PauseHandler : MonoBehaviour
+{
+    public static PauseHandler main;
+    public static bool paused;
+
+    public bool isPaused;
+    private bool quitPressed;
+
+    private void Awake()
+    {
+        main = this;
+    }
+
+    private void Update()
+    {
+        paused = isPaused;
+    }
+
+    /// <summary>The first press asks for confirmation; a second one goes to the main menu.</summary>
+    public void TryQuit()
+    {
+        if (!quitPressed)
+        {
+            quitPressed = true;
+            return;
+        }
+        ResetQuitPressed();
+        PlayerCamera.main?.ToMainMenu();
+    }
+
+    public void ResetQuitPressed()
+    {
+        quitPressed = false;
+    }
+}
+
+public partial class KeyBinds
+{
+    /// <summary>The key of the keybind setting named after the action.</summary>
+    public static KeyCode GetBind(string action)
+    {
+        SettingKeybind bind = Settings.Get<SettingKeybind>(action);
+        return bind != null ? bind.value : KeyCode.None;
+    }
+
+    public static string GetBindName(string action)
+    {
+        SettingKeybind bind = Settings.Get<SettingKeybind>(action);
+        return bind != null ? InputDisplayHelper.GetFriendlyName(bind.value) : Locale.GetOther("keybindnotset");
+    }
+
+    /// <summary>Stand-in only: the game's keybind settings, one per action the plug-in asks for, at their default keys.</summary>
+    public static List<Setting> DefaultKeybinds()
+    {
+        var defaults = new (string, KeyCode)[]
+        {
+            ("jump", KeyCode.Space), ("throw", KeyCode.G), ("toggleinventory", KeyCode.Tab), ("woundview", KeyCode.H),
+            ("pause", KeyCode.Escape), ("itemuse", KeyCode.E), ("craft", KeyCode.C), ("switchhands", KeyCode.Q),
+            ("attack", KeyCode.Mouse0), ("iteminteract", KeyCode.Mouse1), ("expanddesc", KeyCode.LeftShift)
+        };
+        var list = new List<Setting>();
+        foreach (var (action, key) in defaults)
+            list.Add(new SettingKeybind { name = action, category = Setting.SettingCategory.Keybinds, value = key });
+        return list;
+    }
+}
+
+public static partial class Locale
+{
+    public static string currentLangName = string.Empty;
+    public static Language currentLang;
+
+    /// <summary>A random quote of the given type from the current language.</summary>
+    public static string GetPauseQuote(string type)
+    {
+        List<string> quotes = currentLang != null ? currentLang.GetPauseQuotes(type) : null;
+        if (quotes == null || quotes.Count == 0) return string.Empty;
+        return quotes[Random.Range(0, quotes.Count)];
+    }
+}
+
+public partial class Language
+{
+    private Dictionary<string, List<string>> pauseQuotes = new Dictionary<string, List<string>>();
+
+    /// <summary>Stand-in only: the quotes of one type, as GetPauseQuote draws from them.</summary>
+    internal List<string> GetPauseQuotes(string type)
+        => pauseQuotes.TryGetValue(type, out List<string> quotes) ? quotes : null;
+}
+
+// The parts below mirror the menus area's stand-ins of the same classes; drop them when those are merged.
+public partial class Setting
+{
+    public enum SettingCategory
+    {
+        General,
+        Video,
+        Mechanics,
+        Audio,
+        Controls,
+        Keybinds
+    }
+
+    public SettingCategory category;
+}
+
+public partial class SettingKeybind : Setting
+{
+    public KeyCode value;
+}
+
+public static partial class InputDisplayHelper
+{
+    public static string GetFriendlyName(KeyCode key)
+    {
+        if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9)
+            return ((int)(key - KeyCode.Alpha0)).ToString();
+        if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)
+            return "Mouse " + (key - KeyCode.Mouse0 + 1);
+        return key.ToString();
+    }
+}
