@@ -53,6 +53,16 @@ namespace UnityEngine
                 return true;
             }
         }
+        // Active in its own hierarchy, scene aside: what the component searches go by, so they work on prefabs too.
+        internal bool ActiveChain
+        {
+            get
+            {
+                for (var t = m_Transform; t != null; t = t.m_Parent)
+                    if (!t.m_GameObject.m_ActiveSelf) return false;
+                return !m_Destroyed;
+            }
+        }
         [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
 
         public void SetActive(bool value)
@@ -166,7 +176,7 @@ namespace UnityEngine
         {
             for (var t = m_Transform; t != null; t = t.m_Parent)
             {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
+                if (!includeInactive && !t.m_GameObject.ActiveChain) continue;
                 var c = t.m_GameObject.GetComponent(type);
                 if (c != null) return c;
             }
@@ -176,7 +186,7 @@ namespace UnityEngine
         {
             var list = new List<T>();
             for (var t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GameObject.activeInHierarchy) list.AddRange(t.m_GameObject.GetComponents<T>());
+                if (includeInactive || t.m_GameObject.ActiveChain) list.AddRange(t.m_GameObject.GetComponents<T>());
             return list.ToArray();
         }
 

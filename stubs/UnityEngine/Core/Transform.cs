@@ -91,7 +91,7 @@ namespace UnityEngine
 
         internal IEnumerable<Transform> SelfAndDescendants(bool includeInactive = true)
         {
-            if (!includeInactive && !m_GameObject.activeInHierarchy) yield break;
+            if (!includeInactive && !m_GameObject.ActiveChain) yield break;
             yield return this;
             foreach (var c in m_Children.ToArray())
                 foreach (var d in c.SelfAndDescendants(includeInactive)) yield return d;
