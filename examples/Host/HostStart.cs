@@ -1,0 +1,27 @@
+// The start's host part, shared with the tests: lays out a BepInEx folder with the built plug-in (and any
+// stand-in plug-ins asked for), sets the game's data folders, and loads the plug-ins the way BepInEx does.
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+public static class HostStart
+{
+    public static string Root { get; private set; }
+
+    /// <summary>Copies each plug-in dll into root/BepInEx/plugins and runs the Chainloader over that folder.</summary>
+    public static void Boot(string root, params string[] pluginDlls)
+    {
+        Root = root;
+        var plugins = Path.Combine(root, "BepInEx", "plugins");
+        Directory.CreateDirectory(plugins);
+        foreach (var dll in pluginDlls)
+            File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)), true);
+        HostLoop.SetPaths(Path.Combine(root, "AppData"), Path.Combine(root, "Game_Data"));
+        Chainloader.Initialize(root);
+        Chainloader.Start();
+    }
+
+    /// <summary>The plug-in built beside this program.</summary>
+    public static string PluginDll => Path.Combine(AppContext.BaseDirectory, "QoL_Unknown.dll");
+}

@@ -1,0 +1,60 @@
+// Stand-in for what the game's scenes set up at start and at a run's start: the host program's and the
+// tests' way into the game stand-in. The main menu and the game scene ("SampleScene") carry the objects
+// that the plug-in finds; each area's builder adds its own.
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+
+public static partial class GameHost
+{
+    public const string MainMenuScene = "MainMenu";
+    public const string GameScene = "SampleScene";
+
+    /// <summary>Registers the scenes, makes the kept objects (console, event system) and loads the main menu.</summary>
+    public static void OpenMainMenu()
+    {
+        HostScenes.Register(MainMenuScene, BuildMainMenu);
+        HostScenes.Register(GameScene, BuildGameScene);
+        if (ConsoleScript.instance == null)
+        {
+            ConsoleAreaObjects.BuildConsole();
+            var events = new GameObject("EventSystem");
+            events.AddComponent<EventSystem>();
+            events.AddComponent<StandaloneInputModule>();
+            Object.DontDestroyOnLoad(events);
+        }
+        SceneManager.LoadScene(MainMenuScene);
+        HostLoop.Steps(2);
+    }
+
+    /// <summary>Starts a run: loads the game scene and runs frames until the world has generated.</summary>
+    public static void StartRun(int maxFrames = 2000)
+    {
+        SceneManager.LoadScene(GameScene);
+        for (int i = 0; i < maxFrames && !(WorldGeneration.world != null && WorldGeneration.world.worldExists); i++)
+            HostLoop.Step();
+        HostLoop.Steps(2);
+    }
+
+    /// <summary>Types a line into the game's console and submits it, as a player would.</summary>
+    public static void TypeInConsole(string line)
+    {
+        ConsoleScript.instance.input.SubmitText(line);
+    }
+
+    private static void BuildMainMenu(Scene scene)
+    {
+        new GameObject("Main Camera").AddComponent<Camera>();
+        var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
+        ConsoleAreaObjects.AddLoreScreen(runScreen);
+    }
+
+    private static void BuildGameScene(Scene scene)
+    {
+        var cameraObject = new GameObject("Main Camera");
+        cameraObject.AddComponent<Camera>();
+        var player = cameraObject.AddComponent<PlayerCamera>();
+        player.body = new GameObject("Body").AddComponent<Body>();
+        ConsoleAreaObjects.BuildWorld();
+    }
+}
