@@ -11,11 +11,7 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RFloat = 18, RGBAFloat = 20 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum SpriteAlignment { Center, TopLeft, TopCenter, TopRight, LeftCenter, RightCenter, BottomLeft, BottomCenter, BottomRight, Custom }
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
 
     public class Texture : Object
     {
@@ -24,17 +20,12 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => m_Height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public Vector2 texelSize => new Vector2(m_Width == 0 ? 0 : 1f / m_Width, m_Height == 0 ? 0 : 1f / m_Height);
     }
 
     public sealed class Texture2D : Texture
     {
         Color[] m_Pixels;
         public TextureFormat format { get; private set; }
-        public int mipmapCount => 1;
-        public bool isReadable => true;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
@@ -42,39 +33,18 @@ namespace UnityEngine
             m_Width = width; m_Height = height; format = textureFormat;
             m_Pixels = new Color[Math.Max(0, width * height)];
         }
-        public static Texture2D whiteTexture => Filled(Color.white);
-        public static Texture2D blackTexture => Filled(Color.black);
-        static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); return t; }
-
         internal void ResizeTo(int w, int h) { m_Width = w; m_Height = h; m_Pixels = new Color[Math.Max(0, w * h)]; }
-        public bool Reinitialize(int w, int h) { ResizeTo(w, h); return true; }
-        public bool Reinitialize(int w, int h, TextureFormat f, bool hasMipMap) { format = f; ResizeTo(w, h); return true; }
-        public bool Resize(int w, int h) => Reinitialize(w, h);
         public Color GetPixel(int x, int y)
         {
             if (m_Width == 0 || m_Height == 0) return Color.clear;
             x = Mathf.Clamp(x, 0, m_Width - 1); y = Mathf.Clamp(y, 0, m_Height - 1);
             return m_Pixels[y * m_Width + x];
         }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_Width), (int)(v * m_Height));
+        public void SetPixels(Color[] colors) { Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length)); }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color; }
         public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public Color[] GetPixels(int x, int y, int w, int h)
-        {
-            var r = new Color[w * h];
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = GetPixel(x + i, y + j);
-            return r;
-        }
-        public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
-        public void SetPixels(Color[] colors) { Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length)); }
-        public void SetPixels(int x, int y, int w, int h, Color[] colors)
-        {
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]);
-        }
-        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
 
         internal override Object CloneShallow()
@@ -116,25 +86,16 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit));
-        public bool packed => false;
-        public Texture2D associatedAlphaSplitTexture => null;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) return null;
             // Unity takes pivot normalised and reports it in pixels.
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = "" };
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = "" };
         }
     }
 
@@ -153,12 +114,6 @@ namespace UnityEngine
             if (!s_Shaders.TryGetValue(name, out var s) || !s) s_Shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static void SetGlobalFloat(string name, float value) => s_Globals[name] = value;
-        public static void SetGlobalFloat(int nameID, float value) => s_Globals[NameOf(nameID)] = value;
-        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public static void SetGlobalColor(string name, Color value) => s_Globals[name] = value;
-        static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
-        public bool isSupported => true;
     }
 
     public class Material : Object
@@ -170,33 +125,20 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue { get; set; } = 2000;
-        public string[] shaderKeywords { get; set; } = new string[0];
         public bool HasProperty(string name) => m_Props.ContainsKey(name) || name == "_Color" || name == "_MainTex";
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
         public void SetFloat(string name, float value) => m_Props[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
         public float GetFloat(string name) => m_Props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
-        public void SetInt(string name, int value) => m_Props[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => GetInt(Shader.NameOf(nameID));
         public void SetColor(string name, Color value) => m_Props[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => m_Props.TryGetValue(name, out var v) && v is Color c ? c : (name == "_Color" ? Color.white : Color.clear);
         public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
-        public void SetVector(string name, Vector4 value) => m_Props[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
-        public Vector4 GetVector(string name) => m_Props.TryGetValue(name, out var v) && v is Vector4 c ? c : Vector4.zero;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
         public void SetTexture(string name, Texture value) => m_Props[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => m_Props.TryGetValue(name, out var v) ? v as Texture : null;
         public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
-        public void EnableKeyword(string keyword) { if (!shaderKeywords.Contains(keyword)) shaderKeywords = shaderKeywords.Concat(new[] { keyword }).ToArray(); }
-        public void DisableKeyword(string keyword) => shaderKeywords = shaderKeywords.Where(k => k != keyword).ToArray();
-        public bool IsKeywordEnabled(string keyword) => shaderKeywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { m_Props = new Dictionary<string, object>(mat.m_Props); }
         internal override Object CloneShallow()
         {
             var c = (Material)base.CloneShallow();
@@ -210,13 +152,6 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public Material material { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
-        public int fontSize { get; set; } = 16;
-        public bool dynamic => true;
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.FirstOrDefault() ?? "") { fontSize = size, fontNames = fontnames };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
-        public bool HasCharacter(char c) => true;
     }
 
     public static class Resources
@@ -265,37 +200,8 @@ namespace UnityEngine
             return s_Assets.Where(a => (p.Length == 0 || a.path.Equals(p, StringComparison.OrdinalIgnoreCase) || a.path.StartsWith(p + "/", StringComparison.OrdinalIgnoreCase))
                                        && systemTypeInstance.IsInstanceOfType(a.asset) && a.asset).Select(a => a.asset).ToArray();
         }
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-        public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest { asset = Load(path, type) };
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_All.ToArray().Where(o => !o.m_Destroyed && type.IsInstanceOfType(o)).ToArray();
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
-        public static Object GetBuiltinResource(Type type, string path)
-        {
-            var found = Load(path, type);
-            if (found != null) return found;
-            var o = AssetBundle.MakeAsset(type, Path.GetFileNameWithoutExtension(path));
-            if (o != null) Register(path, o);
-            return o;
-        }
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
-
-    public class AssetBundleRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-        public Object[] allAssets { get; internal set; }
-    }
-    public class AssetBundleCreateRequest : AsyncOperation
-    {
-        public AssetBundle assetBundle { get; internal set; }
     }
 
     // An AssetBundle stand-in: the bytes are a placeholder, so asking for an asset of type T yields a fresh
@@ -304,13 +210,11 @@ namespace UnityEngine
     // (LoadAllAssets yields one per name); otherwise the bundle holds one asset named after the bundle.
     public class AssetBundle : Object
     {
-        static readonly List<AssetBundle> s_Loaded = new List<AssetBundle>();
         // Host/stand-in hook: makes an asset of the asked type with the given name (return null to decline).
         public static Func<Type, string, Object> AssetFactory;
         readonly Dictionary<(Type, string), Object> m_Made = new Dictionary<(Type, string), Object>();
         public byte[] Bytes { get; private set; }
         public string[] AssetNames { get; set; } = new string[0];
-        public bool isStreamedSceneAssetBundle => false;
 
         internal static Object MakeAsset(Type type, string name)
         {
@@ -337,10 +241,8 @@ namespace UnityEngine
                 var names = System.Text.Encoding.UTF8.GetString(binary).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
                 if (names.Length > 0 && names.All(n => n.All(ch => !char.IsControl(ch)))) b.AssetNames = names;
             }
-            s_Loaded.Add(b);
             return b;
         }
-        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) => new AssetBundleCreateRequest { assetBundle = LoadFromMemory(binary) };
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0);
         public static AssetBundle LoadFromFile(string path, uint crc)
         {
@@ -349,15 +251,6 @@ namespace UnityEngine
             if (b != null) b.name = Path.GetFileNameWithoutExtension(path);
             return b;
         }
-        public static AssetBundle LoadFromStream(Stream stream)
-        {
-            var ms = new MemoryStream(); stream.CopyTo(ms); return LoadFromMemory(ms.ToArray());
-        }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_Loaded.Where(b => b).ToArray();
-        public static void UnloadAllAssetBundles(bool unloadAllObjects) { foreach (var b in s_Loaded.ToArray()) b.Unload(unloadAllObjects); }
-
-        public string[] GetAllAssetNames() => AssetNames;
-        public bool Contains(string name) => true;
 
         Object Get(Type type, string assetName)
         {
@@ -377,13 +270,10 @@ namespace UnityEngine
             var names = AssetNames.Length > 0 ? AssetNames : new[] { name };
             return names.Select(n => Get(type, n)).Where(o => o != null).ToArray();
         }
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { asset = LoadAsset<T>(name) };
-        public AssetBundleRequest LoadAllAssetsAsync<T>() where T : Object { var all = LoadAllAssets<T>(); return new AssetBundleRequest { allAssets = all, asset = all.FirstOrDefault() }; }
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (unloadAllLoadedObjects) foreach (var o in m_Made.Values) if (o) DestroyImmediate(o);
             m_Made.Clear();
-            s_Loaded.Remove(this);
             DestroyImmediate(this);
         }
     }

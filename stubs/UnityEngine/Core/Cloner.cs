@@ -100,7 +100,7 @@ namespace UnityEngine
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsNotSerialized || f.IsInitOnly && !all) continue;
-                    if (!all && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && f.GetCustomAttribute<SerializeReference>() == null) continue;
+                    if (!all && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     var v = CopyValue(f.GetValue(src), map, depth);
                     if (!ReferenceEquals(v, Skip)) f.SetValue(dst, v);
                 }

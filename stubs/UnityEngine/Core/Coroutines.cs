@@ -1,5 +1,5 @@
 // Stand-in for Unity's coroutine types: Coroutine, YieldInstruction, WaitForSeconds(Realtime), WaitForEndOfFrame,
-// WaitForFixedUpdate, WaitUntil, WaitWhile, CustomYieldInstruction, AsyncOperation; HostLoop resumes them each frame.
+// WaitUntil, WaitWhile, CustomYieldInstruction, AsyncOperation; HostLoop resumes them each frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -79,7 +79,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -126,14 +125,5 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value?.Invoke(this); else m_Completed += value; }
-            remove => m_Completed -= value;
-        }
-        Action<AsyncOperation> m_Completed;
-        internal void Complete() { isDone = true; m_Completed?.Invoke(this); m_Completed = null; }
     }
 }

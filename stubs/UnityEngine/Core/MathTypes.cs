@@ -1,4 +1,4 @@
-// Stand-in for Unity's Mathf, Color/Color32/ColorUtility, Rect, RectInt, Bounds, RectOffset, Matrix4x4: real math, values only.
+// Stand-in for Unity's Mathf, Color/Color32/ColorUtility, Rect, Bounds, RectOffset, TextAnchor: real math, values only.
 using System;
 using System.Globalization;
 
@@ -238,19 +238,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Rect r && Equals(r);
         public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
-    }
-
-    [Serializable]
-    public struct RectInt : IEquatable<RectInt>
-    {
-        public int x, y, width, height;
-        public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public int xMin => Math.Min(x, x + width);
-        public int yMin => Math.Min(y, y + height);
-        public int xMax => Math.Max(x, x + width);
-        public int yMax => Math.Max(y, y + height);
-        public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
-        public bool Equals(RectInt o) => x == o.x && y == o.y && width == o.width && height == o.height;
     }
 
     [Serializable]

@@ -3,7 +3,6 @@
 // as the inspector would (copied by Instantiate with its target remapped, kept by RemoveAllListeners).
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -13,14 +12,11 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
-    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
-    public enum PersistentListenerMode { EventDefined, Void, Object, Int, Float, String, Bool }
 
     [Serializable]
     public abstract class UnityEventBase
     {
-        internal class Persistent { public Delegate call; public UnityEventCallState state = UnityEventCallState.RuntimeOnly; }
-        internal List<Persistent> m_Persistent = new List<Persistent>();
+        internal List<Delegate> m_Persistent = new List<Delegate>();
         internal List<Delegate> m_Runtime = new List<Delegate>();
 
         protected void AddCall(Delegate d) { if (d != null) m_Runtime.Add(d); }
@@ -29,21 +25,15 @@ namespace UnityEngine.Events
             int i = m_Runtime.FindIndex(x => x.Equals(d));
             if (i >= 0) m_Runtime.RemoveAt(i);
         }
-        protected void AddPersistentCall(Delegate d) { if (d != null) m_Persistent.Add(new Persistent { call = d }); }
+        protected void AddPersistentCall(Delegate d) { if (d != null) m_Persistent.Add(d); }
         public void RemoveAllListeners() => m_Runtime.Clear();
         public int GetPersistentEventCount() => m_Persistent.Count;
-        public Object GetPersistentTarget(int index) => m_Persistent[index].call.Target as Object;
-        public string GetPersistentMethodName(int index) => m_Persistent[index].call.Method.Name;
-        public void SetPersistentListenerState(int index, UnityEventCallState state) => m_Persistent[index].state = state;
-        public UnityEventCallState GetPersistentListenerState(int index) => m_Persistent[index].state;
-        public void RemovePersistentListener(int index) => m_Persistent.RemoveAt(index);
         // Stand-in hook for tests: how many runtime (AddListener) listeners there are.
         public int RuntimeListenerCount => m_Runtime.Count;
 
         protected List<Delegate> Calls()
         {
-            var list = new List<Delegate>();
-            foreach (var p in m_Persistent) if (p.state != UnityEventCallState.Off) list.Add(p.call);
+            var list = new List<Delegate>(m_Persistent);
             list.AddRange(m_Runtime);
             return list;
         }
@@ -54,20 +44,19 @@ namespace UnityEngine.Events
         {
             var copy = (UnityEventBase)MemberwiseClone();
             copy.m_Runtime = new List<Delegate>();
-            copy.m_Persistent = new List<Persistent>();
+            copy.m_Persistent = new List<Delegate>();
             foreach (var p in m_Persistent)
             {
-                var d = p.call;
+                var d = p;
                 if (d.Target is Object o)
                 {
                     var n = remap(o);
                     if (!ReferenceEquals(n, o)) d = Delegate.CreateDelegate(d.GetType(), n, d.Method);
                 }
-                copy.m_Persistent.Add(new Persistent { call = d, state = p.state });
+                copy.m_Persistent.Add(d);
             }
             return copy;
         }
-        public override string ToString() => base.ToString() + " " + GetType().FullName;
     }
 
     [Serializable]

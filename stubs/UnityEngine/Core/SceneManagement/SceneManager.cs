@@ -8,7 +8,6 @@ using UnityEngine.Events;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
 
     internal sealed class SceneData
     {
@@ -29,7 +28,6 @@ namespace UnityEngine.SceneManagement
         public string path => m_Data == null ? "" : "Assets/Scenes/" + m_Data.name + ".unity";
         public int buildIndex => m_Data?.buildIndex ?? -1;
         public bool isLoaded => m_Data != null && m_Data.loaded;
-        public bool isDirty => false;
         public bool IsValid() => m_Data != null;
         public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() => m_Data == null ? new GameObject[0] : SceneManager.RootsOf(m_Data).ToArray();
@@ -76,46 +74,18 @@ namespace UnityEngine.SceneManagement
             return Object.s_All.ToArray().OfType<GameObject>().Where(g => !g.m_Destroyed && g.m_Scene != null && scenes.Contains(g.m_Scene) && g.transform.m_Parent == null);
         }
 
+        public static Scene GetActiveScene() => new Scene(ActiveSceneData);
+
         internal static void ResetScenes()
         {
             s_Loaded.Clear();
             s_Active = s_Building = s_DontDestroy = null;
         }
 
-        public static int sceneCount => s_Loaded.Count;
-        public static int sceneCountInBuildSettings => HostScenes.Count;
-        public static Scene GetActiveScene() => new Scene(ActiveSceneData);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (scene.m_Data == null || !s_Loaded.Contains(scene.m_Data)) return false;
-            var old = s_Active; s_Active = scene.m_Data;
-            if (old != s_Active) activeSceneChanged?.Invoke(new Scene(old), scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index]);
-        public static Scene GetSceneByName(string name) => new Scene(s_Loaded.FirstOrDefault(s => s.name == name));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Loaded.FirstOrDefault(s => s.buildIndex == buildIndex));
-        public static Scene CreateScene(string sceneName)
-        {
-            var d = new SceneData { name = sceneName };
-            s_Loaded.Add(d);
-            return new Scene(d);
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go != null && go.transform.parent == null && scene.m_Data != null) go.MoveToScene(scene.m_Data);
-        }
-
         public static void LoadScene(int sceneBuildIndex) => LoadScene(HostScenes.NameAt(sceneBuildIndex), LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(HostScenes.NameAt(sceneBuildIndex), mode);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { Load(sceneName, mode); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(HostScenes.NameAt(sceneBuildIndex), mode);
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-        public static AsyncOperation UnloadSceneAsync(Scene scene) { Unload(scene.m_Data); return new AsyncOperation(); }
 
         static void Unload(SceneData data)
         {
@@ -171,7 +141,6 @@ namespace UnityEngine
             if (i >= 0) s_Scenes[i] = (sceneName, build); else s_Scenes.Add((sceneName, build));
         }
         public static bool IsRegistered(string sceneName) => s_Scenes.Any(s => s.name == sceneName);
-        internal static int Count => s_Scenes.Count;
         internal static int IndexOf(string name) => s_Scenes.FindIndex(s => s.name == name);
         internal static string NameAt(int index) => index >= 0 && index < s_Scenes.Count ? s_Scenes[index].name : "#" + index;
         internal static Action<Scene> BuilderOf(string name) => s_Scenes.FirstOrDefault(s => s.name == name).build;
