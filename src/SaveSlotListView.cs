@@ -568,7 +568,7 @@ namespace QoL_Unknown
                     byte[] data = File.ReadAllBytes(path);
                     if (data.Length > 0)
                     {
-                        string unzipped = QoL_Unknown.SaveSystem.Unzip(data);
+                        string unzipped = SaveSystem.Unzip(data);
                         var match = Regex.Match(unzipped, @"""runTime"":\s*([0-9.]+)");
                         if (match.Success && float.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
                         {
@@ -625,7 +625,7 @@ namespace QoL_Unknown
                         byte[] data = File.ReadAllBytes(path);
                         if (data.Length > 0)
                         {
-                            string unzipped = QoL_Unknown.SaveSystem.Unzip(data);
+                            string unzipped = SaveSystem.Unzip(data);
                             var match = Regex.Match(unzipped, @"""totalTraveled"":\s*(\d+)");
                             if (match.Success)
                             {

@@ -1,0 +1,35 @@
+// Stand-in for the game's PreRunScript, the run-setup screen of the main menu (Assembly-CSharp): only the members the saving code uses.
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public partial class PreRunScript : MonoBehaviour
+{
+    public static PreRunScript instance;
+    public static int characterSelected;
+
+    public GameObject mainCanvas;
+    public Button loadButton;
+    public Image loadButtonImage;
+
+    void Awake()
+    {
+        instance = this;
+    }
+
+    void Start()
+    {
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    // Resumes the run kept in save.sv.
+    public void LoadRun()
+    {
+        SaveSystem.loadedRun = true;
+        SceneManager.LoadScene("SampleScene");
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for the game's run settings (Assembly-CSharp): the setting kinds and the "normal" preset.
+using System.Collections.Generic;
+
+public static partial class RunSettings
+{
+    public static List<RunSetting> settingTypes = new List<RunSetting>
+    {
+        new RunSettingFloat { id = "timelimit" },
+        new RunSettingFloat { id = "lootmultiplier" },
+        new RunSettingFloat { id = "lockpickprecision" },
+        new RunSettingFloat { id = "oreamount" },
+        new RunSettingBool { id = "permanentaddiction" },
+        new RunSettingBool { id = "mindwiped" },
+        new RunSettingBool { id = "zeroskills" },
+        new RunSettingBool { id = "blind" },
+        new RunSettingBool { id = "amputee" },
+    };
+
+    static readonly List<RunSettingPreset> presets = new List<RunSettingPreset>
+    {
+        new RunSettingPreset
+        {
+            id = "normal",
+            presetValues = new Dictionary<string, object>
+            {
+                { "timelimit", 10f }, { "lootmultiplier", 1f }, { "lockpickprecision", 1f }, { "oreamount", 1f },
+                { "permanentaddiction", false }, { "mindwiped", false }, { "zeroskills", false },
+                { "blind", false }, { "amputee", false },
+            }
+        }
+    };
+
+    public static RunSettingPreset GetPreset(string id) => presets.Find(p => p.id == id);
+
+    public static RunSetting GetSetting(string id) => settingTypes.Find(s => s.id == id);
+}
+
+public partial class RunSetting
+{
+    public string id;
+}
+
+public partial class RunSettingFloat : RunSetting { }
+
+public partial class RunSettingBool : RunSetting { }
+
+public partial class RunSettingDropdown : RunSetting { }
+
+public partial class RunSettingPreset
+{
+    public string id;
+    public Dictionary<string, object> presetValues = new Dictionary<string, object>();
+}

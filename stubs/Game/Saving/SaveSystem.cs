@@ -1,0 +1,98 @@
+// Stand-in for the game's SaveSystem (Assembly-CSharp): save.sv in persistentDataPath, GZip-compressed JSON.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+public static partial class SaveSystem
+{
+    // True while the run being started is resumed from save.sv rather than started fresh.
+    public static bool loadedRun;
+
+    static string SavePath => Path.Combine(Application.persistentDataPath, "save.sv");
+
+    public static void SaveGame()
+    {
+        WorldGeneration world = WorldGeneration.world;
+        if (world == null) return;
+
+        var settings = new List<(string, string)>();
+        foreach (KeyValuePair<string, object> pair in WorldGeneration.runSettings)
+            settings.Add((pair.Key, Convert.ToString(pair.Value, CultureInfo.InvariantCulture)));
+
+        var save = new JObject
+        {
+            ["biomeDepth"] = world.biomeDepth,
+            ["totalTraveled"] = world.totalTraveled,
+            ["character"] = PreRunScript.characterSelected,
+            ["runTime"] = Time.time,
+            ["runSettings"] = JArray.FromObject(settings),
+            // The body's cargo is not kept by the game's own save.
+            ["body"] = new JObject { ["hasCargo"] = false }
+        };
+        File.WriteAllBytes(SavePath, Zip(save.ToString(Formatting.None)));
+    }
+
+    // Reads save.sv back into the run that is starting.
+    public static bool TryLoadGame()
+    {
+        if (!File.Exists(SavePath)) return false;
+        JObject save = JObject.Parse(Unzip(File.ReadAllBytes(SavePath)));
+
+        WorldGeneration world = WorldGeneration.world;
+        if (world != null)
+        {
+            world.biomeDepth = (int?)save["biomeDepth"] ?? 0;
+            world.totalTraveled = (int?)save["totalTraveled"] ?? 0;
+        }
+        PreRunScript.characterSelected = (int?)save["character"] ?? 0;
+        var settings = save["runSettings"]?.ToObject<List<(string, string)>>();
+        if (settings != null)
+            WorldGeneration.runSettings = TupleListToDic(settings);
+        Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
+        if (body != null)
+            body.hasCargo = (bool?)save["body"]?["hasCargo"] ?? false;
+        return true;
+    }
+
+    // Turns saved (name, text) pairs back into typed run-setting values.
+    public static Dictionary<string, object> TupleListToDic(List<(string, string)> list)
+    {
+        var result = new Dictionary<string, object>();
+        foreach ((string key, string value) in list)
+        {
+            if (key == null) continue;
+            RunSetting setting = RunSettings.GetSetting(key);
+            if (setting is RunSettingFloat) result[key] = float.Parse(value, CultureInfo.InvariantCulture);
+            else if (setting is RunSettingBool) result[key] = bool.Parse(value);
+            else if (setting is RunSettingDropdown) result[key] = int.Parse(value, CultureInfo.InvariantCulture);
+            else result[key] = value;
+        }
+        return result;
+    }
+
+    public static byte[] Zip(string text)
+    {
+        using (var output = new MemoryStream())
+        {
+            using (var gzip = new GZipStream(output, CompressionMode.Compress))
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                gzip.Write(bytes, 0, bytes.Length);
+            }
+            return output.ToArray();
+        }
+    }
+
+    public static string Unzip(byte[] data)
+    {
+        using (var input = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
+        using (var reader = new StreamReader(input, Encoding.UTF8))
+            return reader.ReadToEnd();
+    }
+}
