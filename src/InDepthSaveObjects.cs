@@ -206,7 +206,7 @@ namespace QoL_Unknown
 
         // Items nested inside a container are stored in `ch` rather than positioned
         // in the world, so a backpack's contents survive intact.
-        private static JObject CaptureItem(Item item, bool root)
+        internal static JObject CaptureItem(Item item, bool root)
         {
             // Optional keys are written only when they differ from the defaults SpawnItem falls
             // back to: condition 1, not favourited, swatch 0.
@@ -393,7 +393,7 @@ namespace QoL_Unknown
             }
         }
 
-        private static Item SpawnItem(JObject record, Vector2 position, float rotation, ref int missing)
+        internal static Item SpawnItem(JObject record, Vector2 position, float rotation, ref int missing)
         {
             GameObject prefab = InDepthSaveCompat.LoadPrefab(record["id"]?.Value<string>());
             if (prefab == null)

@@ -5,7 +5,7 @@ public partial class RadiationLine : MonoBehaviour
 {
     public static RadiationLine line;
 
-    private bool active;
+    public bool active;
 
     void Awake()
     {

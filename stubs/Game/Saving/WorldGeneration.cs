@@ -31,6 +31,8 @@ public partial class WorldGeneration : MonoBehaviour
     public UnityEvent[,] ChunkUpdated;
     public float maxTimePerLayer = 600f;
     public float layerTimeSpent;
+    // The intro panel shown when a layer starts.
+    public GameObject savePanel;
 
     private ushort[,] worldBlocks;
     private bool spawnedMercBall;
@@ -58,8 +60,14 @@ public partial class WorldGeneration : MonoBehaviour
         worldExists = false;
         generatingWorld = true;
         layerTimeSpent = 0f;
+        StartCoroutine(GenerateWorld());
+    }
+
+    IEnumerator GenerateWorld()
+    {
         BuildLayer();
-        StartCoroutine(FinishWorldGeneration());
+        yield return null;
+        yield return FinishWorldGeneration();
     }
 
     // Solid ground in the lower half of the layer, one chunk object per CHUNKSIZE square.
@@ -94,6 +102,8 @@ public partial class WorldGeneration : MonoBehaviour
         yield return null;
         generatingWorld = false;
         worldExists = true;
+        if (savePanel != null)
+            savePanel.SetActive(true);
     }
 
     // The block and fluid arrays were changed directly: every chunk reports an update.
