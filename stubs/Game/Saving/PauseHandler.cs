@@ -8,10 +8,19 @@ public partial class PauseHandler : MonoBehaviour
     // 0 when closed, 1 when fully open.
     public float pauseProgress;
     public RectTransform center;
+    private bool paused;
 
     void Awake()
     {
         main = this;
+    }
+
+    // The pause key opens and closes the menu; the opening animation is not played.
+    void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Escape))
+            paused = !paused;
+        pauseProgress = paused ? 1f : 0f;
     }
 
     void OnDestroy()
