@@ -553,6 +553,7 @@ namespace QoL_Unknown
                 row.BackgroundFitter.enabled = false;
                 row.Tags.text = string.Empty;
                 row.Details.text = "<size=70%><color=grey>Empty</color></size>";
+                row.ModsButton?.SetActive(false);
                 return;
             }
             else
