@@ -56,7 +56,9 @@ namespace QoL_Unknown
 
         private static bool Build()
         {
-            GameObject canvas = PreRunScript.instance != null ? PreRunScript.instance.mainCanvas : null;
+            Transform canvas = PreRunScript.instance != null && PreRunScript.instance.mainCanvas != null
+                ? PreRunScript.instance.mainCanvas.transform
+                : null;
             if (canvas == null)
             {
                 Logger?.LogWarning("Cannot open the save panel: the run screen has no canvas.");
@@ -64,7 +66,7 @@ namespace QoL_Unknown
             }
 
             panelObj = new GameObject("MainMenuSavePanel", typeof(RectTransform), typeof(Image));
-            panelObj.transform.SetParent(canvas.transform, false);
+            panelObj.transform.SetParent(canvas, false);
             var panelRT = panelObj.GetComponent<RectTransform>();
             panelRT.anchorMin = new Vector2(0.5f, 0.5f);
             panelRT.anchorMax = new Vector2(0.5f, 0.5f);
@@ -86,7 +88,7 @@ namespace QoL_Unknown
             vLayout.childForceExpandHeight = false;
             vLayout.childForceExpandWidth = true;
 
-            TMP_FontAsset font = GetMenuFont(canvas.transform);
+            TMP_FontAsset font = GetMenuFont(canvas);
             BuildHeader(panelObj.transform, font);
 
             slotList = new SaveSlotListView(panelObj.transform, font, uiSprite,

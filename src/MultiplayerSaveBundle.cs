@@ -372,7 +372,7 @@ namespace QoL_Unknown
                     continue;
                 }
 
-                body.PickUpItem(item, slot);
+                body.PickUpItem(item, slot, false);
             }
 
             if (missing > 0)

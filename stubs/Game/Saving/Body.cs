@@ -3,9 +3,14 @@ using UnityEngine;
 
 public partial class Body : MonoBehaviour
 {
-    public bool alive = true;
     public bool standing = true;
     public bool hasCargo;
     public GameObject cargo;
-    public Rigidbody2D rb;
+
+    // While the player's body is dead, the camera runs its death screen every frame.
+    void Update()
+    {
+        if (!alive && PlayerCamera.main != null && PlayerCamera.main.body == this)
+            PlayerCamera.main.HandleDeathScreen();
+    }
 }

@@ -8,7 +8,6 @@ public partial class PauseHandler : MonoBehaviour
     // 0 when closed, 1 when fully open.
     public float pauseProgress;
     public RectTransform center;
-    private bool paused;
 
     void Awake()
     {
@@ -19,8 +18,7 @@ public partial class PauseHandler : MonoBehaviour
     void Update()
     {
         if (Input.GetKeyDown(KeyCode.Escape))
-            paused = !paused;
-        pauseProgress = paused ? 1f : 0f;
+            pauseProgress = pauseProgress > 0f ? 0f : 1f;
     }
 
     void OnDestroy()

@@ -4,30 +4,11 @@ using UnityEngine.SceneManagement;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public static PlayerCamera main;
-
-    public Body body;
     public bool didDeathScreen;
     private Vector2? chipIndicatorPos;
 
-    void Awake()
+    private void Start()
     {
-        main = this;
-    }
-
-    void Start()
-    {
-    }
-
-    void Update()
-    {
-        if (body != null && !body.alive)
-            HandleDeathScreen();
-    }
-
-    void OnDestroy()
-    {
-        if (main == this) main = null;
     }
 
     // Runs every frame while the body is dead; the first frame shows the death screen.
@@ -42,7 +23,7 @@ public partial class PlayerCamera : MonoBehaviour
     }
 
     // The game shows the text as an on-screen alert; here it goes to the Unity log.
-    public void DoAlert(string text, bool important = false)
+    public void DoAlert(string text, bool sound = true)
     {
         Debug.Log("[Alert] " + text);
     }

@@ -6,24 +6,14 @@ using UnityEngine.UI;
 public partial class PreRunScript : MonoBehaviour
 {
     public static PreRunScript instance;
-    public static int characterSelected;
 
-    public GameObject mainCanvas;
+    public Canvas mainCanvas;
     public Button loadButton;
     public Image loadButtonImage;
 
-    void Awake()
+    private void Awake()
     {
         instance = this;
-    }
-
-    void Start()
-    {
-    }
-
-    void OnDestroy()
-    {
-        if (instance == this) instance = null;
     }
 
     // Resumes the run kept in save.sv.

@@ -11,9 +11,6 @@ using UnityEngine;
 
 public static partial class SaveSystem
 {
-    // True while the run being started is resumed from save.sv rather than started fresh.
-    public static bool loadedRun;
-
     static string SavePath => Path.Combine(Application.persistentDataPath, "save.sv");
 
     public static void SaveGame()

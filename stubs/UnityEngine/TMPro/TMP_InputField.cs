@@ -1,4 +1,5 @@
-// Stand-in for TextMeshPro's TMP_InputField: text with its events, focus and caret as plain data; nothing reads the keyboard.
+// Stand-in for TextMeshPro's TMP_InputField: text with its events, focus and caret as plain data; while focused it takes the
+// frame's Input.inputString as typed text (sent by the input module's update-selected event).
 // Setting text raises onValueChanged on a change (SetTextWithoutNotify does not); the label shows the text. SubmitText is
 // a stand-in-only way for the host or a test to enter a line as if typed and confirmed with Enter.
 using System;
@@ -21,22 +22,23 @@ namespace TMPro
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
         [Serializable] public class TextSelectionEvent : UnityEvent<string, int, int> { }
 
-        [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] private TMP_Text m_TextComponent;
-        [SerializeField] private Graphic m_Placeholder;
-        [SerializeField] private ContentType m_ContentType;
+        protected string m_Text = string.Empty;
+        private TMP_Text m_TextComponent;
+        private Graphic m_Placeholder;
+        private ContentType m_ContentType;
         private int m_CaretPosition, m_SelectionAnchor;
-        private bool m_Activating;
+        [NonSerialized] private bool m_Activating;
+        [NonSerialized] private string m_OriginalText = string.Empty;
 
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        [field: SerializeField] public RectTransform textViewport { get; set; }
-        [field: SerializeField] public Scrollbar verticalScrollbar { get; set; }
-        [field: SerializeField] public float scrollSensitivity { get; set; } = 1f;
-        [field: SerializeField] public int characterLimit { get; set; }
-        [field: SerializeField] public LineType lineType { get; set; }
-        [field: SerializeField] public InputType inputType { get; set; }
-        [field: SerializeField] public CharacterValidation characterValidation { get; set; }
+        public RectTransform textViewport { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        public float scrollSensitivity { get; set; } = 1f;
+        public int characterLimit { get; set; }
+        public LineType lineType { get; set; }
+        public InputType inputType { get; set; }
+        public CharacterValidation characterValidation { get; set; }
         public ContentType contentType
         {
             get => m_ContentType;
@@ -55,32 +57,32 @@ namespace TMPro
             }
         }
         public bool multiLine => lineType != LineType.SingleLine;
-        [field: SerializeField] public bool readOnly { get; set; }
-        [field: SerializeField] public bool richText { get; set; } = true;
-        [field: SerializeField] public bool isRichTextEditingAllowed { get; set; }
-        [field: SerializeField] public bool onFocusSelectAll { get; set; } = true;
-        [field: SerializeField] public bool resetOnDeActivation { get; set; } = true;
-        [field: SerializeField] public bool restoreOriginalTextOnEscape { get; set; } = true;
-        [field: SerializeField] public bool shouldHideMobileInput { get; set; }
-        [field: SerializeField] public bool shouldHideSoftKeyboard { get; set; }
-        [field: SerializeField] public char asteriskChar { get; set; } = '*';
-        [field: SerializeField] public float caretBlinkRate { get; set; } = 0.85f;
-        [field: SerializeField] public int caretWidth { get; set; } = 1;
-        [field: SerializeField] public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        [field: SerializeField] public bool customCaretColor { get; set; }
-        [field: SerializeField] public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
+        public bool readOnly { get; set; }
+        public bool richText { get; set; } = true;
+        public bool isRichTextEditingAllowed { get; set; }
+        public bool onFocusSelectAll { get; set; } = true;
+        public bool resetOnDeActivation { get; set; } = true;
+        public bool restoreOriginalTextOnEscape { get; set; } = true;
+        public bool shouldHideMobileInput { get; set; }
+        public bool shouldHideSoftKeyboard { get; set; }
+        public char asteriskChar { get; set; } = '*';
+        public float caretBlinkRate { get; set; } = 0.85f;
+        public int caretWidth { get; set; } = 1;
+        public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
+        public bool customCaretColor { get; set; }
+        public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
         public TMP_FontAsset fontAsset { get => m_TextComponent != null ? m_TextComponent.font : null; set { if (m_TextComponent != null) m_TextComponent.font = value; } }
         public float pointSize { get => m_TextComponent != null ? m_TextComponent.fontSize : 0f; set { if (m_TextComponent != null) m_TextComponent.fontSize = value; } }
-        [field: SerializeField] public OnValidateInput onValidateInput { get; set; }
-        [field: SerializeField] public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        [field: SerializeField] public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        [field: SerializeField] public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        [field: SerializeField] public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        [field: SerializeField] public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
-        [field: SerializeField] public TextSelectionEvent onTextSelection { get; set; } = new TextSelectionEvent();
-        [field: SerializeField] public TextSelectionEvent onEndTextSelection { get; set; } = new TextSelectionEvent();
-        public bool isFocused { get; private set; }
-        public bool wasCanceled { get; private set; }
+        public OnValidateInput onValidateInput { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
+        public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
+        public TextSelectionEvent onTextSelection { get; set; } = new TextSelectionEvent();
+        public TextSelectionEvent onEndTextSelection { get; set; } = new TextSelectionEvent();
+        [field: NonSerialized] public bool isFocused { get; private set; }
+        [field: NonSerialized] public bool wasCanceled { get; private set; }
 
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
@@ -119,6 +121,7 @@ namespace TMPro
             if (m_Activating || isFocused || !IsActive() || !IsInteractable()) return;
             m_Activating = true;
             isFocused = true;
+            m_OriginalText = m_Text;
             wasCanceled = false;
             if (onFocusSelectAll) { m_SelectionAnchor = 0; m_CaretPosition = m_Text.Length; }
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
@@ -130,7 +133,7 @@ namespace TMPro
             if (!isFocused) return;
             isFocused = false;
             if (clearSelection) m_SelectionAnchor = m_CaretPosition;
-            if (!wasCanceled) onEndEdit.Invoke(m_Text);
+            onEndEdit.Invoke(m_Text);
         }
 
         // Stand-in only: enters value as if typed into the focused field and confirmed with Enter (onValueChanged,
@@ -170,6 +173,45 @@ namespace TMPro
             if (IsActive() && IsInteractable() && !isFocused) ActivateInputField();
         }
 
-        public virtual void OnUpdateSelected(BaseEventData eventData) { }
+        // Typing while focused: the frame's Input.inputString ('\b' deletes, '\n' or '\r' submits a single-line field), Escape cancels.
+        public virtual void OnUpdateSelected(BaseEventData eventData)
+        {
+            if (!isFocused) return;
+            if (Input.GetKeyDown(KeyCode.Escape))
+            {
+                wasCanceled = true;
+                if (restoreOriginalTextOnEscape) text = m_OriginalText;
+                DeactivateInputField();
+                return;
+            }
+            foreach (char c in Input.inputString)
+            {
+                if ((c == '\n' || c == '\r') && lineType != LineType.MultiLineNewline)
+                {
+                    onSubmit.Invoke(m_Text);
+                    DeactivateInputField();
+                    return;
+                }
+                if (readOnly) continue;
+                int from = Mathf.Min(m_CaretPosition, m_SelectionAnchor), to = Mathf.Max(m_CaretPosition, m_SelectionAnchor);
+                if (c == '\b')
+                {
+                    if (from == to && from > 0) from--;
+                    Replace(from, to, "");
+                }
+                else if (c >= ' ' || c == '\n' || c == '\t')
+                {
+                    char ch = onValidateInput != null ? onValidateInput(m_Text, from, c == '\r' ? '\n' : c) : c;
+                    if (ch != 0 && (characterLimit <= 0 || m_Text.Length - (to - from) < characterLimit)) Replace(from, to, ch.ToString());
+                }
+            }
+        }
+
+        private void Replace(int from, int to, string insert)
+        {
+            string value = m_Text.Substring(0, from) + insert + m_Text.Substring(to);
+            SetText(value);
+            m_CaretPosition = m_SelectionAnchor = Mathf.Min(from + insert.Length, m_Text.Length);
+        }
     }
 }
