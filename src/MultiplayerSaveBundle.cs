@@ -97,7 +97,11 @@ namespace QoL_Unknown
             if (meta == null) return;
 
             if (meta.SeedValue != 0)
+            {
                 SeedManager.SetNetworkSeed(meta.SeedValue, meta.SeedInput ?? string.Empty);
+                // The layers still to come are generated the way the saved ones were.
+                SeedManager.SeedFormatVersion = meta.SeedFormatVersion;
+            }
             else
                 SeedManager.SetSeed(meta.SeedInput ?? string.Empty);
 
