@@ -55,8 +55,8 @@ namespace QoL_Unknown
                 LocationName = world != null ? world.totalTraveled + "m deep" : "Unknown",
                 Timestamp = DateTime.Now.ToString("g"),
                 BiomeIndex = world != null ? world.biomeDepth : -1,
-                // A SaveAndExit save resumes at the start of the next layer, not at the body.
-                UseVanillaLayerSpawn = body == null || SaveSystemPatcher.BypassDepthFix,
+                // Without a body there is no position to go back to.
+                UseVanillaLayerSpawn = body == null,
                 IGTSeconds = TimerMenuPatcher.IGTSeconds,
                 RTASeconds = TimerMenuPatcher.RTASeconds,
                 LoadedFromMenu = SaveSystemPatcher.LoadedFromMenu,
