@@ -23,7 +23,8 @@ public static partial class RunSettings
             id = "normal",
             presetValues = new Dictionary<string, object>
             {
-                { "timelimit", 10f }, { "lootmultiplier", 1f }, { "lockpickprecision", 1f }, { "oreamount", 1f },
+                // The values WorldGeneration.GetRunSettingFloat/Bool give for a setting the run lacks.
+                { "timelimit", 1f }, { "lootmultiplier", 1f }, { "lockpickprecision", 1f }, { "oreamount", 1f },
                 { "permanentaddiction", false }, { "mindwiped", false }, { "zeroskills", false },
                 { "blind", false }, { "amputee", false },
             }
