@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Reflection;
 using BepInEx.Logging;
@@ -238,7 +239,7 @@ namespace QoL_Unknown {
                 if (found != null) return found;
             }
 
-            Item[] wearables = body.GetAllWearables();
+            Item[] wearables = body.GetAllWearables().ToArray();
             for (int i = 0; i < wearables.Length; i++) {
                 Item found = FindInItemTree(wearables[i], id);
                 if (found != null) return found;

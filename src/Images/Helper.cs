@@ -12,6 +12,8 @@ namespace QoL_Unknown.Images
         /// </summary>
         public static Sprite LoadEmbeddedSprite(string filename) => Helper.LoadEmbeddedSprite(filename, 100f, FilterMode.Point);
 
+        public static Sprite LoadEmbeddedSprite(string filename, float ppu) => Helper.LoadEmbeddedSprite(filename, ppu, FilterMode.Point);
+
         public static Sprite LoadEmbeddedSprite(string filename, float ppu, FilterMode filterMode) => Helper.LoadEmbeddedSprite(filename, ppu, filterMode, 1, 1);
 
         public static Sprite LoadEmbeddedSprite(
