@@ -54,6 +54,7 @@ namespace QoL_Unknown
 
             // --- Game & Mechanics ---
             Register("qol_game_pusher", "Water Physics", "1.5-tile water no longer pushes you.", WaterPusherPatcher.Initialize, true);
+            Register("qol_game_soundcannon_indicator", "Sound Cannon Indicator", "Shows an arrow toward a charging sound cannon and warns when one starts.", SoundCannonIndicator.Initialize, true);
             Register("qol_game_modifiers", "Layer Modifiers", "Enables/disables layer modifier adjustments.", true);
 
             // --- Audio & Safety ---
