@@ -4,19 +4,12 @@ using UnityEngine.UI;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public enum SpeedType
-    {
-        normal,
-        passOut
-    }
-
     public Material mainScreenPass;
     public Material blurPass;
     public Material damagePass;
     public Image brainFlash;
     public float bonusAbber;
     public RectTransform deathStats;
-    public bool didDeathScreen;
     public Limb selectedLimb;
     public SpeedType speedType;
 
@@ -37,14 +30,6 @@ public partial class PlayerCamera : MonoBehaviour
         if (body == null) return;
         Vector3 p = body.transform.position;
         transform.position = new Vector3(p.x, p.y, transform.position.z);
-    }
-
-    /// <summary>Once the body is dead, the death screen is shown once.</summary>
-    private void HandleDeathScreen()
-    {
-        if (body == null || body.alive || didDeathScreen) return;
-        didDeathScreen = true;
-        if (deathStats != null) deathStats.gameObject.SetActive(true);
     }
 
     /// <summary>Takes off a tourniquet or splint on the selected limb.</summary>
