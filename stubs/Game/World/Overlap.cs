@@ -1,6 +1,6 @@
 // Stand-in for game members (Assembly-CSharp) that the world patches use and that other areas' stand-ins also declare
 // (inventory, input, console and saving areas: PlayerCamera, Body, Item, Container, WorldGeneration,
-// RadiationLine, FluidManager, SteamManager, PauseHandler, UITooltip, ConsoleScript, Command, PreRunScript, RunSettings, Utils, Settings). Drop whichever copy is redundant at merge.
+// RadiationLine, FluidManager, SteamManager, TutorialHandler, TutorialCourse, PauseHandler, UITooltip, ConsoleScript, Command, PreRunScript, RunSettings, Utils, Settings). Drop whichever copy is redundant at merge.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -259,6 +259,7 @@ public partial class PreRunScript : MonoBehaviour
     public static PreRunScript instance;
     public Canvas mainCanvas;
     public RectTransform customSettingContent;
+    public GameObject tutorialWarning;
 
     private void Start()
     {
@@ -314,4 +315,22 @@ public partial class Settings
 
     public static T Get<T>(string id) where T : Setting
         => settings.Find(s => s.name == id) as T;
+}
+
+public partial class TutorialHandler : MonoBehaviour
+{
+    public static TutorialHandler main;
+    public TutorialCourse activeCourse;
+
+    private void Awake()
+    {
+        main = this;
+    }
+}
+
+public partial class TutorialCourse : ScriptableObject
+{
+    public string courseName = string.Empty;
+
+    public string LocaleName() => courseName;
 }
