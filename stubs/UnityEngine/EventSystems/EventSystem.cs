@@ -1,4 +1,6 @@
-// Stand-in for Unity's EventSystem: the current selection, and a raycast that reports the objects the host or a test says are under the pointer.
+// Stand-in for Unity's EventSystem: the current selection, a raycast that reports the objects the host or a test says are under
+// the pointer, and a per-frame call of its input module (StandaloneInputModule) as Unity's EventSystem.Update does.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -13,20 +15,26 @@ namespace UnityEngine.EventSystems
         }
 
         // Stand-in only: nothing is rendered to hit-test, so RaycastAll reports these objects (topmost first,
-        // active ones only). The host or a test sets them; HostLoop.Reset does not know about them.
+        // active ones only). The host or a test sets them; destroyed ones drop out.
         public static readonly List<GameObject> HostPointerHits = new List<GameObject>();
 
         public bool sendNavigationEvents = true;
         public int pixelDragThreshold = 10;
-        [SerializeField] private GameObject m_FirstSelected;
+        private GameObject m_FirstSelected;
         public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
-        private GameObject m_CurrentSelected;
+        [NonSerialized] private GameObject m_CurrentSelected;
         public GameObject currentSelectedGameObject => m_CurrentSelected;
-        public bool alreadySelecting { get; private set; }
+        [field: NonSerialized] public bool alreadySelecting { get; private set; }
         public bool isFocused => true;
 
         protected override void OnEnable() { base.OnEnable(); m_EventSystems.Add(this); }
         protected override void OnDisable() { m_EventSystems.Remove(this); base.OnDisable(); }
+
+        private void Update()
+        {
+            var module = GetComponent<BaseInputModule>();
+            if (current == this && module != null && module.isActiveAndEnabled) { module.UpdateModule(); module.Process(); }
+        }
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
@@ -42,9 +50,10 @@ namespace UnityEngine.EventSystems
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            HostPointerHits.RemoveAll(go => go == null);
             foreach (var go in HostPointerHits)
                 if (go != null && go.activeInHierarchy)
-                    raycastResults.Add(new RaycastResult { gameObject = go, index = raycastResults.Count, screenPosition = eventData.position, depth = -raycastResults.Count });
+                    raycastResults.Add(new RaycastResult { gameObject = go, module = go.GetComponentInParent<BaseRaycaster>(), index = raycastResults.Count, screenPosition = eventData.position, depth = -raycastResults.Count });
         }
 
         public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
