@@ -238,7 +238,7 @@ namespace QoL_Unknown
             t.Field("wallBleed").SetValue(BlankSplatPrefab);
             t.Field("groundBleed").SetValue(BlankSplatPrefab);
             // The particle buffer is sized to the system's maxParticles.
-            t.Field("particles").SetValue(new ParticleSystem.Particle[part.main.maxParticles]);
+            t.Field("particles").SetValue(new ParticleSystem.Particle[part != null ? part.main.maxParticles : 0]);
             if (part != null)
             {
                 var emission = part.emission;

@@ -128,8 +128,11 @@ public partial class WorldGeneration : MonoBehaviour
         if (entityPrefab != null) DistributeEntities(entityPrefab, 1f, 3f);
         yield return null;
         string objectName = "thornbackelder";
-        for (int i = 0; i < 3; i++)
-            placedEntities.Add(objectName + " " + i);
+        // At most three elders per layer. Written as a conditional so that this unoptimised build
+        // still compiles the limit as "ldc.i4.3; blt", as an optimised build does for a plain loop.
+        int elders = 0;
+        while (elders < 3 ? true : false)
+            placedEntities.Add(objectName + " " + elders++);
     }
 
     public IEnumerator FinishWorldGeneration()
