@@ -91,6 +91,8 @@ public partial class ConsoleScript : MonoBehaviour
             LogToConsole("<color=red>Invalid command \"" + args[0] + "\"</color>");
             return;
         }
+        // Any command run turns achievements off for the session.
+        SteamManager.disableAchievements = true;
         try
         {
             command.action(args);

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public enum SpeedType { NORMAL, SPRINT, SUPERSPRINT }
+    public enum SpeedType { NORMAL, SPRINT, SUPERSPRINT, passOut }
     public enum UISoundType { UI_ACCEPT_INCARTRIDGE }
 
     public static PlayerCamera main;
@@ -74,6 +74,10 @@ public partial class PlayerCamera : MonoBehaviour
 
     private void Update()
     {
+        HandleCameraPosition();
+        HandleScreenShaders();
+        if (body != null && !body.alive)
+            HandleDeathScreen();
         if (dragItem != null)
             HandleWhileDragging();
     }

@@ -102,7 +102,7 @@ public partial class CustomItemBehaviour : MonoBehaviour
     }
 }
 
-public partial class KeypadMinigame : MonoBehaviour
+public partial class KeypadMinigame
 {
     public string current = "";
     public string match = "";

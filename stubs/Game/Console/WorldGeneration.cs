@@ -196,6 +196,12 @@ public partial class WorldGeneration : MonoBehaviour
         PlaceLiquids(0.5f, 1, 20);
         PlaceCrystals();
         DistributeMiniBarrels();
+        string objectName = "thornbackelder";
+        // At most three elders per layer. Written as a conditional so that this unoptimised build
+        // still compiles the limit as "ldc.i4.3; blt", as an optimised build does for a plain loop.
+        int elders = 0;
+        while (elders < 3 ? true : false)
+            placedEntities.Add(objectName + " " + elders++);
         yield return null;
     }
 

@@ -16,7 +16,6 @@ public partial class Body : MonoBehaviour
     public bool allowUseItem = true;
     public float hearingLoss;
     public Talker talker;
-    public Skills skills = new Skills();
     public BoxCollider2D col;
     public bool hasScubaGear;
     public float liquidSlipTime;
@@ -28,7 +27,9 @@ public partial class Body : MonoBehaviour
     public void DropItem(int slot)
     {
         Item item = GetItem(slot);
-        if (item != null) item.transform.SetParent(null);
+        if (item == null) return;
+        slots[slot].item = null;
+        item.transform.SetParent(null);
     }
 
     public void WakeUp()
@@ -41,11 +42,4 @@ public partial class Body : MonoBehaviour
         ragdolled = true;
         conscious = false;
     }
-}
-
-public partial class Skills
-{
-    public int STR = 5;
-    public int RES = 5;
-    public int INT = 5;
 }

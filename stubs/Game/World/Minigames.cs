@@ -84,7 +84,6 @@ public partial class KeypadMinigame : Minigame
 {
     public BuildingEntity toDestroy;
     public string code;
-    public string current = string.Empty;
 
     public KeypadMinigame(BuildingEntity toDestroy, string code)
     {

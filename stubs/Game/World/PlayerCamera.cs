@@ -11,7 +11,6 @@ public partial class PlayerCamera : MonoBehaviour
     public float bonusAbber;
     public RectTransform deathStats;
     public Limb selectedLimb;
-    public SpeedType speedType;
 
     /// <summary>Writes the status shader values from the body's state (pain, blood).</summary>
     private void HandleScreenShaders()
@@ -43,10 +42,5 @@ public partial class PlayerCamera : MonoBehaviour
     public void UseFailUnhappiness()
     {
         if (body != null) body.happiness -= 1f;
-    }
-
-    public void SetTimeScale(SpeedType type, bool a, bool b)
-    {
-        speedType = type;
     }
 }

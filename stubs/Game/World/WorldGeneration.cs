@@ -7,8 +7,6 @@ public partial class WorldGeneration : MonoBehaviour
     public float maxTimePerLayer = 1800f;
     public TileBase specialNullTile;
     public TileBase[] tiles = new TileBase[0];
-    /// <summary>The structure tilemap that the pod passes place.</summary>
-    public Tilemap podTilemap;
 
     public void SetBlock(Vector2Int pos, ushort block)
     {
@@ -42,12 +40,5 @@ public partial class WorldGeneration : MonoBehaviour
         entity.SetActive(true);
         placedEntities.Add(basObj.name + " " + pos);
         return entity;
-    }
-
-    /// <summary>One pod: the pod tilemap at a random spot.</summary>
-    private void GeneratePod()
-    {
-        if (podTilemap != null)
-            GenerateObjectAtPos(new Vector2Int(Random.Range(0, (int)width), Random.Range(0, (int)height)), podTilemap, 1f, true);
     }
 }
