@@ -45,19 +45,18 @@ public partial class MusicManager : MonoBehaviour
         source = gameObject.AddComponent<AudioSource>();
     }
 
-    /// <summary>Keeps one source per drone track, each eased toward its track volume.</summary>
+    /// <summary>Keeps one source per drone track, each at its track's volume, and the music at the music volume.</summary>
     private void Update()
     {
         while (droneSources.Count < droneTracks.Count)
         {
             AudioSource drone = gameObject.AddComponent<AudioSource>();
             drone.clip = droneTracks[droneSources.Count].clip;
-            drone.volume = 0f;
             droneSources.Add(drone);
         }
         for (int i = 0; i < droneTracks.Count; i++)
-            droneSources[i].volume = Mathf.MoveTowards(droneSources[i].volume, droneTracks[i].volume, Time.deltaTime);
-        source.volume = Mathf.MoveTowards(source.volume, musicVolume, Time.deltaTime);
+            droneSources[i].volume = droneTracks[i].volume;
+        source.volume = musicVolume;
     }
 }
 
