@@ -3,7 +3,6 @@ using UnityEngine;
 
 public partial class Item : MonoBehaviour
 {
-    public float condition = 1f;
     public bool favourited;
     public string label;
     public bool isWet;

@@ -18,11 +18,15 @@ public partial class PauseHandler : MonoBehaviour
     void Update()
     {
         if (Input.GetKeyDown(KeyCode.Escape))
-            pauseProgress = pauseProgress > 0f ? 0f : 1f;
+            paused = !paused;
+        pauseProgress = paused ? 1f : 0f;
     }
 
+    // The pause ends with its scene.
     void OnDestroy()
     {
-        if (main == this) main = null;
+        if (main != this) return;
+        main = null;
+        paused = false;
     }
 }

@@ -4,17 +4,8 @@ using UnityEngine.SceneManagement;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public bool didDeathScreen;
-    private Vector2? chipIndicatorPos;
-
     private void Start()
     {
-    }
-
-    // Runs every frame while the body is dead; the first frame shows the death screen.
-    public void HandleDeathScreen()
-    {
-        didDeathScreen = true;
     }
 
     public void ToMainMenu()
@@ -26,10 +17,5 @@ public partial class PlayerCamera : MonoBehaviour
     public void DoAlert(string text, bool sound = true)
     {
         Debug.Log("[Alert] " + text);
-    }
-
-    public void SetChipIndicatorPos(Vector2? position)
-    {
-        chipIndicatorPos = position;
     }
 }

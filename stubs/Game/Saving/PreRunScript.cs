@@ -5,16 +5,8 @@ using UnityEngine.UI;
 
 public partial class PreRunScript : MonoBehaviour
 {
-    public static PreRunScript instance;
-
-    public Canvas mainCanvas;
     public Button loadButton;
     public Image loadButtonImage;
-
-    private void Awake()
-    {
-        instance = this;
-    }
 
     // Resumes the run kept in save.sv.
     public void LoadRun()

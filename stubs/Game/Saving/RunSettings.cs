@@ -1,21 +1,9 @@
-// Stand-in for the game's run settings (Assembly-CSharp): the setting kinds and the "normal" preset.
+// Stand-in for the game's run settings (Assembly-CSharp): the setting kinds, lookup by id and the "normal" preset.
+using System;
 using System.Collections.Generic;
 
-public static partial class RunSettings
+public partial class RunSettings
 {
-    public static List<RunSetting> settingTypes = new List<RunSetting>
-    {
-        new RunSettingFloat { id = "timelimit" },
-        new RunSettingFloat { id = "lootmultiplier" },
-        new RunSettingFloat { id = "lockpickprecision" },
-        new RunSettingFloat { id = "oreamount" },
-        new RunSettingBool { id = "permanentaddiction" },
-        new RunSettingBool { id = "mindwiped" },
-        new RunSettingBool { id = "zeroskills" },
-        new RunSettingBool { id = "blind" },
-        new RunSettingBool { id = "amputee" },
-    };
-
     static readonly List<RunSettingPreset> presets = new List<RunSettingPreset>
     {
         new RunSettingPreset
@@ -33,7 +21,7 @@ public static partial class RunSettings
 
     public static RunSettingPreset GetPreset(string id) => presets.Find(p => p.id == id);
 
-    public static RunSetting GetSetting(string id) => settingTypes.Find(s => s.id == id);
+    public static RunSetting GetSetting(string id) => Array.Find(settingTypes, s => s != null && s.id == id);
 }
 
 public partial class RunSetting

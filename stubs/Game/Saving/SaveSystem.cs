@@ -57,17 +57,19 @@ public static partial class SaveSystem
         return true;
     }
 
-    // Turns saved (name, text) pairs back into typed run-setting values.
+    // Turns saved (name, text) pairs back into run-setting values of the kind the setting has.
     public static Dictionary<string, object> TupleListToDic(List<(string, string)> list)
     {
+        Dictionary<string, object> defaults = RunSettings.GetPreset("normal").presetValues;
         var result = new Dictionary<string, object>();
         foreach ((string key, string value) in list)
         {
             if (key == null) continue;
             RunSetting setting = RunSettings.GetSetting(key);
-            if (setting is RunSettingFloat) result[key] = float.Parse(value, CultureInfo.InvariantCulture);
-            else if (setting is RunSettingBool) result[key] = bool.Parse(value);
-            else if (setting is RunSettingDropdown) result[key] = int.Parse(value, CultureInfo.InvariantCulture);
+            defaults.TryGetValue(key, out object preset);
+            if (setting is RunSettingFloat || preset is float) result[key] = float.Parse(value, CultureInfo.InvariantCulture);
+            else if (setting is RunSettingBool || preset is bool) result[key] = bool.Parse(value);
+            else if (setting is RunSettingDropdown || preset is int) result[key] = int.Parse(value, CultureInfo.InvariantCulture);
             else result[key] = value;
         }
         return result;

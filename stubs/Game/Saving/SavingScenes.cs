@@ -22,12 +22,14 @@ public static class SavingScenes
         load.onClick.AddPersistentListener(runScreen.LoadRun);
     }
 
-    // Before the world is built: the camera's Canvas/PauseMenu (PauseHandler and its centre), the radiation
-    // line, and the body's Rigidbody2D.
+    // Before the world is built (a resumed run is read as the world starts), after the other areas' parts:
+    // the camera's Canvas/PauseMenu (PauseHandler and its centre), the radiation line if there is none yet,
+    // and the body's Rigidbody2D.
     public static void AddToGameScene(PlayerCamera camera)
     {
-        new GameObject("RadiationLine").AddComponent<RadiationLine>();
-        Transform canvas = Child(camera.transform, "Canvas", typeof(Canvas));
+        if (RadiationLine.line == null)
+            new GameObject("RadiationLine").AddComponent<RadiationLine>();
+        Transform canvas = camera.transform.Find("Canvas") ?? Child(camera.transform, "Canvas", typeof(Canvas));
         Transform pauseMenu = Child(canvas, "PauseMenu");
         var pause = pauseMenu.gameObject.AddComponent<PauseHandler>();
         pause.center = (RectTransform)Child(pauseMenu, "Center");

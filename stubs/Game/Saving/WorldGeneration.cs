@@ -14,7 +14,6 @@ public partial class WorldGeneration : MonoBehaviour
     public float earthquakeIntensity;
     public GameObject worldGrid;
     public UnityEvent[,] ChunkUpdated;
-    public float maxTimePerLayer = 600f;
     public float layerTimeSpent;
 
     private bool spawnedMercBall;
