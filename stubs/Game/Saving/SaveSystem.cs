@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -30,7 +31,8 @@ public static partial class SaveSystem
             ["runTime"] = Time.time,
             ["runSettings"] = JArray.FromObject(settings),
             // The body's cargo is not kept by the game's own save.
-            ["body"] = new JObject { ["hasCargo"] = false }
+            ["body"] = new JObject { ["hasCargo"] = false },
+            ["items"] = SaveBodyItems(PlayerCamera.main != null ? PlayerCamera.main.body : null)
         };
         File.WriteAllBytes(SavePath, Zip(save.ToString(Formatting.None)));
     }
@@ -53,8 +55,48 @@ public static partial class SaveSystem
             WorldGeneration.runSettings = TupleListToDic(settings);
         Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (body != null)
+        {
             body.hasCargo = (bool?)save["body"]?["hasCargo"] ?? false;
+            LoadBodyItems(body, save["items"] as JArray);
+        }
         return true;
+    }
+
+    // The items the body holds ("slot") and wears ("wearSlot").
+    static JArray SaveBodyItems(Body body)
+    {
+        var items = new JArray();
+        if (body == null) return items;
+        for (int i = 0; i < body.slots.Length; i++)
+        {
+            Item item = body.slots[i].item;
+            if (item != null)
+                items.Add(new JObject { ["id"] = item.id, ["c"] = item.condition, ["slot"] = i });
+        }
+        foreach (Item worn in body.GetAllWearables())
+        {
+            if (worn != null && worn.Stats != null)
+                items.Add(new JObject { ["id"] = worn.id, ["c"] = worn.condition, ["wearSlot"] = Convert.ToString(worn.Stats.wearSlotId, CultureInfo.InvariantCulture) });
+        }
+        return items;
+    }
+
+    static void LoadBodyItems(Body body, JArray items)
+    {
+        if (items == null) return;
+        foreach (JObject entry in items.OfType<JObject>())
+        {
+            string id = (string)entry["id"];
+            if (string.IsNullOrEmpty(id)) continue;
+            Item item = Utils.Create(id, body.transform.position).GetComponent<Item>();
+            if (item == null) continue;
+            item.condition = (float?)entry["c"] ?? 1f;
+            int slot = (int?)entry["slot"] ?? -1;
+            if (slot >= 0 && slot < body.slots.Length)
+                body.PickUpItem(item, slot, false);
+            else
+                body.AutoPickUpItem(item);
+        }
     }
 
     // Turns saved (name, text) pairs back into run-setting values of the kind the setting has.
