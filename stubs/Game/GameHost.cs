@@ -47,6 +47,7 @@ public static partial class GameHost
         new GameObject("Main Camera").AddComponent<Camera>();
         var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
         ConsoleAreaObjects.AddLoreScreen(runScreen);
+        WorldAreaObjects.AddToMainMenu(runScreen);
     }
 
     private static void BuildGameScene(Scene scene)
@@ -55,6 +56,7 @@ public static partial class GameHost
         cameraObject.AddComponent<Camera>();
         var player = cameraObject.AddComponent<PlayerCamera>();
         player.body = new GameObject("Body").AddComponent<Body>();
+        WorldAreaObjects.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
     }
 }
