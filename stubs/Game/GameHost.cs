@@ -48,6 +48,7 @@ public static partial class GameHost
         var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
         ConsoleAreaObjects.AddLoreScreen(runScreen);
         WorldAreaObjects.AddToMainMenu(runScreen);
+        SavingScenes.AddToRunScreen(runScreen);
     }
 
     private static void BuildGameScene(Scene scene)
@@ -57,6 +58,7 @@ public static partial class GameHost
         var player = cameraObject.AddComponent<PlayerCamera>();
         player.body = new GameObject("Body").AddComponent<Body>();
         WorldAreaObjects.AddToGameScene(player);
+        SavingScenes.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
     }
 }
