@@ -3,12 +3,7 @@ using UnityEngine;
 
 public partial class Body : MonoBehaviour
 {
-    public bool conscious = true;
     public float brainHealth = 100f;
-    public float hunger = 100f;
-    public float thirst = 100f;
-    public float happiness = 50f;
-    public float consciousness = 100f;
     public float energy = 100f;
     public float stamina = 100f;
     public float totalHappiness;
@@ -16,7 +11,6 @@ public partial class Body : MonoBehaviour
     public float septicShock;
     public float radiationSickness;
     public float temperature = 37f;
-    public float sicknessAmount;
     public bool inWater;
     public float horrifiedLevel;
     /// <summary>Blood lost per second, in the body's blood units.</summary>
@@ -24,7 +18,6 @@ public partial class Body : MonoBehaviour
 
     // Read by name through reflection.
     public float oxygenAmount = 100f;
-    public float bloodAmount = 100f;
     public float bloodPressure = 120f;
     public float heartRate = 70f;
     public float fibrillationProgress;

@@ -12,7 +12,6 @@ public partial class UsableObject : MonoBehaviour
 public partial class BuildingEntity : MonoBehaviour
 {
     public string fullNameDisplay = string.Empty;
-    public string description = string.Empty;
 }
 
 public partial class GlobalDark : MonoBehaviour
@@ -30,25 +29,6 @@ public partial class GlobalDark : MonoBehaviour
     }
 }
 
-public partial class TutorialHandler : MonoBehaviour
-{
-    public static TutorialHandler main;
-    public TutorialCourse activeCourse;
-
-    private void Awake()
-    {
-        main = this;
-    }
-}
-
-public partial class TutorialCourse : ScriptableObject
-{
-    /// <summary>Stand-in only: the course id LocaleName gives (sandbox, basicscourse, ...).</summary>
-    public string courseName = string.Empty;
-
-    public string LocaleName() => courseName;
-}
-
 public partial class Talker : MonoBehaviour
 {
     private string currentString = string.Empty;
@@ -63,20 +43,13 @@ public partial class Talker : MonoBehaviour
 
 public partial class PauseHandler : MonoBehaviour
 {
-    public static PauseHandler main;
-    public static bool paused;
-
-    public bool isPaused;
     private bool quitPressed;
 
-    private void Awake()
+    /// <summary>Setting it opens or closes the pause menu at once.</summary>
+    public bool isPaused
     {
-        main = this;
-    }
-
-    private void Update()
-    {
-        paused = isPaused;
+        get => paused;
+        set => paused = value;
     }
 
     /// <summary>The first press asks for confirmation; a second one goes to the main menu.</summary>

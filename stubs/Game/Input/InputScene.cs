@@ -27,7 +27,7 @@ public static class InputScene
             limbs[i] = limb;
         }
         body.limbs = limbs;
-        if (body.GetComponent<Talker>() == null) body.gameObject.AddComponent<Talker>();
+        if (body.talker == null) body.talker = body.gameObject.AddComponent<Talker>();
 
         if (camera.mainCanvas == null)
         {

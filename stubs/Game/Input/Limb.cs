@@ -5,8 +5,6 @@ public partial class Limb : MonoBehaviour
 {
     public Body body;
     public bool broken;
-    public bool hasShrapnel;
-    public bool dislocated;
     public float infectionAmount;
     public float muscleHealth = 100f;
 }

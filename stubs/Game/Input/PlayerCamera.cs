@@ -17,13 +17,4 @@ public partial class PlayerCamera : MonoBehaviour
 
     public static (string, string) ItemHoverDescription(Item item)
         => item != null ? (item.name, string.Empty) : (string.Empty, string.Empty);
-
-    public void DoAlert(string text, bool sound = true)
-    {
-    }
-
-    public void ToMainMenu()
-    {
-        UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
-    }
 }

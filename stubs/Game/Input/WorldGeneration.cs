@@ -3,9 +3,6 @@ using UnityEngine;
 
 public partial class WorldGeneration : MonoBehaviour
 {
-    /// <summary>Whether the current run is chipless.</summary>
-    public static bool unchipped;
-
     public bool unchippedMode;
 
     /// <summary>Metres travelled through earlier layers plus the player's depth below the top of this one.</summary>
