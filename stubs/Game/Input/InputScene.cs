@@ -1,8 +1,8 @@
 // Stand-in scene builder (not a game class): the run objects the presence, pause and hover code find, named and nested
-// where the game has them. GameHost calls Build once the camera and body exist.
+// where the game has them. GameHost calls AddToGameScene once the camera and body exist (after the other areas' parts).
 using UnityEngine;
 
-public static class InputScene
+public static class InputAreaObjects
 {
     /// <summary>Limb object names, thorax first: the presence code reads limbs[0] as the thorax.</summary>
     private static readonly string[] LimbNames =
@@ -11,38 +11,44 @@ public static class InputScene
         "ThighF", "CrusF", "FootF", "ThighB", "CrusB", "FootB"
     };
 
-    public static void Build(PlayerCamera camera, Body body)
+    public static void AddToGameScene(PlayerCamera player)
     {
-        var limbs = new Limb[LimbNames.Length];
-        for (int i = 0; i < LimbNames.Length; i++)
+        Body body = player.body;
+        if (body != null)
         {
-            Transform child = body.transform.Find(LimbNames[i]);
-            Limb limb = child != null ? child.GetComponent<Limb>() : null;
-            if (limb == null)
+            var limbs = new Limb[LimbNames.Length];
+            for (int i = 0; i < LimbNames.Length; i++)
             {
-                limb = new GameObject(LimbNames[i]).AddComponent<Limb>();
-                limb.transform.SetParent(body.transform, false);
+                Transform child = body.transform.Find(LimbNames[i]);
+                Limb limb = child != null ? child.GetComponent<Limb>() : null;
+                if (limb == null)
+                {
+                    limb = new GameObject(LimbNames[i]).AddComponent<Limb>();
+                    limb.transform.SetParent(body.transform, false);
+                }
+                limb.body = body;
+                limbs[i] = limb;
             }
-            limb.body = body;
-            limbs[i] = limb;
+            body.limbs = limbs;
+            if (body.talker == null) body.talker = body.gameObject.AddComponent<Talker>();
         }
-        body.limbs = limbs;
-        if (body.talker == null) body.talker = body.gameObject.AddComponent<Talker>();
 
-        if (camera.mainCanvas == null)
+        // "Main Camera/Canvas", where the settings menu opens, is the camera's main canvas.
+        Transform canvas = player.transform.Find("Canvas");
+        if (canvas == null)
         {
-            var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
-            canvas.transform.SetParent(camera.transform, false);
-            camera.mainCanvas = canvas.GetComponent<Canvas>();
+            canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform;
+            canvas.SetParent(player.transform, false);
         }
-        if (camera.hoverSquare == null)
+        if (player.mainCanvas == null) player.mainCanvas = canvas.GetComponent<Canvas>();
+
+        if (player.hoverSquare == null)
         {
             var hover = new GameObject("HoverSquare");
-            hover.transform.SetParent(camera.transform, false);
-            camera.hoverSquare = hover.AddComponent<SpriteRenderer>();
-            camera.hoverSquare.enabled = false;
+            hover.transform.SetParent(player.transform, false);
+            player.hoverSquare = hover.AddComponent<SpriteRenderer>();
+            player.hoverSquare.enabled = false;
         }
-        if (PauseHandler.main == null) new GameObject("PauseHandler").AddComponent<PauseHandler>();
         if (GlobalDark.main == null) new GameObject("GlobalDark").AddComponent<GlobalDark>();
     }
 }
