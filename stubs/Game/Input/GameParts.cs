@@ -104,7 +104,7 @@ public partial class KeyBinds
 public static partial class Locale
 {
     public static string currentLangName = string.Empty;
-    public static Language currentLang;
+    public static Language currentLang = new Language();
 
     /// <summary>A random quote of the given type from the current language.</summary>
     public static string GetPauseQuote(string type)
