@@ -556,7 +556,7 @@ namespace QoL_Unknown
 
             // Every item is marked, not only the ones that moved.
             foreach (Item item in model.AllItems)
-                MultiplayerCompat.MarkItemMoved(item);
+                MultiplayerCompat.MarkItemMoved(item, true);
 
             ReorderContainerContentsByCraftingPriority(model.TrackedContainers());
             RefreshInventoryUi(camera);

@@ -46,6 +46,8 @@ namespace QoL_Unknown
             InitializeComponent("GroundContainerPickupPatcher", () => GroundContainerPickupPatcher.Initialize(Logger));
             InitializeComponent("KeybindsPatcher", () => KeybindsPatcher.Initialize(Logger));
             InitializeComponent("InventorySortPatcher", () => InventorySortPatcher.Initialize(Logger));
+            InitializeComponent("ContainerTransferPatcher", () => ContainerTransferPatcher.Initialize(Logger));
+            InitializeComponent("ItemUpdatePatcher", () => ItemUpdatePatcher.Initialize(Logger));
             InitializeComponent("IlmeniteWorldGenPatcher", () => IlmeniteWorldGenPatcher.Initialize(Logger));
             InitializeComponent("NanoTechScannerPatcher", () => NanoTechScannerPatcher.Initialize(Logger));
             InitializeComponent("SafeSpawnPatcher", () => SafeSpawnPatcher.Initialize(Logger));

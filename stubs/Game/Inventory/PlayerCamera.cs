@@ -38,6 +38,8 @@ public partial class PlayerCamera : MonoBehaviour
     public List<Button> colorSwatches = new List<Button>();
     public TMP_InputField customItemLabel;
     private Item customizedItem;
+    /// <summary>Stand-in only: where UpdateWearables puts the unwear buttons (InventoryScene sets it).</summary>
+    internal Transform unwearPanel;
 
     private void Awake()
     {
@@ -110,7 +112,7 @@ public partial class PlayerCamera : MonoBehaviour
     public void UpdateWearables()
     {
         List<Item> wearables = body != null ? body.GetAllWearables() : new List<Item>();
-        Transform parent = woundView != null ? woundView.transform.parent : transform;
+        Transform parent = unwearPanel != null ? unwearPanel : transform;
         while (unwearButtons.Count < wearables.Count)
             unwearButtons.Add(InvButton.Create("UnwearButton", parent, null, true).gameObject);
         for (int i = 0; i < unwearButtons.Count; i++)
