@@ -5,9 +5,8 @@ using UnityEngine;
 
 public partial class Body : MonoBehaviour
 {
-    public class BodySlot
+    public class BodySlot : InventorySlot
     {
-        public bool canPickUp = true;
         public Item item;
     }
 
@@ -42,13 +41,13 @@ public partial class Body : MonoBehaviour
         return slots[slot].item != null;
     }
 
-    public void PickUpItem(Item item, int slot, bool playSound)
+    public void PickUpItem(Item item, int slot, bool playSound = false)
     {
         slots[slot].item = item;
         item.transform.SetParent(transform);
     }
 
-    public bool DoPickupCheck(Item item)
+    public bool DoPickupCheck(Item item, bool noAlerts = false)
     {
         return item != null;
     }
@@ -72,7 +71,7 @@ public partial class Body : MonoBehaviour
         }
     }
 
-    public Item GetWearableBySlotID(int slotId)
+    public Item GetWearableBySlotID(string slotId)
     {
         return wearables.FirstOrDefault(w => w != null && w.Stats.wearSlotId == slotId);
     }

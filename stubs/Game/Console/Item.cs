@@ -32,7 +32,7 @@ public partial class ItemInfo
 {
     public string category;
     public bool wearable;
-    public int wearSlotId;
+    public string wearSlotId;
     public string desiredWearLimb;
     // Comma-separated.
     public string tags;

@@ -7,7 +7,11 @@ using UnityEngine.UI;
 public partial class PlayerCamera : MonoBehaviour
 {
     public enum SpeedType { NORMAL, SPRINT, SUPERSPRINT }
-    public enum UISoundType { UI_ACCEPT_INCARTRIDGE }
+    public enum UISoundType
+    {
+        INV_NO, error, Error, pickup1, Drop, RadialMenuClick, Deny, Success1, OptionClick, UISubmit,
+        Button, LargeButton, Mechanical_Reject, UI_ACCEPT_INCARTRIDGE, Warning
+    }
 
     public static PlayerCamera main;
     public static float uiScale = 1f;
@@ -60,15 +64,7 @@ public partial class PlayerCamera : MonoBehaviour
     {
     }
 
-    public void RepopulateContainer()
-    {
-    }
-
-    public void UpdateWearables()
-    {
-    }
-
-    public void PlayUISound(UISoundType sound, float volume)
+    public void PlayUISound(UISoundType sound, float volume = 1f)
     {
     }
 

@@ -1,84 +1,36 @@
-// Stand-in for the game's Body (Assembly-CSharp): the held-item, wearable and pickup members the plug-in uses.
+// Stand-in for the game's Body (Assembly-CSharp): the held-item, wearable and liquid members the inventory code uses.
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Body : MonoBehaviour
 {
-    /// <summary>A hand, mouth or other holding slot; the held item is the slot object's child.</summary>
-    public class BodySlot : InventorySlot
-    {
-    }
-
-    public bool alive = true;
-    public BodySlot[] slots = new BodySlot[0];
-
-    public Item GetItem(int slot)
-    {
-        if (slot < 0 || slot >= slots.Length || slots[slot] == null) return null;
-        foreach (Transform child in slots[slot].transform)
-        {
-            Item item = child.GetComponent<Item>();
-            if (item != null) return item;
-        }
-        return null;
-    }
-
-    public bool HoldingItem(int slot) => GetItem(slot) != null;
-
-    public bool HoldingItem(Item item)
-    {
-        if (item == null) return false;
-        for (int i = 0; i < slots.Length; i++)
-            if (GetItem(i) == item) return true;
-        return false;
-    }
-
-    public void PickUpItem(Item item, int slot, bool force = false)
-    {
-        if (item == null || slot < 0 || slot >= slots.Length || HoldingItem(slot)) return;
-        if (!force && !slots[slot].canPickUp) return;
-        item.transform.SetParent(slots[slot].transform);
-        item.transform.localPosition = Vector3.zero;
-        if (item.rb != null) item.rb.simulated = false;
-    }
+    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot].item : null;
 
     public void DropItem(Item item)
     {
-        if (!HoldingItem(item)) return;
-        Release(item);
+        if (item == null) return;
+        foreach (BodySlot slot in slots)
+            if (slot.item == item)
+            {
+                slot.item = null;
+                Release(item);
+            }
     }
 
     public void SwapSlots(int a, int b)
     {
-        Item first = GetItem(a);
-        Item second = GetItem(b);
-        if (first != null) first.transform.SetParent(slots[b].transform, false);
-        if (second != null) second.transform.SetParent(slots[a].transform, false);
+        Item first = slots[a].item;
+        slots[a].item = slots[b].item;
+        slots[b].item = first;
     }
 
-    /// <summary>Worn items are the wearable items parented straight to one of the body's limbs.</summary>
-    public List<Item> GetAllWearables()
-    {
-        var worn = new List<Item>();
-        foreach (Limb limb in GetComponentsInChildren<Limb>())
-            foreach (Transform child in limb.transform)
-            {
-                Item item = child.GetComponent<Item>();
-                if (item != null && item.Stats != null && item.Stats.wearable) worn.Add(item);
-            }
-        return worn;
-    }
-
-    public Item GetWearableBySlotID(string slotId)
-        => GetAllWearables().Find(item => item.Stats.wearSlotId == slotId);
-
-    public bool HasWearable(Item item) => item != null && GetAllWearables().Contains(item);
-
+    /// <summary>Worn items hang straight from a limb, the head when the body has one.</summary>
     public void WearWearable(Item item)
     {
-        if (item == null || item.Stats == null || !item.Stats.wearable || GetWearableBySlotID(item.Stats.wearSlotId) != null) return;
+        if (item == null || !item.Stats.wearable || GetWearableBySlotID(item.Stats.wearSlotId) != null) return;
         Limb limb = GetComponentInChildren<Limb>();
         if (limb == null) return;
+        wearables.Add(item);
         item.transform.SetParent(limb.transform);
         item.transform.localPosition = Vector3.zero;
         if (item.rb != null) item.rb.simulated = false;
@@ -86,16 +38,15 @@ public partial class Body : MonoBehaviour
 
     public void DropWearable(Item item)
     {
-        if (!HasWearable(item)) return;
-        Release(item);
+        if (wearables.Remove(item)) Release(item);
     }
 
     /// <summary>Held and worn items, each followed by everything inside it, at any depth.</summary>
     public List<Item> GetAllItemsThorough()
     {
         var items = new List<Item>();
-        for (int i = 0; i < slots.Length; i++)
-            AddWithContents(GetItem(i), items);
+        foreach (BodySlot slot in slots)
+            AddWithContents(slot.item, items);
         foreach (Item worn in GetAllWearables())
             AddWithContents(worn, items);
         return items;
@@ -114,12 +65,9 @@ public partial class Body : MonoBehaviour
     public float GetTotalEncumberance()
     {
         float total = 0f;
-        var top = new List<Item>();
-        for (int i = 0; i < slots.Length; i++)
-            if (GetItem(i) != null) top.Add(GetItem(i));
-        top.AddRange(GetAllWearables());
-        foreach (Item item in top)
+        foreach (Item item in GetSurfaceInventoryItems())
         {
+            if (item == null) continue;
             total += item.totalWeight;
             Container container = item.GetComponent<Container>();
             if (container != null) total += container.GetHoldingWeight() * container.encumberanceMult;
@@ -127,22 +75,14 @@ public partial class Body : MonoBehaviour
         return total;
     }
 
-    /// <summary>Pours amount from source into target.</summary>
+    /// <summary>Pours amount (at most what fits) from source into target, each liquid in its share.</summary>
     public void CombineLiquids(WaterContainerItem target, WaterContainerItem source, float amount)
     {
-        List<LiquidStack> poured = source.CalculateDrain(Mathf.Min(amount, target.SpaceLeft));
+        var poured = source.CalculateDrain(Mathf.Min(amount, target.SpaceLeft));
         source.Drain(poured);
-        foreach (LiquidStack liquid in poured)
-        {
-            LiquidStack existing = target.stack.Find(s => s.liquidId == liquid.liquidId);
-            if (existing != null) existing.amount += liquid.amount;
-            else target.stack.Add(new LiquidStack { liquidId = liquid.liquidId, amount = liquid.amount });
-        }
+        foreach (var liquid in poured)
+            target.AddLiquid(liquid.Key, liquid.Value);
     }
-
-    /// <summary>Items within 10 units of the body can be picked up.</summary>
-    public bool DoPickupCheck(Item item, bool noAlerts = false)
-        => item != null && Vector2.Distance(item.transform.position, transform.position) < 10f;
 
     private void Release(Item item)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the game's InvButton (Assembly-CSharp): an inventory item button, with the members the plug-in uses.
+// Stand-in for the game's InvButton (Assembly-CSharp): the item-button members the inventory code uses.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -7,11 +7,13 @@ using UnityEngine.UI;
 public partial class InvButton : MonoBehaviour
 {
     public bool isBody;
-    public Item refItem;
     public Image itemCond;
-    private Image image;
 
-    public Item GetItem() => refItem;
+    public Item refItem
+    {
+        get => item;
+        set => item = value;
+    }
 
     /// <summary>True when this button is among the UI raycast hits.</summary>
     public bool Overlaps(List<RaycastResult> uiCasts)
@@ -27,17 +29,6 @@ public partial class InvButton : MonoBehaviour
         image = GetComponent<Image>();
     }
 
-    /// <summary>Plain white icon and a condition bar filled and coloured by the item's condition.</summary>
-    public void UpdateGraphic()
-    {
-        if (image != null) image.color = Color.white;
-        if (itemCond != null && refItem != null)
-        {
-            itemCond.fillAmount = refItem.condition;
-            itemCond.color = PlayerCamera.ConditionToColor(refItem.condition);
-        }
-    }
-
     /// <summary>A 64 px button with its icon image and a "Condition" bar child.</summary>
     internal static InvButton Create(string name, Transform parent, Item item, bool isBody)
     {
@@ -50,7 +41,6 @@ public partial class InvButton : MonoBehaviour
         button.isBody = isBody;
         button.refItem = item;
         button.itemCond = cond.GetComponent<Image>();
-        button.UpdateRefs();
         button.UpdateGraphic();
         return button;
     }

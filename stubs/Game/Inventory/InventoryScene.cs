@@ -49,16 +49,10 @@ public static class InventoryScene
         head.transform.SetParent(body.transform, false);
         Limb torso = new GameObject("Torso").AddComponent<Limb>();
         torso.transform.SetParent(body.transform, false);
+        body.limbs = new[] { head, torso };
         body.slots = new Body.BodySlot[6];
         for (int i = 0; i < body.slots.Length; i++)
-        {
-            Limb limb = i == 0 ? head : torso;
-            Body.BodySlot slot = new GameObject("Slot" + i).AddComponent<Body.BodySlot>();
-            slot.transform.SetParent(limb.transform, false);
-            slot.limb = limb;
-            slot.isHand = i == 1 || i == 2;
-            body.slots[i] = slot;
-        }
+            body.slots[i] = new Body.BodySlot { limb = i == 0 ? head : torso, isHand = i == 1 || i == 2 };
     }
 
     /// <summary>Frame, favourite star, name field and a row of six colour swatches 40 px apart.</summary>

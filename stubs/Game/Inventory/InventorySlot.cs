@@ -1,7 +1,5 @@
-// Stand-in for the game's InventorySlot (Assembly-CSharp): a body slot's flags the plug-in reads.
-using UnityEngine;
-
-public partial class InventorySlot : MonoBehaviour
+// Stand-in for the game's InventorySlot (Assembly-CSharp): the slot flags the inventory code reads (Body.BodySlot is one).
+public partial class InventorySlot
 {
     public bool canPickUp = true;
     public bool isHand;

@@ -1,20 +1,19 @@
-// Stand-in for the game's Item and ItemInfo (Assembly-CSharp): the inventory members the plug-in uses.
+// Stand-in for the game's Item, ItemInfo and Container (Assembly-CSharp): the inventory members the plug-in uses.
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Item : MonoBehaviour
 {
-    public string id;
     public float condition = 1f;
     public bool favourited;
     public float totalWeight;
     public Rigidbody2D rb;
-    public ItemInfo Stats = new ItemInfo();
     private Vector2Int blockPos;
 
     private void Awake()
     {
         rb = GetComponent<Rigidbody2D>();
+        if (Stats == null) Stats = new ItemInfo();
     }
 
     /// <summary>Items keep track of the world block they are in; without a world this throws.</summary>
@@ -22,9 +21,6 @@ public partial class Item : MonoBehaviour
     {
         blockPos = WorldGeneration.world.WorldToBlockPos(transform.position);
     }
-
-    public Container ParentContainer()
-        => transform.parent != null ? transform.parent.GetComponent<Container>() : null;
 
     public bool TryGetParentContainer(out Container container)
     {
@@ -35,13 +31,11 @@ public partial class Item : MonoBehaviour
 
 public partial class ItemInfo
 {
-    public bool wearable;
-    public string wearSlotId;
     public bool onlyHoldInHands;
     public List<CraftingQuality> qualities = new List<CraftingQuality>();
-    public string tags = string.Empty;
 
-    public string[] GetTags() => tags.Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
+    public string[] GetTags()
+        => tags == null ? new string[0] : tags.Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
 }
 
 public partial class LiquidItemInfo : ItemInfo
@@ -49,8 +43,39 @@ public partial class LiquidItemInfo : ItemInfo
     public float capacity;
 }
 
-public partial class CraftingQuality
+public partial class Container : MonoBehaviour
 {
-    public string id;
-    public float amount;
+    public float encumberanceMult = 1f;
+    public float maxWeightPerItem = 10f;
+    public float maxWeight = 20f;
+    public string[] tagRestriction = new string[0];
+
+    public int itemCount
+    {
+        get
+        {
+            int count = 0;
+            foreach (Transform child in transform)
+                if (child.GetComponent<Item>() != null) count++;
+            return count;
+        }
+    }
+
+    public float GetHoldingWeight()
+    {
+        float weight = 0f;
+        foreach (Transform child in transform)
+        {
+            Item item = child.GetComponent<Item>();
+            if (item != null) weight += item.totalWeight;
+        }
+        return weight;
+    }
+
+    public void UnloadItem(Item item, Transform newParent = null)
+    {
+        if (item.transform.parent != transform) return;
+        item.transform.SetParent(newParent);
+        if (newParent == null && item.rb != null) item.rb.simulated = true;
+    }
 }

@@ -7,18 +7,6 @@ using UnityEngine.UI;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public enum UISoundType
-    {
-        INV_NO, error, Error, pickup1, Drop, RadialMenuClick, Deny, Success1, OptionClick, UISubmit,
-        Button, LargeButton, Mechanical_Reject, UI_ACCEPT_INCARTRIDGE, Warning
-    }
-
-    public static PlayerCamera main;
-
-    public Body body;
-    public Item dragItem;
-
-    public Container currentContainer;
     public GameObject containerMenu;
     public GameObject contPopulate;
     public TextMeshProUGUI containerText;
@@ -30,7 +18,6 @@ public partial class PlayerCamera : MonoBehaviour
 
     public List<GameObject> unwearButtons = new List<GameObject>();
     public GameObject woundView;
-    public GameObject tradeMenu;
     public GameObject liquidDrainObject;
 
     public Button favouriteButton;
@@ -41,33 +28,12 @@ public partial class PlayerCamera : MonoBehaviour
     /// <summary>Stand-in only: where UpdateWearables puts the unwear buttons (InventoryScene sets it).</summary>
     internal Transform unwearPanel;
 
-    private void Awake()
-    {
-        main = this;
-    }
-
     private void Start()
-    {
-    }
-
-    private void Update()
-    {
-    }
-
-    private void LateUpdate()
-    {
-    }
-
-    private void HandleWhileDragging()
     {
     }
 
     public static Color ConditionToColor(float condition)
         => Color.Lerp(Color.red, Color.green, Mathf.Clamp01(condition));
-
-    public void PlayUISound(UISoundType type, float volume = 1f)
-    {
-    }
 
     public void PlayBackpackSound()
     {
@@ -111,15 +77,15 @@ public partial class PlayerCamera : MonoBehaviour
     /// <summary>One active unwear button per worn item, in GetAllWearables order.</summary>
     public void UpdateWearables()
     {
-        List<Item> wearables = body != null ? body.GetAllWearables() : new List<Item>();
+        Item[] wearables = body != null ? body.GetAllWearables() : new Item[0];
         Transform parent = unwearPanel != null ? unwearPanel : transform;
-        while (unwearButtons.Count < wearables.Count)
+        while (unwearButtons.Count < wearables.Length)
             unwearButtons.Add(InvButton.Create("UnwearButton", parent, null, true).gameObject);
         for (int i = 0; i < unwearButtons.Count; i++)
         {
             InvButton button = unwearButtons[i].GetComponent<InvButton>();
-            button.refItem = i < wearables.Count ? wearables[i] : null;
-            unwearButtons[i].SetActive(i < wearables.Count);
+            button.refItem = i < wearables.Length ? wearables[i] : null;
+            unwearButtons[i].SetActive(i < wearables.Length);
             button.UpdateGraphic();
         }
     }
@@ -154,8 +120,6 @@ public partial class PlayerCamera : MonoBehaviour
         else if (body.HoldingItem(item)) body.DropItem(item);
         else if (body.HasWearable(item)) body.DropWearable(item);
     }
-
-    public bool TryPerformSpecialUIAction(RaycastResult hit) => false;
 
     public void OpenItemCustomizer(Item item)
     {

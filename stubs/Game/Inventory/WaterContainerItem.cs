@@ -1,20 +1,11 @@
-// Stand-in for the game's WaterContainerItem and LiquidStack (Assembly-CSharp): an item holding liquids.
+// Stand-in for the game's WaterContainerItem (Assembly-CSharp): the liquid totals and draining the inventory code uses.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public partial class WaterContainerItem : MonoBehaviour
 {
-    public List<LiquidStack> stack = new List<LiquidStack>();
-
-    public float CurrentTotal
-    {
-        get
-        {
-            float total = 0f;
-            foreach (LiquidStack liquid in stack) total += liquid.amount;
-            return total;
-        }
-    }
+    public float CurrentTotal => liquids.Values.Sum();
 
     public float SpaceLeft
     {
@@ -26,31 +17,25 @@ public partial class WaterContainerItem : MonoBehaviour
         }
     }
 
-    /// <summary>The share of each liquid that draining amount takes, in proportion to what is held.</summary>
-    public List<LiquidStack> CalculateDrain(float amount)
+    /// <summary>How much of each liquid draining amount takes, in proportion to what is held.</summary>
+    public List<KeyValuePair<string, float>> CalculateDrain(float amount)
     {
-        var drain = new List<LiquidStack>();
+        var drain = new List<KeyValuePair<string, float>>();
         float total = CurrentTotal;
         if (total <= 0f || amount <= 0f) return drain;
         float part = Mathf.Min(1f, amount / total);
-        foreach (LiquidStack liquid in stack)
-            drain.Add(new LiquidStack { liquidId = liquid.liquidId, amount = liquid.amount * part });
+        foreach (var liquid in liquids)
+            drain.Add(new KeyValuePair<string, float>(liquid.Key, liquid.Value * part));
         return drain;
     }
 
-    public void Drain(List<LiquidStack> drain)
+    public void Drain(List<KeyValuePair<string, float>> drain)
     {
-        foreach (LiquidStack liquid in drain)
+        foreach (var liquid in drain)
         {
-            LiquidStack held = stack.Find(s => s.liquidId == liquid.liquidId);
-            if (held != null) held.amount -= liquid.amount;
+            if (!liquids.TryGetValue(liquid.Key, out float held)) continue;
+            if (held - liquid.Value <= 0.0001f) liquids.Remove(liquid.Key);
+            else liquids[liquid.Key] = held - liquid.Value;
         }
-        stack.RemoveAll(s => s.amount <= 0.0001f);
     }
-}
-
-public partial class LiquidStack
-{
-    public string liquidId;
-    public float amount;
 }
