@@ -1,15 +1,17 @@
 // Stand-in scene builder (not a game class): the inventory objects the game's scene gives the player camera and
-// body, named and nested where the plug-in looks for them. GameHost calls Build once the camera and body exist.
+// body, named and nested where the plug-in looks for them. GameHost calls Build once the camera and its body exist.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
 public static class InventoryScene
 {
-    public static void Build(PlayerCamera camera, Body body, Transform canvas)
+    public static void Build(PlayerCamera camera)
     {
-        camera.body = body;
-        BuildBody(body);
+        BuildBody(camera.body);
+        if (camera.mainCanvas == null)
+            camera.mainCanvas = new GameObject("MainCanvas", typeof(RectTransform), typeof(Canvas)).GetComponent<Canvas>();
+        Transform canvas = camera.mainCanvas.transform;
 
         camera.containerMenu = Panel("ContainerMenu", canvas, new Vector2(600f, 0f), new Vector2(230f, 330f));
         Panel("Image", camera.containerMenu.transform, Vector2.zero, new Vector2(230f, 330f)).AddComponent<Image>();
@@ -38,6 +40,9 @@ public static class InventoryScene
         camera.liquidDrainObject.AddComponent<Image>();
 
         BuildItemCustomizer(camera, canvas);
+        Resources.Register("ContainerItem", InvButton.Create("ContainerItem", null, null, false).gameObject);
+        var pickupLine = new GameObject("PickupLine", typeof(LineRenderer));
+        Resources.Register("Special/PickupLine", pickupLine);
         Panel("AltHover", canvas, Vector2.zero, Vector2.zero).AddComponent<AltHoverScript>();
     }
 

@@ -57,17 +57,20 @@ public partial class PlayerCamera : MonoBehaviour
         containerUnloadButtons.Clear();
     }
 
-    /// <summary>One InvButton per item held by the open container, two to a 64 px row.</summary>
+    /// <summary>One ContainerItem button per item held by the open container, two to a 64 px row.</summary>
     public void RepopulateContainer()
     {
         ClearContainer();
         if (currentContainer == null) return;
+        GameObject prefab = Resources.Load<GameObject>("ContainerItem");
         int index = 0;
         foreach (Transform child in currentContainer.transform)
         {
             Item item = child.GetComponent<Item>();
             if (item == null) continue;
-            InvButton button = InvButton.Create("ContainerItem", contPopulate.transform, item, false);
+            InvButton button = Instantiate(prefab, contPopulate.transform).GetComponent<InvButton>();
+            button.refItem = item;
+            button.UpdateGraphic();
             button.GetComponent<RectTransform>().anchoredPosition = new Vector2(32f + index % 2 * 64f, -32f - index / 2 * 64f);
             containerUnloadButtons.Add(button.gameObject);
             index++;
