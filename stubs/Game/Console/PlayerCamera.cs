@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public enum SpeedType { NORMAL, SPRINT, SUPERSPRINT }
+    public enum SpeedType { NORMAL, SPRINT, SUPERSPRINT, passOut }
     public enum UISoundType
     {
         INV_NO, error, Error, pickup1, Drop, RadialMenuClick, Deny, Success1, OptionClick, UISubmit,
@@ -70,6 +70,10 @@ public partial class PlayerCamera : MonoBehaviour
 
     private void Update()
     {
+        HandleCameraPosition();
+        HandleScreenShaders();
+        if (body != null && !body.alive)
+            HandleDeathScreen();
         if (dragItem != null)
             HandleWhileDragging();
     }

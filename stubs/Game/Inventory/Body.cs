@@ -4,8 +4,6 @@ using UnityEngine;
 
 public partial class Body : MonoBehaviour
 {
-    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot].item : null;
-
     public void DropItem(Item item)
     {
         if (item == null) return;

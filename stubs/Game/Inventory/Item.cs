@@ -4,7 +4,6 @@ using UnityEngine;
 
 public partial class Item : MonoBehaviour
 {
-    public float condition = 1f;
     public bool favourited;
     public float totalWeight;
     public Rigidbody2D rb;

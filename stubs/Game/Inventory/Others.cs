@@ -2,13 +2,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class UITooltip : MonoBehaviour
-{
-    public string tipName;
-    public string tipDesc;
-    public bool skipLocale;
-}
-
 public partial class KeyBinds
 {
     private static readonly Dictionary<string, KeyCode> binds = new Dictionary<string, KeyCode>
@@ -19,11 +12,6 @@ public partial class KeyBinds
 
     public static KeyCode GetBind(string action)
         => binds.TryGetValue(action, out KeyCode key) ? key : KeyCode.None;
-}
-
-public partial class PauseHandler : MonoBehaviour
-{
-    public static bool paused;
 }
 
 public partial class Utils
