@@ -79,7 +79,10 @@ public static class InventoryScene
         {
             GameObject cell = Panel("Swatch" + i, row.transform, new Vector2(-100f + i * 40f, 0f), new Vector2(32f, 32f));
             cell.AddComponent<Image>();
-            camera.colorSwatches.Add(cell.AddComponent<Button>());
+            Button swatch = cell.AddComponent<Button>();
+            int index = i;
+            swatch.onClick.AddPersistentListener(() => camera.SetCustomizedSwatch(index));
+            camera.colorSwatches.Add(swatch);
         }
         camera.itemCustomizer.SetActive(false);
     }

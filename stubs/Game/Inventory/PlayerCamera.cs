@@ -130,6 +130,12 @@ public partial class PlayerCamera : MonoBehaviour
         itemCustomizer.SetActive(true);
     }
 
+    /// <summary>A vanilla swatch button's click: the customized item takes that colour.</summary>
+    internal void SetCustomizedSwatch(int swatch)
+    {
+        if (customizedItem != null) customizedItem.colorSwatch = swatch;
+    }
+
     public void CloseItemCustomizer()
     {
         customizedItem = null;
