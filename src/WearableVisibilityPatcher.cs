@@ -270,6 +270,8 @@ namespace QoL_Unknown
         {
             if (eyeButton != null) return true;
             if (cam == null || cam.favouriteButton == null) return false;
+            // A new button sits in a fresh, unwidened panel.
+            appliedWidth = 0f;
 
             Button favBtn = cam.favouriteButton;
             // The eye button is a clone of the favourite button, placed right after it, so it
