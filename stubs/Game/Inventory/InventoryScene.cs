@@ -46,18 +46,23 @@ public static class InventoryScene
         Panel("AltHover", canvas, Vector2.zero, Vector2.zero).AddComponent<AltHoverScript>();
     }
 
-    /// <summary>A head and a torso limb; slot 0 is the mouth, 1 and 2 the hands, 3 to 5 the belt.</summary>
+    /// <summary>A head and a torso limb (unless the body has limbs); slot 0 is the mouth, 1 and 2 the hands, 3 to 5 the belt.</summary>
     private static void BuildBody(Body body)
     {
-        Limb head = new GameObject("Head").AddComponent<Limb>();
-        head.isHead = true;
-        head.transform.SetParent(body.transform, false);
-        Limb torso = new GameObject("Torso").AddComponent<Limb>();
-        torso.transform.SetParent(body.transform, false);
-        body.limbs = new[] { head, torso };
+        if (body.limbs.Length == 0)
+        {
+            Limb head = new GameObject("Head").AddComponent<Limb>();
+            head.isHead = true;
+            head.transform.SetParent(body.transform, false);
+            Limb torso = new GameObject("Torso").AddComponent<Limb>();
+            torso.transform.SetParent(body.transform, false);
+            body.limbs = new[] { head, torso };
+        }
+        Limb headLimb = System.Array.Find(body.limbs, limb => limb.isHead) ?? body.limbs[0];
+        Limb torsoLimb = System.Array.Find(body.limbs, limb => !limb.isHead) ?? headLimb;
         body.slots = new Body.BodySlot[6];
         for (int i = 0; i < body.slots.Length; i++)
-            body.slots[i] = new Body.BodySlot { limb = i == 0 ? head : torso, isHand = i == 1 || i == 2 };
+            body.slots[i] = new Body.BodySlot { limb = i == 0 ? headLimb : torsoLimb, isHand = i == 1 || i == 2 };
     }
 
     /// <summary>Frame, favourite star, name field and a row of six colour swatches 40 px apart.</summary>
