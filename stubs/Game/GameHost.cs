@@ -44,7 +44,7 @@ public static partial class GameHost
 
     private static void BuildMainMenu(Scene scene)
     {
-        new GameObject("Main Camera").AddComponent<Camera>();
+        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
         ConsoleAreaObjects.AddLoreScreen(runScreen);
         WorldAreaObjects.AddToMainMenu(runScreen);
@@ -53,11 +53,12 @@ public static partial class GameHost
 
     private static void BuildGameScene(Scene scene)
     {
-        var cameraObject = new GameObject("Main Camera");
+        var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
         cameraObject.AddComponent<Camera>();
         var player = cameraObject.AddComponent<PlayerCamera>();
         player.body = new GameObject("Body").AddComponent<Body>();
         WorldAreaObjects.AddToGameScene(player);
+        InventoryScene.Build(player);
         SavingScenes.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
     }

@@ -3,12 +3,10 @@ using UnityEngine;
 
 public partial class Item : MonoBehaviour
 {
-    public bool favourited;
     public string label;
     public bool isWet;
     // Time.time when the item got wet.
     public float wetTime;
-    public Rigidbody2D rb;
 }
 
 // Item.colorSwatch is a swatch index; Default (0) is no colour.
