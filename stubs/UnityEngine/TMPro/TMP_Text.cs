@@ -26,6 +26,7 @@ namespace TMPro
         public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public TMP_SpriteAsset spriteAsset { get; set; }
         public float fontSize { get => m_FontSize; set { m_FontSize = value; SetVerticesDirty(); } }
+        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; }
         public bool enableAutoSizing { get; set; }
