@@ -7,7 +7,7 @@ using UnityEngine.UI;
 public partial class PlayerCamera : MonoBehaviour
 {
     public enum SpeedType { NORMAL, SPRINT, SUPERSPRINT }
-    public enum UISoundType { UI_ACCEPT_INCARTRIDGE }
+    public enum UISoundType { UI_ACCEPT_INCARTRIDGE, Mechanical_Reject, Warning, Button, LargeButton, Error }
 
     public static PlayerCamera main;
     public static float uiScale = 1f;

@@ -40,9 +40,9 @@ public static partial class UIUtil
     }
 
     /// <summary>The name and description of the first item button under the pointer.</summary>
-    public static (string name, string desc) GetUITooltip(List<RaycastResult> hits)
+    public static (string name, string desc) GetUITooltip(List<RaycastResult> UICasts)
     {
-        foreach (var hit in hits)
+        foreach (var hit in UICasts)
         {
             var button = hit.gameObject != null ? hit.gameObject.GetComponent<InvButton>() : null;
             if (button != null && button.GetItem() != null)

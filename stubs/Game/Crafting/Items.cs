@@ -1,0 +1,141 @@
+// Stand-in for the game's Item, ItemInfo, Container, Body and liquid classes (Assembly-CSharp): the members the crafting and trader code uses.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public partial class Item : MonoBehaviour
+{
+    public float condition = 1f;
+    public bool favourited;
+
+    /// <summary>The first quality with the target's id and at least its amount.</summary>
+    public static CraftingQuality GetQualityThatMeetsCriteria(CraftingQuality target, List<CraftingQuality> qualities)
+    {
+        if (target == null || qualities == null)
+            return null;
+        return qualities.FirstOrDefault(q => q.id == target.id && q.amount >= target.amount);
+    }
+
+    public bool TryGetParentContainer(out Container container)
+    {
+        container = ParentContainer();
+        return container != null;
+    }
+}
+
+public partial class ItemInfo
+{
+    [Flags]
+    public enum DecayType { None = 0, HasItems = 1, Moves = 2, Wears = 4 }
+
+    public string fullName;
+    public string description;
+    public List<CraftingQuality> qualities = new List<CraftingQuality>();
+    public bool destroyAtZeroCondition;
+    public bool combineable;
+    public float weight;
+    public float rotSpeed;
+    public float decayMinutes;
+    public DecayType decayInfo;
+    public bool onlyHoldInHands;
+    public float wearableArmor;
+    public float wearableIsolation;
+    public bool usable;
+    public bool usableWithLMB;
+    public bool usableOnLimb;
+    public int value;
+
+    public int DefaultValue()
+    {
+        return value;
+    }
+}
+
+public partial class LiquidItemInfo : ItemInfo
+{
+    public float capacity;
+    public List<LiquidStack> defaultContents = new List<LiquidStack>();
+}
+
+public partial class Container : MonoBehaviour
+{
+    public int itemCount => transform.Cast<Transform>().Count(t => t.GetComponent<Item>() != null);
+
+    public void UnloadItem(Item item, Transform newParent)
+    {
+        if (item.transform.parent == transform)
+            item.transform.SetParent(newParent);
+    }
+}
+
+public partial class WaterContainerItem : MonoBehaviour
+{
+    public List<LiquidStack> stack = new List<LiquidStack>();
+
+    public float AmountOf(string liquidId)
+    {
+        return stack.Where(s => s.liquidId == liquidId).Sum(s => s.amount);
+    }
+}
+
+public partial class LiquidStack
+{
+    public string liquidId;
+    public float amount;
+}
+
+public partial class LiquidType
+{
+    public string localeName;
+    public bool localeFromItem;
+    public Color color = Color.white;
+    public bool healthUsable;
+    // Qualities per 100 units of the liquid.
+    public List<CraftingQuality> qualities = new List<CraftingQuality>();
+
+    public List<CraftingQuality> GetScaledQualities(float amount)
+    {
+        return qualities.Select(q => new CraftingQuality(q.id, q.amount * amount / 100f)).ToList();
+    }
+}
+
+public static partial class Liquids
+{
+    public static Dictionary<string, LiquidType> Registry = new Dictionary<string, LiquidType>();
+}
+
+public partial class Body : MonoBehaviour
+{
+    public bool conscious = true;
+
+    /// <summary>Held and worn items, each followed by what is inside it, at any depth.</summary>
+    public List<Item> GetAllItemsThorough()
+    {
+        var items = new List<Item>();
+        foreach (var item in GetSurfaceInventoryItems())
+            items.AddRange(item.GetComponentsInChildren<Item>());
+        return items;
+    }
+
+    public bool DoPickupCheck(Item item, bool noAlerts)
+    {
+        return item != null && Vector2.Distance(item.transform.position, transform.position) < 10f;
+    }
+
+    public bool CanCombine(Item target, Item source)
+    {
+        return target != null && source != null && target != source && target.id == source.id
+            && target.Stats.combineable && target.condition < 1f && source.condition > 0f;
+    }
+
+    /// <summary>Moves condition from source into target; an emptied source is destroyed.</summary>
+    public void CombineItems(Item target, Item source)
+    {
+        float moved = Mathf.Min(1f - target.condition, source.condition);
+        target.condition += moved;
+        source.condition -= moved;
+        if (source.condition <= 0f)
+            Destroy(source.gameObject);
+    }
+}
