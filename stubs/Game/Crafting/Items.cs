@@ -6,7 +6,6 @@ using UnityEngine;
 
 public partial class Item : MonoBehaviour
 {
-    public float condition = 1f;
     public bool favourited;
 
     /// <summary>The first quality with the target's id and at least its amount.</summary>
@@ -107,8 +106,6 @@ public static partial class Liquids
 
 public partial class Body : MonoBehaviour
 {
-    public bool conscious = true;
-
     /// <summary>Held and worn items, each followed by what is inside it, at any depth.</summary>
     public List<Item> GetAllItemsThorough()
     {
