@@ -23,11 +23,20 @@ public partial class Recipe
     public Recipes.RecipeCategory category;
     public (Sprite, Color) resultSprite;
 
-    /// <summary>What the player carries, for matching.</summary>
-    private static List<Item> Carried()
+    /// <summary>What the player carries, then the items on the ground within reach, for matching.</summary>
+    private static List<Item> Reachable()
     {
         var body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
-        return body != null ? body.GetAllItemsThorough() : new List<Item>();
+        if (body == null)
+            return new List<Item>();
+        var items = body.GetAllItemsThorough();
+        foreach (var hit in Physics2D.OverlapCircleAll(body.transform.position, 10f, LayerMask.GetMask("Item")))
+        {
+            var item = hit.GetComponent<Item>();
+            if (item != null && !items.Contains(item) && body.DoPickupCheck(item, true))
+                items.Add(item);
+        }
+        return items;
     }
 
     /// <summary>One matched item per ingredient, or null when one is missing.</summary>
@@ -40,7 +49,7 @@ public partial class Recipe
     /// <summary>One slot per ingredient; a missing ingredient leaves its slot null.</summary>
     public List<Item> GetItemsForRecipeThorough()
     {
-        var pool = Carried();
+        var pool = Reachable();
         var matched = new List<Item>();
         var exclusions = new List<Item>();
         foreach (var ingredient in items)
@@ -53,7 +62,7 @@ public partial class Recipe
         return matched;
     }
 
-    /// <summary>Uses the matched ingredients and puts the result in the player's hands or at their feet.</summary>
+    /// <summary>Uses the matched ingredients and puts each result in a free hand or at the player's feet.</summary>
     public bool TryMake()
     {
         var body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
@@ -66,7 +75,7 @@ public partial class Recipe
             return true;
         for (int n = 0; n < Mathf.Max(1, result.amount); n++)
         {
-            var made = Utils.Create(result.id, body.transform.position).GetComponent<Item>();
+            var made = CraftingAreaObjects.SpawnItem(result.id, body.transform.position);
             made.condition = result.resultCondition;
             body.AutoPickUpItem(made);
         }
