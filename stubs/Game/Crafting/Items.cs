@@ -61,7 +61,7 @@ public partial class Container : MonoBehaviour
 {
     public int itemCount => transform.Cast<Transform>().Count(t => t.GetComponent<Item>() != null);
 
-    public void UnloadItem(Item item, Transform newParent)
+    public void UnloadItem(Item item, Transform newParent = null)
     {
         if (item.transform.parent == transform)
             item.transform.SetParent(newParent);

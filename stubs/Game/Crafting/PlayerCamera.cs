@@ -56,7 +56,7 @@ public partial class PlayerCamera : MonoBehaviour
         return Color.Lerp(Color.white, Color.red, INT / 10f);
     }
 
-    public void DoAlert(string text, bool sound)
+    public void DoAlert(string text, bool sound = true)
     {
         lastAlert = text;
     }
