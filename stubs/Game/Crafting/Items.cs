@@ -6,8 +6,6 @@ using UnityEngine;
 
 public partial class Item : MonoBehaviour
 {
-    public bool favourited;
-
     /// <summary>The first quality with the target's id and at least its amount.</summary>
     public static CraftingQuality GetQualityThatMeetsCriteria(CraftingQuality target, List<CraftingQuality> qualities)
     {

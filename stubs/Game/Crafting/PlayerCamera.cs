@@ -16,17 +16,11 @@ public partial class PlayerCamera : MonoBehaviour
     public RectTransform recipeListContent;
     public TraderScript currentTrader;
     public Transform traderInventory;
-    /// <summary>Stand-in only: the last alert shown.</summary>
-    public string lastAlert;
 
     private List<GameObject> recipeItemPreviewObjects = new List<GameObject>();
     private List<GameObject> recipeObjects = new List<GameObject>();
     private Recipes.RecipeCategory? selectedRecipeCategory;
     private Item recipeItemFilter;
-
-    private void Start()
-    {
-    }
 
     public static (string, string) ItemHoverDescription(Item item)
     {
@@ -54,11 +48,6 @@ public partial class PlayerCamera : MonoBehaviour
     public Color RecipeINTToColor(int INT)
     {
         return Color.Lerp(Color.white, Color.red, INT / 10f);
-    }
-
-    public void DoAlert(string text, bool sound = true)
-    {
-        lastAlert = text;
     }
 
     public void SelectRecipe(int i)
