@@ -59,6 +59,7 @@ public static partial class GameHost
         player.body = new GameObject("Body").AddComponent<Body>();
         WorldAreaObjects.AddToGameScene(player);
         InventoryScene.Build(player);
+        CraftingAreaObjects.AddToGameScene(player);
         SavingScenes.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
     }

@@ -1,11 +1,14 @@
-// Stand-in for the game's WaterContainerItem (Assembly-CSharp): the liquid totals and draining the inventory code uses.
+// Stand-in for the game's WaterContainerItem (Assembly-CSharp): the liquids held, as a stack per liquid, and the
+// totals, filling and draining the plug-in uses.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
 public partial class WaterContainerItem : MonoBehaviour
 {
-    public float CurrentTotal => liquids.Values.Sum();
+    public List<LiquidStack> stack = new List<LiquidStack>();
+
+    public float CurrentTotal => stack.Sum(s => s.amount);
 
     public float SpaceLeft
     {
@@ -17,6 +20,23 @@ public partial class WaterContainerItem : MonoBehaviour
         }
     }
 
+    public float AmountOf(string liquidId)
+    {
+        return stack.Where(s => s.liquidId == liquidId).Sum(s => s.amount);
+    }
+
+    public void AddLiquid(string liquidId, float amount)
+    {
+        var existing = stack.FirstOrDefault(s => s.liquidId == liquidId);
+        if (existing != null) existing.amount += amount;
+        else stack.Add(new LiquidStack { liquidId = liquidId, amount = amount });
+    }
+
+    public void DrainAll()
+    {
+        stack.Clear();
+    }
+
     /// <summary>How much of each liquid draining amount takes, in proportion to what is held.</summary>
     public List<KeyValuePair<string, float>> CalculateDrain(float amount)
     {
@@ -24,8 +44,8 @@ public partial class WaterContainerItem : MonoBehaviour
         float total = CurrentTotal;
         if (total <= 0f || amount <= 0f) return drain;
         float part = Mathf.Min(1f, amount / total);
-        foreach (var liquid in liquids)
-            drain.Add(new KeyValuePair<string, float>(liquid.Key, liquid.Value * part));
+        foreach (var liquid in stack)
+            drain.Add(new KeyValuePair<string, float>(liquid.liquidId, liquid.amount * part));
         return drain;
     }
 
@@ -33,9 +53,10 @@ public partial class WaterContainerItem : MonoBehaviour
     {
         foreach (var liquid in drain)
         {
-            if (!liquids.TryGetValue(liquid.Key, out float held)) continue;
-            if (held - liquid.Value <= 0.0001f) liquids.Remove(liquid.Key);
-            else liquids[liquid.Key] = held - liquid.Value;
+            var held = stack.FirstOrDefault(s => s.liquidId == liquid.Key);
+            if (held == null) continue;
+            held.amount -= liquid.Value;
+            if (held.amount <= 0.0001f) stack.Remove(held);
         }
     }
 }
