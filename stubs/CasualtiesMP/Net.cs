@@ -44,6 +44,7 @@ namespace Together
             public string name;
             public byte[] data;
             public Action action;
+            public float notBefore;
         }
 
         public static bool IsRunning;
@@ -59,6 +60,8 @@ namespace Together
         /// <summary>Stand-in only: every message sent, in order (names only), for the host program and tests.</summary>
         public static readonly List<Packet> Sent = new List<Packet>();
         private static readonly List<Packet> queue = new List<Packet>();
+        /// <summary>How long a joining client's connection takes before the host greets it.</summary>
+        private const float ConnectSeconds = 1f;
 
         public static void Client_Send(DeliveryMethod method, NetDataWriter writer)
         {
@@ -96,9 +99,9 @@ namespace Together
         }
 
         /// <summary>Stand-in only: runs an action on one side, in the frame that side plays, as a message would arrive.</summary>
-        public static void RunOn(Side side, Action action)
+        public static void RunOn(Side side, Action action, float delaySeconds = 0f)
         {
-            queue.Add(new Packet { to = side, action = action });
+            queue.Add(new Packet { to = side, action = action, notBefore = Time.realtimeSinceStartup + delaySeconds });
         }
 
         /// <summary>Stand-in only: a second player joins the session this process hosts (as a remote client would).</summary>
@@ -107,7 +110,7 @@ namespace Together
             if (!IsRunning || HomeSide != Side.Host || ClientPlayer != null) return ClientPlayer;
             ClientPlayer = ScavPlayer.Register(new knetid(1), playerName);
             if (WorldGeneration.world != null && WorldGeneration.world.worldExists)
-                RunOn(Side.Host, () => ServerMain.Server_AnnounceSeed(new[] { ClientPlayer.playerId }));
+                RunOn(Side.Host, () => ServerMain.Server_AnnounceSeed(new[] { ClientPlayer.playerId }), ConnectSeconds);
             return ClientPlayer;
         }
 
@@ -121,7 +124,7 @@ namespace Together
                 ClientPlayer = ScavPlayer.Register(new knetid(1), playerName);
             Switch(home);
             if (home == Side.Client)
-                RunOn(Side.Host, () => ServerMain.Server_AnnounceSeed(new[] { ClientPlayer.playerId }));
+                RunOn(Side.Host, () => ServerMain.Server_AnnounceSeed(new[] { ClientPlayer.playerId }), ConnectSeconds);
         }
 
         internal static void Stop()
@@ -138,7 +141,7 @@ namespace Together
         internal static void Deliver()
         {
             if (!IsRunning) return;
-            var now = queue.Where(p => p.to == CurrentSide).ToList();
+            var now = queue.Where(p => p.to == CurrentSide && p.notBefore <= Time.realtimeSinceStartup).ToList();
             foreach (var packet in now)
             {
                 queue.Remove(packet);
@@ -161,7 +164,7 @@ namespace Together
         internal static void ChooseNextSide()
         {
             if (!IsRunning) return;
-            var waiting = queue.FirstOrDefault();
+            var waiting = queue.FirstOrDefault(p => p.notBefore <= Time.realtimeSinceStartup);
             Switch(waiting != null ? waiting.to : HomeSide);
         }
 
