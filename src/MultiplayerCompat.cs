@@ -1040,7 +1040,6 @@ namespace QoL_Unknown
             netDataReaderType = FindType(assemblies, "LiteNetLib.Utils.NetDataReader");
             netDataWriterType = FindType(assemblies, "LiteNetLib.Utils.NetDataWriter");
             deliveryMethodType = FindType(assemblies, "LiteNetLib.DeliveryMethod");
-            InferNetworkApiTypes();
 
             createNamedWriterMethod = multiplayerType?.GetMethod(
                 "CreateNamedWriter",
@@ -1056,6 +1055,7 @@ namespace QoL_Unknown
                 BindingFlags.Public | BindingFlags.Static);
             customServerReceiverDelegateType = registerCustomServerReceiverMethod?.GetParameters().ElementAtOrDefault(1)?.ParameterType;
             customClientReceiverDelegateType = registerCustomClientReceiverMethod?.GetParameters().ElementAtOrDefault(1)?.ParameterType;
+            InferNetworkApiTypes();
             clientSendMethod = FindStaticMethod(
                 netType,
                 "Client_Send",
