@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using LiteNetLib;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Together
 {
@@ -160,6 +161,7 @@ namespace Together
     {
         private static bool _stepOpen;
         private static bool? answer;
+        private static Button hookedButton;
         /// <summary>Stand-in only: each craft the host carried out, as "player: recipe index".</summary>
         public static readonly List<string> Crafted = new List<string>();
 
@@ -181,13 +183,22 @@ namespace Together
             return new CraftStep { Pending = true };
         }
 
-        /// <summary>The craft button: asks for the selected recipe.</summary>
+        /// <summary>The craft button in a session: asks for the selected recipe.</summary>
         private static bool TryClick(PlayerCamera camera)
         {
-            var recipe = Recipes.recipes.FirstOrDefault(r => r.index == camera.selectedRecipe);
-            if (recipe == null) return false;
-            var step = Request(camera, recipe);
+            if (!Net.IsRunning || camera == null || camera.selectedRecipe < 0 || camera.selectedRecipe >= Recipes.recipes.Count) return false;
+            var step = Request(camera, Recipes.recipes[camera.selectedRecipe]);
             return step.Pending || step.Accepted;
+        }
+
+        /// <summary>Listens to the game's craft button, beside the game's own craft.</summary>
+        internal static void HookCraftButton()
+        {
+            var camera = PlayerCamera.main;
+            var button = camera != null && camera.craftButton != null ? camera.craftButton.GetComponent<Button>() : null;
+            if (button == null || hookedButton == button) return;
+            hookedButton = button;
+            button.onClick.AddListener(() => TryClick(PlayerCamera.main));
         }
 
         private static bool HandleServer(ScavPlayer sender, int recipeIndex)

@@ -44,6 +44,7 @@ namespace Together
             }
 
             BindBodies();
+            CraftCommit.HookCraftButton();
             ClientMain.Update();
             bool hasWorld = Multiplayer.IsNetworkActiveAndIsWorldGenerated();
             if (hasWorld && !hadWorld && Net.CurrentSide == Net.HomeSide)
