@@ -553,6 +553,7 @@ namespace QoL_Unknown
                 row.BackgroundFitter.enabled = false;
                 row.Tags.text = string.Empty;
                 row.Details.text = "<size=70%><color=grey>Empty</color></size>";
+                row.ModsButton?.SetActive(false);
                 return;
             }
             else
@@ -568,7 +569,7 @@ namespace QoL_Unknown
                     byte[] data = File.ReadAllBytes(path);
                     if (data.Length > 0)
                     {
-                        string unzipped = QoL_Unknown.SaveSystem.Unzip(data);
+                        string unzipped = SaveSystem.Unzip(data);
                         var match = Regex.Match(unzipped, @"""runTime"":\s*([0-9.]+)");
                         if (match.Success && float.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
                         {
@@ -625,7 +626,7 @@ namespace QoL_Unknown
                         byte[] data = File.ReadAllBytes(path);
                         if (data.Length > 0)
                         {
-                            string unzipped = QoL_Unknown.SaveSystem.Unzip(data);
+                            string unzipped = SaveSystem.Unzip(data);
                             var match = Regex.Match(unzipped, @"""totalTraveled"":\s*(\d+)");
                             if (match.Success)
                             {

@@ -47,6 +47,8 @@ public static partial class GameHost
         new GameObject("Main Camera").AddComponent<Camera>();
         var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
         ConsoleAreaObjects.AddLoreScreen(runScreen);
+        WorldAreaObjects.AddToMainMenu(runScreen);
+        SavingScenes.AddToRunScreen(runScreen);
     }
 
     private static void BuildGameScene(Scene scene)
@@ -55,6 +57,8 @@ public static partial class GameHost
         cameraObject.AddComponent<Camera>();
         var player = cameraObject.AddComponent<PlayerCamera>();
         player.body = new GameObject("Body").AddComponent<Body>();
+        WorldAreaObjects.AddToGameScene(player);
+        SavingScenes.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
     }
 }
