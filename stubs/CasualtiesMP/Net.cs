@@ -57,7 +57,7 @@ namespace Together
         public static Side CurrentSide { get; private set; }
         public static ScavPlayer HostPlayer { get; private set; }
         public static ScavPlayer ClientPlayer { get; private set; }
-        /// <summary>Stand-in only: every message sent, in order (names only), for the host program and tests.</summary>
+        /// <summary>Stand-in only: every message sent, in order, for the host program and tests.</summary>
         public static readonly List<Packet> Sent = new List<Packet>();
         private static readonly List<Packet> queue = new List<Packet>();
         /// <summary>How long a joining client's connection takes before the host greets it.</summary>
@@ -186,10 +186,10 @@ namespace Together
 
         private static void RemoveClient(ScavPlayer player)
         {
+            if ((object)player.body != null) ScavPlayer.BodyToPlayerDict.Remove(player.body);
             if (player.body != null)
             {
                 ServerMain.Server_LastPlayerStates[player.GetPersistentId()] = new ServerMain.PlayerState { position = player.body.transform.position };
-                ScavPlayer.BodyToPlayerDict.Remove(player.body);
                 if (player.ownsBody) UnityEngine.Object.Destroy(player.body.gameObject);
             }
             ScavPlayer.ClientIdToPlayerDict.Remove(player.playerId);
