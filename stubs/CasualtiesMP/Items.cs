@@ -127,7 +127,7 @@ namespace Together
         }
     }
 
-    /// <summary>Keeps a sound cannon's charging state as the host has it.</summary>
+    /// <summary>Keeps a sound cannon's charging state as the host has it (in process, the cannon itself is the host's).</summary>
     public class TrackerSoundCannon : MonoBehaviour
     {
         private static readonly FieldInfo CannonCharging = typeof(SoundCannon).GetField("charging", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -137,7 +137,7 @@ namespace Together
         private void Update()
         {
             var cannon = GetComponent<SoundCannon>();
-            if (cannon != null && Net.IsServer) charging = (bool)CannonCharging.GetValue(cannon);
+            if (cannon != null) charging = (bool)CannonCharging.GetValue(cannon);
         }
 
         internal static void TrackAll()
