@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 
 public static partial class GameHost
 {
-    public const string MainMenuScene = "MainMenu";
+    public const string MainMenuScene = "PreGen";
     public const string GameScene = "SampleScene";
 
     /// <summary>Registers the scenes, makes the kept objects (console, event system) and loads the main menu.</summary>

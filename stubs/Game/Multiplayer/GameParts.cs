@@ -9,16 +9,6 @@ public partial class Item : MonoBehaviour
     }
 }
 
-public partial class PlayerCamera : MonoBehaviour
-{
-    public int selectedRecipe;
-}
-
-public partial class Recipe
-{
-    public int index;
-}
-
 public partial class AmmoScript : MonoBehaviour
 {
     public enum AmmoItemType { Magazine, Round }

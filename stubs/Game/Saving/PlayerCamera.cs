@@ -10,7 +10,7 @@ public partial class PlayerCamera : MonoBehaviour
 
     public void ToMainMenu()
     {
-        SceneManager.LoadScene("MainMenu");
+        SceneManager.LoadScene(GameHost.MainMenuScene);
     }
 
     // The game shows the text as an on-screen alert; here it goes to the Unity log.
