@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 
 public static partial class GameHost
 {
-    public const string MainMenuScene = "MainMenu";
+    public const string MainMenuScene = "PreGen";
     public const string GameScene = "SampleScene";
 
     /// <summary>Registers the scenes, makes the kept objects (console, event system) and loads the main menu.</summary>
@@ -44,7 +44,7 @@ public static partial class GameHost
 
     private static void BuildMainMenu(Scene scene)
     {
-        new GameObject("Main Camera").AddComponent<Camera>();
+        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
         ConsoleAreaObjects.AddLoreScreen(runScreen);
         WorldAreaObjects.AddToMainMenu(runScreen);
@@ -53,11 +53,13 @@ public static partial class GameHost
 
     private static void BuildGameScene(Scene scene)
     {
-        var cameraObject = new GameObject("Main Camera");
+        var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
         cameraObject.AddComponent<Camera>();
         var player = cameraObject.AddComponent<PlayerCamera>();
         player.body = new GameObject("Body").AddComponent<Body>();
         WorldAreaObjects.AddToGameScene(player);
+        InventoryScene.Build(player);
+        CraftingAreaObjects.AddToGameScene(player);
         SavingScenes.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
     }

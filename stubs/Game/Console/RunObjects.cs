@@ -44,22 +44,6 @@ public partial class TourniquetScript : MonoBehaviour
     }
 }
 
-public partial class WaterContainerItem : MonoBehaviour
-{
-    public Dictionary<string, float> liquids = new Dictionary<string, float>();
-
-    public void DrainAll()
-    {
-        liquids.Clear();
-    }
-
-    public void AddLiquid(string liquid, float amount)
-    {
-        liquids.TryGetValue(liquid, out var current);
-        liquids[liquid] = current + amount;
-    }
-}
-
 public static partial class ItemLootPool
 {
     // Item category -> item ids.
