@@ -72,31 +72,18 @@ public partial class PauseHandler : MonoBehaviour
 
 public partial class KeyBinds
 {
-    /// <summary>The key of the keybind setting named after the action.</summary>
-    public static KeyCode GetBind(string action)
-    {
-        SettingKeybind bind = Settings.Get<SettingKeybind>(action);
-        return bind != null ? bind.value : KeyCode.None;
-    }
-
     public static string GetBindName(string action)
     {
-        SettingKeybind bind = Settings.Get<SettingKeybind>(action);
-        return bind != null ? InputDisplayHelper.GetFriendlyName(bind.value) : Locale.GetOther("keybindnotset");
+        KeyCode key = GetBind(action);
+        return key != KeyCode.None ? InputDisplayHelper.GetFriendlyName(key) : Locale.GetOther("keybindnotset");
     }
 
-    /// <summary>Stand-in only: the game's keybind settings, one per action the plug-in asks for, at their default keys.</summary>
+    /// <summary>Stand-in only: the game's keybind settings (Keybinds tab), one per action, at their default keys.</summary>
     public static List<Setting> DefaultKeybinds()
     {
-        var defaults = new (string, KeyCode)[]
-        {
-            ("jump", KeyCode.Space), ("throw", KeyCode.G), ("toggleinventory", KeyCode.Tab), ("woundview", KeyCode.H),
-            ("pause", KeyCode.Escape), ("itemuse", KeyCode.E), ("craft", KeyCode.C), ("switchhands", KeyCode.Q),
-            ("attack", KeyCode.Mouse0), ("iteminteract", KeyCode.Mouse1), ("expanddesc", KeyCode.LeftShift)
-        };
         var list = new List<Setting>();
-        foreach (var (action, key) in defaults)
-            list.Add(new SettingKeybind { name = action, category = Setting.SettingCategory.Keybinds, value = key });
+        foreach (KeyValuePair<string, KeyCode> bind in binds)
+            list.Add(new SettingKeybind { name = bind.Key, category = Setting.SettingCategory.Keybinds, value = bind.Value });
         return list;
     }
 }

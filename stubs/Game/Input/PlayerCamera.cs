@@ -3,7 +3,6 @@ using UnityEngine;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public bool radialOpen;
     public SpriteRenderer hoverSquare;
     /// <summary>The cursor sprite shown: 0 plain, 1 item, 2 building, 4 usable.</summary>
     private int cursor;
@@ -14,7 +13,4 @@ public partial class PlayerCamera : MonoBehaviour
         cursor = 0;
         if (hoverSquare != null) hoverSquare.enabled = false;
     }
-
-    public static (string, string) ItemHoverDescription(Item item)
-        => item != null ? (item.name, string.Empty) : (string.Empty, string.Empty);
 }

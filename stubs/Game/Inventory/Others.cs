@@ -8,10 +8,18 @@ public partial class KeyBinds
     {
         { "altview", KeyCode.LeftControl },
         { "expanddesc", KeyCode.LeftShift },
+        { "jump", KeyCode.Space }, { "throw", KeyCode.G }, { "toggleinventory", KeyCode.Tab }, { "woundview", KeyCode.H },
+        { "pause", KeyCode.Escape }, { "itemuse", KeyCode.E }, { "craft", KeyCode.C }, { "switchhands", KeyCode.Q },
+        { "attack", KeyCode.Mouse0 }, { "iteminteract", KeyCode.Mouse1 },
     };
 
+    /// <summary>The key of the keybind setting named after the action, else the action's default key.</summary>
     public static KeyCode GetBind(string action)
-        => binds.TryGetValue(action, out KeyCode key) ? key : KeyCode.None;
+    {
+        SettingKeybind setting = Settings.Get<SettingKeybind>(action);
+        if (setting != null) return setting.value;
+        return binds.TryGetValue(action, out KeyCode key) ? key : KeyCode.None;
+    }
 }
 
 public partial class Utils
