@@ -25,6 +25,10 @@ public partial class Body : MonoBehaviour
     public float strokeAmount;
     public bool inCardiacArrest;
 
+    private void Start()
+    {
+    }
+
     /// <summary>Blood units to litres (100 units are 5 litres).</summary>
     public float bloodToLiters(float amount) => amount * 0.05f;
 }
