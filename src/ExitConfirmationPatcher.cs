@@ -137,6 +137,7 @@ namespace QoL_Unknown
             AppendModifier(stringBuilder, modifiers, Modifiers.Ctrl, "Ctrl");
             AppendModifier(stringBuilder, modifiers, Modifiers.Shift, "Shift");
             AppendModifier(stringBuilder, modifiers, Modifiers.Alt, "Alt");
+            if (stringBuilder.Length > 0) stringBuilder.Append(" + ");
             stringBuilder.Append(InputDisplayHelper.GetFriendlyName(baseKey));
             return stringBuilder.ToString();
         }
