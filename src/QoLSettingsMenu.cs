@@ -15,6 +15,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using Button = UnityEngine.UI.Button;
 using UnityEngine.EventSystems;
 
 namespace QoL_Unknown
