@@ -31,6 +31,10 @@ namespace QoL_Unknown
         private const string PresetTooltipDescription = "Click to load, right click to save current list as preset";
         private const string RowNexusButtonName = "QoL_OpenNexusButton";
         internal const string NexusVersionsUrl = "https://mod-metadata.example/nexusmods-versions.json";
+        /// <summary>
+        /// PlayerPrefs key that may replace NexusVersionsUrl, e.g. with a local mirror.
+        /// </summary>
+        internal const string NexusVersionsUrlPrefKey = "qol.mods.versionsurl";
         private const string NexusModsListingUrl = "https://www.nexusmods.com/scavprototype/mods";
         private static readonly string VersionCachePath = Path.Combine(Application.persistentDataPath, "qol-mod-plugin-version-cache.json");
         private static readonly string PresetCachePath = Path.Combine(Application.persistentDataPath, "qol-mod-presets.json");
@@ -54,6 +58,10 @@ namespace QoL_Unknown
         private static bool initialized;
         private static bool versionsFetchStarted;
         private static bool versionsLoaded;
+        /// <summary>
+        /// Raised on the main thread once the version fetch has ended, whether or not it succeeded.
+        /// </summary>
+        internal static event Action VersionsFetchFinished;
 
         /// <summary>
         /// The logger is replaced on every call, but the cache load, rebuild and version fetch run
@@ -1067,6 +1075,7 @@ namespace QoL_Unknown
             RebuildCache();
             ConsoleScriptPatcher.RefreshNexusCommandAutofill();
             SettingsMenuCategoryExtender.RefreshLiveMenu();
+            VersionsFetchFinished?.Invoke();
         }
 
         private static async Task FetchNexusVersionsAsync()
@@ -1081,7 +1090,7 @@ namespace QoL_Unknown
                     // With ConfigureAwait(false), the rest of this method may run on a thread pool
                     // thread. That is why the map is written under VersionsSync and the UI is
                     // refreshed from the coroutine instead of here.
-                    var response = await client.GetAsync(NexusVersionsUrl).ConfigureAwait(false);
+                    var response = await client.GetAsync(PlayerPrefs.GetString(NexusVersionsUrlPrefKey, NexusVersionsUrl)).ConfigureAwait(false);
                     // The body is read before the status check. On a non-success status it is
                     // discarded and the earlier map is kept.
                     var payload = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
@@ -1620,6 +1629,17 @@ namespace QoL_Unknown
 
             parts = parsedParts;
             return true;
+        }
+
+        /// <summary>
+        /// True when the fetched versions list a newer version for a listed mod with this GUID.
+        /// </summary>
+        internal static bool TryGetAvailableUpdate(string guid, out string installedVersion, out string latestVersion)
+        {
+            var entry = CachedEntries.FirstOrDefault(candidate => candidate != null && candidate.HasUpdate && string.Equals(candidate.Guid, guid, StringComparison.OrdinalIgnoreCase));
+            installedVersion = entry?.Version;
+            latestVersion = entry?.LatestVersion;
+            return entry != null;
         }
 
         private static bool TryGetEntryBySettingId(string settingId, out ModEntry entry)
