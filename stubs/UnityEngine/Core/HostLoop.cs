@@ -29,6 +29,12 @@ namespace UnityEngine
         }
 
         public static void Steps(int n, float deltaTime = 1f / 60f) { for (int i = 0; i < n; i++) Step(deltaTime); }
+        // Steps until the condition holds (checked before each frame); false if maxFrames ran without it.
+        public static bool StepUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / 60f)
+        {
+            for (int i = 0; i < maxFrames; i++) { if (condition()) return true; Step(deltaTime); }
+            return condition();
+        }
 
         public static void Step(float deltaTime = 1f / 60f)
         {
@@ -71,7 +77,7 @@ namespace UnityEngine
         // Destroys every object, clears scenes, time, input, coroutines (for tests).
         public static void Reset()
         {
-            foreach (var go in Object.s_All.OfType<GameObject>().Where(g => g.transform.m_Parent == null).ToArray())
+            foreach (var go in Object.s_All.ToArray().OfType<GameObject>().Where(g => g.transform.m_Parent == null).ToArray())
                 if (!go.m_Destroyed) go.DestroyNow();
             foreach (var o in Object.s_All.ToArray()) o.MarkDestroyed();
             Object.s_All.Clear();
@@ -80,6 +86,7 @@ namespace UnityEngine
             s_Destroy.Clear();
             s_Invokes.Clear();
             QuitRequested = false;
+            Application.OpenedUrls.Clear();
             Time.ResetTime();
             Input.ResetInput();
             SceneManager.ResetScenes();
