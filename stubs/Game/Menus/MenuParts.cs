@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 
-public partial class Locale
+public static partial class Locale
 {
     public static string GetString(string str, int type)
     {
@@ -51,10 +51,6 @@ public partial class AdaptiveButton : MonoBehaviour
         if (action == MenuAction.close)
             gameObject.SetActive(false);
     }
-}
-
-public partial class GlobalDark : MonoBehaviour
-{
 }
 
 public partial class MenuParallax : MonoBehaviour

@@ -17,10 +17,6 @@ public partial class PreRunScript : MonoBehaviour
         instance = this;
     }
 
-    private void Start()
-    {
-    }
-
     public IEnumerator QuitCoroutine()
     {
         yield return null;

@@ -15,7 +15,6 @@ public partial class Setting
         Keybinds
     }
 
-    public string name;
     public SettingCategory category;
     public Action apply;
 
@@ -46,8 +45,6 @@ public partial class Setting
 
 public partial class SettingBool : Setting
 {
-    public bool value;
-
     public override void SetValue(bool value)
     {
         this.value = value;
@@ -78,7 +75,6 @@ public partial class SettingFloat : Setting
 
 public partial class SettingInt : Setting
 {
-    public int value;
     public int min;
     public int max = 100;
 

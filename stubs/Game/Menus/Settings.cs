@@ -9,8 +9,6 @@ using UnityEngine;
 
 public partial class Settings
 {
-    public static List<Setting> settings;
-
     private static readonly Regex SaveEntry = new Regex("\\{\\s*\"name\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"\\s*,\\s*\"value\"\\s*:\\s*([^,}\\s]+)\\s*\\}");
 
     private static string SavePath => Path.Combine(Application.persistentDataPath, "settings.json");
@@ -87,10 +85,5 @@ public partial class Settings
     public static List<Setting> GetAllSettings()
     {
         return settings ?? new List<Setting>();
-    }
-
-    public static T Get<T>(string name) where T : Setting
-    {
-        return settings?.Find(setting => setting != null && setting.name == name) as T;
     }
 }

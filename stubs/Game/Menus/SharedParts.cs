@@ -1,13 +1,10 @@
 // Stand-in for game members (Assembly-CSharp) that the menu files reach and other areas define too: drop any
 // member here that another area's stand-in already has.
-using System.Collections;
 using UnityEngine;
 
 public partial class PlayerCamera : MonoBehaviour
 {
-    public static PlayerCamera main;
     public GameObject containerMenu;
-    public Container currentContainer;
 
     private void Start()
     {
@@ -16,14 +13,6 @@ public partial class PlayerCamera : MonoBehaviour
     public void DoAlert(string text, bool sound = true)
     {
     }
-
-    public void RepopulateContainer()
-    {
-    }
-}
-
-public partial class Container : MonoBehaviour
-{
 }
 
 public partial class UITooltip : MonoBehaviour
@@ -33,18 +22,9 @@ public partial class UITooltip : MonoBehaviour
     public bool skipLocale;
 }
 
-public partial class Locale
-{
-    public static string GetOther(string str) => str;
-}
-
 public partial class PauseHandler : MonoBehaviour
 {
     public static bool paused;
-}
-
-public partial class WorldGeneration : MonoBehaviour
-{
 }
 
 public partial class Sound
