@@ -71,9 +71,9 @@ public static partial class Locale
     // Key -> text; a missing key reads as the key itself.
     public static Dictionary<string, string> texts = new Dictionary<string, string>();
 
-    public static string GetOther(string key)
+    public static string GetOther(string str)
     {
-        return texts.TryGetValue(key, out var text) ? text : key;
+        return texts.TryGetValue(str, out var text) ? text : str;
     }
 
     public static string GetItem(string key)
