@@ -58,12 +58,15 @@ namespace QoL_Unknown
 
             // --- Audio & Safety ---
             Register("qol_audio_safety", "Audio Safety", "Reduces loud and high-pitched sounds.", true);
+            Modules[Modules.Count - 1].AppliesLive = true;
 
             // --- Save & Saving ---
             Register("qol_save_menu", "Save Menu", "Adds a save file selection menu on pause", SaveMenuPatcher.Initialize, true);
             Register("qol_timer", "Timer", "Adds a timer to the pause menu.", TimerMenuPatcher.Initialize, true);
             Register("qol_autosave", "Autosave", "Automatically saves the game at regular intervals.", true);   
+            Modules[Modules.Count - 1].AppliesLive = true;
             Register("qol_save_indepth", "In-depth Saving", "Saves world changes*. Experimental.", true);
+            Modules[Modules.Count - 1].AppliesLive = true;
             // A DefaultProvider replaces EnabledByDefault as the fallback while no preference is
             // stored for this ID.
             Modules[Modules.Count - 1].DefaultProvider = () => InDepthSave.DefaultEnabled();
