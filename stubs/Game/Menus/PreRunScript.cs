@@ -4,18 +4,9 @@ using UnityEngine;
 
 public partial class PreRunScript : MonoBehaviour
 {
-    public static PreRunScript instance;
-
-    public Canvas mainCanvas;
     public GameObject runSettingsScreen;
     public GameObject contentWarning;
-    public GameObject tutorialWarning;
     public GameObject creditsScreen;
-
-    private void Awake()
-    {
-        instance = this;
-    }
 
     public IEnumerator QuitCoroutine()
     {

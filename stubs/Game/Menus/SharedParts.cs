@@ -14,22 +14,3 @@ public partial class PlayerCamera : MonoBehaviour
     {
     }
 }
-
-public partial class UITooltip : MonoBehaviour
-{
-    public string tipName;
-    public string tipDesc;
-    public bool skipLocale;
-}
-
-public partial class PauseHandler : MonoBehaviour
-{
-    public static bool paused;
-}
-
-public partial class Sound
-{
-    public static void Play(AudioClip clip, Vector2 position, bool ui, bool randomPitch, Transform parent, float volume, float pitch, bool ignorePause, bool loop)
-    {
-    }
-}
