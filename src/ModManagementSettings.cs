@@ -642,7 +642,7 @@ namespace QoL_Unknown
             yield return null;
             if (SettingsMenu.instance != null)
             {
-                SettingsMenu.instance.SelectTab(categoryIndex);
+                SettingsMenu.instance.SelectTab((Setting.SettingCategory)categoryIndex);
             }
         }
 

@@ -4,7 +4,6 @@ using DiscordRPC;
 using DiscordRPC.Logging;
 using HarmonyLib;
 using Newtonsoft.Json;
-using ElredorUnknownLevelGame;
 using QoL_Unknown;
 using System;
 using System.Collections;

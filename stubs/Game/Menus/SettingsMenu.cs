@@ -35,9 +35,9 @@ public partial class SettingsMenu : MonoBehaviour
         var tabs = NewChild("Tabs", rect, new Vector2(0f, 370f), new Vector2(1200f, 50f));
         foreach (Setting.SettingCategory category in Enum.GetValues(typeof(Setting.SettingCategory)))
         {
-            int index = (int)category;
-            Button tab = NewButton(category.ToString(), tabs, new Vector2(-500f + index * 170f, 0f), new Vector2(160f, 50f), category.ToString());
-            tab.onClick.AddPersistentListener(() => SelectTab(index));
+            Setting.SettingCategory tabCategory = category;
+            Button tab = NewButton(category.ToString(), tabs, new Vector2(-500f + (int)category * 170f, 0f), new Vector2(160f, 50f), category.ToString());
+            tab.onClick.AddPersistentListener(() => SelectTab(tabCategory));
         }
 
         content = NewChild("Content", rect, new Vector2(0f, 340f), new Vector2(1100f, 0f));
@@ -58,12 +58,6 @@ public partial class SettingsMenu : MonoBehaviour
     private void Start()
     {
         SelectTab(Setting.SettingCategory.General);
-    }
-
-    /// <summary>The tab buttons' call: a Unity button cannot pass an enum.</summary>
-    public void SelectTab(int category)
-    {
-        SelectTab((Setting.SettingCategory)category);
     }
 
     /// <summary>Replaces the rows with one row per setting of the category, in GetAllSettings order.</summary>
