@@ -56,26 +56,38 @@ public static class MenusAreaObjects
     }
 
     /// <summary>
-    /// Loads the settings (once) and gives the title screen its canvas "Main Camera/Canvas" with the main
-    /// menu's buttons, the menu art ("MenuBackground" with "MP3" and "Experiment" and their parallax), the
-    /// credits footer, the hidden screens PreRunScript opens, and the build tag.
+    /// Loads the settings (once) and gives the title screen "Main Camera/Canvas" and, on the run screen's
+    /// canvas (that one unless another builder made it), a button, the menu art ("MenuBackground" with "MP3"
+    /// and "Experiment" and their parallax), the credits footer, the hidden screens PreRunScript opens, and
+    /// the build tag. Call it after the builders that make the run screen's canvas.
     /// </summary>
     public static void AddToMainMenu(PreRunScript preRun)
     {
         if (Settings.settings == null)
             Settings.LoadSettings();
 
+        // The settings menu opens on "Main Camera/Canvas"; the title's parts go on the run screen's canvas,
+        // which another area's builder may have made already.
         var mainCamera = GameObject.Find("Main Camera") ?? new GameObject("Main Camera");
-        var canvasObject = Part("Canvas", mainCamera.transform, Vector2.zero, new Vector2(1920f, 1080f));
-        var canvas = canvasObject.AddComponent<Canvas>();
-        preRun.mainCanvas = canvas;
+        Transform cameraCanvas = mainCamera.transform.Find("Canvas");
+        if (cameraCanvas == null)
+        {
+            cameraCanvas = Part("Canvas", mainCamera.transform, Vector2.zero, new Vector2(1920f, 1080f)).transform;
+            cameraCanvas.gameObject.AddComponent<Canvas>();
+        }
+        if (preRun.mainCanvas == null)
+            preRun.mainCanvas = cameraCanvas.GetComponent<Canvas>();
+        var canvasObject = preRun.mainCanvas.gameObject;
 
-        var play = Part("Play", canvasObject.transform, new Vector2(0f, -200f), new Vector2(200f, 60f));
-        play.AddComponent<Image>();
-        play.AddComponent<Button>();
-        var playText = Part("Text", play.transform, Vector2.zero, new Vector2(200f, 60f));
-        playText.AddComponent<TextMeshProUGUI>().text = "Play";
-        playText.AddComponent<UILocalizer>().key = "play";
+        if (canvasObject.GetComponentInChildren<Button>(true) == null)
+        {
+            var play = Part("Play", canvasObject.transform, new Vector2(0f, -200f), new Vector2(200f, 60f));
+            play.AddComponent<Image>();
+            play.AddComponent<Button>();
+            var playText = Part("Text", play.transform, Vector2.zero, new Vector2(200f, 60f));
+            playText.AddComponent<TextMeshProUGUI>().text = "Play";
+            playText.AddComponent<UILocalizer>().key = "play";
+        }
 
         var background = Part("MenuBackground", canvasObject.transform, Vector2.zero, new Vector2(1920f, 1080f));
         var parallax = background.AddComponent<MenuParallax>();
@@ -99,11 +111,14 @@ public static class MenusAreaObjects
         }
 
         Part("Text (TMP) (18)", canvasObject.transform, new Vector2(0f, -500f), new Vector2(600f, 80f)).AddComponent<TextMeshProUGUI>().text = "Credits";
-        preRun.runSettingsScreen = Hidden("RunSettings", canvasObject.transform);
-        preRun.contentWarning = Hidden("ContentWarning", canvasObject.transform);
+        if (preRun.runSettingsScreen == null)
+            preRun.runSettingsScreen = Hidden("RunSettingsScreen", canvasObject.transform);
+        if (preRun.contentWarning == null)
+            preRun.contentWarning = Hidden("ContentWarning", canvasObject.transform);
         if (preRun.tutorialWarning == null)
             preRun.tutorialWarning = Hidden("TutorialWarning", canvasObject.transform);
-        preRun.creditsScreen = Hidden("Credits", canvasObject.transform);
+        if (preRun.creditsScreen == null)
+            preRun.creditsScreen = Hidden("Credits", canvasObject.transform);
 
         if (Object.FindObjectOfType<GlobalDark>() == null)
         {
