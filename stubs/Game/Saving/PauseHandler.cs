@@ -18,7 +18,7 @@ public partial class PauseHandler : MonoBehaviour
     void Update()
     {
         if (Input.GetKeyDown(KeyCode.Escape))
-            paused = !paused;
+            TogglePause();
         pauseProgress = paused ? 1f : 0f;
     }
 
