@@ -23,6 +23,7 @@ public static partial class GameHost
             events.AddComponent<StandaloneInputModule>();
             Object.DontDestroyOnLoad(events);
         }
+        MenusAreaObjects.RegisterPrefabs();
         SceneManager.LoadScene(MainMenuScene);
         HostLoop.Steps(2);
     }
@@ -49,6 +50,7 @@ public static partial class GameHost
         ConsoleAreaObjects.AddLoreScreen(runScreen);
         WorldAreaObjects.AddToMainMenu(runScreen);
         SavingScenes.AddToRunScreen(runScreen);
+        MenusAreaObjects.AddToMainMenu(runScreen);
     }
 
     private static void BuildGameScene(Scene scene)
