@@ -4,7 +4,6 @@ using DiscordRPC;
 using DiscordRPC.Logging;
 using HarmonyLib;
 using Newtonsoft.Json;
-using ElredorUnknownLevelGame;
 using QoL_Unknown;
 using System;
 using System.Collections;
@@ -15,6 +14,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using Button = UnityEngine.UI.Button;
 using UnityEngine.EventSystems;
 
 namespace QoL_Unknown

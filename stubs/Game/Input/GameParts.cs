@@ -110,36 +110,3 @@ public partial class Language
     internal List<string> GetPauseQuotes(string type)
         => pauseQuotes.TryGetValue(type, out List<string> quotes) ? quotes : null;
 }
-
-// The parts below mirror the menus area's stand-ins of the same classes; drop them when those are merged.
-public partial class Setting
-{
-    public enum SettingCategory
-    {
-        General,
-        Video,
-        Mechanics,
-        Audio,
-        Controls,
-        Keybinds
-    }
-
-    public SettingCategory category;
-}
-
-public partial class SettingKeybind : Setting
-{
-    public KeyCode value;
-}
-
-public static partial class InputDisplayHelper
-{
-    public static string GetFriendlyName(KeyCode key)
-    {
-        if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9)
-            return ((int)(key - KeyCode.Alpha0)).ToString();
-        if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)
-            return "Mouse " + (key - KeyCode.Mouse0 + 1);
-        return key.ToString();
-    }
-}
