@@ -63,6 +63,7 @@ public static partial class GameHost
         InventoryScene.Build(player);
         CraftingAreaObjects.AddToGameScene(player);
         SavingScenes.AddToGameScene(player);
+        InputAreaObjects.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
     }
 }

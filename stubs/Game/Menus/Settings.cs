@@ -16,7 +16,7 @@ public partial class Settings
     /// <summary>The game's own settings (those the plug-in reads by name), at their defaults.</summary>
     public static List<Setting> DefaultSettings()
     {
-        return new List<Setting>
+        var defaults = new List<Setting>
         {
             new SettingInt { name = "framerate", category = Setting.SettingCategory.Video, value = 60, min = 30, max = 240 },
             new SettingBool { name = "vsync", category = Setting.SettingCategory.Video, value = true },
@@ -25,6 +25,8 @@ public partial class Settings
             new SettingFloat { name = "screenshake", category = Setting.SettingCategory.Video, value = 1f, min = 0f, max = 1f },
             new SettingInt { name = "lineofsightcount", category = Setting.SettingCategory.Video, value = 64, min = 8, max = 256 },
         };
+        defaults.AddRange(KeyBinds.DefaultKeybinds());
+        return defaults;
     }
 
     /// <summary>Fresh defaults, then every saved value whose name matches, then all applied.</summary>
