@@ -9,6 +9,9 @@ public static class HostStart
 {
     public static string Root { get; private set; }
 
+    /// <summary>The Discord client stand-in the plug-in's rich presence talks to (its socket is under root/ipc).</summary>
+    public static DiscordStandIn.DiscordClientStandIn Discord { get; private set; }
+
     /// <summary>Copies each plug-in dll into root/BepInEx/plugins and runs the Chainloader over that folder.</summary>
     public static void Boot(string root, params string[] pluginDlls)
     {
@@ -18,6 +21,12 @@ public static class HostStart
         foreach (var dll in pluginDlls)
             File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)), true);
         HostLoop.SetPaths(Path.Combine(root, "AppData"), Path.Combine(root, "Game_Data"));
+        var ipc = Path.Combine(root, "ipc");
+        Directory.CreateDirectory(ipc);
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", ipc);
+        Discord?.Dispose();
+        Discord = new DiscordStandIn.DiscordClientStandIn();
+        Discord.Start(ipc);
         Chainloader.Initialize(root);
         Chainloader.Start();
     }
