@@ -776,7 +776,7 @@ namespace QoL_Unknown
                 }
 
                 DiscordPresenceRuleValue value;
-                if (context.RuleValues.TryGetValue(variableName, out value))
+                if (Array.IndexOf(TokenNames, "{" + token + "}") < 0 && context.RuleValues.TryGetValue(variableName, out value))
                 {
                     result.Append(FormatRuleValue(value, format));
                     // Points at '}'; the loop's i++ then moves past it.
