@@ -15,6 +15,7 @@ public static partial class GameHost
     {
         HostScenes.Register(MainMenuScene, BuildMainMenu);
         HostScenes.Register(GameScene, BuildGameScene);
+        MenusAreaObjects.RegisterPrefabs();
         if (ConsoleScript.instance == null)
         {
             ConsoleAreaObjects.BuildConsole();
@@ -23,7 +24,6 @@ public static partial class GameHost
             events.AddComponent<StandaloneInputModule>();
             Object.DontDestroyOnLoad(events);
         }
-        MenusAreaObjects.RegisterPrefabs();
         SceneManager.LoadScene(MainMenuScene);
         HostLoop.Steps(2);
     }

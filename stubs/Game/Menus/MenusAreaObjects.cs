@@ -8,7 +8,7 @@ using UnityEngine.UI;
 public static class MenusAreaObjects
 {
     /// <summary>
-    /// Registers the settings-row prefabs that Utils.Create(path, parent) instantiates. Each row: child 0
+    /// Registers the settings-row prefabs and a few sound clips that Utils.Create(path, parent) instantiates. Each row: child 0
     /// the label (with a tooltip), child 1 the control, and the float row's child 2 its value text.
     /// </summary>
     public static void RegisterPrefabs()
@@ -53,6 +53,10 @@ public static class MenusAreaObjects
         template.SetActive(false);
         dropdown.template = (RectTransform)template.transform;
         Resources.Register("Special/GameSettingDropdown", row);
+
+        // Two of the game's sound clips under Resources "Sounds/", which the sound lists read.
+        foreach (string sound in new[] { "button", "door" })
+            Resources.Register("Sounds/" + sound, AudioClip.Create(sound, 4410, 1, 44100, false));
     }
 
     /// <summary>
