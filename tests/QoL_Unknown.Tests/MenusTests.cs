@@ -138,6 +138,31 @@ public class MenusTests : PluginTest
     }
 
     [Fact]
+    public void OptionMenuButtonOnTheTitleOpensTheSettingsMenu()
+    {
+        using var settings = new SettingsScope();
+        GameHost.OpenMainMenu();
+        try
+        {
+            // The button is built when the title's player camera starts; the stand-in's title has none, so one is added.
+            GameObject.Find("Main Camera").AddComponent<PlayerCamera>();
+            HostLoop.Steps(2);
+            var button = GameObject.Find("EnhancedSettingsButton").GetComponent<Button>();
+            Assert.Equal("OPTION\nMENU", button.GetComponentInChildren<TextMeshProUGUI>().text);
+            button.onClick.Invoke();
+            HostLoop.Steps(2);
+            Assert.NotNull(SettingsMenu.instance);
+            Assert.Equal("Main Camera/Canvas", SettingsMenu.instance.transform.parent.parent.name + "/" + SettingsMenu.instance.transform.parent.name);
+        }
+        finally
+        {
+            if (SettingsMenu.instance != null)
+                SettingsMenu.instance.Close();
+            GameHost.OpenMainMenu();
+        }
+    }
+
+    [Fact]
     public void PauseKeyClosesTheSettingsMenuInsteadOfPausing()
     {
         using var settings = new SettingsScope();
@@ -256,6 +281,20 @@ public class MenusTests : PluginTest
         {
             GameHost.OpenMainMenu();
         }
+    }
+
+    [Fact]
+    public void StartingStatsLeftAtTheOldDefaultsAreClearedOnceAtStart()
+    {
+        string settingsJson = "[{\"name\":\"qol.game.skillallocation.str\",\"value\":9},{\"name\":\"qol.game.skillallocation.res\",\"value\":10}]";
+        string root = Path.Combine(Fixture.Root, "start-migrate");
+        Directory.CreateDirectory(Path.Combine(root, "AppData"));
+        File.WriteAllText(Path.Combine(root, "AppData", "settings.json"), settingsJson);
+        RunStart("migrate", new[] { "" }, "{\n  \"qol.mods.versionsurl\": \"http://127.0.0.1:9/\"\n}\n");
+        string saved = File.ReadAllText(Path.Combine(root, "AppData", "settings.json"));
+        Assert.Contains("{\"name\":\"qol.game.skillallocation.str\",\"value\":-1}", saved);
+        Assert.Contains("{\"name\":\"qol.game.skillallocation.res\",\"value\":10}", saved);
+        Assert.Contains("\"qol.startingstat.legacy.migrated\": 1", File.ReadAllText(Path.Combine(root, "AppData", PlayerPrefs.FileName)));
     }
 
     [Fact]
@@ -390,10 +429,14 @@ public class MenusTests : PluginTest
     {
         using var settings = new SettingsScope();
         string dll = Path.Combine(Fixture.Root, "BepInEx", "plugins", "CUCoreLib.dll");
+        string extra = Path.Combine(Fixture.Root, "BepInEx", "plugins", "Extra.dll.disabled");
+        File.WriteAllText(extra, "");
         try
         {
             var menu = OpenSettings();
             SelectTab(menu, "Mods");
+            Assert.Contains("Disabled", ModRow(menu, "Extra").transform.GetChild(0).GetComponent<TextMeshProUGUI>().text);
+            Assert.Contains("CasualtiesMP", string.Join("|", ActiveRows(menu)));
             var row = ModRow(menu, "CUCoreLib");
             Assert.Contains("Enabled", row.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text);
             row.transform.GetChild(1).GetComponent<Toggle>().isOn = false;
@@ -418,6 +461,7 @@ public class MenusTests : PluginTest
         finally
         {
             HostLoop.QuitRequested = false;
+            File.Delete(extra);
             if (Directory.Exists(dll))
                 Directory.Delete(dll);
             if (!File.Exists(dll) && File.Exists(dll + ".disabled"))
@@ -495,8 +539,13 @@ public class MenusTests : PluginTest
         var search = menu.GetComponentsInChildren<TMP_InputField>(true).Single(f => f.name == "QoL_SettingsSearchInput");
         search.text = "radline";
         HostLoop.Steps(2);
-        var shown = ActiveRows(menu);
-        Assert.Equal(new[] { "Disable radline" }, shown);
+        Assert.Equal(new[] { "Disable radline" }, ActiveRows(menu));
+        SelectTab(menu, "Video");
+        HostLoop.Steps(1);
+        Assert.Empty(ActiveRows(menu));
+        SelectTab(menu, "Mechanics");
+        HostLoop.Steps(1);
+        Assert.Equal(new[] { "Disable radline" }, ActiveRows(menu));
         search.text = "zzzz nothing";
         HostLoop.Steps(2);
         Assert.Empty(ActiveRows(menu));
@@ -610,7 +659,7 @@ public class MenusTests : PluginTest
     private static GameObject ModRow(SettingsMenu menu, string name)
     {
         foreach (Transform row in menu.content)
-            if (row.gameObject.activeSelf && LabelOf(row).StartsWith(name + " ", StringComparison.Ordinal))
+            if (row.gameObject.activeSelf && LabelOf(row).Split(' ', '\n')[0] == name)
                 return row.gameObject;
         throw new Xunit.Sdk.XunitException("No mod row " + name + " among: " + string.Join(" | ", ActiveRows(menu)));
     }
