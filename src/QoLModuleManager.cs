@@ -63,6 +63,7 @@ namespace QoL_Unknown
 
             // --- Save & Saving ---
             Register("qol_save_menu", "Save Menu", "Adds a save file selection menu on pause", SaveMenuPatcher.Initialize, true);
+            Modules[Modules.Count - 1].AppliesLive = true;
             Register("qol_timer", "Timer", "Adds a timer to the pause menu.", TimerMenuPatcher.Initialize, true);
             Register("qol_autosave", "Autosave", "Automatically saves the game at regular intervals.", true);   
             Modules[Modules.Count - 1].AppliesLive = true;

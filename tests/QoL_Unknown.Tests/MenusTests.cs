@@ -40,7 +40,7 @@ public class MenusTests : PluginTest
     [Fact]
     public void TitleListTogglesModulesAndAsksForRestartOnlyForThoseThatDoNotApplyLive()
     {
-        using var prefs = new Prefs("qol_timer", "qol_autosave");
+        using var prefs = new Prefs("qol_timer", "qol_autosave", "qol_save_menu");
         GameHost.OpenMainMenu();
         HostLoop.Steps(5);
         var list = OpenQoLList();
@@ -57,11 +57,14 @@ public class MenusTests : PluginTest
             Assert.Contains("#FFEA00", timerLabel.text);
             Assert.Contains("restart", footer.text);
 
-            // A live module changes without a restart notice.
-            Toggle autosave = list.transform.Find("Toggle_qol_autosave").GetComponent<Toggle>();
-            autosave.isOn = !autosave.isOn;
-            Assert.DoesNotContain("#FFEA00", autosave.transform.Find("Label").GetComponent<TextMeshProUGUI>().text);
-            autosave.isOn = !autosave.isOn;
+            // Live modules (the save menu is read again at each title start) change without a restart notice.
+            foreach (string live in new[] { "qol_autosave", "qol_save_menu" })
+            {
+                Toggle toggle = list.transform.Find("Toggle_" + live).GetComponent<Toggle>();
+                toggle.isOn = !toggle.isOn;
+                Assert.DoesNotContain("#FFEA00", toggle.transform.Find("Label").GetComponent<TextMeshProUGUI>().text);
+                toggle.isOn = !toggle.isOn;
+            }
 
             // The menu behind ignores its close buttons while the list is open.
             var mp3 = PreRunScript.instance.mainCanvas.transform.Find("MenuBackground/MP3/Clickable").GetComponent<AdaptiveButton>();
@@ -91,7 +94,8 @@ public class MenusTests : PluginTest
         {
             string output = RunStart("restart", new[] { "" }, File.ReadAllText(Path.Combine(Application.persistentDataPath, PlayerPrefs.FileName)));
             // One module (the timer) is not started.
-            Assert.Contains("Initialized 78/78 patchers", output);
+            int all = int.Parse(System.Text.RegularExpressions.Regex.Match(string.Join("\n", Fixture.Log), @"Initialized (\d+)/").Groups[1].Value);
+            Assert.Contains($"Initialized {all - 1}/{all - 1} patchers", output);
         }
         finally
         {
@@ -305,9 +309,12 @@ public class MenusTests : PluginTest
         string langFile = Path.Combine(Application.dataPath, "Lang", "xx.json");
         using var server = new LocalServer(new Dictionary<string, string>
         {
-            ["locales/list.json"] = "[{\"Name\":\"Testish\",\"FileName\":\"xx.json\"},{\"Name\":\"\",\"FileName\":\"bad.json\"}]",
+            ["locales/list.json"] = "[{\"Name\":\"Testish\",\"FileName\":\"xx.json\"},{\"Name\":\"\",\"FileName\":\"bad.json\"},{\"Name\":\"Gone\",\"FileName\":\"gone.json\"}]",
             ["locales/xx.json"] = "{\"play\":\"Spielen\"}",
         });
+        var warnings = new List<string>();
+        Application.LogCallback listener = (text, _, type) => { if (type == LogType.Warning) warnings.Add(text); };
+        Application.logMessageReceived += listener;
         try
         {
             // No address set: the row reports the connection error.
@@ -325,15 +332,22 @@ public class MenusTests : PluginTest
             var row = menu.content.Find("qol.game.downloadlocale");
             dropdown = row.GetComponentInChildren<TMP_Dropdown>();
             Until(() => dropdown.interactable);
-            Assert.Equal(new[] { "Select Language...", "Testish" }, dropdown.options.Select(o => o.text));
+            Assert.Equal(new[] { "Select Language...", "Testish", "Gone" }, dropdown.options.Select(o => o.text));
             dropdown.value = 1;
             Until(() => File.Exists(langFile) && dropdown.interactable);
             Assert.Equal("{\"play\":\"Spielen\"}", File.ReadAllText(langFile));
             Assert.Equal("Installed xx", row.GetChild(2).GetComponent<TextMeshProUGUI>().text);
             Assert.Equal("xx", PlayerPrefs.GetString("locale"));
+
+            // A file the server does not have is only warned about; nothing is installed.
+            dropdown.value = 2;
+            Until(() => warnings.Any(w => w.StartsWith("Failed to install locale Gone")));
+            Assert.False(File.Exists(Path.Combine(Application.dataPath, "Lang", "gone.json")));
+            Assert.Equal("xx", PlayerPrefs.GetString("locale"));
         }
         finally
         {
+            Application.logMessageReceived -= listener;
             File.Delete(langFile);
         }
     }
@@ -437,6 +451,7 @@ public class MenusTests : PluginTest
             SelectTab(menu, "Mods");
             Assert.Contains("Disabled", ModRow(menu, "Extra").transform.GetChild(0).GetComponent<TextMeshProUGUI>().text);
             Assert.Contains("CasualtiesMP", string.Join("|", ActiveRows(menu)));
+            Assert.DoesNotContain(ActiveRows(menu), label => label.StartsWith("QoL Unknown"));
             var row = ModRow(menu, "CUCoreLib");
             Assert.Contains("Enabled", row.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text);
             row.transform.GetChild(1).GetComponent<Toggle>().isOn = false;
@@ -513,6 +528,9 @@ public class MenusTests : PluginTest
         Assert.Equal(opened, Application.OpenedUrls.Count);
         Assert.Contains("Opened Nexus page", Type("nexus cucorelib"));
         Assert.Equal(opened + 1, Application.OpenedUrls.Count);
+        // The start's fetch from a closed port failed: it is logged and no update is claimed.
+        Until(() => Fixture.Log.ToArray().Any(line => line.Contains("Failed to fetch or parse Nexus mod versions")));
+        Assert.DoesNotContain(Fixture.Log.ToArray(), line => line.Contains("A newer version of QoL Unknown"));
     }
 
     [Fact]
