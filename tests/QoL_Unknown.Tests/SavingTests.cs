@@ -1,6 +1,13 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using CUCoreLib.Saving;
+using HarmonyLib;
+using Newtonsoft.Json.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -8,18 +15,37 @@ public class SavingTests : PluginTest
 {
     public SavingTests(PluginFixture fixture) : base(fixture) { }
 
-    // With the multiplayer plug-in initialised, QoL slot loads are refused; these tests play singleplayer with it switched off.
-    static void SinglePlayer(bool on) => Together.Plugin.FORCE_DISABLE_MP_MOD = on;
-
     static string SaveFolder => Application.persistentDataPath;
+    static string SavePath(string name) => Path.Combine(SaveFolder, name);
+
+    // With the multiplayer plug-in initialised, QoL slot loads are refused; these tests play singleplayer
+    // with it switched off, as its own setting does.
+    static void SinglePlayer(bool on) => Together.Plugin.FORCE_DISABLE_MP_MOD = on;
 
     // Removes every save file the plug-in or the game wrote, so each test starts from an empty folder.
     static void ClearSaves()
     {
         if (!Directory.Exists(SaveFolder)) return;
         foreach (string file in Directory.GetFiles(SaveFolder))
-            if (file.EndsWith(".sv") || file.EndsWith(".meta") || Path.GetFileName(file) == "qol_slots.json" || file.Contains(".sv."))
+            if (Path.GetFileName(file).Contains(".sv"))
                 File.Delete(file);
+    }
+
+    static void Begin()
+    {
+        ClearSaves();
+        SinglePlayer(true);
+    }
+
+    // Leaves the run the way a player does (which also resets the run's load state) and reopens the menu.
+    static void End()
+    {
+        SinglePlayer(false);
+        Time.timeScale = 1f;
+        if (PlayerCamera.main != null)
+            PlayerCamera.main.ToMainMenu();
+        GameHost.OpenMainMenu();
+        ClearSaves();
     }
 
     static void PressKey(KeyCode key)
@@ -40,53 +66,503 @@ public class SavingTests : PluginTest
         return panel;
     }
 
+    static void ClosePause()
+    {
+        PressKey(KeyCode.Escape);
+        HostLoop.Steps(2);
+    }
+
     static Transform Row(Transform panel, int slot) => panel.Find($"SlotScroll/Viewport/Content/Slot_{slot}");
+
+    static Transform Button(Transform row, string name) => row.Find("Content/Buttons/Btn_" + name);
 
     static void Click(Transform row, string button)
     {
-        row.Find("Content/Buttons/Btn_" + button).GetComponent<Button>().onClick.Invoke();
+        Button(row, button).GetComponent<Button>().onClick.Invoke();
         HostLoop.Steps(2);
+    }
+
+    static string Details(Transform row) => row.Find("Content/Info/Details").GetComponent<TextMeshProUGUI>().text;
+
+    // Saves the running game into a pause-menu slot, as a player does (two clicks), and closes the menu.
+    static void SaveToSlot(int slot)
+    {
+        Transform row = Row(OpenPausePanel(), slot);
+        Click(row, "save");
+        Click(row, "save");
+        ClosePause();
+        Assert.True(File.Exists(SavePath($"slot_{slot}.sv")));
+    }
+
+    static void LoadSlot(int slot)
+    {
+        Click(Row(OpenPausePanel(), slot), "load");
+        WaitForWorld();
     }
 
     static void WaitForWorld()
     {
-        for (int i = 0; i < 2000 && !(WorldGeneration.world != null && WorldGeneration.world.worldExists); i++)
-            HostLoop.Step();
+        HostLoop.StepUntil(() => WorldGeneration.world != null && WorldGeneration.world.worldExists, 2000);
         HostLoop.Steps(5);
     }
 
+    static JObject ReadSave(string name) => JObject.Parse(SaveSystem.Unzip(File.ReadAllBytes(SavePath(name))));
+
+    static ushort[,] Blocks(WorldGeneration world) => Traverse.Create(world).Field<ushort[,]>("worldBlocks").Value;
+
+    // F1
     [Fact]
     public void PauseMenuSlotSavesOnSecondClickAndLoadsTheRunBack()
     {
-        ClearSaves();
-        SinglePlayer(true);
+        Begin();
         try
         {
             GameHost.StartRun();
             Body body = PlayerCamera.main.body;
             body.transform.position = new Vector3(12f, -40f, 0f);
-            Transform panel = OpenPausePanel();
-            Transform row = Row(panel, 1);
+            Transform row = Row(OpenPausePanel(), 1);
 
             Click(row, "save");
-            Assert.False(File.Exists(Path.Combine(SaveFolder, "slot_1.sv")));
+            Assert.False(File.Exists(SavePath("slot_1.sv")));
             Click(row, "save");
-            Assert.True(File.Exists(Path.Combine(SaveFolder, "slot_1.sv")));
-            Assert.True(File.Exists(Path.Combine(SaveFolder, "slot_1.sv.meta")));
+            Assert.True(File.Exists(SavePath("slot_1.sv")));
+            Assert.True(File.Exists(SavePath("slot_1.sv.meta")));
+            Assert.Contains("run time", Details(row));
 
             body.transform.position = new Vector3(-30f, 5f, 0f);
             Click(row, "load");
             WaitForWorld();
-            System.Console.WriteLine(string.Join("\n", Fixture.Log.TakeLast(20)));
+            Assert.NotSame(body, PlayerCamera.main.body);
             Assert.Equal(new Vector3(12f, -40f, 0f), PlayerCamera.main.body.transform.position);
+        }
+        finally { End(); }
+    }
+
+    [Fact]
+    public void SlotRowsDisarmRenameDeleteAndRefuseBadSaves()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            Transform panel = OpenPausePanel();
+
+            // The autosave row has no save button; an armed save button is disarmed when the pointer leaves it.
+            Assert.Null(Button(Row(panel, 0), "save"));
+            Transform row = Row(panel, 2);
+            Click(row, "save");
+            ExecuteEvents.Execute(Button(row, "save").gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
+            Click(row, "save");
+            Assert.False(File.Exists(SavePath("slot_2.sv")));
+
+            // A ragdolled body is refused before any file is written; loading an empty slot stays in the run.
+            PlayerCamera.main.body.standing = false;
+            Click(row, "save");
+            Click(row, "save");
+            Assert.False(File.Exists(SavePath("slot_2.sv")));
+            PlayerCamera.main.body.standing = true;
+            WorldGeneration world = WorldGeneration.world;
+            Click(row, "load");
+            Assert.Same(world, WorldGeneration.world);
+
+            // A rename is kept across refreshes; a blank name falls back to the default.
+            var name = row.Find("Content/Info/Title/Name").GetComponent<TMP_InputField>();
+            name.text = "  Base camp ";
+            name.onEndEdit.Invoke(name.text);
+            ClosePause();
+            panel = OpenPausePanel();
+            Assert.Equal("Base camp", Row(panel, 2).Find("Content/Info/Title/Name").GetComponent<TMP_InputField>().text);
+            name.text = "";
+            name.onEndEdit.Invoke(name.text);
+            Assert.Equal("Slot 2", name.text);
+
+            // Deleting a filled slot empties it and keeps its row.
+            Click(row, "save");
+            Click(row, "save");
+            Assert.True(File.Exists(SavePath("slot_2.sv")));
+            Click(row, "delete");
+            Assert.False(File.Exists(SavePath("slot_2.sv")));
+            Assert.False(File.Exists(SavePath("slot_2.sv.meta")));
+            Assert.NotNull(Row(panel, 2));
+            Assert.Contains("Empty", Details(Row(panel, 2)));
+        }
+        finally { End(); }
+    }
+
+    [Fact]
+    public void SlotListReadsSavesWithoutOrWithBrokenMetadata()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            WorldGeneration.world.totalTraveled = 250;
+            SaveToSlot(1);
+            File.Copy(SavePath("slot_1.sv"), SavePath("slot_2.sv"));
+            File.Delete(SavePath("slot_1.sv.meta"));
+            File.WriteAllText(SavePath("slot_2.sv.meta"), "{ not json");
+            File.WriteAllBytes(SavePath("slot_3.sv"), new byte[] { 1, 2, 3 });
+
+            Transform panel = OpenPausePanel();
+            Assert.Contains("250m deep", Details(Row(panel, 1)));
+            Assert.Contains("Corrupt", Details(Row(panel, 3)));
+
+            // A slot whose metadata cannot be read still loads, down the no-metadata path.
+            Click(Row(panel, 2), "load");
+            WaitForWorld();
+            Assert.Equal(250, WorldGeneration.world.totalTraveled);
+        }
+        finally { End(); }
+    }
+
+    // F2
+    [Fact]
+    public void MainMenuLoadButtonOpensTheSlotPanel()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            PlayerCamera.main.body.transform.position = new Vector3(7f, -20f, 0f);
+            SaveToSlot(1);
+            PlayerCamera.main.ToMainMenu();
+            HostLoop.Steps(5);
+
+            PreRunScript.instance.loadButton.onClick.Invoke();
+            HostLoop.Steps(2);
+            Transform panel = PreRunScript.instance.mainCanvas.transform.Find("MainMenuSavePanel");
+            Assert.True(panel != null && panel.gameObject.activeSelf);
+            Transform row = Row(panel, 1);
+            Assert.Null(Button(row, "save"));
+
+            Click(row, "load");
+            WaitForWorld();
+            Assert.Equal(new Vector3(7f, -20f, 0f), PlayerCamera.main.body.transform.position);
+        }
+        finally { End(); }
+    }
+
+    // F4
+    [Fact]
+    public void PeriodicAutosaveWritesAutosaveAndLeavesSaveIntact()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            SaveSystem.SaveGame();
+            byte[] vanilla = File.ReadAllBytes(SavePath("save.sv"));
+            WorldGeneration.world.totalTraveled = 400;
+
+            HostLoop.Steps(200, 1f);
+
+            Assert.True(File.Exists(SavePath("autosave.sv")));
+            Assert.True(File.Exists(SavePath("autosave.sv.meta")));
+            Assert.Equal(400, (int)ReadSave("autosave.sv")["totalTraveled"]);
+            Assert.Equal(vanilla, File.ReadAllBytes(SavePath("save.sv")));
+            Assert.Contains("Autosaved game.", string.Join("\n", ConsoleScript.instance.printed));
+        }
+        finally { End(); }
+    }
+
+    [Fact]
+    public void AutosaveWaitsWhileTheBodyIsDownAndRestoresNoStrayStagingFile()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            PlayerCamera.main.body.standing = false;
+            HostLoop.Steps(200, 1f);
+            Assert.False(File.Exists(SavePath("autosave.sv")));
+
+            // Once standing, the overdue autosave fires; with no save.sv before it, none is left behind.
+            PlayerCamera.main.body.standing = true;
+            HostLoop.Steps(2);
+            Assert.True(File.Exists(SavePath("autosave.sv")));
+            Assert.False(File.Exists(SavePath("save.sv")));
+            Assert.Empty(Directory.GetFiles(SaveFolder, "save.sv.qol-*"));
+        }
+        finally { End(); }
+    }
+
+    // F5
+    [Fact]
+    public void AutosaveOnExitWhenTheSettingIsOn()
+    {
+        Begin();
+        try
+        {
+            PlayerPrefs.SetInt("Setting_AutosaveOnExit", 1);
+            GameHost.StartRun();
+            WorldGeneration.world.SaveAndExit();
+            HostLoop.Steps(2);
+            Assert.True(File.Exists(SavePath("autosave.sv")));
+            Assert.NotNull(PreRunScript.instance);
+
+            // Off, leaving makes no autosave.
+            ClearSaves();
+            PlayerPrefs.SetInt("Setting_AutosaveOnExit", 0);
+            GameHost.StartRun();
+            WorldGeneration.world.SaveAndExit();
+            HostLoop.Steps(2);
+            Assert.False(File.Exists(SavePath("autosave.sv")));
         }
         finally
         {
-            PauseHandler.paused = false;
-            Time.timeScale = 1f;
-            SinglePlayer(false);
-            GameHost.OpenMainMenu();
-            ClearSaves();
+            PlayerPrefs.DeleteKey("Setting_AutosaveOnExit");
+            End();
+        }
+    }
+
+    // F6
+    [Fact]
+    public void AutosaveIsDeletedOnDeathOnlyWhenTheSettingIsOn()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            File.WriteAllText(SavePath("autosave.sv"), "kept");
+            PlayerCamera.main.body.alive = false;
+            HostLoop.Steps(3);
+            Assert.True(File.Exists(SavePath("autosave.sv")));
+
+            PlayerPrefs.SetInt("Setting_DeleteAutosaveOnDeath", 1);
+            GameHost.StartRun();
+            File.WriteAllText(SavePath("autosave.sv"), "gone");
+            PlayerCamera.main.body.alive = false;
+            HostLoop.Steps(3);
+            Assert.False(File.Exists(SavePath("autosave.sv")));
+
+            // Once per death: an autosave made while the death screen stays open is kept.
+            File.WriteAllText(SavePath("autosave.sv"), "later");
+            HostLoop.Steps(3);
+            Assert.True(File.Exists(SavePath("autosave.sv")));
+        }
+        finally
+        {
+            PlayerPrefs.DeleteKey("Setting_DeleteAutosaveOnDeath");
+            End();
+        }
+    }
+
+    // F7
+    [Fact]
+    public void SaveWritesTheSourceDepthAndResumesOnTheSameLayer()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            WorldGeneration.world.ContinueRun();
+            WaitForWorld();
+            Assert.Equal(1, WorldGeneration.world.biomeDepth);
+
+            SaveToSlot(1);
+            Assert.Equal(0, (int)ReadSave("slot_1.sv")["biomeDepth"]);
+            Assert.Equal(1, WorldGeneration.world.biomeDepth);
+
+            LoadSlot(1);
+            Assert.Equal(1, WorldGeneration.world.biomeDepth);
+        }
+        finally { End(); }
+    }
+
+    // F8
+    [Fact]
+    public void SlotCarriesRadiationLineCargoAndLayerTime()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            RadiationLine.line.transform.position = new Vector3(0f, -55f, 0f);
+            RadiationLine.line.Activate();
+            PlayerCamera.main.body.hasCargo = true;
+            WorldGeneration.world.layerTimeSpent = 300f;
+            SaveToSlot(1);
+            Assert.True((bool)ReadSave("slot_1.sv")["body"]["hasCargo"]);
+
+            RadiationLine.line.transform.position = Vector3.zero;
+            RadiationLine.line.Deactivate();
+            LoadSlot(1);
+
+            Assert.Equal(-55f, RadiationLine.line.transform.position.y);
+            Assert.True(RadiationLine.line.active);
+            Assert.True(PlayerCamera.main.body.hasCargo);
+            Assert.InRange(WorldGeneration.world.layerTimeSpent, 300f, 301f);
+        }
+        finally { End(); }
+    }
+
+    // F9
+    [Fact]
+    public void InDepthSaveRestoresChangedTerrainAndFluid()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            HostLoop.Steps(3);
+            ushort[,] blocks = Blocks(WorldGeneration.world);
+            blocks[40, 40] = 7;
+            FluidManager.main.fluid[41, 40] = 3;
+            SaveToSlot(1);
+            Assert.NotNull(ReadSave("slot_1.sv")["qolWorld"]);
+
+            LoadSlot(1);
+            Assert.Equal(7, Blocks(WorldGeneration.world)[40, 40]);
+            Assert.Equal(3, FluidManager.main.fluid[41, 40]);
+        }
+        finally { End(); }
+    }
+
+    // F10
+    [Fact]
+    public void PauseMenuTimerStopsInGameTimeWhilePaused()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            HostLoop.Steps(120);
+            OpenPausePanel();
+            var label = PauseHandler.main.transform.Find("QoLTimer").GetComponent<TextMeshProUGUI>();
+            var first = Regex.Match(label.text, @"IGT (\S+)\s+RTA (\S+)");
+            Assert.True(first.Success, label.text);
+            Assert.NotEqual("0:00:00.0", first.Groups[1].Value);
+            HostLoop.Steps(120);
+            var second = Regex.Match(label.text, @"IGT (\S+)\s+RTA (\S+)");
+            Assert.Equal(first.Groups[1].Value, second.Groups[1].Value);
+            Assert.NotEqual(first.Groups[2].Value, second.Groups[2].Value);
+        }
+        finally { End(); }
+    }
+
+    // F11
+    [Fact]
+    public void DrillPodSaveKeepsCargoAndArrivesOnTheNextLayerWithoutTheIntroPanel()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            WorldGeneration.world.doPod = true;
+            PlayerCamera.main.body.hasCargo = true;
+            WorldGeneration.world.SaveAndExit();
+            HostLoop.Steps(2);
+            JObject save = ReadSave("save.sv");
+            Assert.True((bool)save["qolDrillPod"]);
+            Assert.Equal(0, (int)save["biomeDepth"]);
+
+            PreRunScript.instance.LoadRun();
+            WaitForWorld();
+            Assert.Equal(1, WorldGeneration.world.biomeDepth);
+            Assert.True(PlayerCamera.main.body.hasCargo);
+            Assert.False(WorldGeneration.world.savePanel.activeSelf);
+            // save.sv is put back without the transition mark once the game has read it.
+            Assert.Null(ReadSave("save.sv")["qolDrillPod"]);
+        }
+        finally { End(); }
+    }
+
+    [Fact]
+    public void IntroPanelClosesWhenTheBodyClimbsOut()
+    {
+        try
+        {
+            GameHost.StartRun();
+            WorldGeneration world = WorldGeneration.world;
+            Assert.True(world.savePanel.activeSelf);
+            PlayerCamera.main.body.transform.position = new Vector3(0f, -world.halfHeight + 10f, 0f);
+            HostLoop.Steps(2);
+            Assert.False(world.savePanel.activeSelf);
+        }
+        finally { End(); }
+    }
+
+    // F16
+    [Fact]
+    public void CuCoreLibBodyStateCrossesTheDrillPod()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            SaveCoordinator.BodyState[PlayerCamera.main.body] = new JObject { ["stamina"] = 42 };
+            WorldGeneration.world.doPod = true;
+            WorldGeneration.world.SaveAndExit();
+            HostLoop.Steps(2);
+            PreRunScript.instance.LoadRun();
+            WaitForWorld();
+            Assert.True(SaveCoordinator.BodyState.TryGetValue(PlayerCamera.main.body, out JObject state));
+            Assert.Equal(42, (int)state["stamina"]);
+        }
+        finally
+        {
+            SaveCoordinator.BodyState.Clear();
+            End();
+        }
+    }
+
+    // C13
+    [Fact]
+    public void SeedCommandPrintsTheTypedSeed()
+    {
+        var seedInput = PreRunScript.instance.mainCanvas.GetComponentsInChildren<TMP_InputField>(true).First(f => f.name == "SeedInput" || f.transform.parent.name == "SeedInput");
+        try
+        {
+            seedInput.text = "caves";
+            GameHost.StartRun();
+            Assert.Matches(@"Seed: caves \(-?\d+\)", Type("seed"));
+        }
+        finally
+        {
+            seedInput.text = "";
+            End();
+        }
+    }
+
+    // C14
+    [Fact]
+    public void SaveAndQuitSavesAndReturnsToTheMenu()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            WorldGeneration.world.totalTraveled = 150;
+            string printed = Type("saveandquit");
+            Assert.Contains("Saved the game and quit to menu.", printed);
+            Assert.Equal(150, (int)ReadSave("save.sv")["totalTraveled"]);
+            Assert.NotNull(PreRunScript.instance);
+            Assert.True(WorldGeneration.world == null);
+        }
+        finally { End(); }
+    }
+
+    // A2
+    [Fact]
+    public void RegisteredLayerBannerShowsOnTheSlotRow()
+    {
+        var banner = Sprite.Create(new Texture2D(64, 16), new Rect(0, 0, 64, 16), Vector2.zero);
+        var backgrounds = Traverse.CreateWithType("QoL_Unknown.SaveSaveMenuPatcher").Field("layerBackgrounds").GetValue() as System.Collections.IDictionary;
+        Begin();
+        try
+        {
+            QoL_Unknown.Plugin.RegisterLayerArt(9, banner, null);
+            GameHost.StartRun();
+            WorldGeneration.world.biomeDepth = 9;
+            SaveToSlot(1);
+            var background = Row(OpenPausePanel(), 1).Find("Background").GetComponent<Image>();
+            Assert.Same(banner, background.sprite);
+            Assert.Equal(4f, background.GetComponent<AspectRatioFitter>().aspectRatio);
+        }
+        finally
+        {
+            backgrounds.Remove(9);
+            End();
         }
     }
 }
