@@ -106,6 +106,14 @@ public class SavingTests : PluginTest
         HostLoop.Steps(5);
     }
 
+    // Sets a mod row of the game's settings menu, as the menu does when the player changes it.
+    static void SetRow(string id, bool on)
+    {
+        Setting row = Settings.GetAllSettings().First(setting => setting.name == id);
+        row.SetValue(on);
+        row.Apply();
+    }
+
     static JObject ReadSave(string name) => JObject.Parse(SaveSystem.Unzip(File.ReadAllBytes(SavePath(name))));
 
     static ushort[,] Blocks(WorldGeneration world) => Traverse.Create(world).Field<ushort[,]>("worldBlocks").Value;
@@ -134,6 +142,11 @@ public class SavingTests : PluginTest
             WaitForWorld();
             Assert.NotSame(body, PlayerCamera.main.body);
             Assert.Equal(new Vector3(12f, -40f, 0f), PlayerCamera.main.body.transform.position);
+
+            // Saves of a run loaded from a slot carry the loaded-save badge.
+            SaveToSlot(2);
+            Assert.Contains(" *", Details(Row(OpenPausePanel(), 2)));
+            Assert.DoesNotContain(" *", Details(Row(PauseHandler.main.transform.parent.Find("SaveManagerPanel"), 1)));
         }
         finally { End(); }
     }
@@ -281,6 +294,8 @@ public class SavingTests : PluginTest
             HostLoop.Steps(2);
             Assert.True(File.Exists(SavePath("autosave.sv")));
             Assert.False(File.Exists(SavePath("save.sv")));
+            // Autosaves keep the world state only with "In-depth Autosaving" on.
+            Assert.Null(ReadSave("autosave.sv")["qolWorld"]);
             Assert.Empty(Directory.GetFiles(SaveFolder, "save.sv.qol-*"));
         }
         finally { End(); }
@@ -293,7 +308,7 @@ public class SavingTests : PluginTest
         Begin();
         try
         {
-            PlayerPrefs.SetInt("Setting_AutosaveOnExit", 1);
+            SetRow("qol.game.autosaveonexit", true);
             GameHost.StartRun();
             WorldGeneration.world.SaveAndExit();
             HostLoop.Steps(2);
@@ -302,7 +317,7 @@ public class SavingTests : PluginTest
 
             // Off, leaving makes no autosave.
             ClearSaves();
-            PlayerPrefs.SetInt("Setting_AutosaveOnExit", 0);
+            SetRow("qol.game.autosaveonexit", false);
             GameHost.StartRun();
             WorldGeneration.world.SaveAndExit();
             HostLoop.Steps(2);
@@ -310,7 +325,7 @@ public class SavingTests : PluginTest
         }
         finally
         {
-            PlayerPrefs.DeleteKey("Setting_AutosaveOnExit");
+            SetRow("qol.game.autosaveonexit", false);
             End();
         }
     }
@@ -328,7 +343,7 @@ public class SavingTests : PluginTest
             HostLoop.Steps(3);
             Assert.True(File.Exists(SavePath("autosave.sv")));
 
-            PlayerPrefs.SetInt("Setting_DeleteAutosaveOnDeath", 1);
+            SetRow("qol.game.deleteautosaveondeath", true);
             GameHost.StartRun();
             File.WriteAllText(SavePath("autosave.sv"), "gone");
             PlayerCamera.main.body.alive = false;
@@ -342,7 +357,7 @@ public class SavingTests : PluginTest
         }
         finally
         {
-            PlayerPrefs.DeleteKey("Setting_DeleteAutosaveOnDeath");
+            SetRow("qol.game.deleteautosaveondeath", false);
             End();
         }
     }

@@ -62,11 +62,19 @@ public partial class WorldGeneration : MonoBehaviour
         return chunks[x, y];
     }
 
-    // Saves the run and leaves for the main menu.
+    // Saves the run and leaves for the main menu; leaving by pod loads the body's cargo into the pod first.
     public void SaveAndExit()
     {
+        if (doPod)
+            CreatePod();
         SaveSystem.SaveGame();
         if (PlayerCamera.main != null)
             PlayerCamera.main.ToMainMenu();
+    }
+
+    private void CreatePod()
+    {
+        if (PlayerCamera.main != null && PlayerCamera.main.body != null)
+            PlayerCamera.main.body.hasCargo = false;
     }
 }
