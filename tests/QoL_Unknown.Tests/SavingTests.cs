@@ -396,6 +396,7 @@ public class SavingTests : PluginTest
             RadiationLine.line.Activate();
             PlayerCamera.main.body.hasCargo = true;
             WorldGeneration.world.layerTimeSpent = 300f;
+            HostLoop.Steps(600);
             SaveToSlot(1);
             Assert.True((bool)ReadSave("slot_1.sv")["body"]["hasCargo"]);
 
@@ -407,6 +408,12 @@ public class SavingTests : PluginTest
             Assert.True(RadiationLine.line.active);
             Assert.True(PlayerCamera.main.body.hasCargo);
             Assert.InRange(WorldGeneration.world.layerTimeSpent, 300f, 301f);
+
+            // The pause-menu timers go on from the saved in-game time.
+            SaveToSlot(2);
+            float Igt(int slot) => (float)JObject.Parse(File.ReadAllText(SavePath($"slot_{slot}.sv.meta")))["IGTSeconds"];
+            Assert.InRange(Igt(2) - Igt(1), 0f, 1f);
+            Assert.True(Igt(1) >= 10f);
         }
         finally { End(); }
     }
@@ -423,12 +430,19 @@ public class SavingTests : PluginTest
             ushort[,] blocks = Blocks(WorldGeneration.world);
             blocks[40, 40] = 7;
             FluidManager.main.fluid[41, 40] = 3;
+            // An item dropped in the world (a prefab the game loads by its id).
+            GameObject rock = Resources.NewPrefab("savingtestrock", typeof(Item));
+            rock.GetComponent<Item>().id = "savingtestrock";
+            Resources.Register("savingtestrock", rock);
+            Utils.Create("savingtestrock", new Vector3(20f, -30f, 0f));
             SaveToSlot(1);
             Assert.NotNull(ReadSave("slot_1.sv")["qolWorld"]);
 
             LoadSlot(1);
             Assert.Equal(7, Blocks(WorldGeneration.world)[40, 40]);
             Assert.Equal(3, FluidManager.main.fluid[41, 40]);
+            Item restored = Assert.Single(UnityEngine.Object.FindObjectsOfType<Item>(), item => item.id == "savingtestrock");
+            Assert.Equal(new Vector2(20f, -30f), (Vector2)restored.transform.position);
         }
         finally { End(); }
     }
