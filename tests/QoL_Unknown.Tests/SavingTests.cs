@@ -255,6 +255,60 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
+    [Fact]
+    public void MainMenuPanelOffersTheSavedModsAndClosesWithThePauseKey()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            SaveToSlot(1);
+            PlayerCamera.main.ToMainMenu();
+            HostLoop.Steps(5);
+            PreRunScript.instance.loadButton.onClick.Invoke();
+            HostLoop.Steps(2);
+            Transform panel = PreRunScript.instance.mainCanvas.transform.Find("MainMenuSavePanel");
+
+            Assert.True(Button(Row(panel, 1), "question").gameObject.activeSelf);
+            Assert.False(Button(Row(panel, 2), "question").gameObject.activeSelf);
+            // A deleted slot loses its mods button with its save.
+            Click(Row(panel, 1), "delete");
+            Assert.False(File.Exists(SavePath("slot_1.sv")));
+            Assert.False(Button(Row(panel, 1), "question").gameObject.activeSelf);
+
+            PressKey(KeyCode.Escape);
+            Assert.False(panel.gameObject.activeSelf);
+        }
+        finally { End(); }
+    }
+
+    [Fact]
+    public void FullSlotListOffersABlankRowAndEmptyRowsCanBeRemoved()
+    {
+        Begin();
+        try
+        {
+            GameHost.StartRun();
+            Transform panel = OpenPausePanel();
+            foreach (int slot in new[] { 1, 2, 3 })
+            {
+                Click(Row(panel, slot), "save");
+                Click(Row(panel, slot), "save");
+            }
+            Assert.Contains("Empty", Details(Row(panel, 4)));
+
+            // Deleting a filled slot keeps its row; deleting the empty row then removes it.
+            Click(Row(panel, 3), "delete");
+            Assert.NotNull(Row(panel, 3));
+            Click(Row(panel, 3), "delete");
+            Assert.Null(Row(panel, 3));
+            // Three rows always stay.
+            Click(Row(panel, 4), "delete");
+            Assert.NotNull(Row(panel, 4));
+        }
+        finally { End(); }
+    }
+
     // F4
     [Fact]
     public void PeriodicAutosaveWritesAutosaveAndLeavesSaveIntact()
@@ -297,8 +351,21 @@ public class SavingTests : PluginTest
             // Autosaves keep the world state only with "In-depth Autosaving" on.
             Assert.Null(ReadSave("autosave.sv")["qolWorld"]);
             Assert.Empty(Directory.GetFiles(SaveFolder, "save.sv.qol-*"));
+            SetRow("qol.game.indepthautosave", true);
+            HostLoop.Steps(200, 1f);
+            Assert.NotNull(ReadSave("autosave.sv")["qolWorld"]);
+
+            // No autosave in a town.
+            File.Delete(SavePath("autosave.sv"));
+            WorldGeneration.world.biomeOverride = WorldGeneration.OverrideSceneType.Town;
+            HostLoop.Steps(200, 1f);
+            Assert.False(File.Exists(SavePath("autosave.sv")));
         }
-        finally { End(); }
+        finally
+        {
+            SetRow("qol.game.indepthautosave", false);
+            End();
+        }
     }
 
     // F5
@@ -465,6 +532,12 @@ public class SavingTests : PluginTest
             var second = Regex.Match(label.text, @"IGT (\S+)\s+RTA (\S+)");
             Assert.Equal(first.Groups[1].Value, second.Groups[1].Value);
             Assert.NotEqual(first.Groups[2].Value, second.Groups[2].Value);
+
+            // A new run starts its timers at zero.
+            GameHost.StartRun();
+            OpenPausePanel();
+            label = PauseHandler.main.transform.Find("QoLTimer").GetComponent<TextMeshProUGUI>();
+            Assert.StartsWith("IGT 0:00:00.", label.text);
         }
         finally { End(); }
     }
@@ -503,6 +576,10 @@ public class SavingTests : PluginTest
         {
             GameHost.StartRun();
             WorldGeneration world = WorldGeneration.world;
+            // The panel a new layer opens with stays while the body is still at the bottom.
+            PlayerCamera.main.body.transform.position = new Vector3(0f, -world.halfHeight + 2f, 0f);
+            world.savePanel.SetActive(true);
+            HostLoop.Steps(2);
             Assert.True(world.savePanel.activeSelf);
             PlayerCamera.main.body.transform.position = new Vector3(0f, -world.halfHeight + 10f, 0f);
             HostLoop.Steps(2);
@@ -539,16 +616,20 @@ public class SavingTests : PluginTest
     [Fact]
     public void SeedCommandPrintsTheTypedSeed()
     {
-        var seedInput = PreRunScript.instance.mainCanvas.GetComponentsInChildren<TMP_InputField>(true).First(f => f.name == "SeedInput" || f.transform.parent.name == "SeedInput");
         try
         {
-            seedInput.text = "caves";
+            PreRunScript.instance.mainCanvas.GetComponentsInChildren<TMP_InputField>(true).First(f => f.name == "SeedInput").text = "caves";
             GameHost.StartRun();
             Assert.Matches(@"Seed: caves \(-?\d+\)", Type("seed"));
+
+            // Leaving the run clears the seed; an unseeded run prints only the number.
+            PlayerCamera.main.ToMainMenu();
+            HostLoop.Steps(5);
+            GameHost.StartRun();
+            Assert.Matches(@"(?m)^<color=grey>-?\d+</color>$", Type("seed"));
         }
         finally
         {
-            seedInput.text = "";
             End();
         }
     }
@@ -567,6 +648,11 @@ public class SavingTests : PluginTest
             Assert.Equal(150, (int)ReadSave("save.sv")["totalTraveled"]);
             Assert.NotNull(PreRunScript.instance);
             Assert.True(WorldGeneration.world == null);
+
+            // Without a world nothing is saved.
+            File.Delete(SavePath("save.sv"));
+            Assert.Contains("No world exists!", Type("saveandquit"));
+            Assert.False(File.Exists(SavePath("save.sv")));
         }
         finally { End(); }
     }
