@@ -302,9 +302,10 @@ public class SavingTests : PluginTest
             Assert.NotNull(Row(panel, 3));
             Click(Row(panel, 3), "delete");
             Assert.Null(Row(panel, 3));
-            // Three rows always stay.
-            Click(Row(panel, 4), "delete");
-            Assert.NotNull(Row(panel, 4));
+            // Three rows always stay, even with two of them empty.
+            Click(Row(panel, 2), "delete");
+            Click(Row(panel, 2), "delete");
+            Assert.NotNull(Row(panel, 2));
         }
         finally { End(); }
     }
