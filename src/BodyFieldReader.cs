@@ -439,6 +439,10 @@ namespace QoL_Unknown
             if (value is Array array)
                 return FormatArray(array);
 
+            // An int, long or char holds itself as its one field, so expanding it as a struct never ends.
+            if (type.IsPrimitive)
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
+
             // Other structs are expanded one level per call, with nested structs recursing through
             // Format.
             if (type.IsValueType)

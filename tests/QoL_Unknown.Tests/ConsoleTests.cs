@@ -1,0 +1,256 @@
+// The console jobs (C1-C16): each command typed into the game console as a player would, with one harmless
+// mistake the command checks for, and the suggestion box driven by keys.
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ConsoleTests : PluginTest
+{
+    public ConsoleTests(PluginFixture fixture) : base(fixture) { }
+
+    static void Press(KeyCode key, int frames = 1)
+    {
+        HostInput.Press(key);
+        HostLoop.Steps(frames);
+        HostInput.Release(key);
+        HostLoop.Step();
+    }
+
+    [Fact]
+    public void WorldratesNeedsAWorldThenShowsTheRates()
+    {
+        GameHost.OpenMainMenu();
+        Assert.Contains("No active world", Type("worldrates"));
+        GameHost.StartRun();
+        WorldGeneration.world.totalLootRarity = 1.5f;
+        WorldGeneration.world.trapRarityMultiplier = 0.25f;
+        string printed = Type("worldrates");
+        Assert.Contains("Loot: 150% | Traps: 100%", printed);
+        Assert.Contains("(layer: 100%/25%)", printed);
+    }
+
+    [Fact]
+    public void FuckloreTogglesAlwaysSkippingTheLore()
+    {
+        GameHost.OpenMainMenu();
+        var runScreen = UnityEngine.Object.FindObjectOfType<PreRunScript>();
+        try
+        {
+            Assert.Contains("Always skipping the lore now", Type("fucklore"));
+            runScreen.StartCoroutine(runScreen.ShowLore());
+            HostLoop.Step();
+            Assert.False(runScreen.loreScreen.activeSelf);
+            // The toggle is kept: the next run start skips it again, not only once.
+            runScreen.StartCoroutine(runScreen.ShowLore());
+            HostLoop.Step();
+            Assert.False(runScreen.loreScreen.activeSelf);
+
+            Assert.Contains("Always showing the lore now", Type("fucklore"));
+            runScreen.StartCoroutine(runScreen.ShowLore());
+            HostLoop.Step();
+            Assert.True(runScreen.loreScreen.activeSelf);
+        }
+        finally
+        {
+            PlayerPrefs.DeleteKey("qol.game.alwaysskiplore");
+            GameHost.OpenMainMenu();
+        }
+    }
+
+    [Fact]
+    public void ToggleExperimentalFeaturesFlipsTheSwitch()
+    {
+        int before = PlayerPrefs.GetInt("ExperimentalFeatures", 0);
+        try
+        {
+            string first = Type("toggleExperimentalFeatures");
+            Assert.Contains(before == 1 ? "disabled" : "enabled", first);
+            Assert.Equal(before == 1 ? 0 : 1, PlayerPrefs.GetInt("ExperimentalFeatures", 0));
+            Assert.Contains(before == 1 ? "enabled" : "disabled", Type("toggleexperimentalfeatures"));
+            Assert.Equal(before, PlayerPrefs.GetInt("ExperimentalFeatures", 0));
+        }
+        finally
+        {
+            PlayerPrefs.SetInt("ExperimentalFeatures", before);
+        }
+    }
+
+    [Fact]
+    public void GetBodyFieldAndGetLimbFieldReadThePlayer()
+    {
+        GameHost.StartRun();
+        var body = PlayerCamera.main.body;
+        body.charType = 2;
+        Assert.Contains("body.charType</color> = <color=yellow>2</color>", Type("getbodyfield charType"));
+        var limb = body.limbs[0];
+        limb.dismembered = true;
+        Assert.Contains($"{limb.name}.dismembered</color> = <color=yellow>true", Type($"getlimbfield {limb.name} dismembered"));
+        Assert.Contains("Usage: getbodyfield", Type("getbodyfield"));
+        Assert.Contains("\"nolimb\" is not a valid limb!", Type("getlimbfield nolimb dismembered"));
+        Assert.Contains("Nothing on Body named \"nosuchfield\"", Type("getbodyfield nosuchfield"));
+    }
+
+    [Fact]
+    public void SwitchCharacterChangesTheRace()
+    {
+        GameHost.StartRun();
+        var body = PlayerCamera.main.body;
+        body.charType = 0;
+        Assert.Contains("Unknown character \"elf\"", Type("switchcharacter elf"));
+        Assert.Equal(0, body.charType);
+        Type("switchcharacter milky");
+        Assert.Equal(1, PlayerCamera.main.body.charType);
+        Assert.Contains("already playing as a milky", Type("switchcharacter Milky"));
+    }
+
+    [Fact]
+    public void BindAddsAKeyThatRunsItsCommands()
+    {
+        GameHost.StartRun();
+        var console = ConsoleScript.instance;
+        try
+        {
+            Assert.Contains("Expected at least 3 arguments, but got 1.", Type("bind add"));
+            Assert.Contains("\"f\" is not a valid keycode!", Type("bind add f worldrates"));
+            Assert.Contains("Bound \"F9\" to \"worldrates;worldrates\"", Type("bind add F9 worldrates;worldrates"));
+            Assert.Contains("F9", System.IO.File.ReadAllText(ConsoleScript.configPath));
+            int before = console.printed.Count;
+            Press(KeyCode.F9);
+            Assert.Equal(2, console.printed.Skip(before).Count(l => l.Contains("Loot: 100%")));
+            Assert.Contains("\"F9\" bound to", Type("bind list"));
+            Assert.Contains("Removed bind for \"F9\"", Type("bind remove F9"));
+            Assert.Contains("No bind found", Type("bind remove F9"));
+        }
+        finally
+        {
+            console.customBinds.Remove(KeyCode.F9);
+            console.settings.customBinds.Remove("F9");
+        }
+    }
+
+    [Fact]
+    public void RepeatRunsOnAndIsControlledByName()
+    {
+        GameHost.StartRun();
+        var console = ConsoleScript.instance;
+        try
+        {
+            Assert.Contains("\"x\" is not a valid integer value!", Type("repeat x 0.1 worldrates"));
+            int before = console.printed.Count;
+            Assert.Contains("Repeat \"rates\" started: 3x", Type("repeat 3 0.5 worldrates rates", 1));
+            int Runs() => console.printed.Skip(before).Count(l => l.Contains("Loot: 100%"));
+            Assert.Equal(1, Runs());
+            Assert.Contains("Paused repeat \"rates\"", Type("controlrepeat pause RATES"));
+            HostLoop.Steps(60);
+            Assert.Equal(1, Runs());
+            Assert.Contains("rates</color> - <color=orange>paused", Type("controlrepeat list"));
+            Type("controlrepeat unpause rates");
+            HostLoop.Steps(40);
+            Assert.Equal(2, Runs());
+            Assert.Contains("already active", Type("repeat 2 1 worldrates rates"));
+            Type("controlrepeat stop rates");
+            HostLoop.Steps(60);
+            Assert.Equal(2, Runs());
+            Assert.Contains("No active repeat command named \"rates\"", Type("controlrepeat stop rates"));
+        }
+        finally
+        {
+            Type("controlrepeat stop rates");
+        }
+    }
+
+    [Fact]
+    public void RunAtStartRunsItsCommandsOnAFreshRunOnly()
+    {
+        try
+        {
+            Assert.Contains("Saved start commands: worldrates", Type("runatstart worldrates"));
+            Assert.Contains("Current start commands: worldrates", Type("runatstart"));
+            var console = ConsoleScript.instance;
+            int before = console.printed.Count;
+            GameHost.StartRun();
+            var printed = console.printed.Skip(before).ToList();
+            Assert.Contains("Running your startup commands!...", printed);
+            Assert.Contains(printed, l => l.Contains("Loot: 100%"));
+            Assert.Contains("Cleared start commands!", Type("runatstart CLEAR"));
+            Assert.False(PlayerPrefs.HasKey("RunAtStart"));
+        }
+        finally
+        {
+            PlayerPrefs.DeleteKey("RunAtStart");
+        }
+    }
+
+    [Fact]
+    public void ListCustomCommandsShowsTheAddedOnes()
+    {
+        var console = ConsoleScript.instance;
+        var saved = console.settings.customCommands.ToList();
+        try
+        {
+            console.settings.customCommands.Clear();
+            Assert.Contains("No custom commands found.", Type("listcustomcommands"));
+            Type("addcustomcommand rates Show_rates worldrates;worldrates");
+            string listed = Type("listcustomcommands");
+            Assert.Contains("Custom Commands (1)", listed);
+            Assert.Contains("rates</color> - Show rates <color=#888888>[worldrates;worldrates]", listed);
+        }
+        finally
+        {
+            console.settings.customCommands.Clear();
+            console.settings.customCommands.AddRange(saved);
+            ConsoleScript.Commands.RemoveAll(c => c.name == "rates");
+        }
+    }
+
+    [Fact]
+    public void NoiseKeepsASoundOverride()
+    {
+        string saved = PlayerPrefs.GetString("QoL_AudioOverrides", null);
+        try
+        {
+            Assert.Contains("Usage: noise", Type("noise"));
+            Assert.Contains("Missing sound name argument.", Type("noise change"));
+            Type("noise change Footstep 50");
+            Assert.Contains("\"footstep\": 50%", Type("noise list"));
+            Assert.Contains("footstep", PlayerPrefs.GetString("QoL_AudioOverrides", ""));
+            Assert.Contains("Removed override for \"footstep\"", Type("noise remove footstep"));
+            Assert.Contains("No custom sound overrides set.", Type("noise list"));
+        }
+        finally
+        {
+            Type("noise remove footstep");
+            if (saved == null) PlayerPrefs.DeleteKey("QoL_AudioOverrides");
+            else PlayerPrefs.SetString("QoL_AudioOverrides", saved);
+        }
+    }
+
+    [Fact]
+    public void ApplyLayerModifierAddsItOnce()
+    {
+        GameHost.StartRun();
+        var world = WorldGeneration.world;
+        world.activeModifiers.Clear();
+        Assert.Contains("\"bogus\" is not a valid layer modifier!", Type("applylayermodifier bogus"));
+        Assert.Contains("Applied layer modifier darkness", Type("applylayermodifier 1"));
+        Assert.Contains("darkness is already active", Type("applylayermodifier Darkness"));
+        Assert.Equal(new[] { "darkness" }, world.activeModifiers.Select(m => m.name));
+    }
+
+    [Fact]
+    public void HealClearsMindwipeAndReattachesLimbs()
+    {
+        GameHost.StartRun();
+        var body = PlayerCamera.main.body;
+        body.mindWipe = body.gameObject.AddComponent<MindwipeScript>();
+        var limb = body.limbs[1];
+        limb.dismembered = true;
+        limb.gameObject.SetActive(false);
+        Type("heal");
+        Assert.Null(body.GetComponent<MindwipeScript>());
+        Assert.Null(body.mindWipe);
+        Assert.False(limb.dismembered);
+        Assert.True(limb.gameObject.activeSelf);
+    }
+}
