@@ -48,6 +48,7 @@ public static partial class GameHost
         new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
         ConsoleAreaObjects.AddLoreScreen(runScreen);
+        ConsoleAreaObjects.AddRunSettings(runScreen);
         WorldAreaObjects.AddToMainMenu(runScreen);
         SavingScenes.AddToRunScreen(runScreen);
         MenusAreaObjects.AddToMainMenu(runScreen);

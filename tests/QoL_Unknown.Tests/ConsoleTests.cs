@@ -253,4 +253,68 @@ public class ConsoleTests : PluginTest
         Assert.False(limb.dismembered);
         Assert.True(limb.gameObject.activeSelf);
     }
+
+    [Fact]
+    public void SuggestionsBrowseCompleteAndAutofill()
+    {
+        GameHost.StartRun();
+        var console = ConsoleScript.instance;
+        string Typing(string text)
+        {
+            console.input.text = text;
+            HostLoop.Step();
+            return console.descriptionText.text;
+        }
+        Press(KeyCode.BackQuote);
+        try
+        {
+            Assert.True(console.active);
+            Assert.Contains("worldrates", Typing("worldr"));
+            Press(KeyCode.Tab);
+            Assert.Equal("worldrates ", console.input.text);
+
+            // Down moves the highlight to the second command starting with "s"; Tab takes it.
+            var names = ConsoleScript.Search("s").Select(c => c.name).ToList();
+            Typing("s");
+            Press(KeyCode.DownArrow);
+            Assert.Contains("<color=yellow>" + names[1], console.descriptionText.text);
+            Press(KeyCode.UpArrow);
+            Press(KeyCode.UpArrow);
+            Assert.Contains("<color=yellow>" + names[names.Count - 1], console.descriptionText.text);
+            Press(KeyCode.Tab);
+            Assert.Equal(names[names.Count - 1] + " ", console.input.text);
+
+            // Layer and modifier entries read "index - name"; only the index is put in.
+            Assert.Contains("4 - Layer 5", Typing("skiplayer 4"));
+            Press(KeyCode.Tab);
+            Assert.Equal("skiplayer 4 ", console.input.text);
+            Assert.Contains("3 - unstable", Typing("applylayermodifier 3"));
+            Press(KeyCode.Tab);
+            Assert.Equal("applylayermodifier 3 ", console.input.text);
+            Assert.Contains("glowplant", Typing("locate glow"));
+            Press(KeyCode.Tab);
+            Assert.Equal("locate glowplant ", console.input.text);
+            Assert.Contains("machete", Typing("spawn mach"));
+            Press(KeyCode.Tab);
+            Assert.Equal("spawn machete ", console.input.text);
+            Assert.Contains("Invalid command", Typing("nosuch"));
+            Typing("");
+
+            // A bare explode goes off at the cursor.
+            Assert.Contains("Boom at", Type("explode"));
+
+            HostInput.MousePosition = new Vector3(120f, 45f, 0f);
+            HostInput.Press(KeyCode.LeftControl);
+            HostInput.Press(KeyCode.LeftAlt);
+            int before = console.printed.Count;
+            HostLoop.Step();
+            Assert.Contains(console.printed.Skip(before), l => l.StartsWith("X: 120 px from the left"));
+        }
+        finally
+        {
+            HostInput.ReleaseAll();
+            console.input.text = "";
+            if (console.active) Press(KeyCode.BackQuote);
+        }
+    }
 }

@@ -1,13 +1,15 @@
 // Stand-in for the console area's scene objects as the game's scenes carry them (the console, the world generator,
-// the fluid manager, the run screen's lore): builders GameHost calls.
+// the fluid manager, the run screen's lore and its custom-settings list): builders GameHost calls.
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class ConsoleAreaObjects
 {
     /// <summary>The console with its window, input line, description box and output, kept across scenes.</summary>
     public static ConsoleScript BuildConsole()
     {
+        LoadItems();
         var root = new GameObject("Console");
         root.SetActive(false);
         Object.DontDestroyOnLoad(root);
@@ -58,5 +60,71 @@ public static class ConsoleAreaObjects
         lore.transform.SetParent(runScreen.transform);
         lore.SetActive(false);
         runScreen.loreScreen = lore;
+    }
+
+    /// <summary>
+    /// The run screen's scrolling list of run settings (its content holds the rows) and the row prefabs that
+    /// Utils.Create(path, parent) clones: child 0 the label, child 1 the control, the float row's child 2 its value.
+    /// </summary>
+    public static void AddRunSettings(PreRunScript runScreen)
+    {
+        var list = new GameObject("CustomSettings", typeof(RectTransform));
+        list.transform.SetParent(runScreen.transform, false);
+        var content = new GameObject("Content", typeof(RectTransform));
+        content.transform.SetParent(list.transform, false);
+        runScreen.customSettingContent = (RectTransform)content.transform;
+
+        var divider = Row("RunSettingDivider");
+        Resources.Register("Special/RunSettingDivider", divider);
+        var row = Row("RunSettingBool");
+        Control(row, "Toggle").AddComponent<Toggle>();
+        Resources.Register("Special/RunSettingBool", row);
+        row = Row("RunSettingFloat");
+        Control(row, "Slider").AddComponent<Slider>();
+        Control(row, "Value").AddComponent<TextMeshProUGUI>();
+        Resources.Register("Special/RunSettingFloat", row);
+        row = Row("RunSettingDropdown");
+        var dropdown = Control(row, "Dropdown").AddComponent<TMP_Dropdown>();
+        var template = Control(dropdown.gameObject, "Template");
+        var viewport = Control(template, "Viewport");
+        template.AddComponent<ScrollRect>().viewport = (RectTransform)viewport.transform;
+        template.SetActive(false);
+        dropdown.template = (RectTransform)template.transform;
+        Resources.Register("Special/RunSettingDropdown", row);
+    }
+
+    private static GameObject Row(string name)
+    {
+        var row = new GameObject(name, typeof(RectTransform));
+        ((RectTransform)row.transform).sizeDelta = new Vector2(600f, 40f);
+        Control(row, "Label").AddComponent<TextMeshProUGUI>();
+        return row;
+    }
+
+    private static GameObject Control(GameObject parent, string name)
+    {
+        var part = new GameObject(name, typeof(RectTransform));
+        part.transform.SetParent(parent.transform, false);
+        ((RectTransform)part.transform).sizeDelta = new Vector2(200f, 36f);
+        return part;
+    }
+
+    /// <summary>A few entries of the item database the game loads at start (before the console lists spawnables).</summary>
+    private static void LoadItems()
+    {
+        void Add(string id, string category, string wearSlot = null)
+        {
+            if (!Item.GlobalItems.ContainsKey(id))
+                Item.GlobalItems[id] = new ItemInfo { category = category, wearable = wearSlot != null, wearSlotId = wearSlot };
+        }
+        Add("flimsyknife", "weapon");
+        Add("machete", "weapon");
+        Add("pickaxe", "tool");
+        Add("wrench", "tool");
+        Add("flashlight", "utility");
+        Add("smallbattery", "utility");
+        Add("makeshifthelmet", "armor", "head");
+        Add("bigpack", "container", "back");
+        Add("saline", "water");
     }
 }

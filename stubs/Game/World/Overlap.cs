@@ -1,6 +1,7 @@
 // Stand-in for game members (Assembly-CSharp) that the world patches use and that other areas' stand-ins also declare
 // (inventory, input and saving areas: PlayerCamera death screen and chip indicator, Body slots, Item condition, unchipped,
 // RadiationLine, SteamManager, PauseHandler, UITooltip, PreRunScript, RunSettings, Utils, TutorialHandler). Drop whichever copy is redundant at merge.
+using System.Linq;
 using UnityEngine;
 
 public partial class PlayerCamera : MonoBehaviour
@@ -93,8 +94,10 @@ public partial class PreRunScript : MonoBehaviour
         instance = this;
     }
 
+    // The preset code of the chosen run settings.
     public void CopyToClipboard()
     {
+        GUIUtility.systemCopyBuffer = CompressString(string.Join(";", WorldGeneration.runSettings.Select(s => s.Key + "=" + s.Value)));
     }
 
     public void PasteFromClipboard()

@@ -1,0 +1,176 @@
+// The run-setup jobs (F3, F12-F15): what a player sets on the run screen before starting a run (seed field,
+// world-settings rows, preset code) and what the run then does with it.
+using System.Linq;
+using QoL_Unknown;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+public class RunSetupTests : PluginTest
+{
+    public RunSetupTests(PluginFixture fixture) : base(fixture) { }
+
+    static PreRunScript RunScreen => Object.FindObjectOfType<PreRunScript>();
+
+    static Transform Row(string id) => RunScreen.customSettingContent.Find("QoLWorldSetting_" + id);
+
+    static TMP_InputField SeedField()
+        => RunScreen.mainCanvas.transform.Find("RunSettings/CharSelect/Bottom/SeedInput").GetComponent<TMP_InputField>();
+
+    /// <summary>Opens the run screen, types the seed and starts a run; returns what the layer generated.</summary>
+    static string SeededRun(string seed)
+    {
+        GameHost.OpenMainMenu();
+        SeedField().text = seed;
+        GameHost.StartRun();
+        var world = WorldGeneration.world;
+        return string.Join(",", world.placedEntities) + "|" + string.Join(",", world.activeModifiers.Select(m => m.name));
+    }
+
+    [Fact]
+    public void SameSeedSameLayerOtherSeedOtherLayer()
+    {
+        try
+        {
+            string abc = SeededRun("abc");
+            Assert.Equal(abc, SeededRun("abc"));
+            Assert.NotEqual(abc, SeededRun("abd"));
+            // A number is the seed itself; blank text is an unseeded run.
+            Assert.Equal(SeededRun("42"), SeededRun(" 42 "));
+            Assert.NotEqual(SeededRun("  "), SeededRun(""));
+        }
+        finally
+        {
+            GameHost.OpenMainMenu();
+            SeedField().text = "";
+        }
+    }
+
+    [Fact]
+    public void WorldSettingsRowsAndThePresetCode()
+    {
+        GameHost.OpenMainMenu();
+        try
+        {
+            var width = Row("qol_layer_chunk_width").GetComponentInChildren<TMP_InputField>();
+            var quickstart = Row("qol_quickstart_layer").GetComponentInChildren<TMP_Dropdown>();
+            Assert.NotNull(Row("qol_world_size"));
+            width.text = "9";
+            quickstart.value = 3;
+            Assert.Equal(9, WorldSettingsRegistry.Get<int>("qol_layer_chunk_width"));
+
+            RunScreen.CopyToClipboard();
+            string code = GUIUtility.systemCopyBuffer;
+            Assert.Matches(@"/\*qolWorld:[A-Za-z0-9+/=]+\*/$", code);
+            RunScreen.CopyToClipboard();
+            Assert.Equal(code, GUIUtility.systemCopyBuffer);
+
+            width.text = "abc";
+            quickstart.value = 0;
+            Assert.False(WorldSettingsRegistry.IsSet("qol_layer_chunk_width"));
+            RunScreen.PasteFromClipboard();
+            Assert.Equal(9, WorldSettingsRegistry.Get<int>("qol_layer_chunk_width"));
+            Assert.Equal("9", width.text);
+            Assert.Equal(3, quickstart.value);
+
+            // A code without the tag leaves the values as they are; a broken tag is ignored.
+            GUIUtility.systemCopyBuffer = "plain";
+            RunScreen.PasteFromClipboard();
+            GUIUtility.systemCopyBuffer = "plain/*qolWorld:!!*/";
+            RunScreen.PasteFromClipboard();
+            Assert.Equal(9, WorldSettingsRegistry.Get<int>("qol_layer_chunk_width"));
+        }
+        finally
+        {
+            WorldSettingsRegistry.ResetToDefaults();
+            GUIUtility.systemCopyBuffer = "";
+        }
+    }
+
+    [Fact]
+    public void LayerSizeFieldsChangeTheChunkCount()
+    {
+        try
+        {
+            GameHost.OpenMainMenu();
+            GameHost.StartRun();
+            uint normal = WorldGeneration.world.chunkWidth;
+            GameHost.OpenMainMenu();
+            Row("qol_layer_chunk_width").GetComponentInChildren<TMP_InputField>().text = "8";
+            Row("qol_layer_chunk_height").GetComponentInChildren<TMP_InputField>().text = "1000";
+            GameHost.StartRun();
+            Assert.Equal(8u, WorldGeneration.world.chunkWidth);
+            Assert.Equal(normal * 4, WorldGeneration.world.chunkHeight);
+            Assert.Equal(8u * WorldGeneration.CHUNKSIZE, WorldGeneration.world.width);
+            GameHost.OpenMainMenu();
+            Row("qol_layer_chunk_width").GetComponentInChildren<TMP_InputField>().text = "2";
+            GameHost.StartRun();
+            Assert.Equal(4u, WorldGeneration.world.chunkWidth);
+            Assert.Equal(normal, WorldGeneration.world.chunkHeight);
+        }
+        finally
+        {
+            GameHost.OpenMainMenu();
+        }
+    }
+
+    [Fact]
+    public void QuickstartStartsDeeperWithAKit()
+    {
+        try
+        {
+            GameHost.OpenMainMenu();
+            Row("qol_quickstart_layer").GetComponentInChildren<TMP_Dropdown>().value = 5;
+            GameHost.StartRun();
+            var world = WorldGeneration.world;
+            var body = PlayerCamera.main.body;
+            Assert.Equal(4, world.biomeDepth);
+            Assert.True(world.totalTraveled > 0);
+            Assert.NotEmpty(body.GetComponentsInChildren<Item>(true));
+
+            // Layer 1 is the normal start: no kit.
+            GameHost.OpenMainMenu();
+            Row("qol_quickstart_layer").GetComponentInChildren<TMP_Dropdown>().value = 1;
+            GameHost.StartRun();
+            Assert.Equal(0, WorldGeneration.world.biomeDepth);
+            Assert.Empty(PlayerCamera.main.body.GetComponentsInChildren<Item>(true));
+        }
+        finally
+        {
+            GameHost.OpenMainMenu();
+        }
+    }
+
+    [Fact]
+    public void MenuCapsTheFrameRateAndARunRestoresIt()
+    {
+        var frameRate = Settings.Get<SettingInt>("framerate");
+        var vsync = Settings.Get<SettingBool>("vsync");
+        int saved = frameRate.value;
+        bool savedVsync = vsync.value;
+        try
+        {
+            vsync.value = true;
+            GameHost.OpenMainMenu();
+            Assert.Equal(60, Application.targetFrameRate);
+            vsync.value = false;
+            frameRate.value = 240;
+            GameHost.OpenMainMenu();
+            Assert.Equal(120, Application.targetFrameRate);
+            Assert.Equal(0, QualitySettings.vSyncCount);
+            GameHost.StartRun();
+            Assert.Equal(240, Application.targetFrameRate);
+            frameRate.value = 0;
+            GameHost.OpenMainMenu();
+            Assert.Equal(120, Application.targetFrameRate);
+            GameHost.StartRun();
+            Assert.Equal(-1, Application.targetFrameRate);
+        }
+        finally
+        {
+            frameRate.value = saved;
+            vsync.value = savedVsync;
+            GameHost.OpenMainMenu();
+        }
+    }
+}
