@@ -810,10 +810,12 @@ internal class ConsoleScriptPatcher
     {
         if (!__instance.active) return true;
 
-        if (Input.GetKeyDown(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.LeftAlt))
+        // Ctrl held, then Alt pressed (both going down in one frame is not needed).
+        if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.LeftAlt))
         {
             var mousePosition = Input.mousePosition;
-            ConsoleHelper.LogToConsole(ConsoleScript.instance, $"X: {mousePosition.x} px from the left, Y : {mousePosition.y} px from the top");
+            // Input.mousePosition's y counts up from the bottom of the screen.
+            ConsoleHelper.LogToConsole(ConsoleScript.instance, $"X: {mousePosition.x} px from the left, Y : {mousePosition.y} px from the bottom");
         }
 
         // Reset selection when input changes

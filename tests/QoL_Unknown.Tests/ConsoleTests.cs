@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class ConsoleTests : PluginTest
 {
@@ -173,11 +174,21 @@ public class ConsoleTests : PluginTest
             var printed = console.printed.Skip(before).ToList();
             Assert.Contains("Running your startup commands!...", printed);
             Assert.Contains(printed, l => l.Contains("Loot: 100%"));
+
+            // A resumed run (the run screen's Load) does not run them.
+            GameHost.OpenMainMenu();
+            before = console.printed.Count;
+            Object.FindObjectOfType<PreRunScript>().LoadRun();
+            GameHost.StartRun();
+            Assert.True(WorldGeneration.world.worldExists);
+            Assert.DoesNotContain("Running your startup commands!...", console.printed.Skip(before));
+
             Assert.Contains("Cleared start commands!", Type("runatstart CLEAR"));
             Assert.False(PlayerPrefs.HasKey("RunAtStart"));
         }
         finally
         {
+            SaveSystem.loadedRun = false;
             PlayerPrefs.DeleteKey("RunAtStart");
         }
     }
@@ -236,6 +247,49 @@ public class ConsoleTests : PluginTest
         Assert.Contains("Applied layer modifier darkness", Type("applylayermodifier 1"));
         Assert.Contains("darkness is already active", Type("applylayermodifier Darkness"));
         Assert.Equal(new[] { "darkness" }, world.activeModifiers.Select(m => m.name));
+    }
+
+    /// <summary>Opens the settings menu on the title screen and sets the Layer Modifier Frequency row for each modifier.</summary>
+    static void SetFrequencies(params (string modifier, float value)[] frequencies)
+    {
+        GameHost.OpenMainMenu();
+        SettingsMenu.OpenMenu(GameObject.Find("Main Camera/Canvas").transform);
+        HostLoop.Steps(2);
+        var menu = SettingsMenu.instance;
+        menu.SelectTab(Setting.SettingCategory.Mechanics);
+        var row = menu.content.Find("qol.game.layermodifierdensity");
+        var dropdown = row.GetComponentInChildren<TMPro.TMP_Dropdown>();
+        foreach (var (modifier, value) in frequencies)
+        {
+            dropdown.value = dropdown.options.FindIndex(o => o.text == modifier);
+            row.GetChild(1).GetComponent<UnityEngine.UI.Slider>().value = value;
+        }
+        menu.Close();
+    }
+
+    [Fact]
+    public void LayerModifierFrequencyRowChangesWhatALayerPicks()
+    {
+        try
+        {
+            SetFrequencies(("flooded", 5f), ("darkness", 0f));
+            for (int run = 0; run < 3; run++)
+            {
+                GameHost.StartRun();
+                var picked = WorldGeneration.world.activeModifiers.Select(m => m.name).ToList();
+                Assert.Contains("flooded", picked);
+                Assert.DoesNotContain("darkness", picked);
+            }
+            // The multipliers apply to the pick only; the layer keeps its own chances.
+            Assert.Equal(0.2f, WorldGeneration.world.layerModifiers[0].chance);
+            Assert.Equal(0.2f, WorldGeneration.world.layerModifiers[1].chance);
+        }
+        finally
+        {
+            SetFrequencies(("flooded", 1f), ("darkness", 1f));
+            foreach (var key in new[] { "LayerModMult_flooded", "LayerModMult_darkness", "SelectedLayerModifierFrequencyTarget" })
+                PlayerPrefs.DeleteKey(key);
+        }
     }
 
     [Fact]
@@ -304,11 +358,13 @@ public class ConsoleTests : PluginTest
             Assert.Contains("Boom at", Type("explode"));
 
             HostInput.MousePosition = new Vector3(120f, 45f, 0f);
+            // Ctrl held, then Alt: the console prints the mouse position.
             HostInput.Press(KeyCode.LeftControl);
+            HostLoop.Step();
             HostInput.Press(KeyCode.LeftAlt);
             int before = console.printed.Count;
             HostLoop.Step();
-            Assert.Contains(console.printed.Skip(before), l => l.StartsWith("X: 120 px from the left"));
+            Assert.Contains("X: 120 px from the left, Y : 45 px from the bottom", console.printed.Skip(before));
         }
         finally
         {
