@@ -47,6 +47,50 @@ public class RunSetupTests : PluginTest
     }
 
     [Fact]
+    public void SeededDeeperLayersClearTrapsAroundTheSpawnButNotHeldOnes()
+    {
+        GameObject above = null, below = null;
+        void Regenerate(System.Action generate)
+        {
+            above = new GameObject("landmine(Clone)");
+            above.transform.position = new Vector3(0f, 5000f, 0f);
+            below = new GameObject("beartrap");
+            below.transform.position = new Vector3(0f, -5000f, 0f);
+            generate();
+            for (int i = 0; i < 200 && !WorldGeneration.world.worldExists; i++)
+                HostLoop.Step();
+            HostLoop.Step();
+        }
+        try
+        {
+            SeededRun("safe");
+            // The first layer of a fresh run keeps what the game placed.
+            Regenerate(WorldGeneration.world.RegenerateWorld);
+            Assert.True(above != null);
+
+            var body = PlayerCamera.main.body;
+            var held = new GameObject("landmine").AddComponent<Item>();
+            held.id = "landmine";
+            held.transform.position = body.transform.position;
+            body.PickUpItem(held, 0);
+            Regenerate(WorldGeneration.world.ContinueRun);
+            Assert.True(above == null);
+            Assert.True(below != null);
+            Assert.True(held != null);
+
+            // Unseeded runs leave it to the game.
+            SeededRun("");
+            Regenerate(WorldGeneration.world.ContinueRun);
+            Assert.True(above != null);
+        }
+        finally
+        {
+            GameHost.OpenMainMenu();
+            SeedField().text = "";
+        }
+    }
+
+    [Fact]
     public void WorldSettingsRowsAndThePresetCode()
     {
         GameHost.OpenMainMenu();
