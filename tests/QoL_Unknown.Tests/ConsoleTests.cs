@@ -90,6 +90,7 @@ public class ConsoleTests : PluginTest
         Assert.Contains("Usage: getbodyfield", Type("getbodyfield"));
         Assert.Contains("\"nolimb\" is not a valid limb!", Type("getlimbfield nolimb dismembered"));
         Assert.Contains("Nothing on Body named \"nosuchfield\"", Type("getbodyfield nosuchfield"));
+        Assert.Contains("Only the local player can be read outside multiplayer", Type("getbodyfield charType Bob"));
     }
 
     [Fact]
@@ -97,12 +98,31 @@ public class ConsoleTests : PluginTest
     {
         GameHost.StartRun();
         var body = PlayerCamera.main.body;
-        body.charType = 0;
-        Assert.Contains("Unknown character \"elf\"", Type("switchcharacter elf"));
-        Assert.Equal(0, body.charType);
-        Type("switchcharacter milky");
-        Assert.Equal(1, PlayerCamera.main.body.charType);
-        Assert.Contains("already playing as a milky", Type("switchcharacter Milky"));
+        int selected = PreRunScript.characterSelected;
+        try
+        {
+            body.charType = 0;
+            body.skills.STR = 4;
+            body.skills.expSTR = Skills.GetExperienceForLevel(4);
+            Assert.Contains("Unknown character \"elf\"", Type("switchcharacter elf"));
+            Assert.Contains("changeSkillRatio must be true or false.", Type("switchcharacter milky maybe"));
+            Assert.Equal(0, body.charType);
+
+            // Progress past the old base level is carried over at the new race's training rate.
+            Assert.Contains("Switched to milky! STR 4 -> 3", Type("switchcharacter milky"));
+            Assert.Equal(1, body.charType);
+            Assert.Equal(1, PreRunScript.characterSelected);
+            Assert.Contains("already playing as a milky", Type("switchcharacter Milky"));
+
+            // Without conversion the levels stay and only the training rate changes.
+            Type("switchcharacter dune false");
+            Assert.Equal(3, body.skills.STR);
+            Assert.Equal(1.2f, body.skills.STRGainMult);
+        }
+        finally
+        {
+            PreRunScript.characterSelected = selected;
+        }
     }
 
     [Fact]

@@ -96,6 +96,16 @@ public class RunSetupTests : PluginTest
         GameHost.OpenMainMenu();
         try
         {
+            // Own sections first, then the game's sections, a row placed in one after that section's rows.
+            var order = RunScreen.customSettingContent.Cast<Transform>()
+                .OrderByDescending(t => ((RectTransform)t).anchoredPosition.y).Select(t => t.name).ToArray();
+            Assert.Equal(new[]
+            {
+                "QoLWorldSetting_qol_world_size", "QoLWorldSetting_qol_layer_chunk_width", "QoLWorldSetting_qol_layer_chunk_height",
+                "Divider runwide", "timelimit", "lootmultiplier", "QoLWorldSetting_qol_quickstart_layer",
+                "Divider layer", "oreamount", "Divider player", "mindwiped",
+            }, order);
+
             var width = Row("qol_layer_chunk_width").GetComponentInChildren<TMP_InputField>();
             var quickstart = Row("qol_quickstart_layer").GetComponentInChildren<TMP_Dropdown>();
             Assert.NotNull(Row("qol_world_size"));

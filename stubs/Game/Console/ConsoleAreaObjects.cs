@@ -91,6 +91,26 @@ public static class ConsoleAreaObjects
         template.SetActive(false);
         dropdown.template = (RectTransform)template.transform;
         Resources.Register("Special/RunSettingDropdown", row);
+
+        // The game's own settings, a divider row heading each section.
+        if (RunSettings.settingTypes.Length == 0)
+        {
+            RunSettings.settingTypes = new RunSetting[]
+            {
+                new RunSettingFloat { id = "timelimit", divider = "runwide" },
+                new RunSettingFloat { id = "lootmultiplier" },
+                new RunSettingFloat { id = "oreamount", divider = "layer" },
+                new RunSettingBool { id = "mindwiped", divider = "player" },
+            };
+        }
+        foreach (var setting in RunSettings.settingTypes)
+        {
+            if (!string.IsNullOrEmpty(setting.divider))
+                Object.Instantiate(divider, content.transform).name = "Divider " + setting.divider;
+            var display = Object.Instantiate(setting is RunSettingBool ? Resources.Load<GameObject>("Special/RunSettingBool") : Resources.Load<GameObject>("Special/RunSettingFloat"), content.transform);
+            display.name = setting.id;
+            display.AddComponent<RunSettingDisplay>();
+        }
     }
 
     private static GameObject Row(string name)
