@@ -17,13 +17,20 @@ public class RunSetupTests : PluginTest
     static TMP_InputField SeedField()
         => RunScreen.mainCanvas.transform.Find("RunSettings/CharSelect/Bottom/SeedInput").GetComponent<TMP_InputField>();
 
-    /// <summary>Opens the run screen, types the seed and starts a run; returns what the layer generated.</summary>
-    static string SeededRun(string seed)
+    /// <summary>Opens the run screen, types the seed and starts a run; returns what the last of its layers generated.</summary>
+    static string SeededRun(string seed, int layers = 1)
     {
         GameHost.OpenMainMenu();
         SeedField().text = seed;
         GameHost.StartRun();
         var world = WorldGeneration.world;
+        for (int layer = 1; layer < layers; layer++)
+        {
+            world.ContinueRun();
+            for (int i = 0; i < 200 && !world.worldExists; i++)
+                HostLoop.Step();
+            HostLoop.Step();
+        }
         return string.Join(",", world.placedEntities) + "|" + string.Join(",", world.activeModifiers.Select(m => m.name));
     }
 
@@ -35,6 +42,10 @@ public class RunSetupTests : PluginTest
             string abc = SeededRun("abc");
             Assert.Equal(abc, SeededRun("abc"));
             Assert.NotEqual(abc, SeededRun("abd"));
+            // Each layer has its own seed, the same in every run.
+            string second = SeededRun("abc", 2);
+            Assert.NotEqual(abc, second);
+            Assert.Equal(second, SeededRun("abc", 2));
             // A number is the seed itself; blank text is an unseeded run.
             Assert.Equal(SeededRun("42"), SeededRun(" 42 "));
             Assert.NotEqual(SeededRun("  "), SeededRun(""));
