@@ -368,9 +368,11 @@ public class ConsoleTests : PluginTest
             Assert.Contains("glowplant", Typing("locate glow"));
             Press(KeyCode.Tab);
             Assert.Equal("locate glowplant ", console.input.text);
+            // spawn offers items and the entity prefabs that load.
             Assert.Contains("machete", Typing("spawn mach"));
             Press(KeyCode.Tab);
             Assert.Equal("spawn machete ", console.input.text);
+            Assert.Contains("Special/sandvinehook", Typing("spawn Special/sand"));
             Assert.Contains("Invalid command", Typing("nosuch"));
             Typing("");
 

@@ -10,6 +10,8 @@ public static class ConsoleAreaObjects
     public static ConsoleScript BuildConsole()
     {
         LoadItems();
+        // An entity prefab that spawn can create.
+        Resources.Register("Special/sandvinehook", Resources.NewPrefab("sandvinehook"));
         var root = new GameObject("Console");
         root.SetActive(false);
         Object.DontDestroyOnLoad(root);
