@@ -11,8 +11,9 @@ namespace QoL_Unknown
     internal static class ControllerActionBridge
     {
         /// <summary>
-        /// A key matches only if it is the keyboard bind for the action and the listed button is
-        /// still bound to that action. A button remapped elsewhere stops producing it here.
+        /// A key matches only if it is the keyboard bind for the action and a button bound to that
+        /// action (the listed one by default) is pressed. A button remapped elsewhere stops
+        /// producing it here.
         /// </summary>
         private static bool MatchesBoundAction(ControllerState state, UnityEngine.KeyCode key, bool down, bool up = false)
         {
@@ -33,11 +34,14 @@ namespace QoL_Unknown
             string action, ControllerButton button, bool down, bool up)
         {
             if (key != KeyBinds.GetBind(action)) return false;
-            if (!ControllerBindings.ShouldTrigger(button, action)) return false;
-            // An up check takes precedence over down, and down false means held.
-            if (up) return state.IsUp(button);
-            if (!down) return state.IsHeld(button);
-            return state.IsDown(button);
+            // Any button remapped to the action counts, not only the listed one.
+            foreach (ControllerButton bound in System.Enum.GetValues(typeof(ControllerButton)))
+            {
+                if (!ControllerBindings.ShouldTrigger(bound, action)) continue;
+                // An up check takes precedence over down, and down false means held.
+                if (up ? state.IsUp(bound) : !down ? state.IsHeld(bound) : state.IsDown(bound)) return true;
+            }
+            return false;
         }
 
         /// <summary>

@@ -207,6 +207,200 @@ public class InputTests : PluginTest
         }
     }
 
+    [Fact]
+    public void PresenceInARunShowsLayerDepthStatusAndLastLine()
+    {
+        var discord = HostStart.Discord;
+        try
+        {
+            GameHost.StartRun();
+            var world = WorldGeneration.world;
+            world.biomeDepth = 6;
+            world.totalTraveled = 300;
+            Body body = PlayerCamera.main.body;
+            body.transform.position = new Vector3(0f, world.halfHeight - 42f, 0f);
+            body.talker.Talk(new List<string> { "<color=red>Over here!</color>" }, null, false, false);
+            body.bloodPressure = 58.6f;
+
+            var activity = NextActivity(discord);
+            Assert.Equal("Descending the Layer 7 (342m)", activity.Details);
+            Assert.Equal("Profound hypotension! 59 mmHg.", activity.State);
+            Assert.Equal("\"Over here!\"", activity.LargeImageText);
+            Assert.Equal("3", activity.SmallImageKey);
+            Assert.Equal("Layer 7", activity.SmallImageText);
+
+            body.alive = false;
+            body.bloodPressure = 120f;
+            activity = NextActivity(discord);
+            Assert.Equal("Deceased (Layer 7)", activity.Details);
+            Assert.Equal("Died at 342m", activity.State);
+        }
+        finally
+        {
+            GameHost.OpenMainMenu();
+        }
+    }
+
+    [Fact]
+    public void PresenceEditorStateRulesPickTheirLineAndABrokenRuleIsReportedNotApplied()
+    {
+        var discord = HostStart.Discord;
+        bool hadExperimental = PlayerPrefs.HasKey("ExperimentalFeatures");
+        int experimental = PlayerPrefs.GetInt("ExperimentalFeatures", 0);
+        Transform panel = null;
+        try
+        {
+            GameHost.StartRun();
+            Body body = PlayerCamera.main.body;
+            body.brainHealth = 30f;
+            body.transform.position = new Vector3(0f, WorldGeneration.world.halfHeight - 42f, 0f);
+            if (experimental != 1) Assert.Contains("Experimental features enabled", Type("toggleExperimentalFeatures"));
+            SettingsMenu.OpenMenu(GameObject.Find("Main Camera/Canvas").transform);
+            HostLoop.Steps(1);
+            ClickButton(SettingsMenu.instance.transform.Find("Tabs/Mechanics"));
+            HostLoop.Steps(1);
+            ClickButton(Row("Discord Presence").GetChild(1));
+            panel = GameObject.Find("QoLDiscordPresenceEditor").transform;
+            var state = panel.Find("StateRulesInput").GetComponent<TMP_InputField>();
+            var status = panel.Find("Status").GetComponent<TextMeshProUGUI>();
+
+            state.text = "if(Health < 50) { \"Hurt\" }\n\"Fine\"";
+            panel.Find("DetailsInput").GetComponent<TMP_InputField>().text = "{layer} at {depth}m, {alive}";
+            Assert.Equal(string.Empty, status.text);
+            var activity = Applied(discord, panel);
+            Assert.Equal("Hurt", activity.State);
+            Assert.Equal("Layer 1 at 42m, Alive", activity.Details);
+            body.brainHealth = 80f;
+            Assert.Equal("Fine", NextActivity(discord).State);
+
+            state.text = "if(Health < ) { \"Hurt\" }\n\"Fine\"";
+            Assert.StartsWith("State rule error: Line 1", status.text);
+            Assert.Equal("Moderate brain damage! (80% brain health)", Applied(discord, panel).State);
+            activity = Applied(discord, panel, "ResetAll");
+            Assert.StartsWith("Descending the Layer 1", activity.Details);
+        }
+        finally
+        {
+            if (panel != null) ClickButton(panel.Find("ResetAll"));
+            SettingsMenu.instance?.Close();
+            if (hadExperimental) PlayerPrefs.SetInt("ExperimentalFeatures", experimental);
+            else PlayerPrefs.DeleteKey("ExperimentalFeatures");
+            GameHost.OpenMainMenu();
+        }
+    }
+
+    /// <summary>Clicks the editor's Apply (or another button that refreshes the presence) and waits for the presence it sends at once.</summary>
+    private static DiscordStandIn.RecordedActivity Applied(DiscordStandIn.DiscordClientStandIn discord, Transform editor, string button = "Apply")
+    {
+        discord.WaitForActivities(1, TimeSpan.FromSeconds(10));
+        int count = discord.Activities.Count;
+        ClickButton(editor.Find(button));
+        Assert.True(discord.WaitForActivities(count + 1, TimeSpan.FromSeconds(10)));
+        return discord.LastActivity;
+    }
+
+    [Fact]
+    public void PadButtonsReadAsTheGamesBindsAndMouseButtons()
+    {
+        try
+        {
+            GameHost.StartRun();
+            PlugPad();
+            KeyCode jump = KeyBinds.GetBind("jump");
+            Pad(true, PadA);
+            Assert.Equal((true, true, false), Poll(jump));
+            Assert.Equal((false, true, false), Poll(jump));
+            Pad(true, rightTrigger: 200);
+            Assert.Equal((false, false, true), Poll(jump));
+            Assert.True(Input.GetMouseButtonDown(0) && Input.GetMouseButton(0));
+            Assert.False(Input.GetMouseButton(1));
+            // Pulling the pad out lets go of what it held.
+            Pad(false);
+            HostLoop.Steps(1);
+            Assert.True(Input.GetMouseButtonUp(0));
+            Assert.False(Input.GetMouseButton(0));
+        }
+        finally
+        {
+            Pad(false);
+            GameHost.OpenMainMenu();
+        }
+    }
+
+    [Fact]
+    public void ControllerbindRemapsListsAndReportsThePad()
+    {
+        bool hadBindings = PlayerPrefs.HasKey("ControllerBind_A");
+        try
+        {
+            Assert.Contains("Connected: no", Type("controllerbind info"));
+            PlugPad();
+            Pad(true, PadB);
+            HostLoop.Steps(1);
+            string info = Type("controllerbind info");
+            Assert.Contains("Device: Xbox Controller", info);
+            Assert.Contains("Connected: yes", info);
+            Assert.Contains("Held: B", info);
+
+            Assert.Contains("Bound B to jump", Type("controllerbind B jump"));
+            Assert.Contains("B      - jump", Type("controllerbind"));
+            Pad(true);
+            KeyCode jump = KeyBinds.GetBind("jump"), use = KeyBinds.GetBind("itemuse");
+            Poll(jump);
+            Pad(true, PadB);
+            Assert.Equal((true, true, false), Poll(jump));
+            Assert.False(Input.GetKey(use));
+
+            Assert.Contains("Failed to bind B to fly", Type("controllerbind B fly"));
+            Assert.Contains("Too many arguments", Type("controllerbind B jump now"));
+            Assert.Contains("reset to defaults", Type("controllerbind reset"));
+            Assert.True(Input.GetKey(use));
+            Assert.False(Input.GetKey(jump));
+        }
+        finally
+        {
+            Pad(false);
+            Type("controllerbind reset");
+            if (!hadBindings)
+                foreach (string button in new[] { "A", "B", "X", "Y", "DpadUp", "DpadDown", "DpadLeft", "DpadRight", "Start", "Back", "RT", "LT", "RB", "LB", "L3" })
+                    PlayerPrefs.DeleteKey("ControllerBind_" + button);
+        }
+    }
+
+    [Fact]
+    public void ControllerBindingKeptAfterARestart()
+    {
+        string root = Path.Combine(Fixture.Root, "restart");
+        Assert.Contains("Bound B to jump", RunStart(root, "controllerbind B jump"));
+        Assert.Contains("B      - jump", RunStart(root, "controllerbind"));
+    }
+
+    /// <summary>Runs the start (examples/Host) on the given game folder, types the line and returns what it printed.</summary>
+    private static string RunStart(string root, string line)
+    {
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --root \"{root}\"")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        using var host = Process.Start(start);
+        host.StandardInput.WriteLine(line);
+        host.StandardInput.Close();
+        string output = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+        return output;
+    }
+
+    /// <summary>Runs the 5 s presence tick and waits for the client stand-in to receive what it sent.</summary>
+    private static DiscordStandIn.RecordedActivity NextActivity(DiscordStandIn.DiscordClientStandIn discord)
+    {
+        // The first presence, sent at the start, may still be on its way.
+        discord.WaitForActivities(1, TimeSpan.FromSeconds(10));
+        int count = discord.Activities.Count;
+        HostLoop.Steps(11, 0.5f);
+        Assert.True(discord.WaitForActivities(count + 1, TimeSpan.FromSeconds(10)));
+        return discord.LastActivity;
+    }
+
     /// <summary>The open settings menu's row whose label tooltip is the given name.</summary>
     private static Transform Row(string tipName)
         => SettingsMenu.instance.content.GetComponentsInChildren<UITooltip>(true).First(t => t.tipName == tipName).transform.parent;
