@@ -102,6 +102,14 @@ public class InputTests : PluginTest
             Assert.Equal((false, true, false), Poll(bind));
             HostInput.Release(KeyCode.G);
             Assert.Equal((false, false, true), Poll(bind));
+
+            // A modifier pressed and let go alone is bound as that plain key.
+            Row("gamesetjump").GetChild(1).GetComponent<Button>().onClick.Invoke();
+            HostInput.Press(KeyCode.LeftAlt);
+            HostLoop.Steps(2);
+            HostInput.Release(KeyCode.LeftAlt);
+            HostLoop.Steps(2);
+            Assert.Equal(KeyCode.LeftAlt, KeyBinds.GetBind("jump"));
         }
         finally
         {
@@ -234,6 +242,12 @@ public class InputTests : PluginTest
             activity = NextActivity(discord);
             Assert.Equal("Deceased (Layer 7)", activity.Details);
             Assert.Equal("Died at 342m", activity.State);
+
+            world.biomeOverride = WorldGeneration.OverrideSceneType.Tutorial;
+            activity = NextActivity(discord);
+            Assert.Equal("Deceased (Tutorial)", activity.Details);
+            Assert.Equal("1", activity.SmallImageKey);
+            Assert.Equal("Tutorial", activity.SmallImageText);
         }
         finally
         {
@@ -254,13 +268,7 @@ public class InputTests : PluginTest
             Body body = PlayerCamera.main.body;
             body.brainHealth = 30f;
             body.transform.position = new Vector3(0f, WorldGeneration.world.halfHeight - 42f, 0f);
-            if (experimental != 1) Assert.Contains("Experimental features enabled", Type("toggleExperimentalFeatures"));
-            SettingsMenu.OpenMenu(GameObject.Find("Main Camera/Canvas").transform);
-            HostLoop.Steps(1);
-            ClickButton(SettingsMenu.instance.transform.Find("Tabs/Mechanics"));
-            HostLoop.Steps(1);
-            ClickButton(Row("Discord Presence").GetChild(1));
-            panel = GameObject.Find("QoLDiscordPresenceEditor").transform;
+            panel = OpenPresenceEditor();
             var state = panel.Find("StateRulesInput").GetComponent<TMP_InputField>();
             var status = panel.Find("Status").GetComponent<TextMeshProUGUI>();
 
@@ -281,12 +289,79 @@ public class InputTests : PluginTest
         }
         finally
         {
-            if (panel != null) ClickButton(panel.Find("ResetAll"));
-            SettingsMenu.instance?.Close();
-            if (hadExperimental) PlayerPrefs.SetInt("ExperimentalFeatures", experimental);
-            else PlayerPrefs.DeleteKey("ExperimentalFeatures");
-            GameHost.OpenMainMenu();
+            ClosePresenceEditor(panel, hadExperimental, experimental);
         }
+    }
+
+    [Fact]
+    public void PresenceRulesCompareFormatAndReportTheirErrors()
+    {
+        bool hadExperimental = PlayerPrefs.HasKey("ExperimentalFeatures");
+        int experimental = PlayerPrefs.GetInt("ExperimentalFeatures", 0);
+        Transform panel = null;
+        try
+        {
+            GameHost.StartRun();
+            Body body = PlayerCamera.main.body;
+            body.brainHealth = 80f;
+            body.bloodPressure = 58.6f;
+            panel = OpenPresenceEditor();
+            var state = panel.Find("StateRulesInput").GetComponent<TMP_InputField>();
+            var status = panel.Find("Status").GetComponent<TextMeshProUGUI>();
+            var preview = panel.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.text.StartsWith("Preview"));
+            string Preview(string rules)
+            {
+                state.text = rules;
+                return preview.text.Split('\n').First(l => l.StartsWith("State: ")).Substring(7);
+            }
+
+            Assert.Equal("59 mmHg", Preview("if(BloodPressure >= 60) { \"high\" }\nIF (BloodPressure <= 60) { \"{BloodPressure:0} mmHg\" }"));
+            Assert.Equal("Alive at 80, true", Preview("if(!Alive) { \"x\" }\nif(InWorld != true) { \"y\" }\n\"{alive} at {health}, {Alive}\""));
+            Assert.Equal(string.Empty, status.text);
+
+            Assert.Equal("Profound hypotension! 59 mmHg.", Preview("if(Alive > 0) { \"x\" }"));
+            Assert.Equal("State rule error: Line 1: boolean values only support == and !=.", status.text);
+            Preview("\n\nif(Nonsense < 3) { \"x\" }");
+            Assert.Equal("State rule error: Line 3: unknown variable 'Nonsense'.", status.text);
+            Preview("if(Alive) { \"x\" } \"y\"");
+            Assert.Equal("State rule error: Line 1: unexpected text after rule.", status.text);
+        }
+        finally
+        {
+            ClosePresenceEditor(panel, hadExperimental, experimental);
+        }
+    }
+
+    /// <summary>
+    /// Opens the settings menu's Mechanics tab and clicks Edit on the presence row, which shows only once
+    /// toggleExperimentalFeatures has turned experimental features on (and the menu is reopened).
+    /// </summary>
+    private static Transform OpenPresenceEditor()
+    {
+        var canvas = GameObject.Find("Main Camera/Canvas").transform;
+        SettingsMenu.OpenMenu(canvas);
+        HostLoop.Steps(1);
+        ClickButton(SettingsMenu.instance.transform.Find("Tabs/Mechanics"));
+        HostLoop.Steps(1);
+        if (PlayerPrefs.GetInt("ExperimentalFeatures", 0) != 1)
+        {
+            Assert.DoesNotContain(SettingsMenu.instance.content.GetComponentsInChildren<UITooltip>(true), t => t.tipName == "Discord Presence");
+            Assert.Contains("Experimental features enabled", Type("toggleExperimentalFeatures"));
+            SettingsMenu.instance.Close();
+            HostLoop.Steps(1);
+            return OpenPresenceEditor();
+        }
+        ClickButton(Row("Discord Presence").GetChild(1));
+        return GameObject.Find("QoLDiscordPresenceEditor").transform;
+    }
+
+    private static void ClosePresenceEditor(Transform panel, bool hadExperimental, int experimental)
+    {
+        if (panel != null) ClickButton(panel.Find("ResetAll"));
+        SettingsMenu.instance?.Close();
+        if (hadExperimental) PlayerPrefs.SetInt("ExperimentalFeatures", experimental);
+        else PlayerPrefs.DeleteKey("ExperimentalFeatures");
+        GameHost.OpenMainMenu();
     }
 
     /// <summary>Clicks the editor's Apply (or another button that refreshes the presence) and waits for the presence it sends at once.</summary>
