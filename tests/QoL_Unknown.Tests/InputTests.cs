@@ -77,7 +77,7 @@ public class InputTests : PluginTest
             HostLoop.Steps(1);
             ClickButton(SettingsMenu.instance.transform.Find("Tabs/Keybinds"));
             HostLoop.Steps(1);
-            Row("gamesetjump").GetChild(1).GetComponent<Button>().onClick.Invoke();
+            ClickButton(Row("gamesetjump").GetChild(1));
             HostInput.Press(KeyCode.LeftShift);
             HostLoop.Steps(1);
             HostInput.Press(KeyCode.G);
@@ -104,7 +104,7 @@ public class InputTests : PluginTest
             Assert.Equal((false, false, true), Poll(bind));
 
             // A modifier pressed and let go alone is bound as that plain key.
-            Row("gamesetjump").GetChild(1).GetComponent<Button>().onClick.Invoke();
+            ClickButton(Row("gamesetjump").GetChild(1));
             HostInput.Press(KeyCode.LeftAlt);
             HostLoop.Steps(2);
             HostInput.Release(KeyCode.LeftAlt);
@@ -203,11 +203,12 @@ public class InputTests : PluginTest
         quotes["qoltest"] = new List<string> { "The game's quote." };
         try
         {
-            Assert.NotEqual(string.Empty, Locale.GetPauseQuote("qoltest-none"));
             var drawn = Enumerable.Range(0, 200).Select(_ => Locale.GetPauseQuote("qoltest")).Distinct().ToList();
             Assert.Contains("The game's quote.", drawn);
             Assert.Contains("Everything will be okay.", drawn);
             Assert.Equal(5, drawn.Count);
+            // A type the language has no quotes for always gets one of the mod's.
+            Assert.Contains(Locale.GetPauseQuote("qoltest-none"), drawn.Where(q => q != "The game's quote."));
         }
         finally
         {
