@@ -1,0 +1,223 @@
+using System;
+using HarmonyLib;
+using QoL_Unknown;
+using UnityEngine;
+using UnityEngine.Rendering.Universal;
+using Xunit;
+
+public class WorldTests : PluginTest
+{
+    public WorldTests(PluginFixture fixture) : base(fixture) { }
+
+    // Sets a mod settings row as the settings menu does (value, then Apply), runs the body, then puts the row back.
+    static void WithSetting(string id, object value, Action body)
+    {
+        Setting row = Settings.Get<Setting>(id);
+        Assert.NotNull(row);
+        object was = Read(row);
+        try { Write(row, value); body(); }
+        finally { Write(row, was); }
+    }
+
+    static object Read(Setting row) => row switch
+    {
+        SettingBool b => b.value, SettingFloat f => f.value, SettingInt i => i.value, SettingDropdown d => d.value, _ => null,
+    };
+
+    static void Write(Setting row, object value)
+    {
+        switch (value)
+        {
+            case bool b: row.SetValue(b); break;
+            case float f: row.SetValue(f); break;
+            case int i: row.SetValue(i); break;
+        }
+        row.Apply();
+    }
+
+
+    // Switches a QoL module as its checkbox does, runs the body, then puts the switch and its PlayerPrefs key back.
+    static void WithModule(string id, bool on, Action body)
+    {
+        bool had = PlayerPrefs.HasKey(id), was = QoLModuleManager.IsEnabled(id);
+        try { QoLModuleManager.SetEnabled(id, on); body(); }
+        finally { QoLModuleManager.SetEnabled(id, was); if (!had) PlayerPrefs.DeleteKey(id); }
+    }
+
+    // Keeps the PlayerPrefs keys a test writes through the plug-in and puts them back afterwards.
+    static void KeepingPrefs(string[] keys, Action body)
+    {
+        var saved = new System.Collections.Generic.Dictionary<string, string>();
+        foreach (string key in keys) if (PlayerPrefs.HasKey(key)) saved[key] = PlayerPrefs.GetString(key);
+        try { body(); }
+        finally { foreach (string key in keys) { if (saved.TryGetValue(key, out string v)) PlayerPrefs.SetString(key, v); else PlayerPrefs.DeleteKey(key); } }
+    }
+
+    static AudioSource Play(string clip, float volume = 1f, float pitch = 1f)
+    {
+        AudioSource source = Sound.Play(AudioClip.Create(clip, 100, 1, 44100, false), Vector2.zero, false, false, null, volume, pitch, false, false);
+        UnityEngine.Object.Destroy(source.gameObject);
+        return source;
+    }
+
+    static void InRun(Action body)
+    {
+        GameHost.StartRun();
+        try { body(); }
+        finally { GameHost.OpenMainMenu(); }
+    }
+
+    // G1: at 50% every light the game sets is written at half, and a sweep brings lights back when it returns to 100%.
+    [Fact]
+    public void LightIntensityScalesEveryLight()
+    {
+        var light = new GameObject("Lamp").AddComponent<Light2D>();
+        try
+        {
+            WithSetting("qol.video.intensity", 50f, () =>
+            {
+                light.intensity = 0.8f;
+                Assert.Equal(0.4f, light.intensity, 3);
+                light.intensity = light.intensity; // the game reading a scaled value back and writing it again
+                Assert.Equal(0.4f, light.intensity, 3);
+            });
+            Assert.Equal(0.8f, light.intensity, 3);
+        }
+        finally { UnityEngine.Object.DestroyImmediate(light.gameObject); }
+    }
+
+    // G2: at 25% the camera's pain and blood shader values are blended toward neutral; at 100% they stay the game's.
+    [Fact]
+    public void ScreenEffectIntensityBlendsShadersTowardNeutral()
+    {
+        InRun(() =>
+        {
+            var cam = PlayerCamera.main;
+            cam.body.shock = 80f;
+            cam.body.bloodVolume = 20f;
+            WithSetting("qol.video.effects", 0.25f, () =>
+            {
+                HostLoop.Step();
+                Assert.Equal(0.2f, cam.mainScreenPass.GetFloat("_Pain"), 3);
+                Assert.Equal(0.8f, cam.mainScreenPass.GetFloat("_BloodAmount"), 3);
+            });
+            HostLoop.Step();
+            Assert.Equal(0.8f, cam.mainScreenPass.GetFloat("_Pain"), 3);
+        });
+    }
+
+    // G3: anti-epilepsy caps the brain flash and a launching jump pad's flash, and tones down a spent sound cannon once.
+    [Fact]
+    public void AntiEpilepsyClampsFlashes()
+    {
+        InRun(() =>
+        {
+            var cam = PlayerCamera.main;
+            var pad = new GameObject("JumpPad", typeof(Light2D)).AddComponent<JumpPadScript>();
+            var crate = new GameObject("Crate", typeof(BoxCollider2D)).AddComponent<Rigidbody2D>();
+            var cannon = new GameObject("SoundCannon").AddComponent<SoundCannon>();
+            cannon.transform.position = cam.body.transform.position;
+            WithSetting("qol.video.antiepilepsy", true, () =>
+            {
+                cam.brainFlash.color = Color.white;
+                HostLoop.Step();
+                Assert.Equal(0.25f, cam.brainFlash.color.a, 3);
+                AccessTools.Method(typeof(JumpPadScript), "OnCollisionEnter2D").Invoke(pad, new object[] { new Collision2D { collider = crate.GetComponent<BoxCollider2D>() } });
+                Assert.Equal(20f, crate.velocity.y, 3);
+                Assert.Equal(0.1f, pad.GetComponent<Light2D>().intensity, 3);
+                cam.bonusAbber = 0f;
+                HostLoop.Steps(240);
+                Assert.Equal(0.5f, cam.bonusAbber, 3);
+            });
+        });
+    }
+
+    // G4: with zoom on, holding minus widens the view, and switching zoom off restores the camera's size.
+    [Fact]
+    public void CameraZoomKeysZoomAndRestore()
+    {
+        InRun(() =>
+        {
+            var cam = PlayerCamera.main.GetComponent<Camera>();
+            float size = cam.orthographicSize;
+            WithSetting("qol.video.camerazoom", true, () =>
+            {
+                HostInput.Press(KeyCode.Minus);
+                try { HostLoop.Steps(30); } finally { HostInput.Release(KeyCode.Minus); }
+                Assert.True(cam.orthographicSize > size * 1.2f, $"zoomed out: {cam.orthographicSize}");
+            });
+            Assert.Equal(size, cam.orthographicSize, 3);
+        });
+    }
+
+    // G5: loud clips are turned down (firearms less than blasts), high pitch is capped; with the module off only the cap stays.
+    [Fact]
+    public void AudioSafetyLowersLoudClipsAndCapsPitch()
+    {
+        WithModule("qol_audio_safety", true, () =>
+        {
+            Assert.Equal(0.15f, Play("Explosion2").volume, 3);
+            Assert.Equal(0.35f, Play("pistolshot").volume, 3);
+            Assert.Equal(0.5f, Play("glassbreak").volume, 3);
+            AudioSource quiet = Play("footstep", 0.8f, 2f);
+            Assert.Equal(0.8f, quiet.volume, 3);
+            Assert.Equal(1.25f, quiet.pitch, 3);
+        });
+        WithModule("qol_audio_safety", false, () =>
+        {
+            AudioSource loud = Play("explosion", 1f, 1.5f);
+            Assert.Equal(1f, loud.volume, 3);
+            Assert.Equal(1.25f, loud.pitch, 3);
+        });
+    }
+
+    // G6: `noise change` sets a per-sound volume that replaces the built-in cut (also with the module off), is
+    // listed, survives a reload from PlayerPrefs and is removed again; bad input is refused.
+    [Fact]
+    public void NoiseCommandOverridesASoundsVolume()
+    {
+        KeepingPrefs(new[] { "QoL_AudioOverrides" }, () =>
+        {
+            Assert.Contains("Set volume for \"explosion\" to 0.5 (50%)", Type("noise change Explosion 50"));
+            Assert.Equal(0.5f, Play("explosion_far").volume, 3);
+            WithModule("qol_audio_safety", false, () => Assert.Equal(0.5f, Play("explosion").volume, 3));
+            Assert.Contains("\"explosion\": 50%", Type("noise list"));
+            Assert.Contains("explosion=0.5", PlayerPrefs.GetString("QoL_AudioOverrides"));
+            Assert.Contains("Set volume for \"explosion\" to 1.2", Type("noise change explosion 3"));
+            Assert.Contains("Invalid volume", Type("noise change explosion loud"));
+            Assert.Contains("Unknown action", Type("noise mute explosion"));
+            Assert.Contains("Removed override", Type("noise remove explosion"));
+            Assert.Contains("No override found", Type("noise remove explosion"));
+            Assert.Equal(0.15f, Play("explosion").volume, 3);
+        });
+    }
+
+    // G7: tracks from the Music folder are listed before the built-in ones, in clip list and dropdown alike.
+    [Fact]
+    public void CustomMusicIsListedFirst()
+    {
+        string folder = System.IO.Path.Combine(Application.dataPath, "Music");
+        System.IO.Directory.CreateDirectory(folder);
+        string track = System.IO.Path.Combine(folder, "mytrack.ogg");
+        System.IO.File.WriteAllText(track, "");
+        Resources.Register("Sounds/music/theme", AudioClip.Create("theme", 100, 1, 44100, false));
+        MP3Menu.clips.Clear();
+        MP3Menu.dropdownList.Clear();
+        try
+        {
+            GameHost.OpenMainMenu();
+            HostLoop.Steps(5);
+            Assert.Equal(new[] { "mytrack", "theme" }, MP3Menu.dropdownList);
+            Assert.Equal("mytrack", MP3Menu.clips[0].name);
+            var dropdown = UnityEngine.Object.FindObjectOfType<MP3Menu>().dropdown;
+            Assert.Equal("mytrack", dropdown.options[0].text);
+            Assert.Equal(0, dropdown.value);
+        }
+        finally
+        {
+            System.IO.File.Delete(track);
+            MP3Menu.clips.Clear();
+            MP3Menu.dropdownList.Clear();
+        }
+    }
+}
