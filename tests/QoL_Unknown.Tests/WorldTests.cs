@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using HarmonyLib;
 using QoL_Unknown;
 using UnityEngine;
@@ -58,6 +59,51 @@ public class WorldTests : PluginTest
         AudioSource source = Sound.Play(AudioClip.Create(clip, 100, 1, 44100, false), Vector2.zero, false, false, null, volume, pitch, false, false);
         UnityEngine.Object.Destroy(source.gameObject);
         return source;
+    }
+
+
+    static Transform FindDeep(Transform root, string name)
+    {
+        if (root.name == name) return root;
+        for (int i = 0; i < root.childCount; i++)
+        {
+            Transform hit = FindDeep(root.GetChild(i), name);
+            if (hit != null) return hit;
+        }
+        return null;
+    }
+
+    static string[] DeathLines(PlayerCamera cam)
+    {
+        var lines = new string[WorldAreaObjects.DeathStatLines];
+        for (int i = 0; i < lines.Length; i++) lines[i] = cam.deathStats.GetChild(i).GetComponent<TMPro.TextMeshProUGUI>().text;
+        return lines;
+    }
+
+    // Dies in a fresh run with the death screen showing the given stat lines and returns the camera on the death screen.
+    static PlayerCamera DieWith(string tag)
+    {
+        GameHost.StartRun();
+        var cam = PlayerCamera.main;
+        for (int i = 0; i < WorldAreaObjects.DeathStatLines; i++)
+            cam.deathStats.GetChild(i).GetComponent<TMPro.TextMeshProUGUI>().text = $"{tag} stat {i}";
+        cam.body.alive = false;
+        HostLoop.Steps(3);
+        return cam;
+    }
+
+
+    static int Placed(string what) => WorldGeneration.world.placedEntities.Count(e => e.StartsWith(what + " "));
+
+    static ushort[,] Blocks() => Traverse.Create(WorldGeneration.world).Field<ushort[,]>("worldBlocks").Value;
+
+    static int CountBlocks(ushort id) => Blocks().Cast<ushort>().Count(b => b == id);
+
+    // Sets spawn multipliers as the density rows do and puts them (and their PlayerPrefs keys) back afterwards.
+    static void WithDensity(Action<string, float> set, string prefix, (string name, float value)[] values, Action body)
+    {
+        try { foreach (var (name, value) in values) set(name, value); body(); }
+        finally { foreach (var (name, _) in values) { set(name, 1f); PlayerPrefs.DeleteKey(prefix + name); } }
     }
 
     static void InRun(Action body)
@@ -219,5 +265,123 @@ public class WorldTests : PluginTest
             MP3Menu.clips.Clear();
             MP3Menu.dropdownList.Clear();
         }
+    }
+
+    // G8: each death screen is written as a report; the arrows browse older ones (wrapping) and the counter follows.
+    [Fact]
+    public void CasualtyReportsAreSavedAndBrowsed()
+    {
+        string folder = System.IO.Path.Combine(SaveManager.SaveFolder, "casualty_reports");
+        if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true);
+        try
+        {
+            DieWith("first");
+            Assert.Single(System.IO.Directory.GetFiles(folder, "*.json"));
+            var cam = DieWith("second");
+            Assert.Equal(2, System.IO.Directory.GetFiles(folder, "*.json").Length);
+            Transform root = cam.deathStats.parent;
+            var counter = FindDeep(root, "ReportPageIndicator").GetComponent<TMPro.TextMeshProUGUI>();
+            Assert.Equal("2/2", counter.text);
+            FindDeep(root, "PrevReportButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.Equal("first stat 0", DeathLines(cam)[0]);
+            Assert.Equal("first stat 13", DeathLines(cam)[13]);
+            Assert.Equal("1/2", counter.text);
+            FindDeep(root, "PrevReportButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.Equal("second stat 0", DeathLines(cam)[0]);
+            Assert.Equal("2/2", counter.text);
+        }
+        finally
+        {
+            GameHost.OpenMainMenu();
+            if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true);
+        }
+    }
+
+    // G9: with emetophobia on a vomit shows no particles and no mouth effects but still costs food and water;
+    // a vomit particle gets blank splats, also when it has no particle system.
+    [Fact]
+    public void EmetophobiaHidesVomitButKeepsItsCost()
+    {
+        InRun(() =>
+        {
+            var body = PlayerCamera.main.body;
+            var vomiter = body.GetComponent<Vomiter>();
+            var prefab = new GameObject("VomitParticles");
+            prefab.SetActive(false);
+            vomiter.vomitParticlePrefab = prefab;
+            WithSetting("qol.game.emetophobia", true, () =>
+            {
+                float hunger = body.hunger, thirst = body.thirst;
+                vomiter.Vomit();
+                HostLoop.Steps(90);
+                Assert.Equal(hunger - 17f, body.hunger, 2);
+                Assert.Equal(thirst - 10f, body.thirst, 2);
+                Assert.Equal(0, body.talker.vomitEffects);
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("VomitParticles"));
+
+                var splat = new GameObject("Vomit").AddComponent<BleedParticle>();
+                splat.vomit = true;
+                splat.wallBleedPrefab = prefab;
+                HostLoop.Step();
+                Assert.Equal("QoLBlankSplat", Traverse.Create(splat).Field<GameObject>("wallBleed").Value.name);
+            });
+            Time.timeScale = 1f;
+            vomiter.Vomit();
+            HostLoop.Steps(90);
+            Assert.Equal(1, body.talker.vomitEffects);
+        });
+    }
+
+    // G10: entity density scales each entity's spawn range (x0 places none) and the elder thornback limit of three.
+    [Fact]
+    public void EntityDensityScalesSpawnsAndTheElderLimit()
+    {
+        WithDensity(EntitySpawnManager.SetMultiplier, "SpawnMult_", new[] { ("glowplant", 0f), ("thornbackelder", 2f) }, () => InRun(() =>
+        {
+            Assert.Equal(0, Placed("glowplant"));
+            Assert.Equal(6, Placed("thornbackelder"));
+        }));
+        InRun(() =>
+        {
+            Assert.True(Placed("glowplant") >= 36, "vanilla places one to three per chunk");
+            Assert.Equal(3, Placed("thornbackelder"));
+        });
+    }
+
+    // G11: structure density x0 removes life pods and drop capsules, and rolls away a named structure with its entity.
+    [Fact]
+    public void StructureDensityRemovesStructures()
+    {
+        WithDensity(StructureSpawnManager.SetMultiplier, "StructMult_", new[] { ("Lifepod", 0f), ("dropcapsule", 0f), ("Structures/CratePod", 0f) }, () => InRun(() =>
+        {
+            Assert.Equal(0, Placed("Lifepod"));
+            Assert.Equal(0, Placed("dropcapsule"));
+            var world = WorldGeneration.world;
+            var tile = ScriptableObject.CreateInstance<UnityEngine.Tilemaps.Tile>();
+            world.tiles = new UnityEngine.Tilemaps.TileBase[] { null, null, null, tile };
+            var structure = new GameObject("Structures/CratePod");
+            var map = new GameObject("Tiles").AddComponent<UnityEngine.Tilemaps.Tilemap>();
+            map.transform.SetParent(structure.transform);
+            map.SetTile(new Vector3Int(0, 0, 0), tile);
+            world.GenerateObjectAtPos(new Vector2Int(5, 5), map, 1f, false);
+            Assert.Null(world.GenerateEntityAtPos(new GameObject("crate"), new Vector2Int(5, 6)));
+            Assert.NotEqual(3, Blocks()[5, 5]);
+            StructureSpawnManager.SetMultiplier("Structures/CratePod", 1f);
+            world.GenerateObjectAtPos(new Vector2Int(5, 5), map, 1f, false);
+            Assert.NotNull(world.GenerateEntityAtPos(new GameObject("crate"), new Vector2Int(5, 6)));
+            Assert.Equal(3, Blocks()[5, 5]);
+        }));
+    }
+
+    // G12: with V6 titanium on, layers above depth 4 get ilmenite veins; off, the game's ore pass runs.
+    [Fact]
+    public void V6IlmeniteReplacesTheOrePassOnEarlyLayers()
+    {
+        WithSetting("qol.game.v6ilmenite", true, () => InRun(() =>
+        {
+            Assert.True(CountBlocks(34) > 0, "ilmenite veins");
+            Assert.Equal(0, Placed("ore"));
+        }));
+        InRun(() => Assert.Equal(0, CountBlocks(34)));
     }
 }
