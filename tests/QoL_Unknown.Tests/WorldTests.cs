@@ -45,13 +45,28 @@ public class WorldTests : PluginTest
         finally { QoLModuleManager.SetEnabled(id, was); if (!had) PlayerPrefs.DeleteKey(id); }
     }
 
-    // Keeps the PlayerPrefs keys a test writes through the plug-in and puts them back afterwards.
+    // Keeps the PlayerPrefs keys a test writes through the plug-in (string, int or float) and puts them back afterwards.
     static void KeepingPrefs(string[] keys, Action body)
     {
-        var saved = new System.Collections.Generic.Dictionary<string, string>();
-        foreach (string key in keys) if (PlayerPrefs.HasKey(key)) saved[key] = PlayerPrefs.GetString(key);
+        var saved = new System.Collections.Generic.Dictionary<string, object>();
+        foreach (string key in keys)
+            if (PlayerPrefs.HasKey(key))
+                saved[key] = PlayerPrefs.GetString(key, "\0") != "\0" ? PlayerPrefs.GetString(key)
+                    : PlayerPrefs.GetInt(key, int.MinValue) != int.MinValue ? PlayerPrefs.GetInt(key) : (object)PlayerPrefs.GetFloat(key);
         try { body(); }
-        finally { foreach (string key in keys) { if (saved.TryGetValue(key, out string v)) PlayerPrefs.SetString(key, v); else PlayerPrefs.DeleteKey(key); } }
+        finally
+        {
+            foreach (string key in keys)
+            {
+                PlayerPrefs.DeleteKey(key);
+                switch (saved.TryGetValue(key, out object v) ? v : null)
+                {
+                    case string text: PlayerPrefs.SetString(key, text); break;
+                    case int number: PlayerPrefs.SetInt(key, number); break;
+                    case float number: PlayerPrefs.SetFloat(key, number); break;
+                }
+            }
+        }
     }
 
     static AudioSource Play(string clip, float volume = 1f, float pitch = 1f)
@@ -383,5 +398,181 @@ public class WorldTests : PluginTest
             Assert.Equal(0, Placed("ore"));
         }));
         InRun(() => Assert.Equal(0, CountBlocks(34)));
+    }
+
+    // G13: faster minigames (wider lockpick angle, 5-9 digit keypad codes), a tool found inside a carried bag,
+    // and the keypad screen raised above the save panel while it runs.
+    [Fact]
+    public void MinigamesAreFasterAndFindToolsInBags()
+    {
+        InRun(() =>
+        {
+            var minigames = MinigameBase.main;
+            var keypad = new GameObject("Keypad", typeof(BuildingEntity)).AddComponent<Openable>();
+            keypad.isKeypad = true;
+            var door = new GameObject("Door", typeof(BuildingEntity)).AddComponent<Openable>();
+            // The game's canvas holds the minigame screen and the save panel side by side.
+            var savePanel = WorldGeneration.world.savePanel.transform;
+            savePanel.SetParent(minigames.minigameScreen.parent, false);
+            savePanel.SetAsLastSibling();
+            WithSetting("qol.game.minigameqol", true, () =>
+            {
+                keypad.OnUse();
+                string code = ((KeypadMinigame)minigames.current).code;
+                Assert.InRange(code.Length, 5, 9);
+                Assert.True(minigames.minigameScreen.GetSiblingIndex() > savePanel.GetSiblingIndex(), "keypad above the save panel");
+                minigames.EndMinigame();
+                Assert.True(minigames.minigameScreen.GetSiblingIndex() < savePanel.GetSiblingIndex(), "order restored");
+                keypad.OnUse();
+                Assert.Equal(code, ((KeypadMinigame)minigames.current).code);
+                minigames.EndMinigame();
+                door.OnUse();
+                Assert.Equal(20f, ((LockpingMinigame)minigames.current).anglePrecision, 3);
+                minigames.EndMinigame();
+            });
+            door.OnUse();
+            Assert.Equal(10f, ((LockpingMinigame)minigames.current).anglePrecision, 3);
+            minigames.EndMinigame();
+            var other = new GameObject("Keypad2", typeof(BuildingEntity)).AddComponent<Openable>();
+            other.isKeypad = true;
+            other.OnUse();
+            Assert.Equal(10, ((KeypadMinigame)minigames.current).code.Length);
+            minigames.EndMinigame();
+
+            var cam = PlayerCamera.main;
+            var bag = new GameObject("Bag", typeof(Container)).AddComponent<Item>();
+            bag.id = "backpack";
+            var tweezers = new GameObject("Tweezers").AddComponent<Item>();
+            tweezers.id = "tweezers";
+            tweezers.transform.SetParent(bag.transform);
+            cam.body.PickUpItem(bag, 0);
+            var limb = new GameObject("UpperArm").AddComponent<Limb>();
+            limb.hasShrapnel = true;
+            cam.selectedLimb = limb;
+            try
+            {
+                cam.WoundSpecialAction();
+                var shrapnel = Assert.IsType<ShrapnelMinigame>(minigames.current);
+                Assert.True(shrapnel.hasTweezers);
+                Assert.Same(tweezers, shrapnel.item);
+                Assert.Equal(0.99f, tweezers.condition, 3);
+                minigames.EndMinigame();
+                cam.body.allowUseItem = false;
+                float happiness = cam.body.happiness;
+                cam.WoundSpecialAction();
+                Assert.Null(minigames.current);
+                Assert.Equal(happiness - 1f, cam.body.happiness, 3);
+            }
+            finally { cam.body.allowUseItem = true; cam.body.slots[0].item = null; }
+        });
+    }
+
+    // G14: disabling the radline switches an active one off and keeps it from starting again.
+    [Fact]
+    public void DisabledRadlineNeverActivates()
+    {
+        KeepingPrefs(new[] { "DisableRadline", "radlinedisable" }, () => InRun(() =>
+        {
+            var line = RadiationLine.line;
+            line.Activate();
+            WithSetting("qol.game.disableradline", true, () =>
+            {
+                Assert.False(line.active);
+                line.Activate();
+                Assert.False(line.active);
+            });
+            line.Activate();
+            Assert.True(line.active);
+        }));
+    }
+
+    // G15: a charging sound cannon gets a yellow arrow above the player pointing at it and one spoken warning;
+    // the arrow goes when it fires, and none shows with the module off or with damaged hearing.
+    [Fact]
+    public void SoundCannonIndicatorPointsAtAChargingCannon()
+    {
+        InRun(() =>
+        {
+            var body = PlayerCamera.main.body;
+            GameObject Arrow(SoundCannon c) => GameObject.Find("SoundCannonIndicator_" + c.GetInstanceID());
+            var cannon = new GameObject("SoundCannon").AddComponent<SoundCannon>();
+            cannon.transform.position = body.transform.position + new Vector3(10f, 0f, 0f);
+            HostLoop.Steps(3);
+            GameObject arrow = Arrow(cannon);
+            Assert.NotNull(arrow);
+            Assert.NotNull(arrow.GetComponent<SpriteRenderer>().sprite);
+            Assert.True(arrow.transform.position.x > body.transform.position.x, "offset toward the cannon");
+            Assert.Equal("..what's that noise?", body.talker.lastLine);
+            body.talker.lastLine = null;
+            HostLoop.Steps(200);
+            Assert.Null(Arrow(cannon));
+            Assert.Null(body.talker.lastLine);
+
+            WithModule("qol_game_soundcannon_indicator", false, () =>
+            {
+                var quiet = new GameObject("SoundCannon").AddComponent<SoundCannon>();
+                quiet.transform.position = body.transform.position;
+                HostLoop.Steps(3);
+                Assert.Null(Arrow(quiet));
+                UnityEngine.Object.Destroy(quiet.gameObject);
+            });
+            body.hearingLoss = 80f;
+            var deafened = new GameObject("SoundCannon").AddComponent<SoundCannon>();
+            deafened.transform.position = body.transform.position;
+            HostLoop.Steps(3);
+            Assert.Null(Arrow(deafened));
+            body.hearingLoss = 0f;
+        });
+    }
+
+    // G16: a water stream eases what is in it toward its speed instead of setting it at once.
+    [Fact]
+    public void WaterPusherEasesInsteadOfSnapping()
+    {
+        InRun(() =>
+        {
+            var pusher = new GameObject("WaterPusher").AddComponent<WaterPusher>();
+            var crate = new GameObject("Crate", typeof(BoxCollider2D)).AddComponent<Rigidbody2D>();
+            var stay = AccessTools.Method(typeof(WaterPusher), "OnTriggerStay2D");
+            stay.Invoke(pusher, new object[] { crate.GetComponent<BoxCollider2D>() });
+            Assert.Equal(0.75f, crate.velocity.x, 3);
+            stay.Invoke(pusher, new object[] { crate.GetComponent<BoxCollider2D>() });
+            Assert.Equal(0.75f + (15f - 0.75f) * 0.05f, crate.velocity.x, 3);
+            stay.Invoke(pusher, new object[] { null });
+        });
+    }
+
+    // G17: "Blocks" stops a protected creature breaking blocks, "Items" stops it destroying items; other creatures keep both.
+    [Fact]
+    public void CreatureGriefingModesProtectBlocksOrItems()
+    {
+        InRun(() =>
+        {
+            var world = WorldGeneration.world;
+            var hit = AccessTools.Method(typeof(SpiderHandler), "OnCollisionEnter2D");
+            Vector2Int block = new Vector2Int(10, 10);
+            (bool blockBroken, bool itemGone) Bite(string creature)
+            {
+                world.SetBlock(block, 1);
+                var spider = new GameObject(creature).AddComponent<SpiderHandler>();
+                spider.burrowWalls = true;
+                var item = new GameObject("Rock", typeof(BoxCollider2D)).AddComponent<Item>();
+                var contact = new ContactPoint2D { point = world.BlockToWorldPos(block) + new Vector2(0.5f, 0.5f), normal = Vector2.zero };
+                hit.Invoke(spider, new object[] { new Collision2D { collider = item.GetComponent<BoxCollider2D>(), contacts = new[] { contact } } });
+                HostLoop.Step();
+                return (Blocks()[block.x, block.y] == 0, item == null);
+            }
+            KeepingPrefs(new[] { "qol.game.preventcreaturegriefing" }, () =>
+            {
+                WithSetting("qol.game.preventcreaturegriefing", 2, () =>
+                {
+                    Assert.Equal((false, true), Bite("snowstrider(Clone)"));
+                    Assert.Equal((true, true), Bite("cavespider"));
+                });
+                WithSetting("qol.game.preventcreaturegriefing", 1, () => Assert.Equal((true, false), Bite("cryodrone")));
+                WithSetting("qol.game.preventcreaturegriefing", 3, () => Assert.Equal((false, false), Bite("thornbackyoung")));
+                Assert.Equal((true, true), Bite("snowstrider"));
+            });
+        });
     }
 }
