@@ -575,4 +575,141 @@ public class WorldTests : PluginTest
             });
         });
     }
+
+    // G18: in unchipped runs, disabling line of sight hides the overlay; module qol_vis_los stops it outlining blocks in the dark.
+    [Fact]
+    public void LineOfSightOverlayFollowsItsSettingAndModule()
+    {
+        KeepingPrefs(new[] { "DisableLineOfSight" }, () =>
+        {
+            InRun(() => Assert.Equal(0f, GameObject.Find("LineOfSight").GetComponent<SpriteRenderer>().material.GetFloat("_OutlineBlocks")));
+            WithModule("qol_vis_los", false, () => InRun(() =>
+                Assert.Equal(1f, GameObject.Find("LineOfSight").GetComponent<SpriteRenderer>().material.GetFloat("_OutlineBlocks"))));
+            WorldGeneration.unchipped = true;
+            try
+            {
+                InRun(() =>
+                {
+                    var overlay = GameObject.Find("LineOfSight");
+                    WithSetting("qol.game.disablelineofsight", true, () => Assert.False(overlay.activeSelf));
+                    Assert.True(overlay.activeSelf);
+                });
+                WithSetting("qol.game.disablelineofsight", true, () => InRun(() => Assert.Null(GameObject.Find("LineOfSight"))));
+            }
+            finally { WorldGeneration.unchipped = false; }
+        });
+    }
+
+    // G19: the real-time scanner keeps pointing the arrow from where the player is now, so it flips once the chip is passed.
+    [Fact]
+    public void NanoTechScannerArrowFollowsThePlayer()
+    {
+        KeepingPrefs(new[] { "NanoTechScannerRealtime" }, () => InRun(() =>
+        {
+            var cam = PlayerCamera.main;
+            Vector2 start = cam.body.transform.position;
+            cam.SetChipIndicatorPos(start + new Vector2(5f, 0f));
+            float toTheRight = cam.chipIndicator.eulerAngles.z;
+            cam.body.transform.position = start + new Vector2(10f, 0f);
+            HostLoop.Step();
+            Assert.Equal(toTheRight, cam.chipIndicator.eulerAngles.z, 1);
+            WithSetting("qol.game.nanotechrealtime", true, () =>
+            {
+                HostLoop.Step();
+                Assert.Equal((toTheRight + 180f) % 360f, cam.chipIndicator.eulerAngles.z, 1);
+                cam.SetChipIndicatorPos(null);
+                HostLoop.Step();
+                Assert.False(cam.chipIndicator.gameObject.activeSelf);
+            });
+        }));
+    }
+
+    static bool StandsSafely()
+    {
+        var world = WorldGeneration.world;
+        Vector2Int at = world.WorldToBlockPos(PlayerCamera.main.body.transform.position);
+        return Blocks()[at.x, at.y] == 0 && Blocks()[at.x, at.y + 1] == 0 && Blocks()[at.x, at.y - 1] != 0;
+    }
+
+    // G20: a new layer puts the player on an open spot with ground below; with the setting off the game's spot stays.
+    [Fact]
+    public void SafeSpawnMovesThePlayerToAnOpenSpot()
+    {
+        KeepingPrefs(new[] { "SafeLayerSpawn" }, () =>
+        {
+            int unsafeSpawns = 0;
+            WithSetting("qol.game.safespawn", false, () =>
+            {
+                for (int i = 0; i < 5; i++)
+                    InRun(() =>
+                    {
+                        Assert.Equal(-(int)WorldGeneration.world.height / 2 + 2f, PlayerCamera.main.body.transform.position.y, 3);
+                        if (!StandsSafely()) unsafeSpawns++;
+                    });
+            });
+            Assert.True(unsafeSpawns > 0, "the game's own spot is often inside rock");
+            WithSetting("qol.game.safespawn", true, () =>
+            {
+                for (int i = 0; i < 5; i++)
+                    InRun(() => Assert.True(StandsSafely()));
+            });
+        });
+    }
+
+    // G21: with the setting on, console commands no longer turn achievements off; off, the game's rule holds.
+    [Fact]
+    public void AchievementsSurviveConsoleCommandsWhenKept()
+    {
+        KeepingPrefs(new[] { "KeepAchievementsWithCheats" }, () =>
+        {
+            try
+            {
+                SteamManager.disableAchievements = false;
+                WithSetting("qol.game.achievementswithcheats", true, () =>
+                {
+                    Type("worldrates");
+                    Assert.False(SteamManager.disableAchievements);
+                });
+                Type("worldrates");
+                Assert.True(SteamManager.disableAchievements);
+                WithSetting("qol.game.achievementswithcheats", true, () =>
+                {
+                    Type("worldrates");
+                    Assert.True(SteamManager.disableAchievements);
+                });
+            }
+            finally { SteamManager.disableAchievements = false; }
+        });
+    }
+
+    // G22: the run screen's tutorial warning gets a course picker that cycles courses; the chosen one is the
+    // tutorial's active course, an unknown one leaves the game's choice.
+    [Fact]
+    public void TutorialCoursePickerChoosesTheActiveCourse()
+    {
+        var basics = ScriptableObject.CreateInstance<TutorialCourse>();
+        basics.courseName = "BasicsCourse";
+        KeepingPrefs(new[] { "TutorialSelectedCourse" }, () =>
+        {
+            try
+            {
+                PlayerPrefs.DeleteKey("TutorialSelectedCourse");
+                GameHost.OpenMainMenu();
+                Transform picker = PreRunScript.instance.tutorialWarning.transform.Find("QoLTutorialCourse");
+                var label = picker.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
+                Assert.Equal("Course: Default", label.text);
+                Assert.Null(new GameObject("Tutorial").AddComponent<TutorialHandler>().activeCourse);
+                picker.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Assert.Equal("Course: basicscourse", label.text);
+                Assert.Same(basics, new GameObject("Tutorial").AddComponent<TutorialHandler>().activeCourse);
+                picker.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Assert.Equal("Course: craftingcourse", label.text);
+                Assert.Null(new GameObject("Tutorial").AddComponent<TutorialHandler>().activeCourse);
+                PlayerPrefs.SetString("TutorialSelectedCourse", "oldcourse");
+                picker.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Assert.Equal("Course: Default", label.text);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(basics); GameHost.OpenMainMenu(); }
+        });
+    }
 }
