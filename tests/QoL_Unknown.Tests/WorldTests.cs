@@ -712,4 +712,106 @@ public class WorldTests : PluginTest
             finally { UnityEngine.Object.DestroyImmediate(basics); GameHost.OpenMainMenu(); }
         });
     }
+
+    static void PressKey(KeyCode key)
+    {
+        HostInput.Press(key);
+        HostLoop.Step();
+        HostInput.Release(key);
+        HostLoop.Step();
+    }
+
+    // G23: under a custom UI scale the game's UI scale follows the setting, a dragged item's image sits on the
+    // pointer, and the wound view's item slots are moved by the scale (and put back at 100%).
+    [Fact]
+    public void UiFixesFollowACustomUiScale()
+    {
+        KeepingPrefs(new[] { "UIScale" }, () => InRun(() =>
+        {
+            var cam = PlayerCamera.main;
+            var view = new GameObject("WoundView", typeof(RectTransform)).AddComponent<WoundView>();
+            ((RectTransform)view.transform).sizeDelta = new Vector2(400f, 400f);
+            var slot = new GameObject("WoundItem", typeof(RectTransform)).GetComponent<RectTransform>();
+            slot.SetParent(view.transform, false);
+            slot.anchoredPosition = new Vector2(10f, 20f);
+            float vanillaScale = GlobalDark.uiScale;
+            WithSetting("qol.video.uiscale", 1.5f, () =>
+            {
+                Assert.Equal(Mathf.Max(0.01f, PlayerCamera.uiScale), GlobalDark.uiScale, 3);
+                HostLoop.Step();
+                Assert.Equal(new Vector2(10f, 20f - 0.5f * 400f * 0.5f), slot.anchoredPosition);
+                HostLoop.Step();
+                Assert.Equal(new Vector2(10f, -80f), slot.anchoredPosition);
+
+                cam.dragItem = new GameObject("Dragged").AddComponent<Item>();
+                cam.dragImage.enabled = true;
+                cam.dragImage.rectTransform.localScale = new Vector3(2f, 2f, 1f);
+                HostInput.MousePosition = new Vector3(300f, 200f, 0f);
+                try
+                {
+                    HostLoop.Step();
+                    Assert.Equal(300f, cam.dragImage.rectTransform.position.x, 1);
+                    Assert.Equal(200f, cam.dragImage.rectTransform.position.y, 1);
+                    Assert.Equal(Vector3.one, cam.dragImage.rectTransform.localScale);
+                    Assert.False(cam.dragImage.raycastTarget);
+                }
+                finally { cam.dragItem = null; cam.dragImage.enabled = false; }
+            });
+            HostLoop.Step();
+            Assert.Equal(new Vector2(10f, 20f), slot.anchoredPosition);
+            Assert.Equal(vanillaScale, GlobalDark.uiScale, 3);
+        }));
+    }
+
+    // G24: Tab closes the trade menu, the console's input is cleared after it opens, a keypad code that holds
+    // the easter-egg digits does not set it off, and super sprint runs at normal speed in multiplayer.
+    [Fact]
+    public void SmallTweaks()
+    {
+        InRun(() =>
+        {
+            var cam = PlayerCamera.main;
+            cam.tradeMenu.SetActive(true);
+            PressKey(KeyCode.Tab);
+            Assert.False(cam.tradeMenu.activeSelf);
+
+            var console = ConsoleScript.instance;
+            console.input.text = "`";
+            PressKey(KeyCode.BackQuote);
+            try
+            {
+                Assert.True(console.active);
+                HostLoop.Steps(2);
+                Assert.Equal("", console.input.text);
+            }
+            finally { if (console.active) PressKey(KeyCode.BackQuote); }
+
+            var check = AccessTools.Method(typeof(KeypadMinigame), "CheckForMegalovania");
+            var keypad = new KeypadMinigame(null, "12296") { match = "12296", current = "12296" };
+            check.Invoke(keypad, null);
+            Assert.False(keypad.megalovania);
+            keypad.current = "22960";
+            check.Invoke(keypad, null);
+            Assert.True(keypad.megalovania);
+
+            cam.SetTimeScale(PlayerCamera.SpeedType.SUPERSPRINT, false, false);
+            float superSprint = Time.timeScale;
+            Assert.True(superSprint > 1f);
+            Time.timeScale = 1f;
+            Together.UIMainMenu.USERINPUT_NAME = "Hank";
+            Assert.True(Together.TransportLiteNetLib.OnWantToConnect("127.0.0.1:7777", Together.Net.NetType.Server));
+            try
+            {
+                HostLoop.Steps(3);
+                cam.SetTimeScale(PlayerCamera.SpeedType.SUPERSPRINT, false, false);
+                Assert.Equal(1f, Time.timeScale);
+            }
+            finally
+            {
+                Together.Multiplayer._JustDisconnect();
+                Together.UIMainMenu.USERINPUT_NAME = "Player";
+                Time.timeScale = 1f;
+            }
+        });
+    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the world area's scene objects as the game's scenes carry them (camera screen passes, death
+// Stand-in for the world area's scene objects as the game's scenes carry them (camera screen passes, drag image, death
 // screen, scanner arrow, minigame screen, radiation line, music, line of sight, tutorial warning): builders GameHost calls.
 using TMPro;
 using UnityEngine;
@@ -27,7 +27,7 @@ public static class WorldAreaObjects
     }
 
     /// <summary>
-    /// The game scene's camera passes, brain flash, death screen and scanner arrow, the body's talker and
+    /// The game scene's camera passes, brain flash, drag image, death screen and scanner arrow, the body's talker and
     /// vomiter, the minigame screen, the radiation line, the music manager and the line-of-sight overlay.
     /// </summary>
     public static void AddToGameScene(PlayerCamera player)
@@ -42,6 +42,10 @@ public static class WorldAreaObjects
         player.brainFlash = new GameObject("BrainFlash", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
         player.brainFlash.transform.SetParent(canvas.transform, false);
         player.brainFlash.color = new Color(1f, 1f, 1f, 0f);
+
+        player.dragImage = new GameObject("DragImage", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        player.dragImage.transform.SetParent(canvas.transform, false);
+        player.dragImage.enabled = false;
 
         var deathStats = new GameObject("DeathStats", typeof(RectTransform));
         deathStats.transform.SetParent(canvas.transform, false);
