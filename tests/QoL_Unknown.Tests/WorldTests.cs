@@ -189,6 +189,18 @@ public class WorldTests : PluginTest
                 cam.bonusAbber = 0f;
                 HostLoop.Steps(240);
                 Assert.Equal(0.5f, cam.bonusAbber, 3);
+                // The strobing flashlight state is skipped on use and held steady if reached.
+                var flashlight = new GameObject("Flashlight").AddComponent<Item>();
+                flashlight.id = "flashlight";
+                var mode = flashlight.gameObject.AddComponent<CustomItemBehaviour>();
+                var beam = new GameObject("Beam").AddComponent<Light2D>();
+                beam.transform.SetParent(flashlight.transform);
+                mode.state = 2;
+                cam.body.UseItem(flashlight);
+                Assert.Equal(0, mode.state);
+                mode.state = 3;
+                HostLoop.Step();
+                Assert.Equal(0.5f, beam.intensity, 3);
             });
         });
     }
@@ -247,6 +259,17 @@ public class WorldTests : PluginTest
             Assert.Contains("Set volume for \"explosion\" to 1.2", Type("noise change explosion 3"));
             Assert.Contains("Invalid volume", Type("noise change explosion loud"));
             Assert.Contains("Unknown action", Type("noise mute explosion"));
+            // Music and drone tracks keep their override without compounding frame after frame.
+            Type("noise change theme 50");
+            var music = UnityEngine.Object.FindObjectOfType<MusicManager>() ?? new GameObject("MusicManager").AddComponent<MusicManager>();
+            var theme = AudioClip.Create("theme", 100, 1, 44100, false);
+            Traverse.Create(music).Field<AudioSource>("source").Value.clip = theme;
+            music.droneTracks.Add(new MusicManager.DroneTrack { clip = theme, volume = 0.8f });
+            HostLoop.Steps(5);
+            Assert.Equal(0.5f, Traverse.Create(music).Field<AudioSource>("source").Value.volume, 3);
+            Assert.Equal(0.4f, Traverse.Create(music).Field<System.Collections.Generic.List<AudioSource>>("droneSources").Value[0].volume, 3);
+            UnityEngine.Object.Destroy(music.gameObject);
+            Type("noise remove theme");
             Assert.Contains("Removed override", Type("noise remove explosion"));
             Assert.Contains("No override found", Type("noise remove explosion"));
             Assert.Equal(0.15f, Play("explosion").volume, 3);
