@@ -362,6 +362,7 @@ public class WorldTests : PluginTest
                 splat.wallBleedPrefab = prefab;
                 HostLoop.Step();
                 Assert.Equal("QoLBlankSplat", Traverse.Create(splat).Field<GameObject>("wallBleed").Value.name);
+                Assert.NotNull(Traverse.Create(splat).Field("particles").GetValue());
             });
             Time.timeScale = 1f;
             vomiter.Vomit();
@@ -825,7 +826,7 @@ public class WorldTests : PluginTest
             Assert.True(Together.TransportLiteNetLib.OnWantToConnect("127.0.0.1:7777", Together.Net.NetType.Server));
             try
             {
-                HostLoop.Steps(3);
+                HostLoop.Steps(40); // the plug-in polls a stopped network every half second
                 cam.SetTimeScale(PlayerCamera.SpeedType.SUPERSPRINT, false, false);
                 Assert.Equal(1f, Time.timeScale);
             }
