@@ -141,6 +141,14 @@ public class WorldTests : PluginTest
                 Assert.Equal(0.4f, light.intensity, 3);
                 light.intensity = light.intensity; // the game reading a scaled value back and writing it again
                 Assert.Equal(0.4f, light.intensity, 3);
+                // A jump pad's launch flash is written raw, never scaled.
+                var pad = new GameObject("JumpPad", typeof(Light2D)).AddComponent<JumpPadScript>();
+                var crate = new GameObject("Crate", typeof(BoxCollider2D)).AddComponent<Rigidbody2D>();
+                HostLoop.Step();
+                AccessTools.Method(typeof(JumpPadScript), "OnCollisionEnter2D").Invoke(pad, new object[] { new Collision2D { collider = crate.GetComponent<BoxCollider2D>() } });
+                Assert.Equal(1f, pad.GetComponent<Light2D>().intensity, 3);
+                UnityEngine.Object.Destroy(pad.gameObject);
+                UnityEngine.Object.Destroy(crate.gameObject);
             });
             Assert.Equal(0.8f, light.intensity, 3);
         }
@@ -315,8 +323,9 @@ public class WorldTests : PluginTest
         {
             DieWith("first");
             Assert.Single(System.IO.Directory.GetFiles(folder, "*.json"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "0.json"), "not a report"); // skipped when read
             var cam = DieWith("second");
-            Assert.Equal(2, System.IO.Directory.GetFiles(folder, "*.json").Length);
+            Assert.Equal(3, System.IO.Directory.GetFiles(folder, "*.json").Length);
             Transform root = cam.deathStats.parent;
             var counter = FindDeep(root, "ReportPageIndicator").GetComponent<TMPro.TextMeshProUGUI>();
             Assert.Equal("2/2", counter.text);
