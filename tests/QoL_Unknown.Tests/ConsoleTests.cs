@@ -158,6 +158,7 @@ public class ConsoleTests : PluginTest
         try
         {
             Assert.Contains("\"x\" is not a valid integer value!", Type("repeat x 0.1 worldrates"));
+            Assert.Equal("> repeat 0 0.1 worldrates", Type("repeat 0 0.1 worldrates"));
             int before = console.printed.Count;
             Assert.Contains("Repeat \"rates\" started: 3x", Type("repeat 3 0.5 worldrates rates", 1));
             int Runs() => console.printed.Skip(before).Count(l => l.Contains("Loot: 100%"));
@@ -166,9 +167,12 @@ public class ConsoleTests : PluginTest
             HostLoop.Steps(60);
             Assert.Equal(1, Runs());
             Assert.Contains("rates</color> - <color=orange>paused", Type("controlrepeat list"));
+            // The delay counts real time: a stopped game clock does not hold it up.
+            Time.timeScale = 0f;
             Type("controlrepeat unpause rates");
             HostLoop.Steps(40);
             Assert.Equal(2, Runs());
+            Time.timeScale = 1f;
             Assert.Contains("already active", Type("repeat 2 1 worldrates rates"));
             Type("controlrepeat stop rates");
             HostLoop.Steps(60);
@@ -177,6 +181,7 @@ public class ConsoleTests : PluginTest
         }
         finally
         {
+            Time.timeScale = 1f;
             Type("controlrepeat stop rates");
         }
     }
@@ -373,6 +378,8 @@ public class ConsoleTests : PluginTest
             Press(KeyCode.Tab);
             Assert.Equal("spawn machete ", console.input.text);
             Assert.Contains("Special/sandvinehook", Typing("spawn Special/sand"));
+            // A long list shows a window of it around the highlighted entry.
+            Assert.Matches(@"^bind \[.*\n(.*\n){20}<color=grey>\.\.\. \(\d+ more\)", Typing("bind add "));
             Assert.Contains("Invalid command", Typing("nosuch"));
             Typing("");
 
