@@ -373,6 +373,11 @@ public class ConsoleTests : PluginTest
             Assert.Contains("glowplant", Typing("locate glow"));
             Press(KeyCode.Tab);
             Assert.Equal("locate glowplant ", console.input.text);
+            // The locate names are gathered at most once a second, numbered copies under their plain name.
+            new GameObject("Crate (Clone) (3)");
+            Assert.DoesNotContain("Crate", Typing("locate cr"));
+            HostLoop.Steps(70);
+            Assert.Matches(@">Crate\n", Typing("locate cra"));
             // spawn offers items and the entity prefabs that load.
             Assert.Contains("machete", Typing("spawn mach"));
             Press(KeyCode.Tab);
