@@ -1,5 +1,5 @@
 // Stand-in for the crafting area's scene objects and data as the game carries them (the crafting panel with its
-// ingredient text, pin and craft buttons, the recipe list, the trade menu, the recipe prefabs, a small recipe book):
+// ingredient text and pin button, the craft button beside it, the recipe list, the trade menu, the recipe prefabs, a small recipe book):
 // builders GameHost calls.
 using System.Collections.Generic;
 using TMPro;
@@ -29,7 +29,8 @@ public static class CraftingAreaObjects
         pin.AddComponent<Image>();
         pin.AddComponent<Button>();
         pin.AddComponent<UITooltip>().tipName = "Pin";
-        player.craftButton = Part("CraftButton", panel.transform, new Vector2(150f, -200f), new Vector2(120f, 40f));
+        // The craft button stays on screen with the panel closed (an item dropped on it opens the panel).
+        player.craftButton = Part("CraftButton", canvas, new Vector2(150f, -200f), new Vector2(120f, 40f));
         player.craftButton.AddComponent<Image>();
         player.craftButton.AddComponent<Button>().onClick.AddPersistentListener(player.TryCraft);
         GameObject list = Part("RecipeList", panel.transform, new Vector2(-200f, 0f), new Vector2(280f, 480f));
@@ -63,7 +64,7 @@ public static class CraftingAreaObjects
 
     /// <summary>
     /// A small recipe book, added once: fiber twists into rope, and a spear takes a stick, rope and a blade
-    /// (kept, worn by its cutting quality).
+    /// (kept, worn by its cutting quality). A pouch carries items. Each item also loads as a prefab by its id.
     /// </summary>
     public static void LoadRecipes()
     {
@@ -74,9 +75,28 @@ public static class CraftingAreaObjects
         AddItem("rope", "Rope");
         AddItem("spear", "Spear");
         AddItem("knife", "Knife", new CraftingQuality("cutting", 1f));
+        AddItem("pouch", "Pouch");
+        Item.GlobalItems["pouch"].category = "container";
         AddRecipe("rope", "Rope", 1, Specific("fiber"), Specific("fiber"));
         AddRecipe("spear", "Spear", 2, Specific("stick"), Specific("rope"),
             new RecipeItem { quality = new CraftingQuality("cutting", 0.25f), destroyItem = false });
+    }
+
+    /// <summary>Trading with a trader: the trade menu opens listing one row per stock item, its tooltip named after the item.</summary>
+    public static void OpenTrade(PlayerCamera player, TraderScript trader)
+    {
+        player.currentTrader = trader;
+        foreach (Transform row in player.traderInventory)
+            Object.Destroy(row.gameObject);
+        for (int i = 0; i < trader.items.Count; i++)
+        {
+            GameObject row = Part("TradeItem", player.traderInventory, new Vector2(0f, -i * 40f), new Vector2(360f, 36f));
+            row.AddComponent<Image>();
+            UITooltip tooltip = row.AddComponent<UITooltip>();
+            tooltip.tipName = trader.items[i].info.fullName;
+            tooltip.tipDesc = trader.items[i].info.description;
+        }
+        player.tradeMenu.SetActive(true);
     }
 
     /// <summary>An item of the item database, as the world spawns it: with a sprite and a collider on the "Item" layer.</summary>
@@ -93,8 +113,15 @@ public static class CraftingAreaObjects
 
     private static void AddItem(string id, string name, params CraftingQuality[] qualities)
     {
-        if (!Item.GlobalItems.ContainsKey(id))
-            Item.GlobalItems[id] = new ItemInfo { fullName = name, description = name + ".", weight = 1f, qualities = new List<CraftingQuality>(qualities) };
+        if (Item.GlobalItems.ContainsKey(id))
+            return;
+        Item.GlobalItems[id] = new ItemInfo { fullName = name, description = name + ".", weight = 1f, qualities = new List<CraftingQuality>(qualities) };
+        var prefab = new GameObject(id);
+        var item = prefab.AddComponent<Item>();
+        item.id = id;
+        item.Stats = Item.GlobalItems[id];
+        prefab.AddComponent<SpriteRenderer>().sprite = NewSprite(id);
+        Resources.Register(id, prefab);
     }
 
     private static RecipeItem Specific(string id)
