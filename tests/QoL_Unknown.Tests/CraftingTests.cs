@@ -119,6 +119,28 @@ public class CraftingTests : PluginTest
     }
 
     [Fact]
+    public void ResultsTaggedNoAutoCraftAreNotMadeAsIntermediates()
+    {
+        string tags = Item.GlobalItems["rope"].tags;
+        Item.GlobalItems["rope"].tags = "noautocraft";
+        try
+        {
+            StartRunWith("stick", "fiber", "fiber", "knife");
+            OpenOn("spear");
+            Assert.Equal("Missing ingredients", Player.craftButton.transform.parent.Find("QoL_CraftStatus").GetComponent<TMP_Text>().text);
+            Click(Player.craftButton);
+            HostLoop.Step();
+            Assert.Equal(0, Count("rope"));
+            Assert.Equal(0, Count("spear"));
+            Assert.Equal(2, Count("fiber"));
+        }
+        finally
+        {
+            Item.GlobalItems["rope"].tags = tags;
+        }
+    }
+
+    [Fact]
     public void PreviewsShowTheItemsThatWillBeUsedWithConditionAndContainer()
     {
         var items = StartRunWith("stick", "fiber", "fiber", "knife", "pouch");
@@ -334,6 +356,9 @@ public class CraftingTests : PluginTest
         StartRunWith();
         var trader = new GameObject("Trader").AddComponent<TraderScript>();
         trader.items.Add(new TraderScript.TradeItem { info = Item.GlobalItems["knife"] });
+        var canteen = new LiquidItemInfo { fullName = "Canteen", description = "Holds water.", weight = 0.5f, capacity = 500f };
+        canteen.defaultContents.Add(new LiquidStack { liquidId = "water", amount = 250f });
+        trader.items.Add(new TraderScript.TradeItem { info = canteen });
         CraftingAreaObjects.OpenTrade(Player, trader);
         EventSystem.HostPointerHits.Add(Player.traderInventory.GetChild(0).gameObject);
         try
@@ -349,6 +374,14 @@ public class CraftingTests : PluginTest
             desc = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults()).desc;
             Assert.Contains("itemqualities", desc);
             Assert.DoesNotContain("shifttoexpand", desc);
+
+            // A liquid container shows what it comes filled with.
+            HostInput.Release(KeyCode.LeftShift);
+            EventSystem.HostPointerHits[0] = Player.traderInventory.GetChild(1).gameObject;
+            HostLoop.Step();
+            (name, desc) = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
+            Assert.Equal("Canteen", name);
+            Assert.StartsWith("Holds water.\n\n250/500mL\nwater 250mL\n", desc);
 
             // Outside the trade menu the game's tooltip stays.
             Player.tradeMenu.SetActive(false);
