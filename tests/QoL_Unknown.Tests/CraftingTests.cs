@@ -192,6 +192,18 @@ public class CraftingTests : PluginTest
         HostLoop.Step();
         Click(IngredientText.transform.Cast<Transform>().Last().gameObject, KeyCode.Mouse1);
         Assert.Equal(0.9f, PreviewConditions().Last(), 3);
+
+        // A click beside the picker closes it; a pin is dropped when another recipe is selected.
+        Click(IngredientText.transform.Cast<Transform>().Last().gameObject);
+        Click(GameObject.Find("QoL_IngredientPicker").transform.Find("Scrim").gameObject);
+        Assert.Null(GameObject.Find("QoL_IngredientPicker"));
+        Click(IngredientText.transform.Cast<Transform>().Last().gameObject);
+        GameObject.Find("QoL_IngredientPicker").GetComponentsInChildren<Button>().Where(b => b.name == "Row").Last().onClick.Invoke();
+        HostLoop.Step();
+        Assert.Equal(0.15f, PreviewConditions().Last(), 3);
+        OpenOn("rope");
+        OpenOn("spear");
+        Assert.Equal(0.9f, PreviewConditions().Last(), 3);
     }
 
     [Fact]
@@ -227,6 +239,7 @@ public class CraftingTests : PluginTest
         {
             OpenOn("spear");
             Assert.Equal(new[] { "Rope", "Spear" }, Listed());
+            Assert.EndsWith("favourite_craft.png", Panel.Find("QoL_FavouriteButton").GetComponent<Image>().sprite.name);
             ClickButton("QoL_FavouriteButton");
             HostLoop.Step();
             Assert.Equal(new[] { "Spear", "Rope" }, Listed());
