@@ -308,6 +308,12 @@ public class CraftingTests : PluginTest
             Player.RefreshRecipeList();
             HostLoop.Step();
             Assert.Equal(new[] { "Spear", "Rope" }, Listed());
+
+            // The search text also finds a recipe by its ingredients.
+            Player.recipeFilter = "fiber";
+            Player.RefreshRecipeList();
+            HostLoop.Step();
+            Assert.Equal(new[] { "Rope" }, Listed());
         }
         finally
         {
@@ -414,6 +420,8 @@ public class CraftingTests : PluginTest
         var items = StartRunWith("stick", "fiber", "fiber");
         Hold(items[0], 0);
         Assert.False(Player.craftingPanel.activeSelf);
+        // The item filter wins over the search text, which finds recipes by their ingredients too.
+        Player.recipeFilter = "fiber";
 
         Player.dragItem = items[0];
         EventSystem.HostPointerHits.Add(Player.craftButton);
@@ -426,6 +434,6 @@ public class CraftingTests : PluginTest
         Assert.Equal(new[] { "Spear" }, Listed());
         Player.RefreshRecipeList();
         HostLoop.Step();
-        Assert.Equal(new[] { "Rope", "Spear" }, Listed());
+        Assert.Equal(new[] { "Rope" }, Listed());
     }
 }
