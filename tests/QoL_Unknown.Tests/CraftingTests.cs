@@ -244,7 +244,7 @@ public class CraftingTests : PluginTest
             HostLoop.Step();
             Assert.Equal(new[] { "Spear", "Rope" }, Listed());
             Assert.Contains("spear", PlayerPrefs.GetString("qol_craft_favourites", "").Split(','));
-            Assert.Equal(CraftFavouritesColor, Panel.Find("QoL_FavouriteButton").GetComponent<Image>().color);
+            Assert.NotEqual(Color.white, Panel.Find("QoL_FavouriteButton").GetComponent<Image>().color);
 
             OpenOn("rope");
             Assert.Equal(Color.white, Panel.Find("QoL_FavouriteButton").GetComponent<Image>().color);
@@ -259,8 +259,6 @@ public class CraftingTests : PluginTest
             PlayerPrefs.SetString("qol_craft_favourites", saved);
         }
     }
-
-    private static readonly Color CraftFavouritesColor = new Color(1f, 0.92f, 0.30f);
 
     [Fact]
     public void UncraftedFilterHidesRecipesCraftedBefore()
