@@ -165,6 +165,13 @@ public class CraftingTests : PluginTest
         Item worn = items[2], sharp = items[3];
         worn.condition = 0.4f;
         sharp.condition = 0.9f;
+        try { PinAndCraft(worn, sharp); }
+        // Pins are dropped when another recipe is selected.
+        finally { Player.SelectRecipe(RecipeOf("rope").index); }
+    }
+
+    private static void PinAndCraft(Item worn, Item sharp)
+    {
         OpenOn("spear");
         Assert.Equal(0.9f, PreviewConditions().Last(), 3);
 
@@ -284,6 +291,9 @@ public class CraftingTests : PluginTest
         }
         finally
         {
+            // The filter button is tinted while the filter is on.
+            if (Panel.Find("QoL_UncraftedButton").GetComponent<Image>().color != Color.white)
+                ClickButton("QoL_UncraftedButton");
             PlayerPrefs.SetString("qol_crafted_recipes", saved);
         }
     }
