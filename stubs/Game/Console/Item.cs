@@ -49,7 +49,9 @@ public partial class Container : MonoBehaviour
 
     public bool CanHoldItem(Item item)
     {
-        return item.container == null && transform.Cast<Transform>().Count(t => t.GetComponent<Item>() != null) < capacity;
+        // A container takes another container only while that one is empty.
+        return item.gameObject != gameObject && (item.container == null || item.container.itemCount == 0)
+            && transform.Cast<Transform>().Count(t => t.GetComponent<Item>() != null) < capacity;
     }
 
     public void LoadItem(Item item)

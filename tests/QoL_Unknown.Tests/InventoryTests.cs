@@ -1,0 +1,513 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+// Inventory and containers (E1-E14). Each test starts its own run and works the inventory as a player does:
+// hovering buttons, pressing the mod's keys, dropping items on item buttons, clicking the plug-in's buttons.
+public class InventoryTests : PluginTest, IDisposable
+{
+    private readonly List<string> addedItemIds = new List<string>();
+
+    public InventoryTests(PluginFixture fixture) : base(fixture) { }
+
+    public void Dispose()
+    {
+        foreach (string id in addedItemIds)
+            Item.GlobalItems.Remove(id);
+        EventSystem.HostPointerHits.Clear();
+        HostInput.ReleaseAll();
+        HostInput.MousePosition = Vector3.zero;
+        HostInput.ScrollDelta = Vector2.zero;
+    }
+
+    private static PlayerCamera Cam => PlayerCamera.main;
+    private static Body Body => PlayerCamera.main.body;
+
+    /// <summary>An item of the game's item database, made where the world would put it (beside the body by default).</summary>
+    private Item Spawn(string id, string category = null, float weight = 1f, Vector3? at = null, ItemInfo info = null)
+    {
+        if (!Item.GlobalItems.ContainsKey(id))
+        {
+            Item.GlobalItems[id] = info ?? new ItemInfo { fullName = id, category = category };
+            addedItemIds.Add(id);
+        }
+        Item item = Utils.Create(id, at ?? Body.transform.position).GetComponent<Item>();
+        item.totalWeight = weight;
+        return item;
+    }
+
+    private Item Bag(string id, params Item[] contents)
+    {
+        Item bag = Spawn(id, "container");
+        bag.GetComponent<Container>().capacity = 20;
+        foreach (Item item in contents)
+            bag.GetComponent<Container>().LoadItem(item);
+        return bag;
+    }
+
+    private Item Wearable(string id, string slot)
+        => Spawn(id, info: new ItemInfo { fullName = id, wearable = true, wearSlotId = slot });
+
+    private static InvButton ButtonOf(Item item)
+        => Cam.containerUnloadButtons.Where(b => b != null).Select(b => b.GetComponent<InvButton>()).First(b => b.refItem == item);
+
+    /// <summary>Drops the dragged item on an item button of the open container, as releasing the mouse over it does.</summary>
+    private static bool DropOn(Item dragged, Item target)
+    {
+        Cam.dragItem = dragged;
+        var hit = new RaycastResult { gameObject = ButtonOf(target).gameObject };
+        try { return Cam.TryPerformInventoryAction(hit, new List<RaycastResult> { hit }); }
+        finally { Cam.dragItem = null; }
+    }
+
+    private static void Tap(KeyCode key)
+    {
+        HostInput.Press(key);
+        HostLoop.Step();
+        HostInput.Release(key);
+        HostLoop.Step();
+    }
+
+    private static void Click(Button button) => button.onClick.Invoke();
+
+    private static Transform FindDeep(Transform root, string name)
+        => root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+
+    // E1: the Quick Stash key moves the hovered item into the best carried container ("belt" ranks before others).
+    [Fact]
+    public void QuickStashMovesHoveredItemIntoBestCarriedContainer()
+    {
+        GameHost.StartRun();
+        Item bag = Bag("inv_bag");
+        Item belt = Bag("belt");
+        Body.PickUpItem(bag, 3);
+        Body.PickUpItem(belt, 4);
+        Item rock = Spawn("inv_rock");
+        Item crate = Bag("inv_crate", rock);
+        Cam.OpenContainer(crate.GetComponent<Container>());
+        EventSystem.HostPointerHits.Add(ButtonOf(rock).gameObject);
+
+        Tap(KeyCode.Mouse2);
+
+        Assert.Equal(belt.transform, rock.transform.parent);
+        Assert.DoesNotContain(Cam.containerUnloadButtons, b => b != null && b.activeSelf && b.GetComponent<InvButton>().refItem == rock);
+    }
+
+    // E1 rules: a wearable is worn, a container holding items goes to a body slot, Shift sends an item to a body slot.
+    [Fact]
+    public void QuickStashWearsWearablesAndSendsFullContainersAndShiftToSlots()
+    {
+        GameHost.StartRun();
+        Item bag = Bag("inv_bag");
+        Body.PickUpItem(bag, 3);
+        Item hat = Wearable("inv_hat", "head");
+        Item pouch = Bag("inv_pouch");
+        Item stone = Spawn("inv_stone");
+        Item crate = Bag("inv_crate", hat, pouch, stone);
+        pouch.GetComponent<Container>().LoadItem(Spawn("inv_rock"));
+        Cam.OpenContainer(crate.GetComponent<Container>());
+
+        EventSystem.HostPointerHits.Add(ButtonOf(hat).gameObject);
+        Tap(KeyCode.Mouse2);
+        Assert.Same(hat, Body.GetWearableBySlotID("head"));
+
+        EventSystem.HostPointerHits.Clear();
+        EventSystem.HostPointerHits.Add(ButtonOf(pouch).gameObject);
+        Tap(KeyCode.Mouse2);
+        Assert.True(Body.HoldingItem(pouch));
+        Assert.NotEqual(bag.transform, pouch.transform.parent);
+
+        EventSystem.HostPointerHits.Clear();
+        EventSystem.HostPointerHits.Add(ButtonOf(stone).gameObject);
+        HostInput.Press(KeyCode.LeftShift);
+        Tap(KeyCode.Mouse2);
+        Assert.True(Body.HoldingItem(stone));
+        Assert.Equal(0, bag.GetComponent<Container>().itemCount);
+    }
+
+    // E2: the Sort button beside the weight display packs loose belt items into a carried container.
+    [Fact]
+    public void SortButtonPacksLooseItemsIntoContainers()
+    {
+        GameHost.StartRun();
+        Item bag = Bag("inv_bag");
+        Item rock = Spawn("inv_rock");
+        Item stone = Spawn("inv_stone");
+        Body.PickUpItem(bag, 3);
+        Body.PickUpItem(rock, 4);
+        Body.PickUpItem(stone, 5);
+
+        Click(Cam.radialMenu.Find("sort").GetComponent<Button>());
+
+        Assert.Equal(bag.transform, rock.transform.parent);
+        Assert.Equal(bag.transform, stone.transform.parent);
+        Assert.False(Body.HoldingItem(4) || Body.HoldingItem(5));
+    }
+
+    // E2 rules: hands stay unless Shift is held at click time; favourited items never move.
+    [Fact]
+    public void SortLeavesHandsWithoutShiftAndFavouritesAlways()
+    {
+        GameHost.StartRun();
+        Item bag = Bag("inv_bag");
+        Item inHand = Spawn("inv_rock");
+        Item favourite = Spawn("inv_stone");
+        favourite.favourited = true;
+        Body.PickUpItem(bag, 3);
+        Body.PickUpItem(inHand, 1);
+        Body.PickUpItem(favourite, 5);
+        Button sort = Cam.radialMenu.Find("sort").GetComponent<Button>();
+
+        Click(sort);
+        Assert.Same(inHand, Body.GetItem(1));
+
+        HostInput.Press(KeyCode.LeftShift);
+        HostLoop.Step();
+        Click(sort);
+        Assert.Equal(bag.transform, inHand.transform.parent);
+        Assert.Same(favourite, Body.GetItem(5));
+    }
+
+    // E3: Shift-drag pours one liquid container into another; Alt-drag inserts an item into a container.
+    [Fact]
+    public void DragKeybindsPourAndInsert()
+    {
+        GameHost.StartRun();
+        var bottleInfo = new LiquidItemInfo { fullName = "bottle", category = "water", capacity = 2f };
+        Item full = Spawn("inv_bottle", info: bottleInfo);
+        Item emptyish = Spawn("inv_bottle");
+        full.GetComponent<WaterContainerItem>().AddLiquid("water", 1.5f);
+        emptyish.GetComponent<WaterContainerItem>().AddLiquid("water", 1f);
+        Item bag = Bag("inv_bag");
+        Item rock = Spawn("inv_rock");
+        Body.PickUpItem(rock, 4);
+        Cam.OpenContainer(Bag("inv_crate", full, emptyish, bag).GetComponent<Container>());
+
+        HostInput.Press(KeyCode.LeftShift);
+        HostLoop.Step();
+        Assert.True(DropOn(full, emptyish));
+        Assert.Equal(2f, emptyish.GetComponent<WaterContainerItem>().CurrentTotal, 3);
+        Assert.Equal(0.5f, full.GetComponent<WaterContainerItem>().CurrentTotal, 3);
+        HostInput.Release(KeyCode.LeftShift);
+
+        HostInput.Press(KeyCode.LeftAlt);
+        HostLoop.Step();
+        Assert.True(DropOn(rock, bag));
+        Assert.Equal(bag.transform, rock.transform.parent);
+        Assert.False(Body.HoldingItem(4));
+    }
+
+    // E3 rules: Alt-drag swaps two containers between their places; a drop on the drain empties a bottle.
+    [Fact]
+    public void DragKeybindsSwapContainersAndDrain()
+    {
+        GameHost.StartRun();
+        Item held = Bag("inv_bag");
+        Item other = Bag("inv_pouch");
+        Body.PickUpItem(held, 3);
+        Item crate = Bag("inv_crate", other);
+        Cam.OpenContainer(crate.GetComponent<Container>());
+
+        HostInput.Press(KeyCode.LeftAlt);
+        HostLoop.Step();
+        Assert.True(DropOn(held, other));
+        Assert.Same(other, Body.GetItem(3));
+        Assert.Equal(crate.transform, held.transform.parent);
+        HostInput.Release(KeyCode.LeftAlt);
+        HostLoop.Step();
+
+        Item bottle = Spawn("inv_bottle", info: new LiquidItemInfo { fullName = "bottle", category = "water", capacity = 2f });
+        bottle.GetComponent<WaterContainerItem>().AddLiquid("water", 1f);
+        Body.PickUpItem(bottle, 4);
+        Cam.dragItem = bottle;
+        Assert.True(Cam.TryPerformSpecialUIAction(new RaycastResult { gameObject = Cam.liquidDrainObject }));
+        Cam.dragItem = null;
+        Assert.Equal(0f, bottle.GetComponent<WaterContainerItem>().CurrentTotal);
+    }
+
+    // E4: with Shift held, dropping a container on another moves what fits into it and swaps nothing.
+    [Fact]
+    public void ContainerOnContainerMovesContents()
+    {
+        GameHost.StartRun();
+        Item rock = Spawn("inv_rock");
+        Item stone = Spawn("inv_stone");
+        Item source = Bag("inv_bag", rock, stone);
+        Item target = Bag("inv_pouch");
+        Body.PickUpItem(source, 3);
+        Item crate = Bag("inv_crate", target);
+        Cam.OpenContainer(crate.GetComponent<Container>());
+
+        HostInput.Press(KeyCode.LeftShift);
+        HostLoop.Step();
+        Assert.True(DropOn(source, target));
+
+        Assert.Equal(target.transform, rock.transform.parent);
+        Assert.Equal(target.transform, stone.transform.parent);
+        Assert.Same(source, Body.GetItem(3));
+    }
+
+    // E5: holding the alt-view key labels every nearby item, more than the game's 16.
+    [Fact]
+    public void CtrlLabelsShowUpToSixtyFourItems()
+    {
+        GameHost.StartRun();
+        var items = new List<Item>();
+        for (int i = 0; i < 20; i++)
+            items.Add(CraftingAreaObjects.SpawnItem(SpawnId("inv_label"), Body.transform.position + new Vector3(i * 0.5f - 5f, 1f)));
+        var hover = UnityEngine.Object.FindObjectOfType<AltHoverScript>();
+
+        HostInput.Press(KeyCode.LeftControl);
+        HostLoop.Steps(2);
+        var shown = hover.GetComponentsInChildren<ItemLabel>().Where(l => l.gameObject.activeSelf).ToList();
+        Assert.Equal(64, hover.GetComponentsInChildren<ItemLabel>(true).Length);
+        Assert.All(items, item => Assert.Contains(shown, l => l.refItem == item));
+
+        HostInput.Release(KeyCode.LeftControl);
+        HostLoop.Steps(2);
+        Assert.DoesNotContain(hover.GetComponentsInChildren<ItemLabel>(true), l => l.gameObject.activeSelf);
+    }
+
+    private string SpawnId(string id)
+    {
+        if (!Item.GlobalItems.ContainsKey(id))
+        {
+            Item.GlobalItems[id] = new ItemInfo { fullName = id };
+            addedItemIds.Add(id);
+        }
+        return id;
+    }
+
+    // E6: a wheel notch over the right half scrolls a long container one row, clamped to the content's end.
+    [Fact]
+    public void ContainerScrollsByWheelAndStopsAtTheEnd()
+    {
+        GameHost.StartRun();
+        Item crate = Bag("inv_crate", Enumerable.Range(0, 16).Select(i => Spawn("inv_thing" + i)).ToArray());
+        Cam.OpenContainer(crate.GetComponent<Container>());
+        var populate = Cam.contPopulate.GetComponent<RectTransform>();
+        float top = populate.anchoredPosition.y;
+        HostInput.MousePosition = new Vector3(Screen.width * 0.75f, Screen.height * 0.5f);
+
+        HostInput.ScrollDelta = new Vector2(0f, -1f);
+        HostLoop.Steps(60);
+        Assert.Equal(top + 64f, populate.anchoredPosition.y, 0);
+
+        HostInput.ScrollDelta = new Vector2(0f, -1f);
+        HostLoop.Steps(60);
+        Assert.Equal(top + 66f, populate.anchoredPosition.y, 0);
+
+        HostInput.ScrollDelta = new Vector2(0f, 5f);
+        HostLoop.Steps(60);
+        Assert.Equal(top, populate.anchoredPosition.y, 0);
+    }
+
+    // E7: duplicates collapse to one "(xN)" head and expand while it is hovered, then collapse again.
+    [Fact]
+    public void DuplicateItemsStackAndExpandOnHover()
+    {
+        GameHost.StartRun();
+        Item[] rocks = { Spawn("inv_rock"), Spawn("inv_rock"), Spawn("inv_rock") };
+        Item stone = Spawn("inv_stone");
+        Cam.OpenContainer(Bag("inv_crate", rocks.Append(stone).ToArray()).GetComponent<Container>());
+        HostLoop.Step();
+        int ShownRocks() => rocks.Count(r => ButtonOf(r).gameObject.activeSelf);
+        Assert.Equal(1, ShownRocks());
+        Assert.Equal("(x3)", Cam.contPopulate.GetComponentsInChildren<TextMeshProUGUI>().Single(t => t.name == "StackCount").text);
+
+        EventSystem.HostPointerHits.Add(ButtonOf(rocks[0]).gameObject);
+        HostLoop.Steps(30);
+        Assert.Equal(3, ShownRocks());
+
+        EventSystem.HostPointerHits.Clear();
+        HostInput.MousePosition = new Vector3(-5000f, -5000f);
+        HostLoop.Steps(90);
+        Assert.Equal(1, ShownRocks());
+        Assert.True(ButtonOf(stone).gameObject.activeSelf);
+    }
+
+    // E8: items in an opened ground container are in reach only while the container itself is.
+    [Fact]
+    public void GroundContainerReachIsMeasuredFromTheContainer()
+    {
+        GameHost.StartRun();
+        Item rock = Spawn("inv_rock");
+        Item crate = Bag("inv_crate", rock);
+        crate.transform.position = Body.transform.position + new Vector3(20f, 0f);
+        Cam.OpenContainer(crate.GetComponent<Container>());
+        Assert.False(Body.DoPickupCheck(rock, true));
+
+        crate.transform.position = Body.transform.position + new Vector3(3f, 0f);
+        Assert.True(Body.DoPickupCheck(rock, true));
+
+        Body.PickUpItem(crate, 3);
+        crate.transform.position = Body.transform.position + new Vector3(20f, 0f);
+        Assert.True(Body.DoPickupCheck(rock, true));
+    }
+
+    // E9: an item ticking before any world exists neither runs its world lookup nor throws.
+    [Fact]
+    public void ItemUpdateWithoutWorldIsSkipped()
+    {
+        GameHost.OpenMainMenu();
+        WorldGeneration world = WorldGeneration.world;
+        var errors = new List<string>();
+        Application.LogCallback listen = (text, trace, type) => { if (type == LogType.Exception) errors.Add(text); };
+        Application.logMessageReceived += listen;
+        try
+        {
+            WorldGeneration.world = null;
+            Item.GlobalItems.TryAdd("inv_rock", new ItemInfo { fullName = "rock" });
+            addedItemIds.Add("inv_rock");
+            Utils.Create("inv_rock", Vector3.zero);
+            HostLoop.Steps(3);
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            Application.logMessageReceived -= listen;
+            WorldGeneration.world = world;
+        }
+    }
+
+    // E11: more than 20 worn items show as two rows of ten; a wheel notch over them moves one row on.
+    [Fact]
+    public void WearableCarouselScrollsByRow()
+    {
+        GameHost.StartRun();
+        var worn = new List<Item>();
+        for (int i = 0; i < 25; i++)
+        {
+            Item item = Wearable("inv_charm" + i, "charm" + i);
+            Body.WearWearable(item);
+            worn.Add(item);
+        }
+        Cam.UpdateWearables();
+        HostLoop.Step();
+        Assert.Equal(20, Cam.unwearButtons.Count(b => b.activeSelf));
+        Assert.Same(worn[0], Cam.unwearButtons[0].GetComponent<InvButton>().refItem);
+
+        HostInput.MousePosition = Cam.unwearButtons[0].transform.position;
+        HostInput.ScrollDelta = new Vector2(0f, -1f);
+        HostLoop.Steps(90);
+        Assert.Same(worn[10], Cam.unwearButtons[0].GetComponent<InvButton>().refItem);
+        Assert.Same(worn[0], Cam.unwearButtons[15].GetComponent<InvButton>().refItem);
+    }
+
+    // E12: the eye button hides a worn item, marks its tooltip, and the hidden state survives save and load.
+    [Fact]
+    public void HiddenWearableStaysHiddenAfterSaveAndLoad()
+    {
+        GameHost.StartRun();
+        Item hat = Wearable("inv_hat", "head");
+        var sprite = hat.gameObject.AddComponent<SpriteRenderer>();
+        Body.WearWearable(hat);
+        Cam.OpenItemCustomizer(hat);
+        Transform eye = FindDeep(Cam.itemCustomizer.transform, "QoLVisibilityButton");
+        Assert.True(eye.gameObject.activeSelf);
+
+        Click(eye.GetComponent<Button>());
+        Cam.CloseItemCustomizer();
+        HostLoop.Step();
+        Assert.False(sprite.enabled);
+        Assert.Contains("(hidden)", PlayerCamera.ItemHoverDescription(hat).tipDesc);
+
+        SaveSystem.SaveGame();
+        GameHost.OpenMainMenu();
+        UnityEngine.Object.FindObjectOfType<PreRunScript>().LoadRun();
+        for (int i = 0; i < 2000 && !(WorldGeneration.world != null && WorldGeneration.world.worldExists); i++)
+            HostLoop.Step();
+        HostLoop.Steps(2);
+        try
+        {
+            Item loaded = Body.GetWearableBySlotID("head");
+            Assert.NotNull(loaded);
+            Assert.NotSame(hat, loaded);
+            Assert.Contains("(hidden)", PlayerCamera.ItemHoverDescription(loaded).tipDesc);
+        }
+        finally { SaveSystem.loadedRun = false; }
+    }
+
+    // E12 rule: a non-wearable gets no eye button.
+    [Fact]
+    public void EyeButtonOnlyForWearables()
+    {
+        GameHost.StartRun();
+        Item rock = Spawn("inv_rock");
+        Cam.OpenItemCustomizer(rock);
+        Transform eye = FindDeep(Cam.itemCustomizer.transform, "QoLVisibilityButton");
+        Assert.False(eye.gameObject.activeSelf);
+        Cam.CloseItemCustomizer();
+    }
+
+    // E13: the plus button opens the RGB editor; a saved colour becomes a swatch that tags and tints the item.
+    [Fact]
+    public void CustomSwatchColourIsKeptAndTintsTheItem()
+    {
+        GameHost.StartRun();
+        Item rock = Spawn("inv_rock");
+        Cam.OpenContainer(Bag("inv_crate", rock).GetComponent<Container>());
+        Cam.OpenItemCustomizer(rock);
+        Transform row = Cam.itemCustomizer.transform;
+        int before = row.GetComponentsInChildren<Transform>(true).Count(t => t.name == "QoL_CustomSwatch");
+        Click(FindDeep(row, "QoL_AddSwatch").GetComponent<Button>());
+        GameObject redBar = FindDeep(Cam.mainCanvas.transform, "Bar0").gameObject;
+        var rect = (RectTransform)redBar.transform;
+        var press = new PointerEventData(EventSystem.current) { position = rect.TransformPoint(new Vector3(rect.rect.xMin, 0f)) };
+        ExecuteEvents.Execute(redBar, press, ExecuteEvents.pointerDownHandler);
+        Click(FindDeep(Cam.mainCanvas.transform, "Btn_saveconfirm").GetComponent<Button>());
+        HostLoop.Step();
+
+        Button swatch = row.GetComponentsInChildren<Transform>(true).Where(t => t.name == "QoL_CustomSwatch").Last().GetComponent<Button>();
+        Assert.Equal(before + 1, row.GetComponentsInChildren<Transform>(true).Count(t => t.name == "QoL_CustomSwatch"));
+        Assert.Equal(0f, swatch.GetComponent<Image>().color.r);
+        try
+        {
+            Click(swatch);
+            ButtonOf(rock).UpdateGraphic();
+            Color tint = ButtonOf(rock).GetComponent<Image>().color;
+            Assert.Equal(0f, tint.r);
+            Assert.Equal(1f, tint.g);
+        }
+        finally
+        {
+            // The player's way out: right-click the swatch and delete the colour.
+            ExecuteEvents.Execute(swatch.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
+            Click(FindDeep(Cam.mainCanvas.transform, "Btn_delete").GetComponent<Button>());
+            Cam.CloseItemCustomizer();
+            HostLoop.Step();
+        }
+        Assert.Equal(before, row.GetComponentsInChildren<Transform>(true).Count(t => t.name == "QoL_CustomSwatch"));
+    }
+
+    // E14: with the setting on, untagged items are tinted by category; a coloured item keeps its colour.
+    [Fact]
+    public void CategoryTintColoursUntaggedItems()
+    {
+        var setting = Settings.Get<SettingBool>("qol.game.categorytint");
+        bool was = setting.value;
+        try
+        {
+            setting.SetValue(true);
+            setting.Apply();
+            GameHost.StartRun();
+            Item tool = Spawn("inv_wrench", "tool");
+            Item painted = Spawn("inv_hammer", "tool");
+            painted.colorSwatch = 2;
+            Cam.OpenContainer(Bag("inv_crate", tool, painted).GetComponent<Container>());
+            Color tinted = ButtonOf(tool).GetComponent<Image>().color;
+            Assert.Equal(new Color(1f, 0.88f, 0.73f), tinted);
+            Assert.Equal(Color.white, ButtonOf(painted).GetComponent<Image>().color);
+        }
+        finally
+        {
+            setting.SetValue(was);
+            setting.Apply();
+        }
+    }
+}
