@@ -173,10 +173,11 @@ namespace QoL_Unknown
 
             var body = cam.body;
             // Fixed slots 0 to 5. Indexes past body.slots.Length are skipped, and a lightbulb
-            // never goes to slot 0.
+            // never goes to slot 0. Slots that cannot pick up, and non-hand slots for hands-only items, are skipped.
             foreach (int slot in new[] { 0, 1, 2, 3, 4, 5 })
             {
-                if (slot >= body.slots.Length || ShouldSkipSlotForQuickStash(item, slot) || body.GetItem(slot) != null)
+                if (slot >= body.slots.Length || ShouldSkipSlotForQuickStash(item, slot) || body.GetItem(slot) != null
+                    || !body.slots[slot].canPickUp || (item.Stats.onlyHoldInHands && !body.slots[slot].isHand))
                     continue;
 
                 // The item is released from its current container, hand or worn slot before

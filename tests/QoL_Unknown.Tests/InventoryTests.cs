@@ -128,6 +128,16 @@ public class InventoryTests : PluginTest, IDisposable
         Tap(KeyCode.Mouse2);
         Assert.True(Body.HoldingItem(stone));
         Assert.Equal(0, bag.GetComponent<Container>().itemCount);
+
+        // Shift honours the slot rules too: a hands-only item skips the free mouth slot for a hand.
+        Item spear = Spawn("inv_spear", info: new ItemInfo { fullName = "spear", onlyHoldInHands = true });
+        crate.GetComponent<Container>().LoadItem(spear);
+        Cam.RepopulateContainer();
+        Body.DropItem(Body.GetItem(0));
+        EventSystem.HostPointerHits.Clear();
+        EventSystem.HostPointerHits.Add(ButtonOf(spear).gameObject);
+        Tap(KeyCode.Mouse2);
+        Assert.Contains(Body.slots, s => s.item == spear && s.isHand);
     }
 
     // E2: the Sort button beside the weight display packs loose belt items into a carried container.
@@ -433,16 +443,55 @@ public class InventoryTests : PluginTest, IDisposable
         finally { SaveSystem.loadedRun = false; }
     }
 
-    // E12 rule: a non-wearable gets no eye button.
+    // E12 rules: a non-wearable gets no eye button; the frame widens for the eye only while it shows, in every run.
     [Fact]
-    public void EyeButtonOnlyForWearables()
+    public void EyeButtonOnlyForWearablesAndFrameFitsItInEachRun()
     {
-        GameHost.StartRun();
-        Item rock = Spawn("inv_rock");
-        Cam.OpenItemCustomizer(rock);
-        Transform eye = FindDeep(Cam.itemCustomizer.transform, "QoLVisibilityButton");
-        Assert.False(eye.gameObject.activeSelf);
+        for (int run = 0; run < 2; run++)
+        {
+            GameHost.StartRun();
+            Item rock = Spawn("inv_rock");
+            Item hat = Wearable("inv_hat", "head");
+            var frame = (RectTransform)Cam.itemCustomizer.transform.Find("Frame");
+            Cam.OpenItemCustomizer(rock);
+            Transform eye = FindDeep(Cam.itemCustomizer.transform, "QoLVisibilityButton");
+            Assert.False(eye.gameObject.activeSelf);
+            float narrow = frame.sizeDelta.x;
+            Cam.CloseItemCustomizer();
+
+            Cam.OpenItemCustomizer(hat);
+            Assert.True(eye.gameObject.activeSelf);
+            Assert.Equal(narrow + ((RectTransform)eye).rect.width + 4f, frame.sizeDelta.x, 1);
+            Cam.CloseItemCustomizer();
+        }
+    }
+
+    /// <summary>Opens the customizer on the item, adds a colour with no red through the plus button and the RGB editor, and returns its swatch.</summary>
+    private static Button AddCustomColour(Item item)
+    {
+        Cam.OpenItemCustomizer(item);
+        Click(FindDeep(Cam.itemCustomizer.transform, "QoL_AddSwatch").GetComponent<Button>());
+        GameObject redBar = FindDeep(Cam.mainCanvas.transform, "Bar0").gameObject;
+        var rect = (RectTransform)redBar.transform;
+        var press = new PointerEventData(EventSystem.current) { position = rect.TransformPoint(new Vector3(rect.rect.xMin, 0f)) };
+        ExecuteEvents.Execute(redBar, press, ExecuteEvents.pointerDownHandler);
+        Click(FindDeep(Cam.mainCanvas.transform, "Btn_saveconfirm").GetComponent<Button>());
+        HostLoop.Step();
+        return CustomSwatchCells().Last();
+    }
+
+    private static List<Button> CustomSwatchCells()
+        => Cam.itemCustomizer.GetComponentsInChildren<Transform>(true).Where(t => t.name == "QoL_CustomSwatch").Select(t => t.GetComponent<Button>()).ToList();
+
+    /// <summary>The player's way to remove a colour: right-click its swatch and delete it in the editor.</summary>
+    private static void DeleteCustomColour(Item item)
+    {
+        Cam.OpenItemCustomizer(item);
+        Button swatch = CustomSwatchCells().Last();
+        ExecuteEvents.Execute(swatch.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
+        Click(FindDeep(Cam.mainCanvas.transform, "Btn_delete").GetComponent<Button>());
         Cam.CloseItemCustomizer();
+        HostLoop.Step();
     }
 
     // E13: the plus button opens the RGB editor; a saved colour becomes a swatch that tags and tints the item.
@@ -453,36 +502,54 @@ public class InventoryTests : PluginTest, IDisposable
         Item rock = Spawn("inv_rock");
         Cam.OpenContainer(Bag("inv_crate", rock).GetComponent<Container>());
         Cam.OpenItemCustomizer(rock);
-        Transform row = Cam.itemCustomizer.transform;
-        int before = row.GetComponentsInChildren<Transform>(true).Count(t => t.name == "QoL_CustomSwatch");
-        Click(FindDeep(row, "QoL_AddSwatch").GetComponent<Button>());
-        GameObject redBar = FindDeep(Cam.mainCanvas.transform, "Bar0").gameObject;
-        var rect = (RectTransform)redBar.transform;
-        var press = new PointerEventData(EventSystem.current) { position = rect.TransformPoint(new Vector3(rect.rect.xMin, 0f)) };
-        ExecuteEvents.Execute(redBar, press, ExecuteEvents.pointerDownHandler);
-        Click(FindDeep(Cam.mainCanvas.transform, "Btn_saveconfirm").GetComponent<Button>());
-        HostLoop.Step();
-
-        Button swatch = row.GetComponentsInChildren<Transform>(true).Where(t => t.name == "QoL_CustomSwatch").Last().GetComponent<Button>();
-        Assert.Equal(before + 1, row.GetComponentsInChildren<Transform>(true).Count(t => t.name == "QoL_CustomSwatch"));
-        Assert.Equal(0f, swatch.GetComponent<Image>().color.r);
+        int before = CustomSwatchCells().Count;
+        Button swatch = AddCustomColour(rock);
         try
         {
+            Assert.Equal(before + 1, CustomSwatchCells().Count);
+            Assert.Equal(0f, swatch.GetComponent<Image>().color.r);
             Click(swatch);
             ButtonOf(rock).UpdateGraphic();
             Color tint = ButtonOf(rock).GetComponent<Image>().color;
             Assert.Equal(0f, tint.r);
             Assert.Equal(1f, tint.g);
         }
+        finally { DeleteCustomColour(rock); }
+        Cam.OpenItemCustomizer(rock);
+        Assert.Equal(before, CustomSwatchCells().Count);
+    }
+
+    // E13 rule: the custom colour of a carried item is saved with the run and comes back on load.
+    [Fact]
+    public void CustomSwatchTagSurvivesSaveAndLoad()
+    {
+        GameHost.StartRun();
+        Item rock = Spawn("inv_rock");
+        Body.PickUpItem(rock, 3);
+        Button swatch = AddCustomColour(rock);
+        try
+        {
+            Click(swatch);
+            Cam.CloseItemCustomizer();
+            SaveSystem.SaveGame();
+            GameHost.OpenMainMenu();
+            UnityEngine.Object.FindObjectOfType<PreRunScript>().LoadRun();
+            for (int i = 0; i < 2000 && !(WorldGeneration.world != null && WorldGeneration.world.worldExists); i++)
+                HostLoop.Step();
+            HostLoop.Steps(2);
+            Item loaded = Body.GetItem(3);
+            Assert.NotSame(rock, loaded);
+            Item crate = Bag("inv_crate");
+            crate.GetComponent<Container>().LoadItem(loaded);
+            Cam.OpenContainer(crate.GetComponent<Container>());
+            Assert.Equal(0f, ButtonOf(loaded).GetComponent<Image>().color.r);
+            rock = loaded;
+        }
         finally
         {
-            // The player's way out: right-click the swatch and delete the colour.
-            ExecuteEvents.Execute(swatch.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
-            Click(FindDeep(Cam.mainCanvas.transform, "Btn_delete").GetComponent<Button>());
-            Cam.CloseItemCustomizer();
-            HostLoop.Step();
+            SaveSystem.loadedRun = false;
+            DeleteCustomColour(rock);
         }
-        Assert.Equal(before, row.GetComponentsInChildren<Transform>(true).Count(t => t.name == "QoL_CustomSwatch"));
     }
 
     // E14: with the setting on, untagged items are tinted by category; a coloured item keeps its colour.
