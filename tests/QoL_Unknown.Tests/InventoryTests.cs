@@ -283,6 +283,28 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.DoesNotContain(hover.GetComponentsInChildren<ItemLabel>(true), l => l.gameObject.activeSelf);
     }
 
+    // E5 rule: in the game's toggle mode one press keeps the labels up and the next press takes them down.
+    [Fact]
+    public void CtrlLabelsFollowToggleMode()
+    {
+        bool was = AltHoverScript.toggleActivated;
+        try
+        {
+            AltHoverScript.toggleActivated = true;
+            GameHost.StartRun();
+            Item item = CraftingAreaObjects.SpawnItem(SpawnId("inv_label"), Body.transform.position + Vector3.up);
+            var hover = UnityEngine.Object.FindObjectOfType<AltHoverScript>();
+            bool Shown() => hover.GetComponentsInChildren<ItemLabel>().Any(l => l.refItem == item);
+
+            Tap(KeyCode.LeftControl);
+            HostLoop.Steps(3);
+            Assert.True(Shown());
+            Tap(KeyCode.LeftControl);
+            Assert.False(Shown());
+        }
+        finally { AltHoverScript.toggleActivated = was; }
+    }
+
     private string SpawnId(string id)
     {
         if (!Item.GlobalItems.ContainsKey(id))
@@ -315,6 +337,27 @@ public class InventoryTests : PluginTest, IDisposable
         HostInput.ScrollDelta = new Vector2(0f, 5f);
         HostLoop.Steps(60);
         Assert.Equal(top, populate.anchoredPosition.y, 0);
+
+        // Switched off in the settings, the wheel does nothing and a scrolled view eases back to the top.
+        var setting = Settings.Get<SettingBool>("qol.game.containerscroll");
+        bool was = setting.value;
+        HostInput.ScrollDelta = new Vector2(0f, -1f);
+        HostLoop.Steps(60);
+        try
+        {
+            setting.SetValue(false);
+            setting.Apply();
+            HostLoop.Steps(60);
+            Assert.Equal(top, populate.anchoredPosition.y, 0);
+            HostInput.ScrollDelta = new Vector2(0f, -1f);
+            HostLoop.Steps(60);
+            Assert.Equal(top, populate.anchoredPosition.y, 0);
+        }
+        finally
+        {
+            setting.SetValue(was);
+            setting.Apply();
+        }
     }
 
     // E7: duplicates collapse to one "(xN)" head and expand while it is hovered, then collapse again.
