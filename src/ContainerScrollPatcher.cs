@@ -206,6 +206,12 @@ namespace QoL_Unknown
                 return stackingMax;
             }
 
+            // An unsquished grid (more than 36 children) has three items per 66 px row: its limit
+            // matches the stacking view's, the last row's centre 264 px below the first's.
+            int count = camera.currentContainer.transform.childCount;
+            if (ShouldUnsquish() && count > 36)
+                return Mathf.Max(0f, (Mathf.CeilToInt(count / 3f) - 1) * 66f - 264f);
+
             // Two items per row: 13 items give 7 rows, so the limit is (7 - 5) * 64 = 128px; 10 or
             // fewer items give 0.
             int rows = Mathf.CeilToInt(camera.currentContainer.itemCount / 2f);

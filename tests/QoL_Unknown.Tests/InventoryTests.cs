@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using QoL_Unknown;
 using Xunit;
 
 // Inventory and containers (E1-E14). Each test starts its own run and works the inventory as a player does:
@@ -358,6 +359,36 @@ public class InventoryTests : PluginTest, IDisposable
             setting.SetValue(was);
             setting.Apply();
         }
+    }
+
+    // E6 rule: with stacking off, a container of more than 36 items (laid out three to a row) scrolls only
+    // until its last row, never past it into empty space.
+    [Fact]
+    public void LongContainerScrollStopsAtItsLastRow()
+    {
+        bool was = QoLModuleManager.IsEnabled("qol_inv_stacking");
+        QoLModuleManager.SetEnabled("qol_inv_stacking", false);
+        try
+        {
+            GameHost.StartRun();
+            Item[] things = Enumerable.Range(0, 40).Select(_ => Spawn("inv_thing")).ToArray();
+            Item crate = Bag("inv_crate");
+            crate.GetComponent<Container>().capacity = 50;
+            foreach (Item thing in things)
+                crate.GetComponent<Container>().LoadItem(thing);
+            Cam.OpenContainer(crate.GetComponent<Container>());
+            var populate = Cam.contPopulate.GetComponent<RectTransform>();
+            float top = populate.anchoredPosition.y;
+            HostInput.MousePosition = new Vector3(Screen.width * 0.75f, Screen.height * 0.5f);
+
+            HostInput.ScrollDelta = new Vector2(0f, -30f);
+            HostLoop.Steps(120);
+            float scrolled = populate.anchoredPosition.y - top;
+            float lastRow = ButtonOf(things[39]).GetComponent<RectTransform>().anchoredPosition.y + scrolled;
+            Assert.True(scrolled > 0f);
+            Assert.InRange(lastRow, -330f, 0f);
+        }
+        finally { QoLModuleManager.SetEnabled("qol_inv_stacking", was); }
     }
 
     // E7: duplicates collapse to one "(xN)" head and expand while it is hovered, then collapse again.
