@@ -415,7 +415,36 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.True(ButtonOf(stone).gameObject.activeSelf);
     }
 
-    // E8: items in an opened ground container are in reach only while the container itself is.
+    // E7 rule: liquid containers of one kind stack only when the liquid-stacking row is on.
+    [Fact]
+    public void LiquidContainersStackOnlyWhenAllowed()
+    {
+        const string key = "qol.game.stackliquidcontainers";
+        bool had = PlayerPrefs.HasKey(key);
+        int was = PlayerPrefs.GetInt(key, 0);
+        try
+        {
+            GameHost.StartRun();
+            var info = new LiquidItemInfo { fullName = "bottle", category = "water", capacity = 2f };
+            Item[] bottles = { Spawn("inv_bottle", info: info), Spawn("inv_bottle", info: info) };
+            Cam.OpenContainer(Bag("inv_crate", bottles).GetComponent<Container>());
+            HostLoop.Step();
+            Assert.All(bottles, b => Assert.True(ButtonOf(b).gameObject.activeSelf));
+
+            PlayerPrefs.SetInt(key, 1);
+            Cam.RepopulateContainer();
+            HostLoop.Steps(30);
+            Assert.Single(bottles, b => ButtonOf(b).gameObject.activeSelf);
+        }
+        finally
+        {
+            if (had) PlayerPrefs.SetInt(key, was);
+            else PlayerPrefs.DeleteKey(key);
+        }
+    }
+
+    // E8: items in an opened ground container are in reach and in sight only while the container itself is;
+    // a held container keeps the game's own check.
     [Fact]
     public void GroundContainerReachIsMeasuredFromTheContainer()
     {
@@ -428,6 +457,11 @@ public class InventoryTests : PluginTest, IDisposable
 
         crate.transform.position = Body.transform.position + new Vector3(3f, 0f);
         Assert.True(Body.DoPickupCheck(rock, true));
+
+        var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Ground") };
+        wall.AddComponent<BoxCollider2D>();
+        wall.transform.position = Body.transform.position + new Vector3(1.5f, 0f);
+        Assert.False(Body.DoPickupCheck(rock, true));
 
         Body.PickUpItem(crate, 3);
         crate.transform.position = Body.transform.position + new Vector3(20f, 0f);
