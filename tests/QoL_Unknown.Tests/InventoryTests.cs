@@ -184,6 +184,36 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Same(favourite, Body.GetItem(5));
     }
 
+    // E2 rule: once the load is heavy, tagged items fill the container restricted to their tag and the rest go
+    // where they weigh least; an untagged item never enters a restricted container.
+    [Fact]
+    public void HeavySortFillsTaggedContainersThenLightestOnes()
+    {
+        GameHost.StartRun();
+        Item medkit = Bag("inv_medkit");
+        Item light = Bag("inv_lightpack");
+        Item heavy = Bag("inv_heavypack");
+        medkit.GetComponent<Container>().tagRestriction = new[] { "medical" };
+        medkit.GetComponent<Container>().encumberanceMult = 0.5f;
+        light.GetComponent<Container>().encumberanceMult = 0.3f;
+        heavy.GetComponent<Container>().encumberanceMult = 0.8f;
+        foreach (Item pack in new[] { medkit, light, heavy })
+            pack.totalWeight = 4f;
+        Item bandage = Spawn("inv_bandage", info: new ItemInfo { fullName = "bandage", tags = "medical" });
+        Item brick = Spawn("inv_brick", weight: 2f);
+        Body.PickUpItem(medkit, 1);
+        Body.PickUpItem(heavy, 2);
+        Body.PickUpItem(light, 3);
+        Body.PickUpItem(bandage, 4);
+        Body.PickUpItem(brick, 5);
+
+        Click(Cam.radialMenu.Find("sort").GetComponent<Button>());
+
+        Assert.Equal(medkit.transform, bandage.transform.parent);
+        Assert.Equal(light.transform, brick.transform.parent);
+        Assert.Equal(0, heavy.GetComponent<Container>().itemCount);
+    }
+
     // E3: Shift-drag pours one liquid container into another; Alt-drag inserts an item into a container.
     [Fact]
     public void DragKeybindsPourAndInsert()
