@@ -14,10 +14,21 @@ public class InventoryTests : PluginTest, IDisposable
 {
     private readonly List<string> addedItemIds = new List<string>();
 
+    // The custom swatch row keeps its next colour id and scroll position in these PlayerPrefs keys.
+    private readonly (string key, bool had, float value)[] swatchPrefs =
+        new[] { "QoL_CustomSwatchNextId", "QoL_SwatchScroll" }.Select(k => (k, PlayerPrefs.HasKey(k),
+            k.EndsWith("Id") ? PlayerPrefs.GetInt(k, 1) : PlayerPrefs.GetFloat(k, 0f))).ToArray();
+
     public InventoryTests(PluginFixture fixture) : base(fixture) { }
 
     public void Dispose()
     {
+        foreach (var (key, had, value) in swatchPrefs)
+        {
+            if (!had) PlayerPrefs.DeleteKey(key);
+            else if (key.EndsWith("Id")) PlayerPrefs.SetInt(key, (int)value);
+            else PlayerPrefs.SetFloat(key, value);
+        }
         foreach (string id in addedItemIds)
             Item.GlobalItems.Remove(id);
         EventSystem.HostPointerHits.Clear();
