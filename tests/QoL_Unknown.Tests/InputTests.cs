@@ -369,6 +369,7 @@ public class InputTests : PluginTest
     private static DiscordStandIn.RecordedActivity Applied(DiscordStandIn.DiscordClientStandIn discord, Transform editor, string button = "Apply")
     {
         discord.WaitForActivities(1, TimeSpan.FromSeconds(10));
+        Settle(discord);
         int count = discord.Activities.Count;
         ClickButton(editor.Find(button));
         Assert.True(discord.WaitForActivities(count + 1, TimeSpan.FromSeconds(10)));
@@ -466,11 +467,23 @@ public class InputTests : PluginTest
         return output;
     }
 
+    /// <summary>Waits until no presence has arrived for a quarter of a second.</summary>
+    private static void Settle(DiscordStandIn.DiscordClientStandIn discord)
+    {
+        int seen;
+        do
+        {
+            seen = discord.Activities.Count;
+            System.Threading.Thread.Sleep(250);
+        } while (discord.Activities.Count != seen);
+    }
+
     /// <summary>Runs the 5 s presence tick and waits for the client stand-in to receive what it sent.</summary>
     private static DiscordStandIn.RecordedActivity NextActivity(DiscordStandIn.DiscordClientStandIn discord)
     {
-        // The first presence, sent at the start, may still be on its way.
+        // The first presence, sent at the start, and any earlier one may still be on their way.
         discord.WaitForActivities(1, TimeSpan.FromSeconds(10));
+        Settle(discord);
         int count = discord.Activities.Count;
         HostLoop.Steps(11, 0.5f);
         Assert.True(discord.WaitForActivities(count + 1, TimeSpan.FromSeconds(10)));
