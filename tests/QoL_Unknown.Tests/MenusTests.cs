@@ -716,6 +716,10 @@ public class MenusTests : PluginTest
         var output = new StringBuilder();
         host.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         host.BeginOutputReadLine();
+        // Lines are typed once the plug-in has started, so the pauses between them are real time for its fetches.
+        bool started() { lock (output) return output.ToString().Contains("patchers"); }
+        for (int i = 0; i < 600 && !started(); i++)
+            Thread.Sleep(50);
         foreach (var line in lines)
         {
             Thread.Sleep(pauseMs);
