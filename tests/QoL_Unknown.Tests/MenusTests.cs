@@ -28,9 +28,24 @@ public class MenusTests : PluginTest
     {
         using var prefs = new Prefs("qol_save_indepth", "qol_no_such_module");
         PlayerPrefs.DeleteKey("qol_save_indepth");
-        // Three plug-ins are loaded, under the provider's limit, so in-depth saving is on by default.
-        Assert.True(QoLModuleManager.IsEnabled("qol_save_indepth"));
         Assert.False(QoLModuleManager.IsEnabled("qol_no_such_module"));
+        // In-depth saving has no value set (no test sets one before this): its provider decides, and is asked each time.
+        // Three plug-ins are loaded, under the provider's limit of six, so it is on.
+        Assert.True(QoLModuleManager.IsEnabled("qol_save_indepth"));
+        var info = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.First();
+        try
+        {
+            for (int i = 0; i < 3; i++)
+                BepInEx.Bootstrap.Chainloader.PluginInfos["test.extra" + i] = info;
+            Assert.False(QoLModuleManager.IsEnabled("qol_save_indepth"));
+        }
+        finally
+        {
+            for (int i = 0; i < 3; i++)
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("test.extra" + i);
+        }
+        Assert.True(QoLModuleManager.IsEnabled("qol_save_indepth"));
+
         QoLModuleManager.SetEnabled("qol_save_indepth", false);
         Assert.False(QoLModuleManager.IsEnabled("qol_save_indepth"));
         Assert.Equal(0, PlayerPrefs.GetInt("qol_save_indepth", 1));
