@@ -465,6 +465,11 @@ public class MenusTests : PluginTest
             var menu = OpenSettings();
             SelectTab(menu, "Mods");
             Assert.Contains("Disabled", ModRow(menu, "Extra").transform.GetChild(0).GetComponent<TextMeshProUGUI>().text);
+            // Enabled again it stays listed, though no plug-in of that file is loaded.
+            ModRow(menu, "Extra").transform.GetChild(1).GetComponent<Toggle>().isOn = true;
+            HostLoop.Steps(1);
+            Assert.True(File.Exists(extra.Replace(".disabled", "")));
+            Assert.Contains("Enabled", ModRow(menu, "Extra").transform.GetChild(0).GetComponent<TextMeshProUGUI>().text);
             Assert.Contains("CasualtiesMP", string.Join("|", ActiveRows(menu)));
             Assert.DoesNotContain(ActiveRows(menu), label => label.StartsWith("QoL Unknown"));
             var row = ModRow(menu, "CUCoreLib");
@@ -492,6 +497,7 @@ public class MenusTests : PluginTest
         {
             HostLoop.QuitRequested = false;
             File.Delete(extra);
+            File.Delete(extra.Replace(".disabled", ""));
             if (Directory.Exists(dll))
                 Directory.Delete(dll);
             if (!File.Exists(dll) && File.Exists(dll + ".disabled"))
