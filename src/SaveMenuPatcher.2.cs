@@ -592,6 +592,11 @@ namespace QoL_Unknown
                 {
                     return false; // Host Start can import a singleplayer save as an MP source.
                 }
+
+                if (MultiplayerCompat.IsClient && meta?.SaveKind == "MultiplayerClientInventory")
+                {
+                    return false; // A client can ask the host to restore its MP item snapshot.
+                }
             }
             catch
             {

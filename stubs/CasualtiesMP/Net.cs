@@ -63,9 +63,10 @@ namespace Together
         /// <summary>How long a joining client's connection takes before the host greets it.</summary>
         private const float ConnectSeconds = 1f;
 
+        /// <summary>Sends to the host; the host's own sends reach its own server.</summary>
         public static void Client_Send(DeliveryMethod method, NetDataWriter writer)
         {
-            if (!IsRunning || !IsClient) return;
+            if (!IsRunning) return;
             Enqueue(Side.Host, true, ScavPlayer.LocalPlayer, writer);
         }
 
@@ -172,7 +173,7 @@ namespace Together
         {
             CurrentSide = side;
             IsServer = side == Side.Host;
-            IsClient = true;
+            IsClient = side == Side.Client;
             ScavPlayer.LocalPlayer = side == Side.Host ? HostPlayer : ClientPlayer;
         }
 

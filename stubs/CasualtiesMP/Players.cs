@@ -125,8 +125,7 @@ namespace Together
         public static IEnumerator GiveSpawnLocationToPlayer(knetid clientId)
         {
             yield return null;
-            if (!ScavPlayer.ClientIdToPlayerDict.TryGetValue(clientId, out var player)) yield break;
-            if (player.body == null) player.BindBody(ScavPlayer.MakeRemoteBody(player.playerName), true);
+            if (!ScavPlayer.ClientIdToPlayerDict.TryGetValue(clientId, out var player) || player.body == null) yield break;
             var host = Net.HostPlayer != null ? Net.HostPlayer.body : null;
             player.body.transform.position = host != null ? (Vector2)host.transform.position + Vector2.right : Vector2.zero;
         }
@@ -166,8 +165,11 @@ namespace Together
 
     public static class WorldMP
     {
+        /// <summary>The player's avatar enters the host's world at once; the host places it a frame later.</summary>
         private static void ServerReceiver_FinishedWorldgen(knetid clientId, NetDataReader reader)
         {
+            if (ScavPlayer.ClientIdToPlayerDict.TryGetValue(clientId, out var player) && player.body == null)
+                player.BindBody(ScavPlayer.MakeRemoteBody(player.playerName), true);
             Plugin.Instance.StartCoroutine(ServerMain.GiveSpawnLocationToPlayer(clientId));
         }
 

@@ -2,9 +2,11 @@
 // own entry points, the process plays host and client in turn, and every test ends its session in finally.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Together;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class MultiplayerTests : PluginTest
@@ -152,8 +154,9 @@ public class MultiplayerTests : PluginTest
             GameHost.StartRun();
             string hostSeed = Type("seed");
             Assert.Contains("Seed: abc (", hostSeed);
+            int sent = Net.Sent.Count;
             Net.AddRemoteClient("Bob");
-            StepUntil(() => Net.Sent.Any(p => p.name.EndsWith("SeedSync")));
+            StepUntil(() => Net.Sent.Skip(sent).Any(p => p.name.EndsWith("SeedSync")));
             // In process both ends share the seed: the client end starts from none, as a fresh client would.
             SetSeed("");
             HostLoop.Steps(3);
@@ -215,6 +218,178 @@ public class MultiplayerTests : PluginTest
             HostLoop.Step();
             HostInput.Release(KeyCode.Mouse0);
             HostLoop.Step();
+        }
+    }
+
+    private static string SaveFolder => Application.persistentDataPath;
+
+    /// <summary>Removes every slot, metadata, bundle and snapshot the saves of a test wrote.</summary>
+    private static void ClearSaves()
+    {
+        if (!Directory.Exists(SaveFolder)) return;
+        foreach (string file in Directory.GetFiles(SaveFolder).Where(f => f.Contains(".sv") || f.EndsWith("qol_slots.json")))
+            File.Delete(file);
+        foreach (string dir in Directory.GetDirectories(SaveFolder, "*.mpbundle*"))
+            Directory.Delete(dir, true);
+    }
+
+    /// <summary>Opens the pause menu and returns slot row n of the save panel beside it.</summary>
+    private static Transform PauseSlot(int n)
+    {
+        HostInput.Press(KeyCode.Escape);
+        HostLoop.Step();
+        HostInput.Release(KeyCode.Escape);
+        HostLoop.Steps(3);
+        return PauseHandler.main.transform.parent.Find("SaveManagerPanel/SlotScroll/Viewport/Content/Slot_" + n);
+    }
+
+    private static string ClickSlot(Transform row, string button, int frames = 3)
+    {
+        return Logged(() => row.Find("Content/Buttons/Btn_" + button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke(), frames);
+    }
+
+    private static void Unpause()
+    {
+        PauseHandler.paused = false;
+        Time.timeScale = 1f;
+    }
+
+    private static Item GiveItem(Body body, string id)
+    {
+        var item = Utils.Create(id, body.transform.position, 0f).GetComponent<Item>();
+        body.AutoPickUpItem(item);
+        return item;
+    }
+
+    private static bool Carries(Body body, string id) => body.GetComponentsInChildren<Item>(true).Any(i => i.id == id);
+
+    [Fact]
+    public void J2_QoLSlotLoadsAreRefusedInMultiplayer()
+    {
+        ClearSaves();
+        try
+        {
+            GameHost.StartRun();
+            var row = PauseSlot(1);
+            ClickSlot(row, "save");
+            ClickSlot(row, "save");
+            Assert.True(File.Exists(Path.Combine(SaveFolder, "slot_1.sv")));
+            var body = PlayerCamera.main.body;
+            body.transform.position = new Vector3(-30f, 5f, 0f);
+            // The multiplayer plug-in is initialised: even offline a QoL slot load is refused.
+            Assert.Contains("[Alert] Disable multiplayer before loading QoL saves.", ClickSlot(row, "load", 20));
+            Assert.Equal(new Vector3(-30f, 5f, 0f), body.transform.position);
+            Unpause();
+
+            Connect(Net.NetType.Client, "Alice");
+            StepUntil(() => Net.HostPlayer?.body != null);
+            row = PauseSlot(1);
+            Assert.Contains("[Alert] Disable multiplayer before loading QoL saves.", ClickSlot(row, "load", 20));
+            Assert.True(Net.IsRunning);
+        }
+        finally
+        {
+            Unpause();
+            EndSession();
+            ClearSaves();
+        }
+    }
+
+    [Fact]
+    public void J4_HostSavesABundleWithTheWorldgenState()
+    {
+        ClearSaves();
+        try
+        {
+            HostWithRemoteClient();
+            int seed = WorldGeneration_GenerateWorld_MultiplayerPatch.firstworldgenparams.seed;
+            var row = PauseSlot(1);
+            ClickSlot(row, "save");
+            Assert.Contains("[Alert] Saved MP host bundle to Slot 1", ClickSlot(row, "save"));
+            string bundle = Path.Combine(SaveFolder, "slot_1.sv.mpbundle");
+            Assert.True(File.Exists(Path.Combine(bundle, "save.sv")));
+            var state = new LiteNetLib.Utils.NetDataReader(Convert.FromBase64String(File.ReadAllText(Path.Combine(bundle, "worldgen.txt"))));
+            Assert.Equal(seed, state.GetInt());
+            Assert.Contains("MultiplayerHostBundle", File.ReadAllText(Path.Combine(SaveFolder, "slot_1.sv.meta")));
+        }
+        finally
+        {
+            Unpause();
+            EndSession();
+            ClearSaves();
+        }
+    }
+
+    [Fact]
+    public void J5_J6_HostLoadsABundleWithAClientThatKeepsItsItemsAndJoinsTheHost()
+    {
+        ClearSaves();
+        string address = UIMainMenu.USERINPUT_IPPORT;
+        try
+        {
+            HostWithRemoteClient("Bob");
+            // The client end played in passing has no menu of its own here: with no address to go back to
+            // it does not arm its reconnect loop (which, in one process, would end the host's own session).
+            UIMainMenu.USERINPUT_IPPORT = "";
+            int seed = WorldGeneration_GenerateWorld_MultiplayerPatch.firstworldgenparams.seed;
+            var row = PauseSlot(1);
+            ClickSlot(row, "save");
+            ClickSlot(row, "save");
+            Unpause();
+            GiveItem(Net.ClientPlayer.body, "knife");
+            WorldGeneration_GenerateWorld_MultiplayerPatch.firstworldgenparams = null;
+
+            row = PauseSlot(1);
+            ClickSlot(row, "load");
+            Assert.Contains(Net.Sent, p => p.name.EndsWith("PrepareReconnectForHostLoad"));
+            StepUntil(() => SceneManager.GetActiveScene().name == GameHost.MainMenuScene);
+            StepUntil(() => WorldGeneration.world != null && WorldGeneration.world.worldExists && Net.ClientPlayer?.body != null);
+            HostLoop.Steps(200);
+            Assert.Equal(seed, WorldGeneration_GenerateWorld_MultiplayerPatch.firstworldgenparams.seed);
+            Assert.True(Carries(Net.ClientPlayer.body, "knife"));
+            Assert.Equal((Vector2)PlayerCamera.main.body.transform.position, (Vector2)Net.ClientPlayer.body.transform.position);
+        }
+        finally
+        {
+            UIMainMenu.USERINPUT_IPPORT = address;
+            Unpause();
+            EndSession();
+            ClearSaves();
+        }
+    }
+
+    [Fact]
+    public void J7_ClientRestoresItsItemsFromASnapshot()
+    {
+        ClearSaves();
+        try
+        {
+            JoinAndEnterWorld();
+            var body = PlayerCamera.main.body;
+            var knife = GiveItem(body, "knife");
+            var row = PauseSlot(1);
+            ClickSlot(row, "save");
+            Assert.Contains("[Alert] Saved MP client snapshot to Slot 1", ClickSlot(row, "save"));
+            Unpause();
+            UnityEngine.Object.Destroy(knife.gameObject);
+            HostLoop.Steps(2);
+            Assert.False(Carries(body, "knife"));
+
+            row = PauseSlot(1);
+            string log = ClickSlot(row, "load", 20);
+            Assert.Contains("[Alert] Requested item restore from the host.", log);
+            Assert.Contains("[Alert] Host has sv_cheats or client commands disabled.", log);
+            Assert.False(Carries(body, "knife"));
+
+            Multiplayer.rules.sv_cheats = Multiplayer.rules.AllowClientCheatCommands = true;
+            ClickSlot(row, "load", 20);
+            Assert.True(Carries(body, "knife"));
+        }
+        finally
+        {
+            Unpause();
+            EndSession();
+            ClearSaves();
         }
     }
 }

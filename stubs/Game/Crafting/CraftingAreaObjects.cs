@@ -93,8 +93,11 @@ public static class CraftingAreaObjects
 
     private static void AddItem(string id, string name, params CraftingQuality[] qualities)
     {
-        if (!Item.GlobalItems.ContainsKey(id))
-            Item.GlobalItems[id] = new ItemInfo { fullName = name, description = name + ".", weight = 1f, qualities = new List<CraftingQuality>(qualities) };
+        if (Item.GlobalItems.ContainsKey(id))
+            return;
+        Item.GlobalItems[id] = new ItemInfo { fullName = name, description = name + ".", weight = 1f, qualities = new List<CraftingQuality>(qualities) };
+        // The game's items are also prefabs in Resources at their id (saves respawn items from them).
+        Resources.Register(id, Utils.Create(id, Vector3.zero));
     }
 
     private static RecipeItem Specific(string id)
