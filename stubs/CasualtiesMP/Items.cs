@@ -127,17 +127,21 @@ namespace Together
         }
     }
 
-    /// <summary>Keeps a sound cannon's charging state as the host has it (in process, the cannon itself is the host's).</summary>
+    /// <summary>Carries a sound cannon's charging state as the host has it: the host's cannon charges for any
+    /// player in range, while a client's copy of the game only sees its own player.</summary>
     public class TrackerSoundCannon : MonoBehaviour
     {
         private static readonly FieldInfo CannonCharging = typeof(SoundCannon).GetField("charging", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo CannonSpent = typeof(SoundCannon).GetField("spent", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public bool charging;
 
         private void Update()
         {
             var cannon = GetComponent<SoundCannon>();
-            if (cannon != null) charging = (bool)CannonCharging.GetValue(cannon);
+            if (cannon == null) return;
+            charging = (bool)CannonCharging.GetValue(cannon) || !(bool)CannonSpent.GetValue(cannon)
+                && ScavPlayer.BodyToPlayerDict.Keys.Any(b => b != null && Vector2.Distance(b.transform.position, cannon.transform.position) <= cannon.range);
         }
 
         internal static void TrackAll()

@@ -51,13 +51,19 @@ namespace Together
             {
                 hadWorld = true;
                 if (Net.IsServer) NetObjectRegistry.RegisterWorldItems();
-                TrackerSoundCannon.TrackAll();
-                if (Net.IsServer) ServerMain.Server_Announce_GAME_START();
+                if (Net.IsServer)
+                {
+                    // A new world of the host: its generation state is taken afresh when it is announced.
+                    WorldGeneration_GenerateWorld_MultiplayerPatch.firstworldgenparams = null;
+                    ServerMain.Server_Announce_GAME_START();
+                }
             }
             else if (!hasWorld)
             {
                 hadWorld = false;
             }
+            if (hasWorld)
+                TrackerSoundCannon.TrackAll();
             if (Net.CurrentSide == Net.HomeSide && hasWorld)
                 PointOnMiddleClick();
         }

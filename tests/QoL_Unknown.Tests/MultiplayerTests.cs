@@ -43,6 +43,7 @@ public class MultiplayerTests : PluginTest
         Multiplayer.showMultiplayerMenu = false;
         UIMainMenu.SetOpen(false);
         UIMainMenu.USERINPUT_NAME = "Player";
+        SaveSystem.loadedRun = false;
         GameHost.OpenMainMenu();
     }
 
@@ -337,7 +338,6 @@ public class MultiplayerTests : PluginTest
             ClickSlot(row, "save");
             Unpause();
             GiveItem(Net.ClientPlayer.body, "knife");
-            WorldGeneration_GenerateWorld_MultiplayerPatch.firstworldgenparams = null;
 
             row = PauseSlot(1);
             ClickSlot(row, "load");
@@ -390,6 +390,57 @@ public class MultiplayerTests : PluginTest
             Unpause();
             EndSession();
             ClearSaves();
+        }
+    }
+
+    [Fact]
+    public void J12_HostGivesAJoiningPlayerTheQuickstartKit()
+    {
+        try
+        {
+            QoL_Unknown.WorldSettingsRegistry.Set("qol_quickstart_layer", 3);
+            int logged = Fixture.Log.Count;
+            HostWithRemoteClient("Bob");
+            Assert.Equal(2, WorldGeneration.world.biomeDepth);
+            var kits = Fixture.Log.Skip(logged).Where(l => l.Contains("[Quickstart] Layer 3 kit for Bob")).ToList();
+            Assert.Single(kits);
+            Assert.True(Net.ClientPlayer.body.skills.expSTR > 0f);
+        }
+        finally
+        {
+            QoL_Unknown.WorldSettingsRegistry.Set("qol_quickstart_layer", 0);
+            EndSession();
+        }
+    }
+
+    [Fact]
+    public void J13_ClientSeesTheHostsCannonCharging()
+    {
+        try
+        {
+            GameHost.StartRun();
+            var cannon = MakeCannonAwayFromThePlayer(out _);
+            HostLoop.Steps(5);
+            Assert.Null(GameObject.Find("SoundCannonIndicator_" + cannon.GetInstanceID()));
+            EndSession();
+
+            JoinAndEnterWorld();
+            cannon = MakeCannonAwayFromThePlayer(out var at);
+            Net.HostPlayer.body.transform.position = at;
+            HostLoop.Steps(5);
+            Assert.NotNull(GameObject.Find("SoundCannonIndicator_" + cannon.GetInstanceID()));
+        }
+        finally
+        {
+            EndSession();
+        }
+
+        static SoundCannon MakeCannonAwayFromThePlayer(out Vector3 at)
+        {
+            at = PlayerCamera.main.body.transform.position + new Vector3(60f, 0f, 0f);
+            var cannon = new GameObject("SoundCannon").AddComponent<SoundCannon>();
+            cannon.transform.position = at;
+            return cannon;
         }
     }
 }
