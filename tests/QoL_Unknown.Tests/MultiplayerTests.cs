@@ -443,4 +443,81 @@ public class MultiplayerTests : PluginTest
             return cannon;
         }
     }
+
+    /// <summary>A middle click (the quick-stash key and the multiplayer point key) with the mouse over a world position.</summary>
+    private static void MiddleClickAt(Vector3 world)
+    {
+        HostInput.MousePosition = Camera.main.WorldToScreenPoint(world);
+        HostLoop.Step();
+        HostInput.Press(KeyCode.Mouse2);
+        HostLoop.Step();
+        HostInput.Release(KeyCode.Mouse2);
+        HostLoop.Steps(3);
+    }
+
+    [Fact]
+    public void J10_QuickStashSendsNoPointPing()
+    {
+        try
+        {
+            Connect(Net.NetType.Server, "Hank");
+            GameHost.StartRun();
+            var body = PlayerCamera.main.body;
+            var ground = body.transform.position + new Vector3(1f, 0f, 0f);
+            int sent = Net.Sent.Count;
+            MiddleClickAt(ground + new Vector3(0f, 5f, 0f));
+            Assert.Contains(Net.Sent.Skip(sent), p => p.name == "Together.PointFinger");
+
+            DropKnife(ground);
+            Net.HostPlayer.pointingAt = null;
+            sent = Net.Sent.Count;
+            MiddleClickAt(ground);
+            Assert.True(Carries(body, "knife"));
+            Assert.DoesNotContain(Net.Sent.Skip(sent), p => p.name == "Together.PointFinger");
+            Assert.Null(Net.HostPlayer.pointingAt);
+        }
+        finally
+        {
+            HostInput.ReleaseAll();
+            EndSession();
+        }
+    }
+
+    private static GameObject DropKnife(Vector3 at)
+    {
+        var knife = Utils.Create("knife", at, 0f);
+        knife.layer = LayerMask.NameToLayer("Item");
+        knife.AddComponent<BoxCollider2D>();
+        return knife;
+    }
+
+    [Fact]
+    public void J9_InventoryMovesGoThroughTheItemSync()
+    {
+        try
+        {
+            // A client may not move an item the host has not registered: the stash is refused.
+            JoinAndEnterWorld();
+            var ground = PlayerCamera.main.body.transform.position + new Vector3(1f, 0f, 0f);
+            DropKnife(ground);
+            MiddleClickAt(ground);
+            Assert.False(Carries(PlayerCamera.main.body, "knife"));
+            EndSession();
+
+            // The host registers it, and the move is announced with a round-trip ignore time.
+            Connect(Net.NetType.Server, "Hank");
+            GameHost.StartRun();
+            ground = PlayerCamera.main.body.transform.position + new Vector3(1f, 0f, 0f);
+            var knife = DropKnife(ground);
+            MiddleClickAt(ground);
+            Assert.True(Carries(PlayerCamera.main.body, "knife"));
+            var info = ItemSync.ItemContainerChanged.Single(i => i.gameObject == knife);
+            Assert.True(info.ignoreUntil > Time.realtimeSinceStartup);
+        }
+        finally
+        {
+            HostInput.ReleaseAll();
+            EndSession();
+        }
+    }
 }
