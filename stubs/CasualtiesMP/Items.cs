@@ -205,13 +205,16 @@ namespace Together
             button.onClick.AddListener(() => TryClick(PlayerCamera.main));
         }
 
+        /// <summary>The host crafts a client's recipe from that client's items (in process, the camera's when this
+        /// process plays the client); the host's own craft is the game's.</summary>
         private static bool HandleServer(ScavPlayer sender, int recipeIndex)
         {
             Crafted.Add((sender != null ? sender.playerName : "?") + ": " + recipeIndex);
             if (sender != null && sender != Net.HostPlayer)
             {
+                bool made = recipeIndex >= 0 && recipeIndex < Recipes.recipes.Count && Recipes.recipes[recipeIndex].TryMake();
                 var writer = Multiplayer.CreateNamedWriter("Together.CraftResult");
-                writer.Put(true);
+                writer.Put(made);
                 Net.Server_SendTo(DeliveryMethod.ReliableOrdered, writer, sender);
             }
             return true;

@@ -520,4 +520,27 @@ public class MultiplayerTests : PluginTest
             EndSession();
         }
     }
+
+    [Fact]
+    public void J11_ClientAutocraftAsksTheHostForEachCraftInOrder()
+    {
+        try
+        {
+            JoinAndEnterWorld();
+            var camera = PlayerCamera.main;
+            foreach (var id in new[] { "fiber", "fiber", "stick", "knife" })
+                GiveItem(camera.body, id);
+            int rope = Recipes.recipes.FindIndex(r => r.result.id == "rope");
+            int spear = Recipes.recipes.FindIndex(r => r.result.id == "spear");
+            int crafted = CraftCommit.Crafted.Count;
+            camera.SelectRecipe(spear);
+            camera.craftButton.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            StepUntil(() => Carries(camera.body, "spear"), 600);
+            Assert.Equal(new[] { "Alice: " + rope, "Alice: " + spear }, CraftCommit.Crafted.Skip(crafted));
+        }
+        finally
+        {
+            EndSession();
+        }
+    }
 }
