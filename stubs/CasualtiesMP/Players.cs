@@ -73,6 +73,9 @@ namespace Together
         internal static Body MakeRemoteBody(string name)
         {
             var go = new GameObject(name);
+            go.layer = LayerMask.NameToLayer("Body");
+            go.AddComponent<SpriteRenderer>();
+            go.AddComponent<BoxCollider2D>();
             var remote = go.AddComponent<Body>();
             go.AddComponent<NetBody>();
             return remote;

@@ -543,4 +543,30 @@ public class MultiplayerTests : PluginTest
             EndSession();
         }
     }
+
+    [Fact]
+    public void J17_AnItemDrawnAboveAPlayerKeepsTheHover()
+    {
+        try
+        {
+            HostWithRemoteClient("Bob");
+            var bob = Net.ClientPlayer.body;
+            var knife = CraftingAreaObjects.SpawnItem("knife", bob.transform.position);
+            knife.GetComponent<SpriteRenderer>().sortingOrder = 5;
+            var hover = PlayerCamera.main.hoverSquare;
+            HostInput.MousePosition = Camera.main.WorldToScreenPoint(bob.transform.position);
+            HostLoop.Steps(2);
+            Assert.True(hover.enabled);
+            Assert.Equal(knife.transform.position, hover.transform.position);
+            Assert.Equal("knife", GlobalDark.main.tooltipText.name);
+
+            bob.GetComponent<SpriteRenderer>().sortingOrder = 10;
+            HostLoop.Steps(2);
+            Assert.False(hover.enabled);
+        }
+        finally
+        {
+            EndSession();
+        }
+    }
 }

@@ -76,6 +76,8 @@ public partial class PlayerCamera : MonoBehaviour
             HandleDeathScreen();
         if (dragItem != null)
             HandleWhileDragging();
+        UsableObject usable = null;
+        HandleWorldHover(ref usable);
     }
 
     private void LateUpdate()
