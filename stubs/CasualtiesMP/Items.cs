@@ -1,6 +1,8 @@
 // Stand-in for the multiplayer plug-in's item sync, its patch classes' state, the sound-cannon tracker and the
 // craft protocol (Together.ItemSync, NetObjectRegistry, CraftCommit, ...): only the members looked up by name.
 using System.Collections.Generic;
+using System.IO;
+using HarmonyLib;
 using System.Linq;
 using System.Reflection;
 using LiteNetLib;
@@ -101,14 +103,57 @@ namespace Together
         public static bool is_inside_TryPerformInventoryAction;
     }
 
+    /// <summary>In a session the game's save goes to the session's own folder instead of the player's.</summary>
     public static class SavesystemPatch
     {
         public static string savedatapathreplacement;
+        private static bool saving;
+
+        internal static void Patch(Harmony harmony)
+        {
+            harmony.Patch(AccessTools.Method(typeof(SaveSystem), "SaveGame"),
+                prefix: new HarmonyMethod(typeof(SaveSystem_SaveGame_MultiplayerPatch), nameof(SaveSystem_SaveGame_MultiplayerPatch.Prefix)),
+                finalizer: new HarmonyMethod(typeof(SavesystemPatch), nameof(Finalizer)));
+            harmony.Patch(AccessTools.PropertyGetter(typeof(SaveSystem), "SavePath"),
+                prefix: new HarmonyMethod(typeof(SavesystemPatch), nameof(SavePathPrefix)));
+        }
+
+        /// <summary>The session's folder, set when a session starts and cleared when it ends.</summary>
+        internal static void SetForSession(bool running)
+        {
+            savedatapathreplacement = running ? Path.Combine(Application.persistentDataPath, "Multiplayer") : null;
+        }
+
+        internal static void BeginSave()
+        {
+            saving = true;
+        }
+
+        private static void Finalizer()
+        {
+            saving = false;
+        }
+
+        private static bool SavePathPrefix(ref string __result)
+        {
+            if (!saving || !Net.IsRunning || string.IsNullOrEmpty(savedatapathreplacement)) return true;
+            Directory.CreateDirectory(savedatapathreplacement);
+            __result = Path.Combine(savedatapathreplacement, "save.sv");
+            return false;
+        }
     }
 
+    /// <summary>In a session only the host saves the world, unless a save is forced.</summary>
     public static class SaveSystem_SaveGame_MultiplayerPatch
     {
         private static bool force;
+
+        internal static bool Prefix()
+        {
+            if (Net.IsRunning && !Net.IsServer && !force) return false;
+            SavesystemPatch.BeginSave();
+            return true;
+        }
     }
 
     public static class Body_CombineItems_MultiplayerPatch

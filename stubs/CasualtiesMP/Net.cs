@@ -119,6 +119,7 @@ namespace Together
         {
             Stop();
             IsRunning = true;
+            SavesystemPatch.SetForSession(true);
             HomeSide = home;
             HostPlayer = ScavPlayer.Register(new knetid(0), home == Side.Host ? playerName : "Host");
             if (home == Side.Client)
@@ -131,6 +132,7 @@ namespace Together
         internal static void Stop()
         {
             IsRunning = IsClient = IsServer = IsRunningSteam = false;
+            SavesystemPatch.SetForSession(false);
             queue.Clear();
             foreach (var player in ScavPlayer.ClientIdToPlayerDict.Values.ToList())
                 RemoveClient(player);

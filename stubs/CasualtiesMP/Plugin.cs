@@ -29,6 +29,7 @@ namespace Together
             WorldMP.Register();
             CraftCommit.Register();
             SceneManager.sceneLoaded += Multiplayer.OnSceneLoaded;
+            SavesystemPatch.Patch(new HarmonyLib.Harmony("CasualtiesMP"));
             SUCCESFULLY_INITIALIZED = true;
             Logger.LogInfo("Multiplayer ready.");
             OnInitFinish?.Invoke();

@@ -569,4 +569,28 @@ public class MultiplayerTests : PluginTest
             EndSession();
         }
     }
+
+    [Fact]
+    public void J15_AClientsSlotSaveIsALocalSnapshot()
+    {
+        ClearSaves();
+        try
+        {
+            JoinAndEnterWorld();
+            string session = SavesystemPatch.savedatapathreplacement;
+            var row = PauseSlot(1);
+            ClickSlot(row, "save");
+            Assert.Contains("[Alert] Saved MP client snapshot to Slot 1", ClickSlot(row, "save"));
+            Assert.True(File.Exists(Path.Combine(SaveFolder, "slot_1.sv")));
+            Assert.True(File.Exists(Path.Combine(SaveFolder, "slot_1.sv.mpclient.json")));
+            Assert.False(File.Exists(Path.Combine(session, "save.sv")));
+            Assert.Equal(session, SavesystemPatch.savedatapathreplacement);
+        }
+        finally
+        {
+            Unpause();
+            EndSession();
+            ClearSaves();
+        }
+    }
 }
