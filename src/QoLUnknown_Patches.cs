@@ -480,7 +480,7 @@ namespace QoL_Unknown
                 body.PickUpItem(item, slot, force);
         }
 
-        [HarmonyPatch(typeof(WorldGeneration), "WorldPlacePlayer")]
+        [HarmonyPatch(typeof(WorldGeneration), "WorldPlacePlayer", MethodType.Enumerator)]
         [HarmonyTranspiler]
         private static IEnumerable<CodeInstruction> WorldPlacePlayer_Transpiler(IEnumerable<CodeInstruction> instructions)
         {

@@ -593,4 +593,31 @@ public class MultiplayerTests : PluginTest
             ClearSaves();
         }
     }
+
+    [Fact]
+    public void J18_ALoadedSlotGivesNoSecondStarterLight()
+    {
+        ClearSaves();
+        try
+        {
+            Connect(Net.NetType.Server, "Hank");
+            GameHost.StartRun();
+            int Lights() => PlayerCamera.main.body.GetComponentsInChildren<Item>(true).Count(i => i.id == "emergencylight");
+            Assert.Equal(1, Lights());
+            var row = PauseSlot(1);
+            ClickSlot(row, "save");
+            ClickSlot(row, "save");
+            ClickSlot(row, "load");
+            StepUntil(() => SceneManager.GetActiveScene().name == GameHost.MainMenuScene);
+            StepUntil(() => WorldGeneration.world != null && WorldGeneration.world.worldExists);
+            HostLoop.Steps(5);
+            Assert.Equal(1, Lights());
+        }
+        finally
+        {
+            Unpause();
+            EndSession();
+            ClearSaves();
+        }
+    }
 }

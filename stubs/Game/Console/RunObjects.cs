@@ -53,7 +53,7 @@ public static partial class ItemLootPool
 public static partial class Utils
 {
     /// <summary>Makes an item from the item database, or else an instance of the prefab at that resource path.</summary>
-    public static GameObject Create(string id, Vector3 position, float rotation = 0f)
+    public static GameObject Create(string id, Vector2 position, float rotation = 0f)
     {
         GameObject made;
         if (Item.GlobalItems.TryGetValue(id, out var info))

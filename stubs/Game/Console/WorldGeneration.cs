@@ -186,7 +186,12 @@ public partial class WorldGeneration : MonoBehaviour
     {
         var body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (body != null)
+        {
             body.transform.position = new Vector3(Random.Range(-(int)width / 4, (int)width / 4), -halfHeight + 2f, 0f);
+            // The placed player starts with an emergency light on the belt.
+            var light = Utils.Create("emergencylight", body.transform.position, 0f).GetComponent<Item>();
+            body.PickUpItem(light, body.slots.Length - 1, true);
+        }
         yield return null;
     }
 

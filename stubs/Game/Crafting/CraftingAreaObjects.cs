@@ -74,6 +74,7 @@ public static class CraftingAreaObjects
         AddItem("rope", "Rope");
         AddItem("spear", "Spear");
         AddItem("knife", "Knife", new CraftingQuality("cutting", 1f));
+        AddItem("emergencylight", "Emergency light");
         AddRecipe("rope", "Rope", 1, Specific("fiber"), Specific("fiber"));
         AddRecipe("spear", "Spear", 2, Specific("stick"), Specific("rope"),
             new RecipeItem { quality = new CraftingQuality("cutting", 0.25f), destroyItem = false });
