@@ -72,9 +72,21 @@ public class MultiplayerTests : PluginTest
         {
             JoinAndEnterWorld();
             Multiplayer.rules.sv_cheats = Multiplayer.rules.AllowClientCheatCommands = true;
-            string log = Logged(() => Assert.Contains("Forwarded heal request to host.", Type("heal")));
-            Assert.Equal(1, Net.ClientPlayer.timesHealed);
-            Assert.Contains("[Alert] Healed player on host.", log);
+            var healed = new List<Body>();
+            Action<Body> onHeal = healed.Add;
+            CUCoreLib.Helpers.CUCoreUtils.OnHeal += onHeal;
+            try
+            {
+                string log = Logged(() => Assert.Contains("Forwarded heal request to host.", Type("heal")));
+                Assert.Equal(1, Net.ClientPlayer.timesHealed);
+                Assert.Contains("[Alert] Healed player on host.", log);
+                // The content library hears of the heal, for that player's body.
+                Assert.Equal(new[] { PlayerCamera.main.body }, healed);
+            }
+            finally
+            {
+                CUCoreLib.Helpers.CUCoreUtils.OnHeal -= onHeal;
+            }
         }
         finally
         {
@@ -367,6 +379,9 @@ public class MultiplayerTests : PluginTest
             JoinAndEnterWorld();
             var body = PlayerCamera.main.body;
             var knife = GiveItem(body, "knife");
+            // A label long enough that the snapshot travels to the host in more than one message.
+            string label = new string('x', 40000);
+            knife.label = label;
             var row = PauseSlot(1);
             ClickSlot(row, "save");
             Assert.Contains("[Alert] Saved MP client snapshot to Slot 1", ClickSlot(row, "save"));
@@ -382,8 +397,10 @@ public class MultiplayerTests : PluginTest
             Assert.False(Carries(body, "knife"));
 
             Multiplayer.rules.sv_cheats = Multiplayer.rules.AllowClientCheatCommands = true;
+            int sent = Net.Sent.Count;
             ClickSlot(row, "load", 20);
-            Assert.True(Carries(body, "knife"));
+            Assert.True(Net.Sent.Skip(sent).Count(p => p.name.EndsWith("InventoryRestoreRequest")) > 1);
+            Assert.Equal(label, body.GetComponentsInChildren<Item>(true).Single(i => i.id == "knife").label);
         }
         finally
         {
