@@ -144,6 +144,10 @@ public class MultiplayerTests : PluginTest
             Assert.All(knives, k => Assert.True(ItemSync.TryGetSyncInfo(k, out _)));
 
             Assert.Contains("Spawn forwarding accepts at most", Type("spawn knife player 1 1 extra"));
+            // The host checks what it is asked for before it creates anything.
+            int items = UnityEngine.Object.FindObjectsOfType<Item>().Length;
+            Assert.Contains("[Alert] Spawn position is outside the supported world range.", Logged(() => Type("spawn knife 2000000,0")));
+            Assert.Equal(items, UnityEngine.Object.FindObjectsOfType<Item>().Length);
         }
         finally
         {
