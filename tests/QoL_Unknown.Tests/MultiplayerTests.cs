@@ -313,6 +313,38 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
+    public void J2_HostStartsFromAnImportedSingleplayerSlot()
+    {
+        ClearSaves();
+        try
+        {
+            GameHost.StartRun();
+            PlayerCamera.main.body.transform.position = new Vector3(12f, -40f, 0f);
+            var row = PauseSlot(1);
+            ClickSlot(row, "save");
+            ClickSlot(row, "save");
+            EndSession();
+
+            Connect(Net.NetType.Server, "Hank");
+            HostLoop.Steps(40);
+            PreRunScript.instance.loadButton.onClick.Invoke();
+            HostLoop.Steps(2);
+            row = GameObject.Find("MainMenuSavePanel").GetComponentsInChildren<Transform>(true).First(t => t.name == "Slot_1");
+            ClickSlot(row, "load");
+            StepUntil(() => WorldGeneration.world != null && WorldGeneration.world.worldExists);
+            HostLoop.Steps(5);
+            Assert.True(Net.IsRunning);
+            Assert.Equal(new Vector3(12f, -40f, 0f), PlayerCamera.main.body.transform.position);
+        }
+        finally
+        {
+            Unpause();
+            EndSession();
+            ClearSaves();
+        }
+    }
+
+    [Fact]
     public void J4_HostSavesABundleWithTheWorldgenState()
     {
         ClearSaves();
