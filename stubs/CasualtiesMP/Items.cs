@@ -1,6 +1,8 @@
 // Stand-in for the multiplayer plug-in's item sync, its patch classes' state, the sound-cannon tracker and the
 // craft protocol (Together.ItemSync, NetObjectRegistry, CraftCommit, ...): only the members looked up by name.
 using System.Collections.Generic;
+using System.IO;
+using HarmonyLib;
 using System.Linq;
 using System.Reflection;
 using LiteNetLib;
@@ -101,14 +103,57 @@ namespace Together
         public static bool is_inside_TryPerformInventoryAction;
     }
 
+    /// <summary>In a session the game's save goes to the session's own folder instead of the player's.</summary>
     public static class SavesystemPatch
     {
         public static string savedatapathreplacement;
+        private static bool saving;
+
+        internal static void Patch(Harmony harmony)
+        {
+            harmony.Patch(AccessTools.Method(typeof(SaveSystem), "SaveGame"),
+                prefix: new HarmonyMethod(typeof(SaveSystem_SaveGame_MultiplayerPatch), nameof(SaveSystem_SaveGame_MultiplayerPatch.Prefix)),
+                finalizer: new HarmonyMethod(typeof(SavesystemPatch), nameof(Finalizer)));
+            harmony.Patch(AccessTools.PropertyGetter(typeof(SaveSystem), "SavePath"),
+                prefix: new HarmonyMethod(typeof(SavesystemPatch), nameof(SavePathPrefix)));
+        }
+
+        /// <summary>The session's folder, set when a session starts and cleared when it ends.</summary>
+        internal static void SetForSession(bool running)
+        {
+            savedatapathreplacement = running ? Path.Combine(Application.persistentDataPath, "Multiplayer") : null;
+        }
+
+        internal static void BeginSave()
+        {
+            saving = true;
+        }
+
+        private static void Finalizer()
+        {
+            saving = false;
+        }
+
+        private static bool SavePathPrefix(ref string __result)
+        {
+            if (!saving || !Net.IsRunning || string.IsNullOrEmpty(savedatapathreplacement)) return true;
+            Directory.CreateDirectory(savedatapathreplacement);
+            __result = Path.Combine(savedatapathreplacement, "save.sv");
+            return false;
+        }
     }
 
+    /// <summary>In a session only the host saves the world, unless a save is forced.</summary>
     public static class SaveSystem_SaveGame_MultiplayerPatch
     {
         private static bool force;
+
+        internal static bool Prefix()
+        {
+            if (Net.IsRunning && !Net.IsServer && !force) return false;
+            SavesystemPatch.BeginSave();
+            return true;
+        }
     }
 
     public static class Body_CombineItems_MultiplayerPatch
@@ -127,17 +172,21 @@ namespace Together
         }
     }
 
-    /// <summary>Keeps a sound cannon's charging state as the host has it (in process, the cannon itself is the host's).</summary>
+    /// <summary>Carries a sound cannon's charging state as the host has it: the host's cannon charges for any
+    /// player in range, while a client's copy of the game only sees its own player.</summary>
     public class TrackerSoundCannon : MonoBehaviour
     {
         private static readonly FieldInfo CannonCharging = typeof(SoundCannon).GetField("charging", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo CannonSpent = typeof(SoundCannon).GetField("spent", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public bool charging;
 
         private void Update()
         {
             var cannon = GetComponent<SoundCannon>();
-            if (cannon != null) charging = (bool)CannonCharging.GetValue(cannon);
+            if (cannon == null) return;
+            charging = (bool)CannonCharging.GetValue(cannon) || !(bool)CannonSpent.GetValue(cannon)
+                && ScavPlayer.BodyToPlayerDict.Keys.Any(b => b != null && Vector2.Distance(b.transform.position, cannon.transform.position) <= cannon.range);
         }
 
         internal static void TrackAll()
@@ -201,13 +250,16 @@ namespace Together
             button.onClick.AddListener(() => TryClick(PlayerCamera.main));
         }
 
+        /// <summary>The host crafts a client's recipe from that client's items (in process, the camera's when this
+        /// process plays the client); the host's own craft is the game's.</summary>
         private static bool HandleServer(ScavPlayer sender, int recipeIndex)
         {
             Crafted.Add((sender != null ? sender.playerName : "?") + ": " + recipeIndex);
             if (sender != null && sender != Net.HostPlayer)
             {
+                bool made = recipeIndex >= 0 && recipeIndex < Recipes.recipes.Count && Recipes.recipes[recipeIndex].TryMake();
                 var writer = Multiplayer.CreateNamedWriter("Together.CraftResult");
-                writer.Put(true);
+                writer.Put(made);
                 Net.Server_SendTo(DeliveryMethod.ReliableOrdered, writer, sender);
             }
             return true;

@@ -63,9 +63,10 @@ namespace Together
         /// <summary>How long a joining client's connection takes before the host greets it.</summary>
         private const float ConnectSeconds = 1f;
 
+        /// <summary>Sends to the host; the host's own sends reach its own server.</summary>
         public static void Client_Send(DeliveryMethod method, NetDataWriter writer)
         {
-            if (!IsRunning || !IsClient) return;
+            if (!IsRunning) return;
             Enqueue(Side.Host, true, ScavPlayer.LocalPlayer, writer);
         }
 
@@ -118,6 +119,7 @@ namespace Together
         {
             Stop();
             IsRunning = true;
+            SavesystemPatch.SetForSession(true);
             HomeSide = home;
             HostPlayer = ScavPlayer.Register(new knetid(0), home == Side.Host ? playerName : "Host");
             if (home == Side.Client)
@@ -130,6 +132,7 @@ namespace Together
         internal static void Stop()
         {
             IsRunning = IsClient = IsServer = IsRunningSteam = false;
+            SavesystemPatch.SetForSession(false);
             queue.Clear();
             foreach (var player in ScavPlayer.ClientIdToPlayerDict.Values.ToList())
                 RemoveClient(player);
@@ -172,7 +175,7 @@ namespace Together
         {
             CurrentSide = side;
             IsServer = side == Side.Host;
-            IsClient = true;
+            IsClient = side == Side.Client;
             ScavPlayer.LocalPlayer = side == Side.Host ? HostPlayer : ClientPlayer;
         }
 
