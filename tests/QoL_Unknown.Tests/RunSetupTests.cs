@@ -191,14 +191,14 @@ public class RunSetupTests : PluginTest
             var body = PlayerCamera.main.body;
             Assert.Equal(4, world.biomeDepth);
             Assert.True(world.totalTraveled > 0);
-            Assert.NotEmpty(body.GetComponentsInChildren<Item>(true));
+            Assert.Contains(body.GetComponentsInChildren<Item>(true), i => i.id != "emergencylight");
 
-            // Layer 1 is the normal start: no kit.
+            // Layer 1 is the normal start: no kit, only the game's starter light.
             GameHost.OpenMainMenu();
             Row("qol_quickstart_layer").GetComponentInChildren<TMP_Dropdown>().value = 1;
             GameHost.StartRun();
             Assert.Equal(0, WorldGeneration.world.biomeDepth);
-            Assert.Empty(PlayerCamera.main.body.GetComponentsInChildren<Item>(true));
+            Assert.All(PlayerCamera.main.body.GetComponentsInChildren<Item>(true), i => Assert.Equal("emergencylight", i.id));
         }
         finally
         {
