@@ -172,18 +172,7 @@ namespace QoL_Unknown
         /// </summary>
         private static void Delete(string filename, int index)
         {
-            bool wasEmpty = !File.Exists(Path.Combine(SaveFolder, filename));
-            SaveManager.DeleteSave(filename);
-            try
-            {
-                MultiplayerSaveBundle.DeleteSlotExtras(SaveFolder, filename);
-            }
-            catch (Exception e)
-            {
-                Logger?.LogWarning($"Deleted slot {index}, but could not remove all multiplayer extras: {e.Message}");
-            }
-            if (wasEmpty && index > 0)
-                SaveSlotRegistry.TryRemoveEmptySlot(index);
+            SaveSaveMenuPatcher.DoDelete(filename, index);
             slotList?.Refresh();
         }
 

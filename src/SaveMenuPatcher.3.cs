@@ -641,7 +641,7 @@ namespace QoL_Unknown
             PreRunScript.instance.LoadRun();
         }
 
-        private static void DoDelete(string filename, int index)
+        internal static void DoDelete(string filename, int index)
         {
             // Emptiness is checked before deleting. Deleting a filled slot clears it but keeps its
             // row; deleting an already empty row is what removes it. Rows with index 0 or below
