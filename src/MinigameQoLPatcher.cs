@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Reflection;
 using BepInEx.Logging;
@@ -239,7 +238,7 @@ namespace QoL_Unknown {
                 if (found != null) return found;
             }
 
-            Item[] wearables = body.GetAllWearables().ToArray();
+            Item[] wearables = body.GetAllWearables();
             for (int i = 0; i < wearables.Length; i++) {
                 Item found = FindInItemTree(wearables[i], id);
                 if (found != null) return found;

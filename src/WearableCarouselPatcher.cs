@@ -57,7 +57,7 @@ namespace QoL_Unknown
             var state = GetState(camera);
             if (state == null) return;
 
-            var wearables = camera.body != null ? new List<Item>(camera.body.GetAllWearables()) : null;
+            var wearables = camera.body != null ? camera.body.GetAllWearables() : null;
             int count = wearables?.Count ?? 0;
             state.LastWearableCount = count;
 
@@ -188,7 +188,7 @@ namespace QoL_Unknown
             if (Mathf.Abs(state.TargetOffset - state.VisualOffset) < 0.001f)
                 state.VisualOffset = state.TargetOffset;
 
-            var wearables = new List<Item>(__instance.body.GetAllWearables());
+            var wearables = __instance.body.GetAllWearables();
             // The count is re-read every frame, so dropping to 20 or fewer stops this postfix from
             // the next frame on.
             state.LastWearableCount = wearables?.Count ?? 0;

@@ -81,9 +81,9 @@ public partial class Body : MonoBehaviour
         return wearables.Contains(item);
     }
 
-    public Item[] GetAllWearables()
+    public WearableList GetAllWearables()
     {
-        return wearables.ToArray();
+        return new WearableList(wearables);
     }
 
     /// <summary>Held items and worn wearables, the ones whose containers can be packed into.</summary>
@@ -102,4 +102,11 @@ public partial class Body : MonoBehaviour
     public void PlaceBody()
     {
     }
+}
+
+// The worn items as the plug-in reads them: a list (Count) that also reads as an array.
+public class WearableList : List<Item>
+{
+    public WearableList(IEnumerable<Item> items) : base(items) { }
+    public static implicit operator Item[](WearableList list) => list.ToArray();
 }
