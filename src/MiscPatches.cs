@@ -238,7 +238,7 @@ namespace QoL_Unknown
 
             Item item = __instance.GetItem();
             // Only items with the default swatch and no custom tag get tinted.
-            if (item == null || item.colorSwatch != 0 || CustomSwatches.GetTagId(item) != 0)
+            if (item == null || item.colorSwatch != ItemColor.Default || CustomSwatches.GetTagId(item) != 0)
             {
                 return;
             }
