@@ -13,7 +13,7 @@ namespace QoL_Unknown
     // Module "qol_craft_bulk": bulk crafting and automatic crafting of intermediaries.
     // An amount field beside the craft button asks for 1..CraftPlanner.MaxBulkAmount crafts; the
     // craft button then plans the chain (CraftPlanner) and runs it (CraftRunner). While the module
-    // is on, RecipeFilterPatch stands aside and this class rebuilds the recipe list instead:
+    // is on, RecipeFilterPatch stands aside and this class rebuilds the recipe list with its builder:
     // bookmarks first, then recipes the planner can make, directly or through intermediaries.
     internal static class CraftingModule
     {
@@ -24,9 +24,6 @@ namespace QoL_Unknown
         private static readonly FieldInfo RecipeObjectsField = AccessTools.Field(typeof(PlayerCamera), "recipeObjects");
         private static readonly FieldInfo SelectedRecipeCategoryField = AccessTools.Field(typeof(PlayerCamera), "selectedRecipeCategory");
         private static readonly FieldInfo RecipeItemFilterField = AccessTools.Field(typeof(PlayerCamera), "recipeItemFilter");
-        private static readonly Color ClearerRecipeAvailableColor = new Color(0.5f, 1f, 0.5f);
-        private static readonly Color ClearerRecipeUnavailableColor = new Color(0.5f, 0f, 0f);
-        private static readonly Color FavouriteBorderDim = new Color(0.45f, 0.42f, 0.20f);
 
         private static ManualLogSource Logger;
         /// <summary>
@@ -257,76 +254,11 @@ namespace QoL_Unknown
             if (!__runOriginal || !QoLModuleManager.IsEnabled(ModuleId)
                 || RecipeObjectsField == null || SelectedRecipeCategoryField == null || RecipeItemFilterField == null)
                 return __runOriginal;
-            RebuildRecipeList(__instance);
+            // The same list as RecipeFilterPatch builds, with "craftable" meaning what the planner can make.
+            CraftInventory stock = __instance.body != null ? Inventory(__instance.body) : null;
+            RecipeFilterPatch.RebuildRecipeList(__instance, RecipeItemFilterField.GetValue(__instance) as Item,
+                recipe => CraftPlanner.IsCraftable(recipe, stock));
             return false;
-        }
-
-        private static void RebuildRecipeList(PlayerCamera camera)
-        {
-            List<GameObject> recipeObjects = RecipeObjectsField.GetValue(camera) as List<GameObject>;
-            if (recipeObjects == null)
-            {
-                recipeObjects = new List<GameObject>();
-                RecipeObjectsField.SetValue(camera, recipeObjects);
-            }
-            for (int i = 0; i < recipeObjects.Count; i++)
-                Object.Destroy(recipeObjects[i]);
-            recipeObjects.Clear();
-
-            Item itemFilter = RecipeItemFilterField.GetValue(camera) as Item;
-            Recipes.RecipeCategory? category = (Recipes.RecipeCategory?)SelectedRecipeCategoryField.GetValue(camera);
-            string textFilter = camera.recipeFilter;
-            CraftInventory stock = camera.body != null ? Inventory(camera.body) : null;
-            // An item filter overrides the text filter, which overrides the category.
-            var shown = new List<(Recipe recipe, bool craftable, bool bookmarked)>();
-            foreach (Recipe recipe in Recipes.GetVisibleRecipes(itemFilter))
-            {
-                if (recipe == null || !recipe.visible)
-                    continue;
-                if (itemFilter == null && (!string.IsNullOrEmpty(textFilter)
-                        ? !MiscPatches.RecipeMatchesFilter(recipe, textFilter)
-                        : category.HasValue && recipe.category != category.Value))
-                    continue;
-                shown.Add((recipe, CraftPlanner.IsCraftable(recipe, stock), CraftFavourites.IsFavourited(recipe)));
-            }
-            // Bookmarks, then craftable recipes, each by ascending INT (OrderBy is stable).
-            shown = shown.OrderByDescending(s => s.bookmarked).ThenByDescending(s => s.craftable).ThenBy(s => s.recipe.INT).ToList();
-
-            Color available = PlayerCamera.clearerRecipes ? ClearerRecipeAvailableColor : Color.white;
-            Color unavailable = PlayerCamera.clearerRecipes ? ClearerRecipeUnavailableColor : Color.gray;
-            for (int row = 0; row < shown.Count; row++)
-            {
-                Recipe recipe = shown[row].recipe;
-                Color color = shown[row].craftable ? available : unavailable;
-                GameObject box = Utils.Create("Special/RecipeBox", camera.recipeListContent);
-                box.GetComponent<RectTransform>().anchoredPosition = new Vector2(-9f, -row * 64);
-                TextMeshProUGUI name = box.transform.GetChild(0).GetComponent<TextMeshProUGUI>();
-                name.text = recipe.fullName;
-                name.color = color;
-                TextMeshProUGUI level = box.transform.GetChild(1).GetComponent<TextMeshProUGUI>();
-                level.text = recipe.INT.ToString();
-                level.color = camera.RecipeINTToColor(recipe.INT);
-                (Sprite, Color) resultSprite = recipe.resultSprite;
-                Image icon = box.transform.GetChild(2).GetComponent<Image>();
-                icon.sprite = resultSprite.Item1;
-                icon.color = resultSprite.Item2;
-                icon.GetComponent<RectTransform>().sizeDelta = PlayerCamera.ImageSizeDelta(resultSprite.Item1.texture, 3f, 42f);
-                box.GetComponent<Image>().color = shown[row].bookmarked
-                    ? (shown[row].craftable ? CraftFavourites.BookmarkColor : FavouriteBorderDim) : color;
-                int recipeIndex = recipe.index;
-                box.GetComponent<Button>().onClick.AddListener(() => camera.SelectRecipe(recipeIndex));
-
-                UITooltip tooltip = box.AddComponent<UITooltip>();
-                tooltip.skipLocale = true;
-                tooltip.tipName = recipe.simpleName;
-                tooltip.tipDesc = recipe.description;
-                recipeObjects.Add(box);
-            }
-
-            camera.recipeListContent.sizeDelta = new Vector2(1f, shown.Count * 64f);
-            // The item filter covers one refresh only.
-            RecipeItemFilterField.SetValue(camera, null);
-            camera.RefreshCurrentlySelectedRecipe();
         }
     }
 }

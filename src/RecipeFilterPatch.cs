@@ -51,7 +51,7 @@ namespace QoL_Unknown {
             return true;
         }
 
-        private static void RebuildRecipeList(PlayerCamera __instance, Item recipeItemFilter) {
+        internal static void RebuildRecipeList(PlayerCamera __instance, Item recipeItemFilter, Func<Recipe, bool> canCraft = null) {
             // The list can be null before the game creates it. A new one is stored back so that
             // later rebuilds reuse the same instance.
             List<GameObject> recipeObjects = RecipeObjectsField.GetValue(__instance) as List<GameObject>;
@@ -98,7 +98,7 @@ namespace QoL_Unknown {
 
                 // A null result counts as lacking ingredients. The flag is stored with the recipe
                 // so the render pass does not query it again.
-                bool hasItemsForRecipe = unsortedRecipe.GetItemsForRecipe() != null;
+                bool hasItemsForRecipe = canCraft != null ? canCraft(unsortedRecipe) : unsortedRecipe.GetItemsForRecipe() != null;
                 bool isFavourited = CraftFavourites.IsFavourited(unsortedRecipe);
                 if (isFavourited && hasItemsForRecipe) {
                     craftableFavourites.Add(new ValueTuple<Recipe, bool>(unsortedRecipe, hasItemsForRecipe));
