@@ -27,13 +27,15 @@ namespace QoL_Unknown
             if (MatchBinding(state, key, "switchhands", ControllerButton.DpadRight, down, up))   return true;
             if (MatchBinding(state, key, "attack", ControllerButton.RT, down, up))       return true;
             if (MatchBinding(state, key, "iteminteract", ControllerButton.LT, down, up)) return true;
+            if (MatchBinding(state, key, "console", ControllerButton.Back, down, up))    return true;
             return false;
         }
 
         private static bool MatchBinding(ControllerState state, UnityEngine.KeyCode key,
             string action, ControllerButton button, bool down, bool up)
         {
-            if (key != KeyBinds.GetBind(action)) return false;
+            // The console has no keybind setting; the game opens it with the backquote key.
+            if (key != (action == "console" ? UnityEngine.KeyCode.BackQuote : KeyBinds.GetBind(action))) return false;
             // Any button remapped to the action counts, not only the listed one.
             foreach (ControllerButton bound in System.Enum.GetValues(typeof(ControllerButton)))
             {

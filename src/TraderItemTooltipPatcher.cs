@@ -210,7 +210,7 @@ internal class TraderItemTooltipPatcher
             {
                 // A liquid missing from the registry shows its raw ID in both views.
                 compact.Add(stack.liquidId + " " + Mathf.RoundToInt(stack.amount) + "mL");
-                detailed.Add(stack.liquidId + " " + Mathf.RoundToInt(stack.amount) + "mL");
+                detailed.Add(stack.liquidId + " " + Mathf.RoundToInt(stack.amount) + "mL\n");
                 continue;
             }
 

@@ -383,6 +383,10 @@ public class ConsoleTests : PluginTest
             Press(KeyCode.Tab);
             Assert.Equal("spawn machete ", console.input.text);
             Assert.Contains("Special/sandvinehook", Typing("spawn Special/sand"));
+            // Its positions stay offered beside the names.
+            Typing("spawn flashlight pl");
+            Press(KeyCode.Tab);
+            Assert.Equal("spawn flashlight player ", console.input.text);
             // A long list shows a window of it around the highlighted entry.
             Assert.Matches(@"^bind \[.*\n(.*\n){20}<color=grey>\.\.\. \(\d+ more\)", Typing("bind add "));
             Assert.Contains("Invalid command", Typing("nosuch"));

@@ -409,6 +409,10 @@ public class CraftingTests : PluginTest
             (name, desc) = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
             Assert.Equal("Canteen", name);
             Assert.StartsWith("Holds water.\n\n250/500mL\nwater 250mL\n", desc);
+            // Expanded, a liquid the registry lacks still ends its line.
+            HostInput.Press(KeyCode.LeftShift);
+            Assert.Contains("water 250mL\n", UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults()).desc);
+            HostInput.Release(KeyCode.LeftShift);
 
             // Outside the trade menu the game's tooltip stays.
             Player.tradeMenu.SetActive(false);

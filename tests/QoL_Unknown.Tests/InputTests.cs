@@ -14,7 +14,7 @@ using Xunit;
 
 public class InputTests : PluginTest
 {
-    private const ushort PadA = 0x1000, PadB = 0x2000;
+    private const ushort PadA = 0x1000, PadB = 0x2000, PadBack = 0x0020;
 
     public InputTests(PluginFixture fixture) : base(fixture) { }
 
@@ -396,6 +396,16 @@ public class InputTests : PluginTest
             HostLoop.Steps(1);
             Assert.True(Input.GetMouseButtonUp(0));
             Assert.False(Input.GetMouseButton(0));
+            // Back, bound to the console, opens and closes it as its key does.
+            PlugPad();
+            foreach (bool open in new[] { true, false })
+            {
+                Pad(true, PadBack);
+                HostLoop.Steps(2);
+                Assert.Equal(open, ConsoleScript.instance.active);
+                Pad(true);
+                HostLoop.Steps(2);
+            }
         }
         finally
         {

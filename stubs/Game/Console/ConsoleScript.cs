@@ -221,7 +221,8 @@ public partial class ConsoleScript : MonoBehaviour
             for (int i = 0; i < amount; i++)
                 Utils.Create(args[1], position, 0f);
             LogToConsole("Spawned " + amount + " " + args[1] + ".");
-        }, null, ("string entity", ""), ("vector2 position", ""), ("float condition", ""), ("int amount", "")));
+        }, new Dictionary<int, List<string>> { { 1, new List<string> { "cursor", "player", "random" } } },
+            ("string entity", ""), ("vector2 position", ""), ("float condition", ""), ("int amount", "")));
 
         Commands.Add(new Command("heal", "Heals the player.", args =>
         {
@@ -273,17 +274,13 @@ public partial class ConsoleScript : MonoBehaviour
         }
     }
 
-    /// <summary>Gives spawn's first argument the names it can create.</summary>
+    /// <summary>Gives spawn's first argument the names it can create (its positions come with the command).</summary>
     public void RegisterSpawnEntities()
     {
         var spawn = SearchExact("spawn");
         if (spawn == null)
             return;
-        spawn.argAutofill = new Dictionary<int, List<string>>
-        {
-            { 0, Item.GlobalItems.Keys.OrderBy(k => k).ToList() },
-            { 1, new List<string> { "cursor", "player", "random" } }
-        };
+        spawn.argAutofill[0] = Item.GlobalItems.Keys.OrderBy(k => k).ToList();
     }
 
     private void AddCustomCommand(string name, string description, string commands)
