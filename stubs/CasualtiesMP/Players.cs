@@ -77,6 +77,7 @@ namespace Together
             go.AddComponent<SpriteRenderer>();
             go.AddComponent<BoxCollider2D>();
             var remote = go.AddComponent<Body>();
+            InputAreaObjects.AddLimbs(remote);
             go.AddComponent<NetBody>();
             return remote;
         }

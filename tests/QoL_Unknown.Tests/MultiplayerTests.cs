@@ -199,6 +199,7 @@ public class MultiplayerTests : PluginTest
             string read = Type("getbodyfield conscious bo");
             Assert.Contains("Bob/", read);
             Assert.Contains("false", read.ToLowerInvariant());
+            Assert.Contains("Bob/Head.muscleHealth</color> = <color=yellow>100", Type("getlimbfield Head muscleHealth Bob"));
             Assert.Contains("No player matches \"Zed\"", Type("getbodyfield conscious Zed"));
         }
         finally

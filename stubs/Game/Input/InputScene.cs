@@ -16,20 +16,7 @@ public static class InputAreaObjects
         Body body = player.body;
         if (body != null)
         {
-            var limbs = new Limb[LimbNames.Length];
-            for (int i = 0; i < LimbNames.Length; i++)
-            {
-                Transform child = body.transform.Find(LimbNames[i]);
-                Limb limb = child != null ? child.GetComponent<Limb>() : null;
-                if (limb == null)
-                {
-                    limb = new GameObject(LimbNames[i]).AddComponent<Limb>();
-                    limb.transform.SetParent(body.transform, false);
-                }
-                limb.body = body;
-                limbs[i] = limb;
-            }
-            body.limbs = limbs;
+            AddLimbs(body);
             if (body.talker == null) body.talker = body.gameObject.AddComponent<Talker>();
         }
 
@@ -50,5 +37,24 @@ public static class InputAreaObjects
             player.hoverSquare.enabled = false;
         }
         if (GlobalDark.main == null) new GameObject("GlobalDark").AddComponent<GlobalDark>();
+    }
+
+    /// <summary>A player body's limbs, as child objects; limbs the body already has are kept.</summary>
+    public static void AddLimbs(Body body)
+    {
+        var limbs = new Limb[LimbNames.Length];
+        for (int i = 0; i < LimbNames.Length; i++)
+        {
+            Transform child = body.transform.Find(LimbNames[i]);
+            Limb limb = child != null ? child.GetComponent<Limb>() : null;
+            if (limb == null)
+            {
+                limb = new GameObject(LimbNames[i]).AddComponent<Limb>();
+                limb.transform.SetParent(body.transform, false);
+            }
+            limb.body = body;
+            limbs[i] = limb;
+        }
+        body.limbs = limbs;
     }
 }
