@@ -1,9 +1,14 @@
 // Stand-in for the content library plug-in (GUID net.cucorelib): its heal event, its registries of modded
-// tiles, liquids, prefabs and item data, and its per-body save state. Only the members looked up by name;
-// the registries start empty and hold what a content plug-in (or a test) registers.
+// tiles, liquids, prefabs, item data, building entities and structures, and its per-body save state. Only the
+// members looked up by name; the registries start empty and hold what a content plug-in (or a test) registers.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
+using CUCoreLib.Data;
+using CUCoreLib.Registries;
+using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
@@ -12,6 +17,61 @@ namespace CUCoreLib
     [BepInPlugin("net.cucorelib", "CUCoreLib", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
+        /// <summary>The registered structures and building entities join each world the game generates.</summary>
+        private void Awake()
+        {
+            var harmony = new Harmony("net.cucorelib");
+            harmony.Patch(AccessTools.Method(typeof(WorldGeneration), "WorldGenerateStructures"),
+                postfix: new HarmonyMethod(typeof(Plugin), nameof(WorldGenerateStructures_Postfix)));
+            harmony.Patch(AccessTools.Method(typeof(WorldGeneration), "WorldPlaceEntities"),
+                postfix: new HarmonyMethod(typeof(Plugin), nameof(WorldPlaceEntities_Postfix)));
+        }
+
+        private static void WorldGenerateStructures_Postfix(WorldGeneration __instance, ref IEnumerator __result)
+        {
+            __result = Then(__result, StructureRegistry.GenerateRegisteredStructures(__instance));
+        }
+
+        private static void WorldPlaceEntities_Postfix(WorldGeneration __instance, ref IEnumerator __result)
+        {
+            __result = Then(__result, DistributeBuildings(__instance));
+        }
+
+        private static IEnumerator Then(IEnumerator game, IEnumerator library)
+        {
+            yield return game;
+            yield return library;
+        }
+
+        private static IEnumerator DistributeBuildings(WorldGeneration world)
+        {
+            foreach (var id in BuildingEntityRegistry.GetRegisteredIds())
+            {
+                if (BuildingEntityRegistry.TryGetDefinition(id, out var definition) && definition.GenerationStyle != GenerationStyle.None)
+                    BuildingEntityRegistry.DistributeInWorld(id, world);
+            }
+            yield return null;
+        }
+
+        /// <summary>Records count copies of id at random blocks, as the game records what it places.</summary>
+        internal static void Place(WorldGeneration world, string id, int count)
+        {
+            for (int i = 0; i < count; i++)
+                world.placedEntities.Add(id + " " + new Vector2Int(UnityEngine.Random.Range(0, (int)world.width), UnityEngine.Random.Range(0, (int)world.height)));
+        }
+    }
+}
+
+namespace CUCoreLib.Data
+{
+    public enum GenerationStyle { None, PerChunk }
+
+    /// <summary>A modded building entity; unless its style is None, each world gets min to max of it per chunk.</summary>
+    public class CustomBuildingEntityDefinition
+    {
+        public float SpawnMinPerChunk;
+        public float SpawnMaxPerChunk;
+        public GenerationStyle GenerationStyle;
     }
 }
 
@@ -103,6 +163,63 @@ namespace CUCoreLib.Registries
             }
             worldByte = 0;
             return false;
+        }
+    }
+
+    public static class BuildingEntityRegistry
+    {
+        public static readonly Dictionary<string, CustomBuildingEntityDefinition> Definitions = new Dictionary<string, CustomBuildingEntityDefinition>();
+
+        public static IEnumerable<string> GetRegisteredIds()
+        {
+            return Definitions.Keys.ToList();
+        }
+
+        public static bool TryGetDefinition(string id, out CustomBuildingEntityDefinition definition)
+        {
+            return Definitions.TryGetValue(id, out definition);
+        }
+
+        /// <summary>Places min to max per chunk of the building over the world.</summary>
+        public static void DistributeInWorld(string id, WorldGeneration world)
+        {
+            var definition = Definitions[id];
+            float perChunk = UnityEngine.Random.Range(definition.SpawnMinPerChunk, definition.SpawnMaxPerChunk);
+            Plugin.Place(world, id, Mathf.RoundToInt(perChunk * world.chunkWidth * world.chunkHeight));
+        }
+    }
+
+    /// <summary>Modded structures, each with how many to place on each layer (the last count holds below).</summary>
+    public static class StructureRegistry
+    {
+        public static readonly Dictionary<string, int[]> SpawnCounts = new Dictionary<string, int[]>();
+
+        public static IEnumerable<string> GetRegisteredIds()
+        {
+            return SpawnCounts.Keys.ToList();
+        }
+
+        public static bool TryGetSpawnCounts(string id, out int[] counts)
+        {
+            return SpawnCounts.TryGetValue(id, out counts);
+        }
+
+        public static bool TrySetSpawnCounts(string id, int[] counts)
+        {
+            if (!SpawnCounts.ContainsKey(id)) return false;
+            SpawnCounts[id] = counts;
+            return true;
+        }
+
+        /// <summary>Places each structure its count for the world's layer, one structure a frame.</summary>
+        public static IEnumerator GenerateRegisteredStructures(WorldGeneration world)
+        {
+            foreach (var id in GetRegisteredIds())
+            {
+                int[] counts = SpawnCounts[id];
+                Plugin.Place(world, id, counts[Mathf.Min(world.biomeDepth, counts.Length - 1)]);
+                yield return null;
+            }
         }
     }
 

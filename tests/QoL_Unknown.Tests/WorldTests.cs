@@ -380,30 +380,51 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G10: entity density scales each entity's spawn range (x0 places none) and the elder thornback limit of three.
+    // G10: entity density scales each entity's spawn range (x0 places none), a content library building's too,
+    // and the elder thornback limit of three.
     [Fact]
     public void EntityDensityScalesSpawnsAndTheElderLimit()
     {
-        WithDensity(EntitySpawnManager.SetMultiplier, "SpawnMult_", new[] { ("glowplant", 0f), ("thornbackelder", 2f) }, () => InRun(() =>
+        var buildings = CUCoreLib.Registries.BuildingEntityRegistry.Definitions;
+        buildings["modturret"] = new CUCoreLib.Data.CustomBuildingEntityDefinition
         {
-            Assert.Equal(0, Placed("glowplant"));
-            Assert.Equal(6, Placed("thornbackelder"));
-        }));
-        InRun(() =>
+            SpawnMinPerChunk = 1f, SpawnMaxPerChunk = 1f, GenerationStyle = CUCoreLib.Data.GenerationStyle.PerChunk,
+        };
+        try
         {
-            Assert.True(Placed("glowplant") >= 36, "vanilla places one to three per chunk");
-            Assert.Equal(3, Placed("thornbackelder"));
-        });
+            WithDensity(EntitySpawnManager.SetMultiplier, "SpawnMult_", new[] { ("glowplant", 0f), ("thornbackelder", 2f), ("modturret", 2f) }, () => InRun(() =>
+            {
+                Assert.Equal(0, Placed("glowplant"));
+                Assert.Equal(6, Placed("thornbackelder"));
+                Assert.Equal(72, Placed("modturret"));
+            }));
+            InRun(() =>
+            {
+                Assert.True(Placed("glowplant") >= 36, "vanilla places one to three per chunk");
+                Assert.Equal(3, Placed("thornbackelder"));
+                Assert.Equal(36, Placed("modturret"));
+            });
+        }
+        finally
+        {
+            buildings.Remove("modturret");
+        }
     }
 
-    // G11: structure density x0 removes life pods and drop capsules, and rolls away a named structure with its entity.
+    // G11: structure density x0 removes life pods and drop capsules, and rolls away a named structure with its entity;
+    // a content library structure's count is scaled for the run and put back after it.
     [Fact]
     public void StructureDensityRemovesStructures()
     {
-        WithDensity(StructureSpawnManager.SetMultiplier, "StructMult_", new[] { ("Lifepod", 0f), ("dropcapsule", 0f), ("Structures/CratePod", 0f) }, () => InRun(() =>
+        var structures = CUCoreLib.Registries.StructureRegistry.SpawnCounts;
+        structures["ModHut"] = new[] { 4 };
+        WithDensity(StructureSpawnManager.SetMultiplier, "StructMult_", new[] { ("Lifepod", 0f), ("dropcapsule", 0f), ("Structures/CratePod", 0f), ("ModHut", 0.5f) }, () => InRun(() =>
         {
             Assert.Equal(0, Placed("Lifepod"));
             Assert.Equal(0, Placed("dropcapsule"));
+            Assert.Equal(2, Placed("ModHut"));
+            Assert.Equal(new[] { 4 }, structures["ModHut"]);
+            structures.Remove("ModHut");
             var world = WorldGeneration.world;
             var tile = ScriptableObject.CreateInstance<UnityEngine.Tilemaps.Tile>();
             world.tiles = new UnityEngine.Tilemaps.TileBase[] { null, null, null, tile };
