@@ -498,19 +498,17 @@ public class SavingTests : PluginTest
             ushort[,] blocks = Blocks(WorldGeneration.world);
             blocks[40, 40] = 7;
             FluidManager.main.fluid[41, 40] = 3;
-            // An item dropped in the world (a prefab the game loads by its id).
-            GameObject rock = Resources.NewPrefab("savingtestrock", typeof(Item));
-            rock.GetComponent<Item>().id = "savingtestrock";
-            Resources.Register("savingtestrock", rock);
-            Utils.Create("savingtestrock", new Vector3(20f, -30f, 0f));
+            // A pack of the game's item database dropped in the world, a machete inside.
+            CraftingAreaObjects.SpawnItem("bigpack", new Vector3(20f, -30f, 0f)).container.LoadItem(CraftingAreaObjects.SpawnItem("machete", Vector3.zero));
             SaveToSlot(1);
             Assert.NotNull(ReadSave("slot_1.sv")["qolWorld"]);
 
             LoadSlot(1);
             Assert.Equal(7, Blocks(WorldGeneration.world)[40, 40]);
             Assert.Equal(3, FluidManager.main.fluid[41, 40]);
-            Item restored = Assert.Single(UnityEngine.Object.FindObjectsOfType<Item>(), item => item.id == "savingtestrock");
+            Item restored = Assert.Single(UnityEngine.Object.FindObjectsOfType<Item>(), item => item.id == "bigpack");
             Assert.Equal(new Vector2(20f, -30f), (Vector2)restored.transform.position);
+            Assert.Equal("machete", restored.GetComponent<Container>().GetComponentsInChildren<Item>()[1].id);
         }
         finally { End(); }
     }

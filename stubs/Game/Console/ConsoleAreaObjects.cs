@@ -131,13 +131,18 @@ public static class ConsoleAreaObjects
         return part;
     }
 
-    /// <summary>A few entries of the item database the game loads at start (before the console lists spawnables).</summary>
+    /// <summary>
+    /// A few entries of the item database the game loads at start (before the console lists spawnables), each also
+    /// a Resources prefab at its id.
+    /// </summary>
     private static void LoadItems()
     {
         void Add(string id, string category, string wearSlot = null)
         {
-            if (!Item.GlobalItems.ContainsKey(id))
-                Item.GlobalItems[id] = new ItemInfo { category = category, wearable = wearSlot != null, wearSlotId = wearSlot };
+            if (Item.GlobalItems.ContainsKey(id))
+                return;
+            Item.GlobalItems[id] = new ItemInfo { category = category, wearable = wearSlot != null, wearSlotId = wearSlot };
+            CraftingAreaObjects.RegisterItemPrefab(id);
         }
         Add("flimsyknife", "weapon");
         Add("machete", "weapon");

@@ -64,7 +64,7 @@ public static class CraftingAreaObjects
 
     /// <summary>
     /// A small recipe book, added once: fiber twists into rope, and a spear takes a stick, rope and a blade
-    /// (kept, worn by its cutting quality). A pouch carries items. Each item also loads as a prefab by its id.
+    /// (kept, worn by its cutting quality). A pouch carries items.
     /// </summary>
     public static void LoadRecipes()
     {
@@ -74,9 +74,8 @@ public static class CraftingAreaObjects
         AddItem("fiber", "Plant fiber");
         AddItem("rope", "Rope");
         AddItem("spear", "Spear");
-        AddItem("knife", "Knife", new CraftingQuality("cutting", 1f));
-        AddItem("pouch", "Pouch");
-        Item.GlobalItems["pouch"].category = "container";
+        AddItem("knife", "Knife", null, new CraftingQuality("cutting", 1f));
+        AddItem("pouch", "Pouch", "container");
         AddItem("emergencylight", "Emergency light");
         AddRecipe("rope", "Rope", 1, Specific("fiber"), Specific("fiber"));
         AddRecipe("spear", "Spear", 2, Specific("stick"), Specific("rope"),
@@ -112,17 +111,18 @@ public static class CraftingAreaObjects
         return made.GetComponent<Item>();
     }
 
-    private static void AddItem(string id, string name, params CraftingQuality[] qualities)
+    /// <summary>Serves an item of the item database as the Resources prefab at its id, made as the world makes it.</summary>
+    public static void RegisterItemPrefab(string id)
+    {
+        Resources.Register(id, SpawnItem(id, Vector3.zero).gameObject);
+    }
+
+    private static void AddItem(string id, string name, string category = null, params CraftingQuality[] qualities)
     {
         if (Item.GlobalItems.ContainsKey(id))
             return;
-        Item.GlobalItems[id] = new ItemInfo { fullName = name, description = name + ".", weight = 1f, qualities = new List<CraftingQuality>(qualities) };
-        var prefab = new GameObject(id);
-        var item = prefab.AddComponent<Item>();
-        item.id = id;
-        item.Stats = Item.GlobalItems[id];
-        prefab.AddComponent<SpriteRenderer>().sprite = NewSprite(id);
-        Resources.Register(id, prefab);
+        Item.GlobalItems[id] = new ItemInfo { fullName = name, description = name + ".", category = category, weight = 1f, qualities = new List<CraftingQuality>(qualities) };
+        RegisterItemPrefab(id);
     }
 
     private static RecipeItem Specific(string id)
