@@ -9,17 +9,35 @@ public class StartTests : PluginTest
     [Fact]
     public void StartLogsEveryPatcherAndAnswersATypedLine()
     {
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(System.AppContext.BaseDirectory, "Host.dll")}\" --run --root \"{Path.Combine(Fixture.Root, "start")}\"")
+        string output = Start("start", "--run", "worldrates");
+        Assert.Matches(@"Initialized (\d+)/\1 patchers! We're all good to go\.", output);
+        Assert.DoesNotContain("Failed to initialize", output);
+        Assert.Contains("Loot: 100% | Traps: 100%", output);
+    }
+
+    // C6, C10: what bind wrote to console.json is read again at the next start.
+    [Fact]
+    public void BindsAndCustomCommandsComeBackAtTheNextStart()
+    {
+        Start("restart", "", "addcustomcommand rates Show_rates worldrates", "bind add F9 worldrates");
+        string output = Start("restart", "", "bind list", "listcustomcommands");
+        Assert.Contains("\"F9\" bound to", output);
+        Assert.Contains("rates</color> - Show rates", output);
+    }
+
+    /// <summary>Runs the start in its own process in a game folder under the fixture's root, types the lines and returns what it printed.</summary>
+    private string Start(string folder, string options, params string[] lines)
+    {
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(System.AppContext.BaseDirectory, "Host.dll")}\" {options} --root \"{Path.Combine(Fixture.Root, folder)}\"")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         using var host = Process.Start(start);
-        host.StandardInput.WriteLine("worldrates");
+        foreach (string line in lines)
+            host.StandardInput.WriteLine(line);
         host.StandardInput.Close();
         string output = host.StandardOutput.ReadToEnd();
         host.WaitForExit();
-        Assert.Matches(@"Initialized (\d+)/\1 patchers! We're all good to go\.", output);
-        Assert.DoesNotContain("Failed to initialize", output);
-        Assert.Contains("Loot: 100% | Traps: 100%", output);
+        return output;
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 
@@ -32,6 +33,12 @@ public partial class ConsoleScript : MonoBehaviour
     {
         instance = this;
         configPath = Path.Combine(Application.persistentDataPath, "console.json");
+        // The binds and custom commands kept in console.json come back at start.
+        if (File.Exists(configPath))
+            settings = JsonConvert.DeserializeObject<ConsoleSettings>(File.ReadAllText(configPath));
+        foreach (var bind in settings.customBinds)
+            if (Enum.TryParse(bind.Key, out KeyCode key))
+                customBinds[key] = bind.Value;
         RegisterAllCommands();
     }
 
