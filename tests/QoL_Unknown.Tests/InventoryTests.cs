@@ -563,8 +563,8 @@ public class InventoryTests : PluginTest, IDisposable
     public void HiddenWearableStaysHiddenAfterSaveAndLoad()
     {
         GameHost.StartRun();
-        Item hat = Wearable("inv_hat", "head");
-        var sprite = hat.gameObject.AddComponent<SpriteRenderer>();
+        Item hat = CraftingAreaObjects.SpawnItem("makeshifthelmet", Body.transform.position);
+        var sprite = hat.GetComponent<SpriteRenderer>();
         Body.WearWearable(hat);
         Cam.OpenItemCustomizer(hat);
         Transform eye = FindDeep(Cam.itemCustomizer.transform, "QoLVisibilityButton");
@@ -588,6 +588,7 @@ public class InventoryTests : PluginTest, IDisposable
             Assert.NotNull(loaded);
             Assert.NotSame(hat, loaded);
             Assert.Contains("(hidden)", PlayerCamera.ItemHoverDescription(loaded).tipDesc);
+            Assert.False(loaded.GetComponent<SpriteRenderer>().enabled);
         }
         finally { SaveSystem.loadedRun = false; }
     }

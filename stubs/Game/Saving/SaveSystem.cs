@@ -81,6 +81,7 @@ public static partial class SaveSystem
         return items;
     }
 
+    // Each item made as the world makes it, then held or worn.
     static void LoadBodyItems(Body body, JArray items)
     {
         if (items == null) return;
@@ -88,14 +89,14 @@ public static partial class SaveSystem
         {
             string id = (string)entry["id"];
             if (string.IsNullOrEmpty(id)) continue;
-            Item item = Utils.Create(id, body.transform.position).GetComponent<Item>();
+            Item item = CraftingAreaObjects.SpawnItem(id, body.transform.position);
             if (item == null) continue;
             item.condition = (float?)entry["c"] ?? 1f;
             int slot = (int?)entry["slot"] ?? -1;
             if (slot >= 0 && slot < body.slots.Length)
                 body.PickUpItem(item, slot, false);
             else
-                body.AutoPickUpItem(item);
+                body.WearWearable(item);
         }
     }
 
