@@ -101,9 +101,10 @@ public class CraftingTests : PluginTest
         TMP_Text status = Player.craftButton.transform.parent.Find("QoL_CraftStatus").GetComponent<TMP_Text>();
         Assert.Equal("Missing ingredients", status.text);
 
-        // Two spears' worth, with the rope still to be twisted; the player asks for more than that.
-        foreach (string id in new[] { "stick", "stick", "fiber", "fiber", "fiber", "fiber", "knife" })
-            Spawn(id);
+        // Two spears' worth from the console's spawn, with the rope still to be twisted; the player asks for more than that.
+        Type("spawn stick player 1 2");
+        Type("spawn fiber player 1 4");
+        Type("spawn knife player");
         Player.RefreshRecipeList();
         Assert.Equal("Can craft 2, intermediaries first", status.text);
         Player.craftButton.transform.parent.Find("QoL_CraftAmount").GetComponent<TMP_InputField>().text = "5";

@@ -225,8 +225,14 @@ public partial class ConsoleScript : MonoBehaviour
                 throw new Exception("Expected at least 1 argument, but got 0.");
             Vector2 position = ParsePosition(args.Length > 2 ? args[2] : "cursor");
             int amount = args.Length > 4 ? int.Parse(args[4], CultureInfo.InvariantCulture) : 1;
+            // An item of the item database is made as the world makes it.
             for (int i = 0; i < amount; i++)
-                Utils.Create(args[1], position, 0f);
+            {
+                if (Item.GlobalItems.ContainsKey(args[1]))
+                    CraftingAreaObjects.SpawnItem(args[1], position);
+                else
+                    Utils.Create(args[1], position, 0f);
+            }
             LogToConsole("Spawned " + amount + " " + args[1] + ".");
         }, null, ("string entity", ""), ("vector2 position", ""), ("float condition", ""), ("int amount", "")));
 
