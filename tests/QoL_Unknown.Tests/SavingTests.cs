@@ -508,6 +508,7 @@ public class SavingTests : PluginTest
             Assert.Equal(3, FluidManager.main.fluid[41, 40]);
             Item restored = Assert.Single(UnityEngine.Object.FindObjectsOfType<Item>(), item => item.id == "bigpack");
             Assert.Equal(new Vector2(20f, -30f), (Vector2)restored.transform.position);
+            Assert.Equal("back", restored.Stats.wearSlotId);
             Assert.Equal("machete", restored.GetComponent<Container>().GetComponentsInChildren<Item>()[1].id);
         }
         finally { End(); }

@@ -12,7 +12,8 @@ public partial class Item : MonoBehaviour
     private void Awake()
     {
         rb = GetComponent<Rigidbody2D>();
-        if (Stats == null) Stats = new ItemInfo();
+        // A copy of a database item's prefab takes its stats from the database by id.
+        if (Stats == null) Stats = id != null && GlobalItems.TryGetValue(id, out ItemInfo info) ? info : new ItemInfo();
     }
 
     /// <summary>Items keep track of the world block they are in; without a world this throws.</summary>
