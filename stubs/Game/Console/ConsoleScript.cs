@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 
@@ -32,6 +33,12 @@ public partial class ConsoleScript : MonoBehaviour
     {
         instance = this;
         configPath = Path.Combine(Application.persistentDataPath, "console.json");
+        // The binds and custom commands kept in console.json come back at start.
+        if (File.Exists(configPath))
+            settings = JsonConvert.DeserializeObject<ConsoleSettings>(File.ReadAllText(configPath));
+        foreach (var bind in settings.customBinds)
+            if (Enum.TryParse(bind.Key, out KeyCode key))
+                customBinds[key] = bind.Value;
         RegisterAllCommands();
     }
 
@@ -218,8 +225,14 @@ public partial class ConsoleScript : MonoBehaviour
                 throw new Exception("Expected at least 1 argument, but got 0.");
             Vector2 position = ParsePosition(args.Length > 2 ? args[2] : "cursor");
             int amount = args.Length > 4 ? int.Parse(args[4], CultureInfo.InvariantCulture) : 1;
+            // An item of the item database is made as the world makes it.
             for (int i = 0; i < amount; i++)
-                Utils.Create(args[1], position, 0f);
+            {
+                if (Item.GlobalItems.ContainsKey(args[1]))
+                    CraftingAreaObjects.SpawnItem(args[1], position);
+                else
+                    Utils.Create(args[1], position, 0f);
+            }
             LogToConsole("Spawned " + amount + " " + args[1] + ".");
         }, new Dictionary<int, List<string>> { { 1, new List<string> { "cursor", "player", "random" } } },
             ("string entity", ""), ("vector2 position", ""), ("float condition", ""), ("int amount", "")));
