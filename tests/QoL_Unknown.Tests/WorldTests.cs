@@ -444,10 +444,7 @@ public class WorldTests : PluginTest
             var keypad = new GameObject("Keypad", typeof(BuildingEntity)).AddComponent<Openable>();
             keypad.isKeypad = true;
             var door = new GameObject("Door", typeof(BuildingEntity)).AddComponent<Openable>();
-            // The game's canvas holds the minigame screen and the save panel side by side.
             var savePanel = WorldGeneration.world.savePanel.transform;
-            savePanel.SetParent(minigames.minigameScreen.parent, false);
-            savePanel.SetAsLastSibling();
             WithSetting("qol.game.minigameqol", true, () =>
             {
                 keypad.OnUse();

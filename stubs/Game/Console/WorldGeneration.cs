@@ -69,8 +69,9 @@ public partial class WorldGeneration : MonoBehaviour
         world = this;
         if (savePanel == null)
         {
-            savePanel = new GameObject("SavePanel");
-            savePanel.transform.SetParent(transform);
+            // On the player camera's canvas, beside the minigame screen.
+            savePanel = new GameObject("SavePanel", typeof(RectTransform));
+            savePanel.transform.SetParent(PlayerCamera.main.transform.Find("Canvas"), false);
             savePanel.SetActive(false);
         }
         if (fogSprite == null)

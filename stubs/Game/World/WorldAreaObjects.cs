@@ -66,7 +66,7 @@ public static class WorldAreaObjects
         var minigames = new GameObject("MinigameBase", typeof(RectTransform));
         minigames.transform.SetParent(canvas.transform, false);
         var screen = new GameObject("MinigameScreen", typeof(RectTransform));
-        screen.transform.SetParent(minigames.transform, false);
+        screen.transform.SetParent(canvas.transform, false);
         screen.SetActive(false);
         var minigameBase = minigames.AddComponent<MinigameBase>();
         minigameBase.minigameScreen = screen.GetComponent<RectTransform>();
