@@ -133,7 +133,6 @@ public class MenusTests : PluginTest
             list.transform.Find("Toggle_qol_timer").GetComponent<Toggle>().isOn = false;
             ClickQoLButton();
             GameHost.StartRun();
-            WorldGeneration.world.DisableAllChunks();
             HostLoop.Steps(200);
             Assert.Contains(alerts, a => a.Contains("Please restart the game"));
         }

@@ -131,6 +131,7 @@ public partial class WorldGeneration : MonoBehaviour
 
     public IEnumerator InstantiateWorld()
     {
+        DisableAllChunks();
         width = chunkWidth * CHUNKSIZE;
         height = chunkHeight * CHUNKSIZE;
         halfHeight = (int)height / 2;
