@@ -4,6 +4,7 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 public static partial class GameHost
 {
@@ -28,10 +29,12 @@ public static partial class GameHost
         HostLoop.Steps(2);
     }
 
-    /// <summary>Starts a run: loads the game scene and runs frames until the world has generated.</summary>
+    /// <summary>Starts a fresh run from the main menu's Start button and runs frames until the world has generated.</summary>
     public static void StartRun(int maxFrames = 2000)
     {
-        SceneManager.LoadScene(GameScene);
+        if (PreRunScript.instance == null)
+            OpenMainMenu();
+        PreRunScript.instance.mainCanvas.transform.Find("RunSettings/CharSelect/Bottom/Start").GetComponent<Button>().onClick.Invoke();
         for (int i = 0; i < maxFrames && !(WorldGeneration.world != null && WorldGeneration.world.worldExists); i++)
             HostLoop.Step();
         HostLoop.Steps(2);

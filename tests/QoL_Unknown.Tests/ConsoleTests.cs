@@ -3,6 +3,8 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -34,23 +36,26 @@ public class ConsoleTests : PluginTest
     [Fact]
     public void FuckloreTogglesAlwaysSkippingTheLore()
     {
-        GameHost.OpenMainMenu();
-        var runScreen = UnityEngine.Object.FindObjectOfType<PreRunScript>();
+        // A fresh run from the run screen's Start button: the lore shows first, unless it is skipped.
+        static void PressStart()
+        {
+            GameHost.OpenMainMenu();
+            PreRunScript.instance.mainCanvas.transform.Find("RunSettings/CharSelect/Bottom/Start").GetComponent<Button>().onClick.Invoke();
+            HostLoop.Steps(3);
+        }
         try
         {
             Assert.Contains("Always skipping the lore now", Type("fucklore"));
-            runScreen.StartCoroutine(runScreen.ShowLore());
-            HostLoop.Step();
-            Assert.False(runScreen.loreScreen.activeSelf);
-            // The toggle is kept: the next run start skips it again, not only once.
-            runScreen.StartCoroutine(runScreen.ShowLore());
-            HostLoop.Step();
-            Assert.False(runScreen.loreScreen.activeSelf);
+            // The toggle is kept: every run start skips it, not only the next.
+            for (int run = 0; run < 2; run++)
+            {
+                PressStart();
+                Assert.Equal(GameHost.GameScene, SceneManager.GetActiveScene().name);
+            }
 
             Assert.Contains("Always showing the lore now", Type("fucklore"));
-            runScreen.StartCoroutine(runScreen.ShowLore());
-            HostLoop.Step();
-            Assert.True(runScreen.loreScreen.activeSelf);
+            PressStart();
+            Assert.True(PreRunScript.instance.loreScreen.activeSelf);
         }
         finally
         {

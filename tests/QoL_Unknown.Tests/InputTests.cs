@@ -487,6 +487,8 @@ public class InputTests : PluginTest
         int count = discord.Activities.Count;
         HostLoop.Steps(11, 0.5f);
         Assert.True(discord.WaitForActivities(count + 1, TimeSpan.FromSeconds(10)));
+        // One sent on the title (a run starts there) may come in just before this one.
+        Settle(discord);
         return discord.LastActivity;
     }
 

@@ -7,13 +7,13 @@ using UnityEngine.UI;
 public static class SavingScenes
 {
     // The run screen's canvas: "Canvas" with RunSettings/CharSelect/Bottom/Start and RunSettings/Presets/Load.
-    // The game's Load button resumes save.sv.
+    // The game's Start button starts a fresh run; its Load button resumes save.sv.
     public static void AddToRunScreen(PreRunScript runScreen)
     {
         var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
         Transform runSettings = Child(canvas.transform, "RunSettings");
         Transform bottom = Child(Child(runSettings, "CharSelect"), "Bottom");
-        LabeledButton(bottom, "Start", "START", new Vector2(500f, 60f));
+        LabeledButton(bottom, "Start", "START", new Vector2(500f, 60f)).onClick.AddPersistentListener(runScreen.StartRun);
         Button load = LabeledButton(Child(runSettings, "Presets"), "Load", "LOAD", new Vector2(240f, 60f));
 
         runScreen.mainCanvas = canvas.GetComponent<Canvas>();
