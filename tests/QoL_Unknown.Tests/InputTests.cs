@@ -129,24 +129,24 @@ public class InputTests : PluginTest
         try
         {
             GameHost.StartRun();
-            PauseHandler.main.TryQuit();
+            ClickButton(PauseHandler.main.center.Find("Quit"));
             Assert.Equal(GameHost.GameScene, SceneManager.GetActiveScene().name);
             PauseHandler.main.ResetQuitPressed();
 
             HostInput.Press(KeyCode.LeftShift);
             HostLoop.Steps(1);
-            PauseHandler.main.TryQuit();
+            ClickButton(PauseHandler.main.center.Find("Quit"));
             Assert.Equal(GameHost.MainMenuScene, SceneManager.GetActiveScene().name);
             HostInput.ReleaseAll();
 
             SetBool("qol.game.skipexitanimation", true);
             GameHost.StartRun();
             WorldGeneration.world.biomeOverride = WorldGeneration.OverrideSceneType.TestLevel;
-            PauseHandler.main.TryQuit();
+            ClickButton(PauseHandler.main.center.Find("Quit"));
             Assert.Equal(GameHost.GameScene, SceneManager.GetActiveScene().name);
             WorldGeneration.world.biomeOverride = WorldGeneration.OverrideSceneType.Off;
             PauseHandler.main.ResetQuitPressed();
-            PauseHandler.main.TryQuit();
+            ClickButton(PauseHandler.main.center.Find("Quit"));
             Assert.Equal(GameHost.MainMenuScene, SceneManager.GetActiveScene().name);
         }
         finally
@@ -196,23 +196,36 @@ public class InputTests : PluginTest
     }
 
     [Fact]
-    public void PauseQuotesAddTheModsQuotesAsExtraChances()
+    public void PauseMenuQuotesAddTheModsQuotesAsExtraChances()
     {
-        var quotes = (Dictionary<string, List<string>>)typeof(Language)
-            .GetField("pauseQuotes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Locale.currentLang);
-        quotes["qoltest"] = new List<string> { "The game's quote." };
         try
         {
-            var drawn = Enumerable.Range(0, 200).Select(_ => Locale.GetPauseQuote("qoltest")).Distinct().ToList();
-            Assert.Contains("The game's quote.", drawn);
-            Assert.Contains("Everything will be okay.", drawn);
-            Assert.Equal(5, drawn.Count);
+            GameHost.StartRun();
+            var quote = PauseHandler.main.center.Find("Quote").GetComponent<TextMeshProUGUI>();
+            void Escape()
+            {
+                HostInput.Press(KeyCode.Escape);
+                HostLoop.Step();
+                HostInput.Release(KeyCode.Escape);
+                HostLoop.Step();
+            }
+            var shown = new HashSet<string>();
+            for (int i = 0; i < 100; i++)
+            {
+                Escape();
+                Assert.True(PauseHandler.paused);
+                shown.Add(quote.text);
+                Escape();
+            }
+            Assert.Contains("Catch your breath.", shown);
+            Assert.Contains("Everything will be okay.", shown);
+            Assert.Equal(6, shown.Count);
             // A type the language has no quotes for always gets one of the mod's.
-            Assert.Contains(Locale.GetPauseQuote("qoltest-none"), drawn.Where(q => q != "The game's quote."));
+            Assert.Contains(Locale.GetPauseQuote("qoltest-none"), shown.Except(new[] { "Catch your breath.", "The dark will wait for you." }));
         }
         finally
         {
-            quotes.Remove("qoltest");
+            GameHost.OpenMainMenu();
         }
     }
 

@@ -104,7 +104,10 @@ public static partial class Locale
 
 public partial class Language
 {
-    private Dictionary<string, List<string>> pauseQuotes = new Dictionary<string, List<string>>();
+    private Dictionary<string, List<string>> pauseQuotes = new Dictionary<string, List<string>>
+    {
+        ["pause"] = new List<string> { "Catch your breath.", "The dark will wait for you." },
+    };
 
     /// <summary>Stand-in only: the quotes of one type, as GetPauseQuote draws from them.</summary>
     internal List<string> GetPauseQuotes(string type)

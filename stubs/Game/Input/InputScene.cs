@@ -1,6 +1,8 @@
 // Stand-in scene builder (not a game class): the run objects the presence, pause and hover code find, named and nested
 // where the game has them. GameHost calls AddToGameScene once the camera and body exist (after the other areas' parts).
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class InputAreaObjects
 {
@@ -50,5 +52,14 @@ public static class InputAreaObjects
             player.hoverSquare.enabled = false;
         }
         if (GlobalDark.main == null) new GameObject("GlobalDark").AddComponent<GlobalDark>();
+
+        // The pause menu's quit button and the quote line it shows when it opens.
+        PauseHandler pause = PauseHandler.main;
+        var quit = new GameObject("Quit", typeof(RectTransform), typeof(Image), typeof(Button));
+        quit.transform.SetParent(pause.center, false);
+        quit.GetComponent<Button>().onClick.AddPersistentListener(pause.TryQuit);
+        var quote = new GameObject("Quote", typeof(RectTransform), typeof(TextMeshProUGUI));
+        quote.transform.SetParent(pause.center, false);
+        pause.quote = quote.GetComponent<TextMeshProUGUI>();
     }
 }

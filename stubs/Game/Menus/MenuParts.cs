@@ -84,9 +84,15 @@ public partial class WorldGeneration
 
 public partial class PauseHandler
 {
+    /// <summary>Stand-in only: the menu's quote line (InputAreaObjects sets it).</summary>
+    internal TextMeshProUGUI quote;
+
+    /// <summary>Opens or closes the pause menu; it shows a new quote each time it opens.</summary>
     public void TogglePause()
     {
         paused = !paused;
+        if (paused)
+            quote.text = Locale.GetPauseQuote("pause");
     }
 }
 
