@@ -48,7 +48,10 @@ public static partial class GameHost
 
     private static void BuildMainMenu(Scene scene)
     {
-        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+        cameraObject.AddComponent<Camera>();
+        // The title's camera is a player camera too (with no body); it starts as the title opens.
+        cameraObject.AddComponent<PlayerCamera>();
         var runScreen = new GameObject("PreRunScript").AddComponent<PreRunScript>();
         ConsoleAreaObjects.AddLoreScreen(runScreen);
         ConsoleAreaObjects.AddRunSettings(runScreen);

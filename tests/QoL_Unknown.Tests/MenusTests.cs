@@ -162,9 +162,7 @@ public class MenusTests : PluginTest
         GameHost.OpenMainMenu();
         try
         {
-            // The button is built when the title's player camera starts; the stand-in's title has none, so one is added.
-            GameObject.Find("Main Camera").AddComponent<PlayerCamera>();
-            HostLoop.Steps(2);
+            // The button is built when the title's player camera starts.
             var button = GameObject.Find("EnhancedSettingsButton").GetComponent<Button>();
             Assert.Equal("OPTION\nMENU", button.GetComponentInChildren<TextMeshProUGUI>().text);
             button.onClick.Invoke();
