@@ -388,9 +388,17 @@ public class CraftingTests : PluginTest
         trader.items.Add(new TraderScript.TradeItem { info = canteen });
         CraftingAreaObjects.OpenTrade(Player, trader);
         EventSystem.HostPointerHits.Add(Player.traderInventory.GetChild(0).gameObject);
+        // The tooltip box on screen after a frame with the pointer over a row.
+        var tooltip = GlobalDark.main;
+        (string, string) Shown()
+        {
+            HostLoop.Step();
+            Assert.True(tooltip.tooltipRect.gameObject.activeInHierarchy);
+            return (tooltip.tooltipNameObj.text, tooltip.tooltipDescObj.text);
+        }
         try
         {
-            (string name, string desc) = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
+            (string name, string desc) = Shown();
             Assert.Equal("Knife", name);
             Assert.StartsWith("Knife.\n\n", desc);
             Assert.Contains("weight: 1u", desc);
@@ -398,21 +406,21 @@ public class CraftingTests : PluginTest
             Assert.DoesNotContain("itemqualities", desc);
 
             HostInput.Press(KeyCode.LeftShift);
-            desc = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults()).desc;
+            desc = Shown().Item2;
             Assert.Contains("itemqualities", desc);
             Assert.DoesNotContain("shifttoexpand", desc);
 
             // A liquid container shows what it comes filled with.
             HostInput.Release(KeyCode.LeftShift);
             EventSystem.HostPointerHits[0] = Player.traderInventory.GetChild(1).gameObject;
-            HostLoop.Step();
-            (name, desc) = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
+            (name, desc) = Shown();
             Assert.Equal("Canteen", name);
             Assert.StartsWith("Holds water.\n\n250/500mL\nwater 250mL\n", desc);
 
-            // Outside the trade menu the game's tooltip stays.
+            // Outside the trade menu the game's tooltip stays: the row has none.
             Player.tradeMenu.SetActive(false);
-            Assert.Equal(("", ""), UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults()));
+            HostLoop.Step();
+            Assert.False(tooltip.tooltipRect.gameObject.activeInHierarchy);
         }
         finally
         {
@@ -433,7 +441,12 @@ public class CraftingTests : PluginTest
 
         Player.dragItem = items[0];
         EventSystem.HostPointerHits.Add(Player.craftButton);
-        try { Player.HandleReleaseDragging(UIUtil.GetEventSystemRaycastResults()); }
+        try
+        {
+            // The pointer reaches the button a frame before the release.
+            HostLoop.Step();
+            Player.HandleReleaseDragging(UIUtil.GetEventSystemRaycastResults());
+        }
         finally { EventSystem.HostPointerHits.Clear(); }
         HostLoop.Steps(3);
 

@@ -751,27 +751,26 @@ public class WorldTests : PluginTest
         HostLoop.Step();
     }
 
-    // G23: under a custom UI scale the game's UI scale follows the setting, a dragged item's image sits on the
-    // pointer, and the wound view's item slots are moved by the scale (and put back at 100%).
+    // G23: under a custom UI scale the game's UI scale follows the setting, a dragged item's image and the selected-item
+    // overlay sit on the pointer, a hovered item's tooltip stays on screen, and the wound view's item slots are moved
+    // by the scale (and put back at 100%).
     [Fact]
     public void UiFixesFollowACustomUiScale()
     {
         KeepingPrefs(new[] { "UIScale" }, () => InRun(() =>
         {
             var cam = PlayerCamera.main;
-            var view = new GameObject("WoundView", typeof(RectTransform)).AddComponent<WoundView>();
-            ((RectTransform)view.transform).sizeDelta = new Vector2(400f, 400f);
-            var slot = new GameObject("WoundItem", typeof(RectTransform)).GetComponent<RectTransform>();
-            slot.SetParent(view.transform, false);
-            slot.anchoredPosition = new Vector2(10f, 20f);
+            cam.woundView.SetActive(true);
+            var slot = (RectTransform)cam.woundView.transform.Find("WoundItem");
+            Vector2 slotAt = slot.anchoredPosition;
             float vanillaScale = GlobalDark.uiScale;
             WithSetting("qol.video.uiscale", 1.5f, () =>
             {
                 Assert.Equal(Mathf.Max(0.01f, PlayerCamera.uiScale), GlobalDark.uiScale, 3);
                 HostLoop.Step();
-                Assert.Equal(new Vector2(10f, 20f - 0.5f * 400f * 0.5f), slot.anchoredPosition);
+                Assert.Equal(slotAt + new Vector2(0f, -0.5f * 400f * 0.5f), slot.anchoredPosition);
                 HostLoop.Step();
-                Assert.Equal(new Vector2(10f, -80f), slot.anchoredPosition);
+                Assert.Equal(slotAt + new Vector2(0f, -100f), slot.anchoredPosition);
 
                 cam.dragItem = new GameObject("Dragged").AddComponent<Item>();
                 cam.dragImage.enabled = true;
@@ -784,11 +783,28 @@ public class WorldTests : PluginTest
                     Assert.Equal(200f, cam.dragImage.rectTransform.position.y, 1);
                     Assert.Equal(Vector3.one, cam.dragImage.rectTransform.localScale);
                     Assert.False(cam.dragImage.raycastTarget);
+                    Assert.Equal(new Vector3(332f, 168f, 0f), cam.selectedItemOverlay.rectTransform.position);
+                    Assert.False(cam.selectedItemOverlay.raycastTarget);
                 }
                 finally { cam.dragItem = null; cam.dragImage.enabled = false; }
+
+                // An item at the screen's right edge: its tooltip box is kept inside the screen.
+                HostInput.MousePosition = new Vector3(Screen.width - 4f, Screen.height / 2f, 0f);
+                Vector3 at = Camera.main.ScreenToWorldPoint(HostInput.MousePosition);
+                var knife = CraftingAreaObjects.SpawnItem("knife", new Vector3(at.x, at.y, 0f));
+                try
+                {
+                    HostLoop.Steps(3);
+                    var tooltip = GlobalDark.main.tooltipRect;
+                    Assert.True(tooltip.gameObject.activeInHierarchy);
+                    var corners = new Vector3[4];
+                    tooltip.GetWorldCorners(corners);
+                    Assert.InRange(corners[2].x, 0f, Screen.width);
+                }
+                finally { UnityEngine.Object.Destroy(knife.gameObject); }
             });
             HostLoop.Step();
-            Assert.Equal(new Vector2(10f, 20f), slot.anchoredPosition);
+            Assert.Equal(slotAt, slot.anchoredPosition);
             Assert.Equal(vanillaScale, GlobalDark.uiScale, 3);
         }));
     }

@@ -71,13 +71,46 @@ public partial class GlobalDark : MonoBehaviour
         return text;
     }
 
+    /// <summary>Each frame: a UI tooltip under the pointer shows too, besides a tip set this frame; then the tip is spent.</summary>
+    private void LateUpdate()
+    {
+        if (!string.IsNullOrEmpty(UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults()).name))
+            showTooltip = true;
+        HandleTooltip();
+        showTooltip = false;
+    }
+
+    /// <summary>The box sits at the pointer with the UI tooltip under it, or else the tip last set.</summary>
     public void HandleTooltip()
     {
-        tooltipText = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
-        showTooltip = !string.IsNullOrEmpty(tooltipText.name);
+        var uiTooltip = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
+        if (!string.IsNullOrEmpty(uiTooltip.name))
+            tooltipText = uiTooltip;
+        tooltipRect.position = Input.mousePosition;
         tooltipRect.gameObject.SetActive(showTooltip);
         tooltipNameObj.text = tooltipText.name;
         tooltipDescObj.text = tooltipText.desc;
+    }
+
+    /// <summary>Stand-in only: the tooltip box, a name line over a description, each on its background.</summary>
+    private void BuildTooltip()
+    {
+        canvas = GetComponentInParent<Canvas>();
+        tooltipRect = TooltipPart("Tooltip", transform, new Vector2(300f, 120f), typeof(Image));
+        hoverNameBackground = TooltipPart("NameBackground", tooltipRect, new Vector2(300f, 30f), typeof(Image));
+        tooltipNameObj = TooltipPart("Name", hoverNameBackground, new Vector2(300f, 30f), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        hoverDescriptionBackground = TooltipPart("DescriptionBackground", tooltipRect, new Vector2(300f, 90f), typeof(Image));
+        hoverDescriptionBackground.anchoredPosition = new Vector2(0f, -60f);
+        tooltipDescObj = TooltipPart("Description", hoverDescriptionBackground, new Vector2(300f, 90f), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        tooltipRect.gameObject.SetActive(false);
+    }
+
+    private static RectTransform TooltipPart(string name, Transform parent, Vector2 size, System.Type graphic)
+    {
+        var part = new GameObject(name, typeof(RectTransform), graphic).GetComponent<RectTransform>();
+        part.SetParent(parent, false);
+        part.sizeDelta = size;
+        return part;
     }
 }
 

@@ -21,11 +21,15 @@ public partial class GlobalDark : MonoBehaviour
     private void Awake()
     {
         main = this;
+        if (tooltipRect == null)
+            BuildTooltip();
     }
 
+    /// <summary>Shows the tip this frame.</summary>
     public void SetTooltip((string, string) tip)
     {
         tooltipText = tip;
+        showTooltip = true;
     }
 }
 

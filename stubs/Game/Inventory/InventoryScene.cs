@@ -30,7 +30,11 @@ public static class InventoryScene
 
         camera.unwearPanel = Panel("Wearables", canvas, new Vector2(0f, -300f), new Vector2(1100f, 220f)).transform;
         camera.woundView = Panel("WoundView", canvas, Vector2.zero, new Vector2(400f, 400f));
+        camera.woundView.AddComponent<WoundView>();
+        for (int i = 0; i < 6; i++)
+            Panel(i == 0 ? "WoundItem" : "WoundItem (" + i + ")", camera.woundView.transform, new Vector2(-150f + i * 60f, -170f), new Vector2(48f, 48f));
         camera.woundView.SetActive(false);
+        camera.selectedItemOverlay = Panel("SelectedItemOverlay", canvas, Vector2.zero, new Vector2(64f, 64f)).AddComponent<Image>();
         if (camera.tradeMenu == null)
         {
             camera.tradeMenu = Panel("TradeMenu", canvas, Vector2.zero, new Vector2(400f, 400f));
