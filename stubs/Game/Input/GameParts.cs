@@ -21,11 +21,15 @@ public partial class GlobalDark : MonoBehaviour
     private void Awake()
     {
         main = this;
+        if (tooltipRect == null)
+            BuildTooltip();
     }
 
+    /// <summary>Shows the tip this frame.</summary>
     public void SetTooltip((string, string) tip)
     {
         tooltipText = tip;
+        showTooltip = true;
     }
 }
 
@@ -104,7 +108,10 @@ public static partial class Locale
 
 public partial class Language
 {
-    private Dictionary<string, List<string>> pauseQuotes = new Dictionary<string, List<string>>();
+    private Dictionary<string, List<string>> pauseQuotes = new Dictionary<string, List<string>>
+    {
+        ["pause"] = new List<string> { "Catch your breath.", "The dark will wait for you." },
+    };
 
     /// <summary>Stand-in only: the quotes of one type, as GetPauseQuote draws from them.</summary>
     internal List<string> GetPauseQuotes(string type)
