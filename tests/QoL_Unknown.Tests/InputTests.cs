@@ -380,14 +380,7 @@ public class InputTests : PluginTest
 
     /// <summary>Clicks the editor's Apply (or another button that refreshes the presence) and waits for the presence it sends at once.</summary>
     private static DiscordStandIn.RecordedActivity Applied(DiscordStandIn.DiscordClientStandIn discord, Transform editor, string button = "Apply")
-    {
-        discord.WaitForActivities(1, TimeSpan.FromSeconds(10));
-        Settle(discord);
-        int count = discord.Activities.Count;
-        ClickButton(editor.Find(button));
-        Assert.True(discord.WaitForActivities(count + 1, TimeSpan.FromSeconds(10)));
-        return discord.LastActivity;
-    }
+        => Sent(discord, () => ClickButton(editor.Find(button)));
 
     [Fact]
     public void PadButtonsReadAsTheGamesBindsAndMouseButtons()
@@ -501,16 +494,21 @@ public class InputTests : PluginTest
         } while (discord.Activities.Count != seen);
     }
 
-    /// <summary>Runs the 5 s presence tick and waits for the client stand-in to receive what it sent.</summary>
+    /// <summary>Runs the 5 s presence tick and waits for the client stand-in to receive what it sent in the world.</summary>
     private static DiscordStandIn.RecordedActivity NextActivity(DiscordStandIn.DiscordClientStandIn discord)
+        => Sent(discord, () => HostLoop.Steps(11, 0.5f));
+
+    /// <summary>Does what sends a presence in a run and returns the last presence the client stand-in received after it.</summary>
+    private static DiscordStandIn.RecordedActivity Sent(DiscordStandIn.DiscordClientStandIn discord, Action send)
     {
         // The first presence, sent at the start, and any earlier one may still be on their way.
         discord.WaitForActivities(1, TimeSpan.FromSeconds(10));
         Settle(discord);
         int count = discord.Activities.Count;
-        HostLoop.Steps(11, 0.5f);
-        Assert.True(discord.WaitForActivities(count + 1, TimeSpan.FromSeconds(10)));
-        // One sent on the title (a run starts there) may come in just before this one.
+        send();
+        // One sent on the title (a run starts there) may come in before this one.
+        Assert.True(System.Threading.SpinWait.SpinUntil(
+            () => discord.Activities.Count > count && discord.LastActivity.Details != "In the Main Menu", TimeSpan.FromSeconds(10)));
         Settle(discord);
         return discord.LastActivity;
     }

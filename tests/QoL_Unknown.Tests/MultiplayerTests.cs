@@ -18,6 +18,8 @@ public class MultiplayerTests : PluginTest
     {
         UIMainMenu.USERINPUT_NAME = playerName;
         Assert.True(TransportLiteNetLib.OnWantToConnect("127.0.0.1:7777", type));
+        // A player's next click comes a moment later; while the network was down the plug-in looks again only every half second.
+        HostLoop.Steps(40);
     }
 
     /// <summary>Joins a host from the main menu and runs frames until the host has placed this client in its world.</summary>

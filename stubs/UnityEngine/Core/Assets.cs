@@ -164,6 +164,9 @@ namespace UnityEngine
         public static void Register(string path, Object asset)
         {
             if (asset is GameObject go) MakePrefab(go);
+            // A prefab registered again in its place is gone, as if the host had never made it.
+            foreach (var old in s_Assets.Where(a => a.path == path && a.asset is GameObject && a.asset.GetType() == asset.GetType() && a.asset != asset).ToList())
+                Object.DestroyImmediate(old.asset);
             s_Assets.RemoveAll(a => a.path == path && a.asset.GetType() == asset.GetType());
             s_Assets.Add((path, asset));
         }
