@@ -33,4 +33,7 @@ public static class HostStart
 
     /// <summary>The plug-in built beside this program.</summary>
     public static string PluginDll => Path.Combine(AppContext.BaseDirectory, "QoL_Unknown.dll");
+
+    /// <summary>The stand-ins of the two soft-dependency plug-ins (multiplayer, content library), built beside this program.</summary>
+    public static string[] StandInPluginDlls => new[] { Path.Combine(AppContext.BaseDirectory, "CasualtiesMP.dll"), Path.Combine(AppContext.BaseDirectory, "CUCoreLib.dll") };
 }

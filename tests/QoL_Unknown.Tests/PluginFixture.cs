@@ -18,8 +18,7 @@ public sealed class PluginFixture
         // The version list is fetched from this machine, never from the internet.
         HostLoop.SetPaths(Path.Combine(Root, "AppData"), Path.Combine(Root, "Game_Data"));
         PlayerPrefs.SetString("qol.mods.versionsurl", "http://127.0.0.1:9/versions.json");
-        var dir = AppContext.BaseDirectory;
-        HostStart.Boot(Root, HostStart.PluginDll, Path.Combine(dir, "CasualtiesMP.dll"), Path.Combine(dir, "CUCoreLib.dll"));
+        HostStart.Boot(Root, HostStart.StandInPluginDlls.Prepend(HostStart.PluginDll).ToArray());
         GameHost.OpenMainMenu();
     }
 
