@@ -58,6 +58,7 @@ public static partial class GameHost
         WorldAreaObjects.AddToMainMenu(runScreen);
         SavingScenes.AddToRunScreen(runScreen);
         MenusAreaObjects.AddToMainMenu(runScreen);
+        ScaleWithScreen(scene);
     }
 
     private static void BuildGameScene(Scene scene)
@@ -72,5 +73,20 @@ public static partial class GameHost
         SavingScenes.AddToGameScene(player);
         InputAreaObjects.AddToGameScene(player);
         ConsoleAreaObjects.BuildWorld();
+        ScaleWithScreen(scene);
+    }
+
+    // The scene's screen canvases scale with the screen, as the game's do: 1920x1080 as reference, matching height.
+    private static void ScaleWithScreen(Scene scene)
+    {
+        foreach (var root in scene.GetRootGameObjects())
+            foreach (var canvas in root.GetComponentsInChildren<Canvas>(true))
+                if (canvas.isRootCanvas && canvas.GetComponent<CanvasScaler>() == null)
+                {
+                    var scaler = canvas.gameObject.AddComponent<CanvasScaler>();
+                    scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+                    scaler.referenceResolution = new Vector2(1920f, 1080f);
+                    scaler.matchWidthOrHeight = 1f;
+                }
     }
 }

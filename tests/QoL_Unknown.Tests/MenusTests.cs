@@ -243,10 +243,18 @@ public class MenusTests : PluginTest
         Assert.Equal(1, PlayerPrefs.GetInt("ShowFPSCounter"));
         Row(menu, "UI Scale").transform.GetChild(1).GetComponent<Slider>().value = 1.25f;
         Assert.Equal("125%", Row(menu, "UI Scale").transform.GetChild(2).GetComponent<TextMeshProUGUI>().text);
+        // The title's canvases and the counter's scale with the screen at a smaller reference.
+        HostLoop.Step();
+        var scalers = UnityEngine.Object.FindObjectsOfType<CanvasScaler>();
+        Assert.Equal(3, scalers.Length);
+        Assert.All(scalers, s => Assert.Equal(new Vector2(1536f, 864f), s.referenceResolution));
+        Assert.Equal(1.25f, PreRunScript.instance.mainCanvas.scaleFactor, 3);
         Row(menu, "FPS").transform.GetChild(1).GetComponent<Toggle>().isOn = false;
         HostLoop.Steps(2);
         Assert.Null(GameObject.Find("QoL_FPSCounter"));
         Row(menu, "UI Scale").transform.GetChild(1).GetComponent<Slider>().value = 1f;
+        HostLoop.Step();
+        Assert.Equal(1f, PreRunScript.instance.mainCanvas.scaleFactor, 3);
     }
 
     [Fact]

@@ -772,62 +772,77 @@ public class WorldTests : PluginTest
         HostLoop.Step();
     }
 
-    // G23: under a custom UI scale the game's UI scale follows the setting, a dragged item's image and the selected-item
-    // overlay sit on the pointer, a hovered item's tooltip stays on screen, and the wound view's item slots are moved
-    // by the scale (and put back at 100%).
+    // G23: at 2560x1440 a custom UI scale reaches the game's canvas scalers and the HUD's scale, a dragged item's image
+    // and the selected-item overlay sit on the pointer on the scaled canvas, a hovered item's tooltip stays on screen,
+    // and the wound view's item slots are moved by the scale; back at 100% all is put back and the tooltip is full size.
     [Fact]
     public void UiFixesFollowACustomUiScale()
     {
-        KeepingPrefs(new[] { "UIScale" }, () => InRun(() =>
+        Screen.SetResolution(2560, 1440, true);
+        try
         {
-            var cam = PlayerCamera.main;
-            cam.woundView.SetActive(true);
-            var slot = (RectTransform)cam.woundView.transform.Find("WoundItem");
-            Vector2 slotAt = slot.anchoredPosition;
-            float vanillaScale = GlobalDark.uiScale;
-            WithSetting("qol.video.uiscale", 1.5f, () =>
+            KeepingPrefs(new[] { "UIScale" }, () => InRun(() =>
             {
-                Assert.Equal(Mathf.Max(0.01f, PlayerCamera.uiScale), GlobalDark.uiScale, 3);
-                HostLoop.Step();
-                Assert.Equal(slotAt + new Vector2(0f, -0.5f * 400f * 0.5f), slot.anchoredPosition);
-                HostLoop.Step();
-                Assert.Equal(slotAt + new Vector2(0f, -100f), slot.anchoredPosition);
-
-                cam.dragItem = new GameObject("Dragged").AddComponent<Item>();
-                cam.dragImage.enabled = true;
-                cam.dragImage.rectTransform.localScale = new Vector3(2f, 2f, 1f);
-                HostInput.MousePosition = new Vector3(300f, 200f, 0f);
-                try
-                {
-                    HostLoop.Step();
-                    Assert.Equal(300f, cam.dragImage.rectTransform.position.x, 1);
-                    Assert.Equal(200f, cam.dragImage.rectTransform.position.y, 1);
-                    Assert.Equal(Vector3.one, cam.dragImage.rectTransform.localScale);
-                    Assert.False(cam.dragImage.raycastTarget);
-                    Assert.Equal(new Vector3(332f, 168f, 0f), cam.selectedItemOverlay.rectTransform.position);
-                    Assert.False(cam.selectedItemOverlay.raycastTarget);
-                }
-                finally { cam.dragItem = null; cam.dragImage.enabled = false; }
-
-                // An item at the screen's right edge: its tooltip box is kept inside the screen.
+                var cam = PlayerCamera.main;
+                var scalers = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.CanvasScaler>();
+                Assert.Equal(2, scalers.Length); // the camera's Canvas and the HUD's MainCanvas
+                cam.woundView.SetActive(true);
+                var slot = (RectTransform)cam.woundView.transform.Find("WoundItem");
+                Vector2 slotAt = slot.anchoredPosition;
+                float vanillaScale = GlobalDark.uiScale;
                 HostInput.MousePosition = new Vector3(Screen.width - 4f, Screen.height / 2f, 0f);
                 Vector3 at = Camera.main.ScreenToWorldPoint(HostInput.MousePosition);
                 var knife = CraftingAreaObjects.SpawnItem("knife", new Vector3(at.x, at.y, 0f));
                 try
                 {
-                    HostLoop.Steps(3);
-                    var tooltip = GlobalDark.main.tooltipRect;
-                    Assert.True(tooltip.gameObject.activeInHierarchy);
-                    var corners = new Vector3[4];
-                    tooltip.GetWorldCorners(corners);
-                    Assert.InRange(corners[2].x, 0f, Screen.width);
+                    WithSetting("qol.video.uiscale", 1.5f, () =>
+                    {
+                        Assert.Equal(Mathf.Max(0.01f, PlayerCamera.uiScale), GlobalDark.uiScale, 3);
+                        HostLoop.Step();
+                        Assert.All(scalers, s => Assert.Equal(new Vector2(1280f, 720f), s.referenceResolution));
+                        Assert.Equal(2f, cam.mainCanvas.scaleFactor, 3);
+                        Assert.Equal(2f, PlayerCamera.uiScale, 3);
+                        Assert.Equal(slotAt + new Vector2(0f, -0.5f * 400f * 0.5f), slot.anchoredPosition);
+                        HostLoop.Step();
+                        Assert.Equal(slotAt + new Vector2(0f, -100f), slot.anchoredPosition);
+
+                        // The item at the screen's right edge: its tooltip box is kept inside the screen.
+                        var tooltip = GlobalDark.main.tooltipRect;
+                        Assert.True(tooltip.gameObject.activeInHierarchy);
+                        var corners = new Vector3[4];
+                        tooltip.GetWorldCorners(corners);
+                        Assert.InRange(corners[2].x, 0f, Screen.width);
+
+                        cam.dragItem = new GameObject("Dragged").AddComponent<Item>();
+                        cam.dragImage.enabled = true;
+                        cam.dragImage.rectTransform.localScale = new Vector3(2f, 2f, 1f);
+                        HostInput.MousePosition = new Vector3(300f, 200f, 0f);
+                        try
+                        {
+                            HostLoop.Step();
+                            Assert.Equal(300f, cam.dragImage.rectTransform.position.x, 1);
+                            Assert.Equal(200f, cam.dragImage.rectTransform.position.y, 1);
+                            Assert.Equal(Vector3.one, cam.dragImage.rectTransform.localScale);
+                            Assert.Equal(2f, cam.dragImage.rectTransform.lossyScale.x, 3);
+                            Assert.False(cam.dragImage.raycastTarget);
+                            // 32 canvas units right of and below the pointer, twice that on the screen.
+                            Assert.Equal(new Vector3(364f, 136f, 0f), cam.selectedItemOverlay.rectTransform.position);
+                            Assert.False(cam.selectedItemOverlay.raycastTarget);
+                        }
+                        finally { cam.dragItem = null; cam.dragImage.enabled = false; }
+                        HostInput.MousePosition = new Vector3(Screen.width - 4f, Screen.height / 2f, 0f);
+                    });
+                    HostLoop.Steps(15);
+                    Assert.All(scalers, s => Assert.Equal(new Vector2(1920f, 1080f), s.referenceResolution));
+                    Assert.Equal(slotAt, slot.anchoredPosition);
+                    Assert.Equal(vanillaScale, GlobalDark.uiScale, 3);
+                    Assert.True(GlobalDark.main.tooltipRect.gameObject.activeInHierarchy);
+                    Assert.Equal(vanillaScale, GlobalDark.main.tooltipRect.localScale.x, 2);
                 }
                 finally { UnityEngine.Object.Destroy(knife.gameObject); }
-            });
-            HostLoop.Step();
-            Assert.Equal(slotAt, slot.anchoredPosition);
-            Assert.Equal(vanillaScale, GlobalDark.uiScale, 3);
-        }));
+            }));
+        }
+        finally { Screen.SetResolution(1920, 1080, true); }
     }
 
     // G24: Tab closes the trade menu, the console's input is cleared after it opens, a keypad code that holds

@@ -80,7 +80,10 @@ public partial class PlayerCamera : MonoBehaviour
         HandleWorldHover(ref usable);
     }
 
+    // The HUD's scale is its canvas's.
     private void LateUpdate()
     {
+        if (mainCanvas != null)
+            uiScale = mainCanvas.scaleFactor;
     }
 }

@@ -80,7 +80,7 @@ public partial class GlobalDark : MonoBehaviour
         showTooltip = false;
     }
 
-    /// <summary>The box sits at the pointer with the UI tooltip under it, or else the tip last set.</summary>
+    /// <summary>The box sits at the pointer with the UI tooltip under it, or else the tip last set; shown, it eases to the UI's scale.</summary>
     public void HandleTooltip()
     {
         var uiTooltip = UIUtil.GetUITooltip(UIUtil.GetEventSystemRaycastResults());
@@ -88,6 +88,8 @@ public partial class GlobalDark : MonoBehaviour
             tooltipText = uiTooltip;
         tooltipRect.position = Input.mousePosition;
         tooltipRect.gameObject.SetActive(showTooltip);
+        if (showTooltip)
+            tooltipRect.localScale = Vector3.Lerp(tooltipRect.localScale, Vector3.one * uiScale, Time.unscaledDeltaTime * 24f);
         tooltipNameObj.text = tooltipText.name;
         tooltipDescObj.text = tooltipText.desc;
     }

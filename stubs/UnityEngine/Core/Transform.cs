@@ -201,17 +201,24 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb && mb.m_Awakened && !mb.m_Destroyed) Messages.Send(mb, "OnRectTransformDimensionsChange");
         }
 
-        // A root overlay Canvas drives its RectTransform, as in Unity: it covers the screen (size = screen / scaleFactor,
-        // scale = scaleFactor, centred on the screen), so its world coordinates are screen pixels.
+        // A root overlay Canvas (no Canvas above it, whatever its parent) drives its RectTransform, as in Unity: it covers
+        // the screen (size = screen / scaleFactor, scale = scaleFactor, centred on the screen), so its world coordinates
+        // are screen pixels.
         Canvas DrivingCanvas()
         {
-            if (m_Parent != null || m_GameObject == null) return null;
+            if (m_GameObject == null) return null;
             var c = m_GameObject.GetComponent<Canvas>();
-            return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c : null;
+            return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay && c.isRootCanvas ? c : null;
         }
         static float Factor(Canvas c) => c.scaleFactor > 0 ? c.scaleFactor : 1f;
         Vector2 RootCanvasSize() => new Vector2(Screen.width, Screen.height) / Factor(DrivingCanvas());
-        internal override Vector3 GetLocalScale() { var c = DrivingCanvas(); return c != null ? Vector3.one * Factor(c) : m_LocalScale; }
+        internal override Vector3 GetLocalScale()
+        {
+            var c = DrivingCanvas();
+            if (c == null) return m_LocalScale;
+            var s = m_Parent == null ? Vector3.one : m_Parent.lossyScale;
+            return new Vector3(Factor(c) / s.x, Factor(c) / s.y, Factor(c) / s.z);
+        }
 
         // Size of the parent rectangle: the parent RectTransform's rect, or the screen for a root.
         internal Vector2 ParentSize() => m_Parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
@@ -235,7 +242,11 @@ namespace UnityEngine
         }
         internal override Vector3 GetLocalPosition()
         {
-            if (DrivingCanvas() != null) return new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+            if (DrivingCanvas() != null)
+            {
+                var centre = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+                return m_Parent == null ? centre : m_Parent.InverseTransformPoint(centre);
+            }
             var v = m_AnchoredPosition + AnchorReference();
             return new Vector3(v.x, v.y, m_LocalPosition.z);
         }

@@ -1,4 +1,5 @@
-// Stand-in for Unity UI's CanvasScaler and GraphicRaycaster: settings as values; the raycaster finds nothing itself
+// Stand-in for Unity UI's CanvasScaler and GraphicRaycaster: settings as values (a screen-size scaler sets its
+// canvas's scale factor each frame); the raycaster finds nothing itself
 // (EventSystem.RaycastAll reports what the host sets).
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -27,6 +28,17 @@ namespace UnityEngine.UI
         public float fallbackScreenDPI { get; set; } = 96f;
         public float defaultSpriteDPI { get; set; } = 96f;
         public float dynamicPixelsPerUnit { get; set; } = 1f;
+
+        // Each frame, as Unity's: scaling with the screen, the canvas's scale factor is the screen over the reference
+        // resolution, taken between width (0) and height (1) by matchWidthOrHeight on a log scale.
+        protected virtual void Update()
+        {
+            var c = GetComponent<Canvas>();
+            if (c == null || uiScaleMode != ScaleMode.ScaleWithScreenSize) return;
+            float logWidth = Mathf.Log(Screen.width / referenceResolution.x, 2f);
+            float logHeight = Mathf.Log(Screen.height / referenceResolution.y, 2f);
+            c.scaleFactor = Mathf.Pow(2f, Mathf.Lerp(logWidth, logHeight, matchWidthOrHeight));
+        }
     }
 
     [RequireComponent(typeof(Canvas))]
