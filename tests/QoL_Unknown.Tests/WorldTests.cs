@@ -790,7 +790,8 @@ public class WorldTests : PluginTest
                 var slot = (RectTransform)cam.woundView.transform.Find("WoundItem");
                 Vector2 slotAt = slot.anchoredPosition;
                 float vanillaScale = GlobalDark.uiScale;
-                HostInput.MousePosition = new Vector3(Screen.width - 4f, Screen.height / 2f, 0f);
+                var edge = new Vector3(Screen.width - 4f, Screen.height / 2f, 0f);
+                HostInput.MousePosition = edge;
                 Vector3 at = Camera.main.ScreenToWorldPoint(HostInput.MousePosition);
                 var knife = CraftingAreaObjects.SpawnItem("knife", new Vector3(at.x, at.y, 0f));
                 try
@@ -830,7 +831,7 @@ public class WorldTests : PluginTest
                             Assert.False(cam.selectedItemOverlay.raycastTarget);
                         }
                         finally { cam.dragItem = null; cam.dragImage.enabled = false; }
-                        HostInput.MousePosition = new Vector3(Screen.width - 4f, Screen.height / 2f, 0f);
+                        HostInput.MousePosition = edge;
                     });
                     HostLoop.Steps(15);
                     Assert.All(scalers, s => Assert.Equal(new Vector2(1920f, 1080f), s.referenceResolution));
