@@ -81,6 +81,8 @@ namespace QoL_Unknown
                 RawNextLightSetIds.Clear();
                 ProcessedSoundCannons.Clear();
                 RefreshSettingsFromPrefs();
+                // Lights loaded with the scene hold their serialized, unscaled intensity.
+                appliedLightScale = 100f;
                 // Lights already in the new scene get the current MasterLightScale. Jump pad
                 // lights are registered later, after world generation.
                 SweepAllLights();

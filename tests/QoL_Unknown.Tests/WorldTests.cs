@@ -153,6 +153,9 @@ public class WorldTests : PluginTest
             Assert.Equal(0.8f, light.intensity, 3);
         }
         finally { UnityEngine.Object.DestroyImmediate(light.gameObject); }
+        // A level's own lights load at the game's intensity and are halved as it loads.
+        WithSetting("qol.video.intensity", 50f, () => InRun(() =>
+            Assert.Equal(0.5f, GameObject.Find("Global Light 2D").GetComponent<Light2D>().intensity, 3)));
     }
 
     // G2: at 25% the camera's pain and blood shader values are blended toward neutral; at 100% they stay the game's.

@@ -28,7 +28,7 @@ public static class WorldAreaObjects
 
     /// <summary>
     /// The game scene's camera passes, brain flash, drag image, death screen and scanner arrow, the body's talker and
-    /// vomiter, the minigame screen, the radiation line, the music manager and the line-of-sight overlay.
+    /// vomiter, the minigame screen, the radiation line, the music manager, the line-of-sight overlay and the global light.
     /// </summary>
     public static void AddToGameScene(PlayerCamera player)
     {
@@ -36,6 +36,7 @@ public static class WorldAreaObjects
         player.blurPass = new Material(Shader.Find("BlurPass"));
         player.damagePass = new Material(Shader.Find("DamagePass"));
         new GameObject("SightLimiter").transform.SetParent(player.transform, false);
+        new GameObject("Global Light 2D", typeof(UnityEngine.Rendering.Universal.Light2D));
 
         var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
         canvas.transform.SetParent(player.transform, false);
