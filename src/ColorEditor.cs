@@ -423,7 +423,10 @@ namespace QoL_Unknown
                 {
                     ColorEditor.Commit();
                 }
-                ColorEditor.overlay = null;
+                if (ColorEditor.overlay == gameObject)
+                {
+                    ColorEditor.overlay = null;
+                }
             }
         }
 

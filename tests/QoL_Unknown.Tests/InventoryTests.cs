@@ -663,6 +663,13 @@ public class InventoryTests : PluginTest, IDisposable
             Color tint = ButtonOf(rock).GetComponent<Image>().color;
             Assert.Equal(0f, tint.r);
             Assert.Equal(1f, tint.g);
+            // Right-clicking a swatch while the editor is open puts that swatch's editor in its place, and it still closes.
+            Click(FindDeep(Cam.itemCustomizer.transform, "QoL_AddSwatch").GetComponent<Button>());
+            ExecuteEvents.Execute(swatch.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
+            HostLoop.Step();
+            Click(FindDeep(Cam.mainCanvas.transform, "Btn_saveconfirm").GetComponent<Button>());
+            HostLoop.Step();
+            Assert.Null(GameObject.Find("QoL_ColorEditor"));
         }
         finally { DeleteCustomColour(rock); }
         Cam.OpenItemCustomizer(rock);
