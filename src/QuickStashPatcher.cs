@@ -385,6 +385,15 @@ namespace QoL_Unknown
             int? firstEmptySlot = FirstEmptyQuickStashSlot(body, item);
             if (firstEmptySlot != null)
             {
+                if (item.transform.parent != null)
+                {
+                    var oldContainer = item.transform.parent.GetComponent<Container>();
+                    if (oldContainer)
+                        oldContainer.UnloadItem(item);
+                    else if (body.HoldingItem(item))
+                        body.DropItem(item);
+                }
+
                 body.PickUpItem(item, firstEmptySlot.Value);
                 MultiplayerCompat.MarkItemMoved(item, true);
                 cam.PlayUISound(PlayerCamera.UISoundType.pickup1, 1f);
@@ -493,6 +502,15 @@ namespace QoL_Unknown
             int? firstEmptySlot = FirstEmptyQuickStashSlot(body, item);
             if (firstEmptySlot != null)
             {
+                if (item.transform.parent != null)
+                {
+                    var oldContainer = item.transform.parent.GetComponent<Container>();
+                    if (oldContainer)
+                        oldContainer.UnloadItem(item);
+                    else if (body.HoldingItem(item))
+                        body.DropItem(item);
+                }
+
                 body.PickUpItem(item, firstEmptySlot.Value);
                 MultiplayerCompat.MarkItemMoved(item, true);
 
