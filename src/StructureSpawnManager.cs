@@ -54,10 +54,19 @@ namespace QoL_Unknown
                     return kvp.Value;
             }
 
-            // The pref lookup uses the stripped, unprefixed name.
+            // The pref lookup uses the stripped name, then any known name ending in "/" plus it.
             string key = "StructMult_" + cleanName;
             if (!PlayerPrefs.HasKey(key))
-                return 1f;
+            {
+                string prefixed = GetAllStructures().FirstOrDefault(s =>
+                    s.EndsWith("/" + cleanName, StringComparison.OrdinalIgnoreCase) &&
+                    PlayerPrefs.HasKey("StructMult_" + s));
+                if (prefixed == null)
+                    return 1f;
+
+                cleanName = prefixed;
+                key = "StructMult_" + prefixed;
+            }
 
             stored = NormalizeMultiplier(PlayerPrefs.GetFloat(key));
             Multipliers[cleanName] = stored;
