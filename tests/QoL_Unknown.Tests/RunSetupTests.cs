@@ -218,6 +218,9 @@ public class RunSetupTests : PluginTest
             vsync.value = true;
             GameHost.OpenMainMenu();
             Assert.Equal(60, Application.targetFrameRate);
+            Assert.Equal(0, QualitySettings.vSyncCount);
+            GameHost.StartRun();
+            Assert.Equal(1, QualitySettings.vSyncCount);
             vsync.value = false;
             frameRate.value = 240;
             GameHost.OpenMainMenu();

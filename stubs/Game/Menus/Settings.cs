@@ -16,10 +16,12 @@ public partial class Settings
     /// <summary>The game's own settings (those the plug-in reads by name), at their defaults.</summary>
     public static List<Setting> DefaultSettings()
     {
+        var vsync = new SettingBool { name = "vsync", category = Setting.SettingCategory.Video, value = true };
+        vsync.apply = () => QualitySettings.vSyncCount = vsync.value ? 1 : 0;
         var defaults = new List<Setting>
         {
             new SettingInt { name = "framerate", category = Setting.SettingCategory.Video, value = 60, min = 30, max = 240 },
-            new SettingBool { name = "vsync", category = Setting.SettingCategory.Video, value = true },
+            vsync,
             new SettingBool { name = "pixelate", category = Setting.SettingCategory.Video, value = false },
             new SettingFloat { name = "brightness", category = Setting.SettingCategory.Video, value = 1f, min = 0f, max = 2f },
             new SettingFloat { name = "screenshake", category = Setting.SettingCategory.Video, value = 1f, min = 0f, max = 1f },
