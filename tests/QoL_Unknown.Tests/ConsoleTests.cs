@@ -1,4 +1,4 @@
-// The console jobs (C1-C16): each command typed into the game console as a player would, with one harmless
+// The console jobs: each command typed into the game console as a player would, with one harmless
 // mistake the command checks for, and the suggestion box driven by keys.
 using System;
 using System.Linq;

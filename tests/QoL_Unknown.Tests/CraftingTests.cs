@@ -1,4 +1,4 @@
-// Crafting jobs (D1-D10) on the stand-in's small recipe book: rope = fiber + fiber (INT 1);
+// Crafting jobs on the stand-in's small recipe book: rope = fiber + fiber (INT 1);
 // spear = stick + rope + a cutting tool of 0.25 that is kept and worn (INT 2).
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using QoL_Unknown;
 using Xunit;
 
-// Inventory and containers (E1-E14). Each test starts its own run and works the inventory as a player does:
+// Inventory and containers. Each test starts its own run and works the inventory as a player does:
 // hovering buttons, pressing the mod's keys, dropping items on item buttons, clicking the plug-in's buttons.
 public class InventoryTests : PluginTest, IDisposable
 {
@@ -90,7 +90,7 @@ public class InventoryTests : PluginTest, IDisposable
     private static Transform FindDeep(Transform root, string name)
         => root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 
-    // E1: the Quick Stash key moves the hovered item into the best carried container ("belt" ranks before others).
+    // The Quick Stash key moves the hovered item into the best carried container ("belt" ranks before others).
     [Fact]
     public void QuickStashMovesHoveredItemIntoBestCarriedContainer()
     {
@@ -110,7 +110,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.DoesNotContain(Cam.containerUnloadButtons, b => b != null && b.activeSelf && b.GetComponent<InvButton>().refItem == rock);
     }
 
-    // E1 rules: a wearable is worn, a container holding items goes to a body slot, Shift sends an item to a body slot.
+    // A wearable is worn, a container holding items goes to a body slot, Shift sends an item to a body slot.
     [Fact]
     public void QuickStashWearsWearablesAndSendsFullContainersAndShiftToSlots()
     {
@@ -152,7 +152,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Contains(Body.slots, s => s.item == spear && s.isHand);
     }
 
-    // E2: the Sort button beside the weight display packs loose belt items into a carried container.
+    // The Sort button beside the weight display packs loose belt items into a carried container.
     [Fact]
     public void SortButtonPacksLooseItemsIntoContainers()
     {
@@ -171,7 +171,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.False(Body.HoldingItem(4) || Body.HoldingItem(5));
     }
 
-    // E2 rules: hands stay unless Shift is held at click time; favourited items never move.
+    // Hands stay unless Shift is held at click time; favourited items never move.
     [Fact]
     public void SortLeavesHandsWithoutShiftAndFavouritesAlways()
     {
@@ -195,7 +195,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Same(favourite, Body.GetItem(5));
     }
 
-    // E2 rule: once the load is heavy, tagged items fill the container restricted to their tag and the rest go
+    // Once the load is heavy, tagged items fill the container restricted to their tag and the rest go
     // where they weigh least; an untagged item never enters a restricted container.
     [Fact]
     public void HeavySortFillsTaggedContainersThenLightestOnes()
@@ -225,7 +225,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Equal(0, heavy.GetComponent<Container>().itemCount);
     }
 
-    // E3: Shift-drag pours one liquid container into another; Alt-drag inserts an item into a container.
+    // Shift-drag pours one liquid container into another; Alt-drag inserts an item into a container.
     [Fact]
     public void DragKeybindsPourAndInsert()
     {
@@ -254,7 +254,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.False(Body.HoldingItem(4));
     }
 
-    // E3 rules: Alt-drag swaps two containers between their places; a drop on the drain empties a bottle.
+    // Alt-drag swaps two containers between their places; a drop on the drain empties a bottle.
     [Fact]
     public void DragKeybindsSwapContainersAndDrain()
     {
@@ -282,7 +282,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Equal(0f, bottle.GetComponent<WaterContainerItem>().CurrentTotal);
     }
 
-    // E4: with Shift held, dropping a container on another moves what fits into it and swaps nothing.
+    // With Shift held, dropping a container on another moves what fits into it and swaps nothing.
     [Fact]
     public void ContainerOnContainerMovesContents()
     {
@@ -304,7 +304,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Same(source, Body.GetItem(3));
     }
 
-    // E5: holding the alt-view key labels every nearby item, more than the game's 16.
+    // Holding the alt-view key labels every nearby item, more than the game's 16.
     [Fact]
     public void CtrlLabelsShowUpToSixtyFourItems()
     {
@@ -325,7 +325,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.DoesNotContain(hover.GetComponentsInChildren<ItemLabel>(true), l => l.gameObject.activeSelf);
     }
 
-    // E5 rule: in the game's toggle mode one press keeps the labels up and the next press takes them down.
+    // In the game's toggle mode one press keeps the labels up and the next press takes them down.
     [Fact]
     public void CtrlLabelsFollowToggleMode()
     {
@@ -357,7 +357,7 @@ public class InventoryTests : PluginTest, IDisposable
         return id;
     }
 
-    // E6: a wheel notch over the right half scrolls a long container one row, clamped to the content's end.
+    // A wheel notch over the right half scrolls a long container one row, clamped to the content's end.
     [Fact]
     public void ContainerScrollsByWheelAndStopsAtTheEnd()
     {
@@ -402,7 +402,7 @@ public class InventoryTests : PluginTest, IDisposable
         }
     }
 
-    // E6 rule: with stacking off, a container of more than 36 items (laid out three to a row) scrolls only
+    // With stacking off, a container of more than 36 items (laid out three to a row) scrolls only
     // until its last row, never past it into empty space.
     [Fact]
     public void LongContainerScrollStopsAtItsLastRow()
@@ -432,7 +432,7 @@ public class InventoryTests : PluginTest, IDisposable
         finally { QoLModuleManager.SetEnabled("qol_inv_stacking", was); }
     }
 
-    // E7: duplicates collapse to one "(xN)" head and expand while it is hovered, then collapse again.
+    // Duplicates collapse to one "(xN)" head and expand while it is hovered, then collapse again.
     [Fact]
     public void DuplicateItemsStackAndExpandOnHover()
     {
@@ -456,7 +456,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.True(ButtonOf(stone).gameObject.activeSelf);
     }
 
-    // E7 rule: liquid containers of one kind stack only when the liquid-stacking row is on.
+    // Liquid containers of one kind stack only when the liquid-stacking row is on.
     [Fact]
     public void LiquidContainersStackOnlyWhenAllowed()
     {
@@ -484,7 +484,7 @@ public class InventoryTests : PluginTest, IDisposable
         }
     }
 
-    // E8: items in an opened ground container are in reach and in sight only while the container itself is;
+    // Items in an opened ground container are in reach and in sight only while the container itself is;
     // a held container keeps the game's own check.
     [Fact]
     public void GroundContainerReachIsMeasuredFromTheContainer()
@@ -509,7 +509,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.True(Body.DoPickupCheck(rock, true));
     }
 
-    // E9: an item ticking before any world exists neither runs its world lookup nor throws.
+    // An item ticking before any world exists neither runs its world lookup nor throws.
     [Fact]
     public void ItemUpdateWithoutWorldIsSkipped()
     {
@@ -534,7 +534,7 @@ public class InventoryTests : PluginTest, IDisposable
         }
     }
 
-    // E11: more than 20 worn items show as two rows of ten; a wheel notch over them moves one row on.
+    // More than 20 worn items show as two rows of ten; a wheel notch over them moves one row on.
     [Fact]
     public void WearableCarouselScrollsByRow()
     {
@@ -558,7 +558,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Same(worn[0], Cam.unwearButtons[15].GetComponent<InvButton>().refItem);
     }
 
-    // E12: the eye button hides a worn item, marks its tooltip, and the hidden state survives save and load.
+    // The eye button hides a worn item, marks its tooltip, and the hidden state survives save and load.
     [Fact]
     public void HiddenWearableStaysHiddenAfterSaveAndLoad()
     {
@@ -593,7 +593,7 @@ public class InventoryTests : PluginTest, IDisposable
         finally { SaveSystem.loadedRun = false; }
     }
 
-    // E12 rules: a non-wearable gets no eye button; the frame widens for the eye only while it shows, in every run.
+    // A non-wearable gets no eye button; the frame widens for the eye only while it shows, in every run.
     [Fact]
     public void EyeButtonOnlyForWearablesAndFrameFitsItInEachRun()
     {
@@ -644,7 +644,7 @@ public class InventoryTests : PluginTest, IDisposable
         HostLoop.Step();
     }
 
-    // E13: the plus button opens the RGB editor; a saved colour becomes a swatch that tags and tints the item.
+    // The plus button opens the RGB editor; a saved colour becomes a swatch that tags and tints the item.
     [Fact]
     public void CustomSwatchColourIsKeptAndTintsTheItem()
     {
@@ -676,7 +676,7 @@ public class InventoryTests : PluginTest, IDisposable
         Assert.Equal(before, CustomSwatchCells().Count);
     }
 
-    // E13 rule: the custom colour of a carried item is saved with the run and comes back on load.
+    // The custom colour of a carried item is saved with the run and comes back on load.
     [Fact]
     public void CustomSwatchTagSurvivesSaveAndLoad()
     {
@@ -709,7 +709,7 @@ public class InventoryTests : PluginTest, IDisposable
         }
     }
 
-    // E14: with the setting on, untagged items are tinted by category; a coloured item keeps its colour.
+    // With the setting on, untagged items are tinted by category; a coloured item keeps its colour.
     [Fact]
     public void CategoryTintColoursUntaggedItems()
     {

@@ -21,7 +21,7 @@ public class MenusTests : PluginTest
 {
     public MenusTests(PluginFixture fixture) : base(fixture) { }
 
-    // ---- A3 / B1: module switches and the title-screen list ----
+    // ---- module switches and the title-screen list ----
 
     [Fact]
     public void ModuleSwitchesFallBackToDefaultsAndProviderUntilSet()
@@ -144,7 +144,7 @@ public class MenusTests : PluginTest
         }
     }
 
-    // ---- B2 / B3: options button, pause key, build tag ----
+    // ---- options button, pause key, build tag ----
 
     [Fact]
     public void BuildTagSaysModded()
@@ -201,7 +201,7 @@ public class MenusTests : PluginTest
         }
     }
 
-    // ---- B4 - B11: mod rows in the settings menu ----
+    // ---- mod rows in the settings menu ----
 
     [Fact]
     public void ModRowValueIsSavedInSettingsJsonAndResetRestoresDefaults()
@@ -456,7 +456,7 @@ public class MenusTests : PluginTest
         QoLModuleManager.SetEnabled("qol_inv_stacking", true);
     }
 
-    // ---- B12 - B14: Mods tab, presets, version check ----
+    // ---- Mods tab, presets, version check ----
 
     [Fact]
     public void ModsTabDisablesAPluginByRenamingAndQueuesARenameThatFails()
@@ -572,7 +572,7 @@ public class MenusTests : PluginTest
         Assert.Contains("Opened Nexus page", output);
     }
 
-    // ---- B15 / B16 / A5: search, keybind rows ----
+    // ---- search, keybind rows ----
 
     [Fact]
     public void SearchBoxHidesRowsThatDoNotMatchAndKeepsTheQueryAcrossTabs()
@@ -621,7 +621,7 @@ public class MenusTests : PluginTest
         Assert.Contains("{\"name\":\"qol.input.quickstash\",\"value\":" + (int)KeyCode.K + "}", File.ReadAllText(settings.Path));
     }
 
-    // ---- B20: settings re-applied when a run starts ----
+    // ---- settings re-applied when a run starts ----
 
     [Fact]
     public void SettingsAreAppliedAgainWhenARunStarts()

@@ -1,4 +1,4 @@
-// Multiplayer jobs (J1-J18) with the multiplayer plug-in's stand-in: a session is started through that plug-in's
+// Multiplayer jobs with the multiplayer plug-in's stand-in: a session is started through that plug-in's
 // own entry points, the process plays host and client in turn, and every test ends its session in finally.
 using System;
 using System.Collections.Generic;
@@ -68,7 +68,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J8_ClientHealIsForwardedAndTheHostHealsThatBody()
+    public void ClientHealIsForwardedAndTheHostHealsThatBody()
     {
         try
         {
@@ -107,7 +107,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J1_OfflineAndHostRunHealThemselves()
+    public void OfflineAndHostRunHealThemselves()
     {
         try
         {
@@ -126,7 +126,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J8_ClientCommandsAreRefusedWithoutHostCheatsAndSpawnIsCreatedOnTheHost()
+    public void ClientCommandsAreRefusedWithoutHostCheatsAndSpawnIsCreatedOnTheHost()
     {
         try
         {
@@ -164,7 +164,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J3_HostSeedReachesTheJoiningClient()
+    public void HostSeedReachesTheJoiningClient()
     {
         try
         {
@@ -189,7 +189,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J14_BodyFieldsAreReadByPlayerName()
+    public void BodyFieldsAreReadByPlayerName()
     {
         try
         {
@@ -211,7 +211,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J16_QoLButtonIgnoresClicksWhileTheMultiplayerMenuIsOpen()
+    public void QoLButtonIgnoresClicksWhileTheMultiplayerMenuIsOpen()
     {
         try
         {
@@ -284,7 +284,7 @@ public class MultiplayerTests : PluginTest
     private static bool Carries(Body body, string id) => body.GetComponentsInChildren<Item>(true).Any(i => i.id == id);
 
     [Fact]
-    public void J2_QoLSlotLoadsAreRefusedInMultiplayer()
+    public void QoLSlotLoadsAreRefusedInMultiplayer()
     {
         ClearSaves();
         try
@@ -316,7 +316,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J2_HostStartsFromAnImportedSingleplayerSlot()
+    public void HostStartsFromAnImportedSingleplayerSlot()
     {
         ClearSaves();
         try
@@ -348,7 +348,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J4_HostSavesABundleWithTheWorldgenState()
+    public void HostSavesABundleWithTheWorldgenState()
     {
         ClearSaves();
         try
@@ -373,7 +373,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J5_J6_HostLoadsABundleWithAClientThatKeepsItsItemsAndJoinsTheHost()
+    public void HostLoadsABundleWithAClientThatKeepsItsItemsAndJoinsTheHost()
     {
         ClearSaves();
         string address = UIMainMenu.USERINPUT_IPPORT;
@@ -410,7 +410,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J7_ClientRestoresItsItemsFromASnapshot()
+    public void ClientRestoresItsItemsFromASnapshot()
     {
         ClearSaves();
         try
@@ -450,7 +450,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J12_HostGivesAJoiningPlayerTheQuickstartKit()
+    public void HostGivesAJoiningPlayerTheQuickstartKit()
     {
         try
         {
@@ -470,7 +470,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J13_ClientSeesTheHostsCannonCharging()
+    public void ClientSeesTheHostsCannonCharging()
     {
         try
         {
@@ -512,7 +512,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J10_QuickStashSendsNoPointPing()
+    public void QuickStashSendsNoPointPing()
     {
         try
         {
@@ -548,7 +548,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J9_InventoryMovesGoThroughTheItemSync()
+    public void InventoryMovesGoThroughTheItemSync()
     {
         try
         {
@@ -578,7 +578,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J11_ClientAutocraftAsksTheHostForEachCraftInOrder()
+    public void ClientAutocraftAsksTheHostForEachCraftInOrder()
     {
         try
         {
@@ -601,7 +601,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J17_AnItemDrawnAboveAPlayerKeepsTheHover()
+    public void AnItemDrawnAboveAPlayerKeepsTheHover()
     {
         try
         {
@@ -627,7 +627,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J15_AClientsSlotSaveIsALocalSnapshot()
+    public void AClientsSlotSaveIsALocalSnapshot()
     {
         ClearSaves();
         try
@@ -651,7 +651,7 @@ public class MultiplayerTests : PluginTest
     }
 
     [Fact]
-    public void J18_ALoadedSlotGivesNoSecondStarterLight()
+    public void ALoadedSlotGivesNoSecondStarterLight()
     {
         ClearSaves();
         try

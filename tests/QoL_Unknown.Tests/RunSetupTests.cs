@@ -1,4 +1,4 @@
-// The run-setup jobs (F3, F12-F15): what a player sets on the run screen before starting a run (seed field,
+// The run-setup jobs: what a player sets on the run screen before starting a run (seed field,
 // world-settings rows, preset code) and what the run then does with it.
 using System.Linq;
 using QoL_Unknown;

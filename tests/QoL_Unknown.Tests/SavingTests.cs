@@ -118,7 +118,6 @@ public class SavingTests : PluginTest
 
     static ushort[,] Blocks(WorldGeneration world) => Traverse.Create(world).Field<ushort[,]>("worldBlocks").Value;
 
-    // F1
     [Fact]
     public void PauseMenuSlotSavesOnSecondClickAndLoadsTheRunBack()
     {
@@ -228,7 +227,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // F2
     [Fact]
     public void MainMenuLoadButtonOpensTheSlotPanel()
     {
@@ -310,7 +308,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // F4
     [Fact]
     public void PeriodicAutosaveWritesAutosaveAndLeavesSaveIntact()
     {
@@ -369,7 +366,6 @@ public class SavingTests : PluginTest
         }
     }
 
-    // F5
     [Fact]
     public void AutosaveOnExitWhenTheSettingIsOn()
     {
@@ -398,7 +394,6 @@ public class SavingTests : PluginTest
         }
     }
 
-    // F6
     [Fact]
     public void AutosaveIsDeletedOnDeathOnlyWhenTheSettingIsOn()
     {
@@ -430,7 +425,6 @@ public class SavingTests : PluginTest
         }
     }
 
-    // F7
     [Fact]
     public void SaveWritesTheSourceDepthAndResumesOnTheSameLayer()
     {
@@ -452,7 +446,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // F8
     [Fact]
     public void SlotCarriesRadiationLineCargoAndLayerTime()
     {
@@ -486,7 +479,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // F9
     [Fact]
     public void InDepthSaveRestoresChangedTerrainAndFluid()
     {
@@ -514,7 +506,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // F10
     [Fact]
     public void PauseMenuTimerStopsInGameTimeWhilePaused()
     {
@@ -542,7 +533,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // F11
     [Fact]
     public void DrillPodSaveKeepsCargoAndArrivesOnTheNextLayerWithoutTheIntroPanel()
     {
@@ -588,7 +578,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // F16
     [Fact]
     public void CuCoreLibBodyStateCrossesTheDrillPod()
     {
@@ -612,7 +601,6 @@ public class SavingTests : PluginTest
         }
     }
 
-    // C13
     [Fact]
     public void SeedCommandPrintsTheTypedSeed()
     {
@@ -634,7 +622,6 @@ public class SavingTests : PluginTest
         }
     }
 
-    // C14
     [Fact]
     public void SaveAndQuitSavesAndReturnsToTheMenu()
     {
@@ -657,7 +644,6 @@ public class SavingTests : PluginTest
         finally { End(); }
     }
 
-    // A2
     [Fact]
     public void RegisteredLayerBannerShowsOnTheSlotRow()
     {

@@ -17,7 +17,7 @@ public class StartTests : PluginTest
         Assert.Contains("Bob/Head.muscleHealth</color> = <color=yellow>100", output);
     }
 
-    // C6, C10: what bind wrote to console.json is read again at the next start.
+    // What bind wrote to console.json is read again at the next start.
     [Fact]
     public void BindsAndCustomCommandsComeBackAtTheNextStart()
     {

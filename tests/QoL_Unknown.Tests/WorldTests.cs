@@ -128,7 +128,7 @@ public class WorldTests : PluginTest
         finally { GameHost.OpenMainMenu(); }
     }
 
-    // G1: at 50% every light the game sets is written at half, and a sweep brings lights back when it returns to 100%.
+    // At 50% every light the game sets is written at half, and a sweep brings lights back when it returns to 100%.
     [Fact]
     public void LightIntensityScalesEveryLight()
     {
@@ -158,7 +158,7 @@ public class WorldTests : PluginTest
             Assert.Equal(0.5f, GameObject.Find("Global Light 2D").GetComponent<Light2D>().intensity, 3)));
     }
 
-    // G2: at 25% the camera's pain and blood shader values are blended toward neutral; at 100% they stay the game's.
+    // At 25% the camera's pain and blood shader values are blended toward neutral; at 100% they stay the game's.
     [Fact]
     public void ScreenEffectIntensityBlendsShadersTowardNeutral()
     {
@@ -178,7 +178,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G3: anti-epilepsy caps the brain flash and a launching jump pad's flash, and tones down a spent sound cannon once.
+    // Anti-epilepsy caps the brain flash and a launching jump pad's flash, and tones down a spent sound cannon once.
     [Fact]
     public void AntiEpilepsyClampsFlashes()
     {
@@ -216,7 +216,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G4: with zoom on, holding minus widens the view, and switching zoom off restores the camera's size.
+    // With zoom on, holding minus widens the view, and switching zoom off restores the camera's size.
     [Fact]
     public void CameraZoomKeysZoomAndRestore()
     {
@@ -234,7 +234,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G5: loud clips are turned down (firearms less than blasts), high pitch is capped; with the module off only the cap stays.
+    // Loud clips are turned down (firearms less than blasts), high pitch is capped; with the module off only the cap stays.
     [Fact]
     public void AudioSafetyLowersLoudClipsAndCapsPitch()
     {
@@ -255,7 +255,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G6: `noise change` sets a per-sound volume that replaces the built-in cut (also with the module off), is
+    // `noise change` sets a per-sound volume that replaces the built-in cut (also with the module off), is
     // listed, survives a reload from PlayerPrefs and is removed again; bad input is refused.
     [Fact]
     public void NoiseCommandOverridesASoundsVolume()
@@ -287,7 +287,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G7: tracks from the Music folder are listed before the built-in ones, in clip list and dropdown alike.
+    // Tracks from the Music folder are listed before the built-in ones, in clip list and dropdown alike.
     [Fact]
     public void CustomMusicIsListedFirst()
     {
@@ -316,7 +316,7 @@ public class WorldTests : PluginTest
         }
     }
 
-    // G8: each death screen is written as a report; the arrows browse older ones (wrapping) and the counter follows.
+    // Each death screen is written as a report; the arrows browse older ones (wrapping) and the counter follows.
     [Fact]
     public void CasualtyReportsAreSavedAndBrowsed()
     {
@@ -347,7 +347,7 @@ public class WorldTests : PluginTest
         }
     }
 
-    // G9: with emetophobia on a vomit shows no particles and no mouth effects but still costs food and water;
+    // With emetophobia on a vomit shows no particles and no mouth effects but still costs food and water;
     // a vomit particle gets blank splats, also when it has no particle system.
     [Fact]
     public void EmetophobiaHidesVomitButKeepsItsCost()
@@ -383,7 +383,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G10: entity density scales each entity's spawn range (x0 places none), a content library building's too,
+    // Entity density scales each entity's spawn range (x0 places none), a content library building's too,
     // and the elder thornback limit of three.
     [Fact]
     public void EntityDensityScalesSpawnsAndTheElderLimit()
@@ -414,7 +414,7 @@ public class WorldTests : PluginTest
         }
     }
 
-    // G11: structure density x0 removes life pods and drop capsules, and rolls away a named structure with its entity;
+    // Structure density x0 removes life pods and drop capsules, and rolls away a named structure with its entity;
     // a content library structure's count is scaled for the run and put back after it.
     [Fact]
     public void StructureDensityRemovesStructures()
@@ -445,7 +445,7 @@ public class WorldTests : PluginTest
         }));
     }
 
-    // G12: with V6 titanium on, layers above depth 4 get ilmenite veins; off, the game's ore pass runs.
+    // With V6 titanium on, layers above depth 4 get ilmenite veins; off, the game's ore pass runs.
     [Fact]
     public void V6IlmeniteReplacesTheOrePassOnEarlyLayers()
     {
@@ -457,7 +457,7 @@ public class WorldTests : PluginTest
         InRun(() => Assert.Equal(0, CountBlocks(34)));
     }
 
-    // G13: faster minigames (wider lockpick angle, 5-9 digit keypad codes), a tool found inside a carried bag,
+    // Faster minigames (wider lockpick angle, 5-9 digit keypad codes), a tool found inside a carried bag,
     // and the keypad screen raised above the save panel while it runs.
     [Fact]
     public void MinigamesAreFasterAndFindToolsInBags()
@@ -521,7 +521,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G14: disabling the radline switches an active one off and keeps it from starting again.
+    // Disabling the radline switches an active one off and keeps it from starting again.
     [Fact]
     public void DisabledRadlineNeverActivates()
     {
@@ -540,7 +540,7 @@ public class WorldTests : PluginTest
         }));
     }
 
-    // G15: a charging sound cannon gets a yellow arrow above the player pointing at it and one spoken warning;
+    // A charging sound cannon gets a yellow arrow above the player pointing at it and one spoken warning;
     // the arrow goes when it fires, and none shows with the module off or with damaged hearing.
     [Fact]
     public void SoundCannonIndicatorPointsAtAChargingCannon()
@@ -579,7 +579,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G16: a water stream eases what is in it toward its speed instead of setting it at once.
+    // A water stream eases what is in it toward its speed instead of setting it at once.
     [Fact]
     public void WaterPusherEasesInsteadOfSnapping()
     {
@@ -596,7 +596,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G17: "Blocks" stops a protected creature breaking blocks, "Items" stops it destroying items; other creatures keep both.
+    // "Blocks" stops a protected creature breaking blocks, "Items" stops it destroying items; other creatures keep both.
     [Fact]
     public void CreatureGriefingModesProtectBlocksOrItems()
     {
@@ -630,7 +630,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G18: in unchipped runs, disabling line of sight hides the overlay; module qol_vis_los stops it outlining blocks in the dark.
+    // In unchipped runs, disabling line of sight hides the overlay; module qol_vis_los stops it outlining blocks in the dark.
     [Fact]
     public void LineOfSightOverlayFollowsItsSettingAndModule()
     {
@@ -654,7 +654,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G19: the real-time scanner keeps pointing the arrow from where the player is now, so it flips once the chip is passed.
+    // The real-time scanner keeps pointing the arrow from where the player is now, so it flips once the chip is passed.
     [Fact]
     public void NanoTechScannerArrowFollowsThePlayer()
     {
@@ -685,7 +685,7 @@ public class WorldTests : PluginTest
         return Blocks()[at.x, at.y] == 0 && Blocks()[at.x, at.y + 1] == 0 && Blocks()[at.x, at.y - 1] != 0;
     }
 
-    // G20: a new layer puts the player on an open spot with ground below; with the setting off the game's spot stays.
+    // A new layer puts the player on an open spot with ground below; with the setting off the game's spot stays.
     [Fact]
     public void SafeSpawnMovesThePlayerToAnOpenSpot()
     {
@@ -710,7 +710,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G21: with the setting on, console commands no longer turn achievements off; off, the game's rule holds.
+    // With the setting on, console commands no longer turn achievements off; off, the game's rule holds.
     [Fact]
     public void AchievementsSurviveConsoleCommandsWhenKept()
     {
@@ -736,7 +736,7 @@ public class WorldTests : PluginTest
         });
     }
 
-    // G22: the run screen's tutorial warning gets a course picker that cycles courses; the chosen one is the
+    // The run screen's tutorial warning gets a course picker that cycles courses; the chosen one is the
     // tutorial's active course, an unknown one leaves the game's choice.
     [Fact]
     public void TutorialCoursePickerChoosesTheActiveCourse()
@@ -775,7 +775,7 @@ public class WorldTests : PluginTest
         HostLoop.Step();
     }
 
-    // G23: at 2560x1440 a custom UI scale reaches the game's canvas scalers and the HUD's scale, a dragged item's image
+    // At 2560x1440 a custom UI scale reaches the game's canvas scalers and the HUD's scale, a dragged item's image
     // and the selected-item overlay sit on the pointer on the scaled canvas, a hovered item's tooltip stays on screen,
     // and the wound view's item slots are moved by the scale; back at 100% all is put back and the tooltip is full size.
     [Fact]
@@ -849,7 +849,7 @@ public class WorldTests : PluginTest
         finally { Screen.SetResolution(1920, 1080, true); }
     }
 
-    // G24: Tab closes the trade menu, the console's input is cleared after it opens, a keypad code that holds
+    // Tab closes the trade menu, the console's input is cleared after it opens, a keypad code that holds
     // the easter-egg digits does not set it off, and super sprint runs at normal speed in multiplayer.
     [Fact]
     public void SmallTweaks()
