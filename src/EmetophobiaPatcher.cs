@@ -85,8 +85,8 @@ namespace QoL_Unknown
             // 1.9.
             if (t.Field("vomiting").GetValue<bool>())
             {
-                float val = t.Field("vomitPower").GetValue<float>();
-                t.Field("vomitPower").SetValue(val + 1f / (val + 1f));
+                float vomitPower = t.Field("vomitPower").GetValue<float>();
+                t.Field("vomitPower").SetValue(vomitPower + 1f / (vomitPower + 1f));
             }
             else
             {
@@ -128,14 +128,14 @@ namespace QoL_Unknown
                 body.DropItem(2);
                 // Power is read after the loop, so vomits added meanwhile count. At 1.5: hunger
                 // -24.5, thirst -17.5, sickness -15.5, internal bleeding +15.
-                float val = t.Field("vomitPower").GetValue<float>();
+                float vomitPower = t.Field("vomitPower").GetValue<float>();
                 body.happiness -= 2.5f;
-                body.hunger -= 17f + val * 5f;
-                body.thirst -= 10f + val * 5f;
-                body.sicknessAmount -= 8f + val * 5f;
+                body.hunger -= 17f + vomitPower * 5f;
+                body.thirst -= 10f + vomitPower * 5f;
+                body.sicknessAmount -= 8f + vomitPower * 5f;
                 body.bloodVolume -= 1;
-                if (val > 0f)
-                    body.internalBleeding += val * 10f;
+                if (vomitPower > 0f)
+                    body.internalBleeding += vomitPower * 10f;
                 body.temporarySlowdown = 0.95f;
 
                 if (body.sleeping && !body.GetComponent<SleepingPills>())
