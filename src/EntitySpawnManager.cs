@@ -70,12 +70,12 @@ namespace QoL_Unknown
                 .ToList();
         }
 
-        public static void SetMultiplier(string entityName, float val)
+        public static void SetMultiplier(string entityName, float multiplier)
         {
             if (string.IsNullOrWhiteSpace(entityName))
                 return;
 
-            float normalized = NormalizeMultiplier(val);
+            float normalized = NormalizeMultiplier(multiplier);
             Multipliers[entityName] = normalized;
             PlayerPrefs.SetFloat("SpawnMult_" + entityName, normalized);
         }
