@@ -257,10 +257,10 @@ namespace QoL_Unknown
         private static void BlendFloatToNeutralIfExists(Material mat, int property, float neutral, float opacity)
         {
             if (mat == null || !mat.HasProperty(property)) return;
-            float v = mat.GetFloat(property);
+            float value = mat.GetFloat(property);
             // Linear blend toward neutral. With neutral 0, value 0.8 and opacity 0.25, the result
             // is 0.2. Opacity 0 writes the neutral value exactly.
-            mat.SetFloat(property, neutral + (v - neutral) * opacity);
+            mat.SetFloat(property, neutral + (value - neutral) * opacity);
         }
 
         /// <summary>
