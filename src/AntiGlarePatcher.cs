@@ -469,11 +469,9 @@ namespace QoL_Unknown
             // every frame the cannon stays spent.
             if (ProcessedSoundCannons.Contains(id)) return;
 
-            bool spent;
             // If the field is missing or not a bool, the cannon is left alone.
-            if (SoundCannonSpentField == null || !(SoundCannonSpentField.GetValue(__instance) is bool s))
+            if (SoundCannonSpentField == null || !(SoundCannonSpentField.GetValue(__instance) is bool spent))
                 return;
-            spent = s;
             if (!spent) return;
 
             // Marked before the camera check, so a cannon seen with no main camera is still never
