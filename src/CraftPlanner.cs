@@ -226,7 +226,7 @@ namespace QoL_Unknown
             // Two separate captures let the check compare cache results for two inventories of the
             // same body.
             CraftInventory captured = CraftInventory.Capture(body);
-            CraftInventory cloned = CraftInventory.Capture(body);
+            CraftInventory secondCapture = CraftInventory.Capture(body);
             int total = 0;
             int craftable = 0;
             int inconsistent = 0;
@@ -242,7 +242,7 @@ namespace QoL_Unknown
                 int max = MaxCraftable(recipe, captured);
                 // A second call goes through the cache and must agree with the first.
                 bool okAgain = IsCraftable(recipe, captured);
-                bool okClone = IsCraftable(recipe, cloned);
+                bool okSecondCapture = IsCraftable(recipe, secondCapture);
                 // Asking for more than the maximum must give a plan whose RequestedAmount is
                 // clamped back down to max.
                 CraftPlan clamped = Build(recipe, max + 5, captured);
@@ -254,7 +254,7 @@ namespace QoL_Unknown
                 {
                     inconsistent++;
                 }
-                if (ok != (max >= 1) || okAgain != ok || okClone != ok ||
+                if (ok != (max >= 1) || okAgain != ok || okSecondCapture != ok ||
                     clamped.CanCraft != ok || (ok && clamped.RequestedAmount != max))
                 {
                     inconsistent++;
