@@ -491,10 +491,10 @@ public class DiscordManager : MonoBehaviour
             if (limb.infectionAmount > 10f)
             {
                 infectedLimbCount++;
-                int limbSepsis = Mathf.RoundToInt(limb.infectionAmount);
-                if (limbSepsis > maxInfection)
+                int limbInfection = Mathf.RoundToInt(limb.infectionAmount);
+                if (limbInfection > maxInfection)
                 {
-                    maxInfection = limbSepsis;
+                    maxInfection = limbInfection;
                 }
             }
         }
@@ -616,10 +616,10 @@ public class DiscordManager : MonoBehaviour
             {
                 // Negative depths are clamped to 0. Worked examples: 0 gives "1", 4 gives "5", 5
                 // gives "2", 9 gives "6", and 10 gives "2" again.
-                int safe = presenceContext.BiomeDepth < 0 ? 0 : presenceContext.BiomeDepth;
-                rp.Assets.SmallImageKey = safe < 5
-                    ? $"{safe + 1}"   // 1..5 for the first five biomes
-                    : $"{(safe % 5) + 2}"; // 2..6 repeating
+                int clampedDepth = presenceContext.BiomeDepth < 0 ? 0 : presenceContext.BiomeDepth;
+                rp.Assets.SmallImageKey = clampedDepth < 5
+                    ? $"{clampedDepth + 1}"   // 1..5 for the first five biomes
+                    : $"{(clampedDepth % 5) + 2}"; // 2..6 repeating
             }
 
             if (!string.IsNullOrWhiteSpace(preview.SmallImageText))
