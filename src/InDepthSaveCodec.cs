@@ -241,10 +241,10 @@ internal static class InDepthSaveCodec
 
         var obj = new JObject();
         // Only public instance fields are saved; properties and private fields are not.
-        foreach (var f2 in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
+        foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
         {
-            var jt = ToToken(f2.GetValue(value), depth + 1);
-            if (jt != null) obj[f2.Name] = jt;
+            var jt = ToToken(field.GetValue(value), depth + 1);
+            if (jt != null) obj[field.Name] = jt;
         }
         return obj;
     }
