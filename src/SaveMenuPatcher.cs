@@ -572,12 +572,12 @@ namespace QoL_Unknown
         {
             if (!MultiplayerCompat.ShouldBlockQoLLoads) return false;
 
-            string savePath = Path.Combine(SaveManager.SaveFolder, filename + ".meta");
-            if (!File.Exists(savePath)) return true; // Missing meta in a multiplayer session => likely Singleplayer
+            string metaPath = Path.Combine(SaveManager.SaveFolder, filename + ".meta");
+            if (!File.Exists(metaPath)) return true; // Missing meta in a multiplayer session => likely Singleplayer
 
             try
             {
-                string json = File.ReadAllText(savePath);
+                string json = File.ReadAllText(metaPath);
                 var meta = Newtonsoft.Json.JsonConvert.DeserializeObject<SaveMetadata>(json);
 
                 if (MultiplayerCompat.IsServer
