@@ -623,7 +623,7 @@ namespace QoL_Unknown
             }
 
             string depth = "unknown-depth";
-            string exp = "Unknown";
+            string experiment = "Unknown";
             string seed = "Unknown";
             string time = "0h00m00s";
 
@@ -689,11 +689,11 @@ namespace QoL_Unknown
                         depth = depthMatch.Groups[1].Value + "m";
                     }
 
-                    var expMatch = Regex.Match(json, @"""cId"":\s*(\d+)");
+                    var experimentMatch = Regex.Match(json, @"""cId"":\s*(\d+)");
 
-                    if (expMatch.Success)
+                    if (experimentMatch.Success)
                     {
-                        exp = expMatch.Groups[1].Value;
+                        experiment = experimentMatch.Groups[1].Value;
                     }
 
                     var timeMatch = Regex.Match(json, @"""runTime"":\s*([0-9.]+)");
@@ -711,7 +711,7 @@ namespace QoL_Unknown
             {
             }
 
-            tipDesc = $"Resume your {depth} expedition with Experiment #{exp}.\n\nSeed: {seed}\nIn-game time: {time}";
+            tipDesc = $"Resume your {depth} expedition with Experiment #{experiment}.\n\nSeed: {seed}\nIn-game time: {time}";
         }
 
         /// <summary>
