@@ -376,10 +376,10 @@ namespace QoL_Unknown
                 FitNameWidth(input, layout);
             });
             FitNameWidth(input, layout);
-            var name = nameObject.GetComponent<UITooltip>();
-            name.skipLocale = true;
-            name.tipName = "Rename";
-            name.tipDesc = "Click and type to rename this slot.";
+            var tooltip = nameObject.GetComponent<UITooltip>();
+            tooltip.skipLocale = true;
+            tooltip.tipName = "Rename";
+            tooltip.tipDesc = "Click and type to rename this slot.";
             nameObject.SetActive(true);
             return input;
         }
@@ -418,11 +418,11 @@ namespace QoL_Unknown
             go.transform.SetParent(parent, false);
             const float size = 36f;
             go.GetComponent<RectTransform>().sizeDelta = new Vector2(size, size);
-            var rowLayout = go.AddComponent<LayoutElement>();
-            rowLayout.minWidth = size;
-            rowLayout.minHeight = size;
-            rowLayout.preferredWidth = size;
-            rowLayout.preferredHeight = size;
+            var buttonLayout = go.AddComponent<LayoutElement>();
+            buttonLayout.minWidth = size;
+            buttonLayout.minHeight = size;
+            buttonLayout.preferredWidth = size;
+            buttonLayout.preferredHeight = size;
             var image = go.GetComponent<Image>();
             image.sprite = Helper.LoadEmbeddedSprite(spriteName);
             image.preserveAspect = true;
