@@ -296,19 +296,19 @@ namespace QoL_Unknown
                 return;
             }
 
-            var obj = new GameObject(string.Format(
+            var arrowObject = new GameObject(string.Format(
                 "SoundCannonIndicator_{0}",
                 tracker.Cannon.GetInstanceID()));
 
-            var rend = obj.AddComponent<SpriteRenderer>();
-            rend.sprite = indicatorSprite;
-            rend.sortingOrder = 6000;
-            rend.color = ArrowColor;
+            var arrowRenderer = arrowObject.AddComponent<SpriteRenderer>();
+            arrowRenderer.sprite = indicatorSprite;
+            arrowRenderer.sortingOrder = 6000;
+            arrowRenderer.color = ArrowColor;
 
-            obj.transform.localScale = Vector3.one * ArrowScale;
+            arrowObject.transform.localScale = Vector3.one * ArrowScale;
 
-            tracker.ArrowObject = obj;
-            tracker.ArrowRenderer = rend;
+            tracker.ArrowObject = arrowObject;
+            tracker.ArrowRenderer = arrowRenderer;
         }
 
         /// <summary>
