@@ -152,7 +152,7 @@ namespace QoL_Unknown
             // The float casts keep the ratio from being truncated. With a normal width of 8 and a
             // requested width of 16, x is 2, so the positions and scales of the boundary pieces
             // double horizontally.
-            var s = new Vector3((float)width / vanillaWidth, (float)height / vanillaHeight, 1f);
+            var factor = new Vector3((float)width / vanillaWidth, (float)height / vanillaHeight, 1f);
             for (int i = 0; i < sceneBounds.Length; i++)
             {
                 // A destroyed Transform compares equal to null in Unity, so destroyed pieces are
@@ -160,8 +160,8 @@ namespace QoL_Unknown
                 if (sceneBounds[i] == null) continue;
                 // Baseline * factor, not the previous run's value * factor:
                 // the direction the size changed must not matter.
-                sceneBounds[i].localPosition = Vector3.Scale(sceneBoundsPos[i], s);
-                sceneBounds[i].localScale = Vector3.Scale(sceneBoundsScale[i], s);
+                sceneBounds[i].localPosition = Vector3.Scale(sceneBoundsPos[i], factor);
+                sceneBounds[i].localScale = Vector3.Scale(sceneBoundsScale[i], factor);
             }
         }
 
