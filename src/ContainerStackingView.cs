@@ -93,10 +93,10 @@ namespace QoL_Unknown
             // Copied before ClearState empties the live maps.
             var previousGroups = new Dictionary<string, StackGroup>(groupsById, StringComparer.Ordinal);
             var previousSlots = new Dictionary<Item, Slot>(slotsByItem);
-            float openedAt = outsideSince;
+            float previousOutsideSince = outsideSince;
             ClearState();
             if (samePresentation)
-                outsideSince = openedAt;
+                outsideSince = previousOutsideSince;
             camera = owner;
             container = owner.currentContainer;
             enabled = true;
@@ -106,22 +106,22 @@ namespace QoL_Unknown
                 children[i] = container.transform.GetChild(i);
 
             // Capture the vanilla reading order before changing its positions.
-            foreach (GameObject item in owner.containerUnloadButtons)
+            foreach (GameObject buttonObject in owner.containerUnloadButtons)
             {
-                if (item == null) continue;
-                InvButton button = item.GetComponent<InvButton>();
+                if (buttonObject == null) continue;
+                InvButton button = buttonObject.GetComponent<InvButton>();
                 if (button == null || button.isBody || button.refItem == null) continue;
-                Item value = button.refItem;
+                Item item = button.refItem;
                 // Only items held directly by the container are stacked.
-                if (value.transform.parent != container.transform) continue;
+                if (item.transform.parent != container.transform) continue;
 
-                string baseId = value.id ?? string.Empty;
+                string baseId = item.id ?? string.Empty;
                 string id = baseId;
                 // With liquid stacking off, each liquid container gets its own key from its
                 // instance id, so two of them never share a group.
                 if (!QoLModSettings.StackLiquidContainersEnabled()
-                    && value.GetComponent<WaterContainerItem>() != null)
-                    id += "#" + value.GetInstanceID();
+                    && item.GetComponent<WaterContainerItem>() != null)
+                    id += "#" + item.GetInstanceID();
                 if (!groupsById.TryGetValue(id, out StackGroup group))
                 {
                     group = new StackGroup { Id = id, BaseId = baseId };
@@ -138,10 +138,10 @@ namespace QoL_Unknown
                 RectTransform rect = button.GetComponent<RectTransform>();
                 var slot = new Slot
                 {
-                    Item = value,
+                    Item = item,
                     Button = button,
                     Rect = rect,
-                    Canvas = item.AddComponent<CanvasGroup>(),
+                    Canvas = buttonObject.AddComponent<CanvasGroup>(),
                     OriginalPosition = rect.anchoredPosition,
                     Position = rect.anchoredPosition,
                     Alpha = 1f
@@ -149,7 +149,7 @@ namespace QoL_Unknown
                 // An item seen before keeps its animation state. A new item in a group that
                 // already existed starts behind that group's previous head, visible only if it
                 // becomes the new head.
-                if (samePresentation && previousSlots.TryGetValue(value, out Slot previous))
+                if (samePresentation && previousSlots.TryGetValue(item, out Slot previous))
                 {
                     slot.Position = previous.Position;
                     slot.Alpha = previous.Alpha;
@@ -160,7 +160,7 @@ namespace QoL_Unknown
                     slot.Alpha = group.Slots.Count == 0 ? 1f : 0f;
                 }
                 group.Slots.Add(slot);
-                slotsByItem.Add(value, slot);
+                slotsByItem.Add(item, slot);
                 groupsByButton.Add(button, group);
             }
 
@@ -174,9 +174,9 @@ namespace QoL_Unknown
 
         private TextMeshProUGUI CreateCount(StackGroup group)
         {
-            var value = new GameObject("StackCount", typeof(RectTransform), typeof(TextMeshProUGUI));
-            value.transform.SetParent(group.Slots[0].Rect, false);
-            var label = value.GetComponent<TextMeshProUGUI>();
+            var countObject = new GameObject("StackCount", typeof(RectTransform), typeof(TextMeshProUGUI));
+            countObject.transform.SetParent(group.Slots[0].Rect, false);
+            var label = countObject.GetComponent<TextMeshProUGUI>();
             if (camera.containerText != null)
                 label.font = camera.containerText.font;
             label.text = "(x" + group.Slots.Count + ")";
@@ -366,35 +366,35 @@ namespace QoL_Unknown
             // * 0.0167), about 0.34 of the remaining distance each frame.
             float t = immediate ? 1f : 1f - Mathf.Exp(-AnimationSpeed * Time.unscaledDeltaTime);
             // One shared cell counter, so an expanded group shifts every later group.
-            int slot = 0;
+            int cell = 0;
             float bottom = 0f;
             foreach (StackGroup group in groups)
             {
-                Vector2 stack = PositionAt(slot);
+                Vector2 headPosition = PositionAt(cell);
                 float total = 0f, worst = float.PositiveInfinity;
                 for (int i = 0; i < group.Slots.Count; i++)
                 {
-                    Slot value = group.Slots[i];
-                    total += value.Item.condition;
-                    worst = Mathf.Min(worst, value.Item.condition);
+                    Slot slot = group.Slots[i];
+                    total += slot.Item.condition;
+                    worst = Mathf.Min(worst, slot.Item.condition);
                     bool visible = i == 0 || group.Expanded;
                     // Hidden slots slide back under their group's head cell.
-                    value.Target = visible ? PositionAt(slot++) : stack;
-                    value.Position = Vector2.Lerp(value.Position, value.Target, t);
-                    if ((value.Position - value.Target).sqrMagnitude < .01f) value.Position = value.Target;
-                    value.Alpha = Mathf.Lerp(value.Alpha, visible ? 1f : 0f, t);
-                    if (Mathf.Abs(value.Alpha - (visible ? 1f : 0f)) < .01f) value.Alpha = visible ? 1f : 0f;
-                    value.Rect.anchoredPosition = value.Position;
-                    value.Canvas.alpha = value.Alpha;
+                    slot.Target = visible ? PositionAt(cell++) : headPosition;
+                    slot.Position = Vector2.Lerp(slot.Position, slot.Target, t);
+                    if ((slot.Position - slot.Target).sqrMagnitude < .01f) slot.Position = slot.Target;
+                    slot.Alpha = Mathf.Lerp(slot.Alpha, visible ? 1f : 0f, t);
+                    if (Mathf.Abs(slot.Alpha - (visible ? 1f : 0f)) < .01f) slot.Alpha = visible ? 1f : 0f;
+                    slot.Rect.anchoredPosition = slot.Position;
+                    slot.Canvas.alpha = slot.Alpha;
                     // A visible non-head slot takes clicks only once it is 90 % faded in. A hidden
                     // slot keeps blocking until fully transparent.
-                    value.Canvas.blocksRaycasts = visible ? i == 0 || value.Alpha >= .9f : value.Alpha > 0f;
-                    value.Canvas.interactable = value.Canvas.blocksRaycasts;
-                    if (visible && !value.Button.gameObject.activeSelf) value.Button.UpdateGraphic();
+                    slot.Canvas.blocksRaycasts = visible ? i == 0 || slot.Alpha >= .9f : slot.Alpha > 0f;
+                    slot.Canvas.interactable = slot.Canvas.blocksRaycasts;
+                    if (visible && !slot.Button.gameObject.activeSelf) slot.Button.UpdateGraphic();
                     // A hidden slot's button stays active until it has faded out.
-                    value.Button.gameObject.SetActive(visible || value.Alpha > 0f);
-                    if (visible || value.Alpha > 0f) bottom = Mathf.Max(bottom, Origin.y - value.Position.y);
-                    if (visible) bottom = Mathf.Max(bottom, Origin.y - value.Target.y);
+                    slot.Button.gameObject.SetActive(visible || slot.Alpha > 0f);
+                    if (visible || slot.Alpha > 0f) bottom = Mathf.Max(bottom, Origin.y - slot.Position.y);
+                    if (visible) bottom = Mathf.Max(bottom, Origin.y - slot.Target.y);
                 }
                 if (group.Count != null)
                 {
