@@ -581,7 +581,7 @@ internal class ConsoleScriptPatcher
         }
 
         // Only slot 0 is replaced; autofill for other arguments is kept.
-        command.argAutofill[0] = BuildSkiPlayerCommandAutofill(world.biomeTitles, world.amountOfLayers);
+        command.argAutofill[0] = BuildSkipLayerCommandAutofill(world.biomeTitles, world.amountOfLayers);
     }
 
     /// <summary>
@@ -590,7 +590,7 @@ internal class ConsoleScriptPatcher
     /// index, so the number still names the layer. Example: 4 titles, 3 layers and a blank title 1
     /// give "0 - …" and "2 - …".
     /// </summary>
-    private static List<string> BuildSkiPlayerCommandAutofill(string[] biomeTitles, int amountOfLayers)
+    private static List<string> BuildSkipLayerCommandAutofill(string[] biomeTitles, int amountOfLayers)
     {
         var count = Mathf.Min(biomeTitles.Length, Mathf.Max(amountOfLayers, 1));
         var autofill = new List<string>(count);
