@@ -487,11 +487,11 @@ namespace QoL_Unknown
       titleText.rectTransform.offsetMin = new Vector2(46f, 17f);
       titleText.rectTransform.offsetMax = new Vector2(-rightInset, -3f);
 
-      TMP_Text dimsText = CreateText(rowObject.transform, "Info", textTemplate,
+      TMP_Text infoText = CreateText(rowObject.transform, "Info", textTemplate,
         10.5f, SubTextColor);
-      dimsText.text = subtitle;
-      dimsText.rectTransform.offsetMin = new Vector2(46f, 3f);
-      dimsText.rectTransform.offsetMax = new Vector2(-rightInset, -24f);
+      infoText.text = subtitle;
+      infoText.rectTransform.offsetMin = new Vector2(46f, 3f);
+      infoText.rectTransform.offsetMax = new Vector2(-rightInset, -24f);
 
       if (tipName != null)
       {
@@ -524,11 +524,11 @@ namespace QoL_Unknown
     private static TextMeshProUGUI CreateText(Transform parent, string name,
       TextMeshProUGUI template, float size, Color color)
     {
-      GameObject object_ = new GameObject(name, typeof(RectTransform),
+      GameObject textObject = new GameObject(name, typeof(RectTransform),
         typeof(TextMeshProUGUI));
-      object_.transform.SetParent(parent, false);
-      Stretch((RectTransform)object_.transform);
-      TextMeshProUGUI text = object_.GetComponent<TextMeshProUGUI>();
+      textObject.transform.SetParent(parent, false);
+      Stretch((RectTransform)textObject.transform);
+      TextMeshProUGUI text = textObject.GetComponent<TextMeshProUGUI>();
       if (template != null)
       {
         text.font = template.font;
