@@ -150,8 +150,8 @@ namespace QoL_Unknown
                 PlayerCamera.main.body.forceWalk = false;
                 // Example: halfHeight 100 gives -96.9, so the panel closes once the body rises
                 // above -96.4.
-                float num = -(long)__instance.halfHeight + 3.1f;
-                if (PlayerCamera.main.body.transform.position.y > num + 0.5f)
+                float baseHeight = -(long)__instance.halfHeight + 3.1f;
+                if (PlayerCamera.main.body.transform.position.y > baseHeight + 0.5f)
                 {
                     __instance.savePanel.SetActive(value: false);
                 }
