@@ -363,22 +363,22 @@ namespace QoL_Unknown
                     lastTooltipUiScale = hudScale;
                 }
 
-                float leftMargin = TooltipScreenMargin * hudScale;
+                float screenMargin = TooltipScreenMargin * hudScale;
                 float rawTooltipWidth = __instance.tooltipDescObj != null ? __instance.tooltipDescObj.preferredWidth : 0f;
                 float rawTooltipHeight = __instance.tooltipDescObj != null ? __instance.tooltipDescObj.preferredHeight : 0f;
                 float finalTooltipWidth = __instance.tooltipDescObj != null && __instance.tooltipDescObj.rectTransform != null ? __instance.tooltipDescObj.rectTransform.rect.width : 0f;
                 float finalTooltipHeight = __instance.tooltipDescObj != null && __instance.tooltipDescObj.rectTransform != null ? __instance.tooltipDescObj.rectTransform.rect.height : 0f;
                 float widthOverflow = Mathf.Max(0f, rawTooltipWidth - finalTooltipWidth);
                 float heightOverflow = Mathf.Max(0f, rawTooltipHeight - finalTooltipHeight);
-                // Grows the right and top margins with how far the preferred size exceeds the
+                // Grows the right and bottom margins with how far the preferred size exceeds the
                 // laid-out size. Example: a 100 px width overflow at scale 1 gives 4 + 12 = 16, so
                 // the right padding becomes 28.
-                float extraLeftPadding = (4f + widthOverflow * 0.12f) * hudScale;
-                float extraTopPadding = (4f + heightOverflow * 0.18f) * hudScale;
-                float leftPadding = leftMargin;
-                float rightPadding = leftMargin + extraLeftPadding;
-                float bottomPadding = leftMargin;
-                float topPadding = leftMargin + extraTopPadding;
+                float extraRightPadding = (4f + widthOverflow * 0.12f) * hudScale;
+                float extraBottomPadding = (4f + heightOverflow * 0.18f) * hudScale;
+                float leftPadding = screenMargin;
+                float rightPadding = screenMargin + extraRightPadding;
+                float topPadding = screenMargin;
+                float bottomPadding = screenMargin + extraBottomPadding;
                 // Rough bottom-right extent of the content, from the background positions plus
                 // their sizes times hudScale. The root is shifted by however far clamping moved
                 // that point.
@@ -389,7 +389,7 @@ namespace QoL_Unknown
                     Mathf.Min(__instance.hoverDescriptionBackground.position.y, __instance.hoverNameBackground.position.y - __instance.hoverDescriptionBackground.sizeDelta.y * hudScale));
                 Vector2 clampedTooltipPos = new Vector2(
                     Mathf.Clamp(tooltipScreenSpacePosition.x, leftPadding, Screen.width - rightPadding),
-                    Mathf.Clamp(tooltipScreenSpacePosition.y, topPadding, Screen.height - bottomPadding));
+                    Mathf.Clamp(tooltipScreenSpacePosition.y, bottomPadding, Screen.height - topPadding));
                 if (tooltipScreenSpacePosition != clampedTooltipPos)
                 {
                     Vector2 offset = clampedTooltipPos - tooltipScreenSpacePosition;
@@ -397,7 +397,7 @@ namespace QoL_Unknown
                 }
 
                 // A second, corner-based clamp fixes what the estimate above misses.
-                ClampTooltipContentToScreen(__instance.tooltipRect, __instance.hoverNameBackground, __instance.hoverDescriptionBackground, leftPadding, rightPadding, bottomPadding, topPadding);
+                ClampTooltipContentToScreen(__instance.tooltipRect, __instance.hoverNameBackground, __instance.hoverDescriptionBackground, leftPadding, rightPadding, topPadding, bottomPadding);
             }
             else
             {
