@@ -549,22 +549,19 @@ namespace QoL_Unknown
             var changed = false;
             if (PlayerPrefs.HasKey("StartSTR"))
             {
-                var val = PlayerPrefs.GetInt("StartSTR");
-                __instance.skills.STR = val;
+                __instance.skills.STR = PlayerPrefs.GetInt("StartSTR");
                 changed = true;
             }
 
             if (PlayerPrefs.HasKey("StartRES"))
             {
-                var val = PlayerPrefs.GetInt("StartRES");
-                __instance.skills.RES = val;
+                __instance.skills.RES = PlayerPrefs.GetInt("StartRES");
                 changed = true;
             }
 
             if (PlayerPrefs.HasKey("StartINT"))
             {
-                var val = PlayerPrefs.GetInt("StartINT");
-                __instance.skills.INT = val;
+                __instance.skills.INT = PlayerPrefs.GetInt("StartINT");
                 changed = true;
             }
 
