@@ -96,10 +96,9 @@ namespace QoL_Unknown
             // Container onto container: let the game handle it if any contained item fits, otherwise swallow the action
             if (dragContainer != null && targetContainer != null)
             {
-                var children = dragContainer.transform;
                 // One child that fits is enough to hand off to the game. An empty drag container,
                 // or one with nothing that fits, ends here as handled and nothing moves.
-                foreach (Transform child in children)
+                foreach (Transform child in dragContainer.transform)
                 {
                     if (child.TryGetComponent<Item>(out Item item) && targetContainer.CanHoldItem(item))
                     {
