@@ -181,9 +181,8 @@ namespace QoL_Unknown
                     // than the baseline. If the timestamp did not change, including when the file
                     // system's time resolution hides the write, the redirect is skipped and
                     // reported as failed.
-                    bool fileMoved = File.GetLastWriteTimeUtc(DefaultSavePath) > saveSvWriteBaselineUtc && HandleFileMove();
                     LastSaveRedirectSucceeded =
-                        fileMoved;
+                        File.GetLastWriteTimeUtc(DefaultSavePath) > saveSvWriteBaselineUtc && HandleFileMove();
                 }
             }
             catch (Exception ex)
