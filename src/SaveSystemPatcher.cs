@@ -582,9 +582,9 @@ namespace QoL_Unknown
             {
                 // Restore Y position
                 var trans = RadiationLine.line.transform;
-                Vector3 gen = trans.position;
-                gen.y = PendingRadLineY.Value;
-                trans.position = gen;
+                Vector3 linePosition = trans.position;
+                linePosition.y = PendingRadLineY.Value;
+                trans.position = linePosition;
 
                 // Restore activation state if available
                 if (PendingRadLineActive.HasValue)
