@@ -51,13 +51,13 @@ namespace QoL_Unknown {
             return true;
         }
 
-        internal static void RebuildRecipeList(PlayerCamera __instance, Item recipeItemFilter, Func<Recipe, bool> canCraft = null) {
+        internal static void RebuildRecipeList(PlayerCamera camera, Item recipeItemFilter, Func<Recipe, bool> canCraft = null) {
             // The list can be null before the game creates it. A new one is stored back so that
             // later rebuilds reuse the same instance.
-            List<GameObject> recipeObjects = RecipeObjectsField.GetValue(__instance) as List<GameObject>;
+            List<GameObject> recipeObjects = RecipeObjectsField.GetValue(camera) as List<GameObject>;
             if (recipeObjects == null) {
                 recipeObjects = new List<GameObject>();
-                RecipeObjectsField.SetValue(__instance, recipeObjects);
+                RecipeObjectsField.SetValue(camera, recipeObjects);
             }
 
             // Old boxes are destroyed before the list is cleared, because after Clear their
@@ -67,8 +67,8 @@ namespace QoL_Unknown {
             }
             recipeObjects.Clear();
 
-            Recipes.RecipeCategory? selectedCategory = (Recipes.RecipeCategory?)SelectedRecipeCategoryField.GetValue(__instance);
-            string textFilter = __instance.recipeFilter;
+            Recipes.RecipeCategory? selectedCategory = (Recipes.RecipeCategory?)SelectedRecipeCategoryField.GetValue(camera);
+            string textFilter = camera.recipeFilter;
             bool itemFilterActive = recipeItemFilter != null;
             // Filter precedence: an item filter overrides both the text and category filters, and
             // a text filter overrides the category. For example, an item filter plus the text
@@ -127,14 +127,14 @@ namespace QoL_Unknown {
                 }
 
                 bool isFavourited = CraftFavourites.IsFavourited(recipe);
-                GameObject recipeObject = Utils.Create("Special/RecipeBox", __instance.recipeListContent);
+                GameObject recipeObject = Utils.Create("Special/RecipeBox", camera.recipeListContent);
                 // Rows sit 64 units apart. verticalIndex counts only placed rows, so skipped
                 // recipes leave no gaps.
                 recipeObject.GetComponent<RectTransform>().anchoredPosition = new Vector2(-9f, -verticalIndex * 64);
                 recipeObject.transform.GetChild(0).GetComponent<TMPro.TextMeshProUGUI>().text = recipe.fullName;
                 recipeObject.transform.GetChild(0).GetComponent<TMPro.TextMeshProUGUI>().color = hasItemsForRecipe ? consumerAvailableColor : consumerUnavailableColor;
                 recipeObject.transform.GetChild(1).GetComponent<TMPro.TextMeshProUGUI>().text = recipe.INT.ToString();
-                recipeObject.transform.GetChild(1).GetComponent<TMPro.TextMeshProUGUI>().color = __instance.RecipeINTToColor(recipe.INT);
+                recipeObject.transform.GetChild(1).GetComponent<TMPro.TextMeshProUGUI>().color = camera.RecipeINTToColor(recipe.INT);
                 (Sprite, Color) resultSprite = recipe.resultSprite;
                 recipeObject.transform.GetChild(2).GetComponent<Image>().sprite = resultSprite.Item1;
                 recipeObject.transform.GetChild(2).GetComponent<Image>().color = resultSprite.Item2;
@@ -145,7 +145,7 @@ namespace QoL_Unknown {
                 // The index is captured when the box is built, not read from the recipe when it is
                 // clicked.
                 int recipeIndex = recipe.index;
-                recipeObject.GetComponent<Button>().onClick.AddListener(() => __instance.SelectRecipe(recipeIndex));
+                recipeObject.GetComponent<Button>().onClick.AddListener(() => camera.SelectRecipe(recipeIndex));
 
                 UITooltip tooltip = recipeObject.AddComponent<UITooltip>();
                 tooltip.skipLocale = true;
@@ -157,10 +157,10 @@ namespace QoL_Unknown {
             }
 
             // Content height matches the placed rows, so 5 rows give 320.
-            __instance.recipeListContent.sizeDelta = new Vector2(1f, verticalIndex * 64f);
+            camera.recipeListContent.sizeDelta = new Vector2(1f, verticalIndex * 64f);
             // The item filter is one-shot, so the next refresh shows the full list.
-            RecipeItemFilterField.SetValue(__instance, null);
-            __instance.RefreshCurrentlySelectedRecipe();
+            RecipeItemFilterField.SetValue(camera, null);
+            camera.RefreshCurrentlySelectedRecipe();
         }
     }
 }
