@@ -206,21 +206,21 @@ public static class WorldSettingsRegistry
 
     private static JObject WriteValues()
     {
-        var obj = new JObject();
+        var written = new JObject();
         foreach (var setting in settings)
             if (setting.Persist && values.TryGetValue(setting.Id, out var value) && value != null)
-                obj[setting.Id] = JToken.FromObject(value);
-        return obj;
+                written[setting.Id] = JToken.FromObject(value);
+        return written;
     }
 
-    private static void ReadValues(JObject obj)
+    private static void ReadValues(JObject saved)
     {
         // Values are cleared before reading, so a setting missing from the save, or not persisted,
         // falls back to its Default.
         ResetToDefaults();
-        if (obj == null) return;
+        if (saved == null) return;
         foreach (var setting in settings)
-            if (setting.Persist && obj[setting.Id] is JToken token && token.Type != JTokenType.Null)
+            if (setting.Persist && saved[setting.Id] is JToken token && token.Type != JTokenType.Null)
             {
                 // A value that cannot be converted is logged and skipped, leaving that setting at
                 // its default.
@@ -274,8 +274,8 @@ public static class WorldSettingsRegistry
             var match = PresetTag.Match(PreRunScript.DecompressString(GUIUtility.systemCopyBuffer));
             // A code without the tag leaves the current values untouched; they are not reset.
             if (!match.Success) return;
-            var obj = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(match.Groups[1].Value)));
-            ReadValues(obj);
+            var saved = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(match.Groups[1].Value)));
+            ReadValues(saved);
             // Values were replaced without OnChanged, so only the displays are updated.
             RefreshDisplays();
         }
