@@ -181,9 +181,8 @@ namespace QoL_Unknown
                     // than the baseline. If the timestamp did not change, including when the file
                     // system's time resolution hides the write, the redirect is skipped and
                     // reported as failed.
-                    bool fileMoved = File.GetLastWriteTimeUtc(DefaultSavePath) > saveSvWriteBaselineUtc && HandleFileMove();
                     LastSaveRedirectSucceeded =
-                        fileMoved;
+                        File.GetLastWriteTimeUtc(DefaultSavePath) > saveSvWriteBaselineUtc && HandleFileMove();
                 }
             }
             catch (Exception ex)
@@ -583,9 +582,9 @@ namespace QoL_Unknown
             {
                 // Restore Y position
                 var trans = RadiationLine.line.transform;
-                Vector3 gen = trans.position;
-                gen.y = PendingRadLineY.Value;
-                trans.position = gen;
+                Vector3 linePosition = trans.position;
+                linePosition.y = PendingRadLineY.Value;
+                trans.position = linePosition;
 
                 // Restore activation state if available
                 if (PendingRadLineActive.HasValue)
