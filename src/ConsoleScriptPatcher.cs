@@ -361,7 +361,7 @@ internal class ConsoleScriptPatcher
             ));
         }
 
-        RefreshSkiPlayerCommandAutofill();
+        RefreshSkipLayerCommandAutofill();
         RefreshApplyLayerModifierCommandAutofill();
 
         // If controllerbind already exists, this returns before runatstart and listcustomcommands
@@ -564,7 +564,7 @@ internal class ConsoleScriptPatcher
         };
     }
 
-    internal static void RefreshSkiPlayerCommandAutofill()
+    internal static void RefreshSkipLayerCommandAutofill()
     {
         var command = ConsoleScript.SearchExact(LayerIndexCommandName);
         var world = WorldGeneration.world;
@@ -1257,7 +1257,7 @@ internal class ConsoleScriptPatcher
     private static void FinishWorldGeneration_RunStartCommands()
     {
         // Biome titles belong to the generated world, so the skiplayer list is rebuilt here.
-        RefreshSkiPlayerCommandAutofill();
+        RefreshSkipLayerCommandAutofill();
 
         // Startup commands run only on fresh runs, not when a save was loaded, and only when a
         // console instance exists to run them.
