@@ -22,11 +22,11 @@ namespace QoL_Unknown
         {
             // Every unload button is hidden before the container is cleared; null slots are
             // skipped.
-            foreach (GameObject obj in __instance.containerUnloadButtons)
+            foreach (GameObject button in __instance.containerUnloadButtons)
             {
-                if (obj != null)
+                if (button != null)
                 {
-                    obj.SetActive(false);
+                    button.SetActive(false);
                 }
             }
         }
