@@ -73,11 +73,11 @@ namespace QoL_Unknown
             bool anyStacked = false;
             for (int j = 0; j < previewObjects.Count; j++)
             {
-                GameObject o = previewObjects[j];
-                if (o == null) continue;
-                var r = o.GetComponent<RectTransform>();
-                if (r == null) continue;
-                if (r.anchoredPosition.x < -21.0f)
+                GameObject preview = previewObjects[j];
+                if (preview == null) continue;
+                var previewRect = preview.GetComponent<RectTransform>();
+                if (previewRect == null) continue;
+                if (previewRect.anchoredPosition.x < -21.0f)
                 {
                     anyStacked = true;
                     break;
@@ -301,21 +301,21 @@ namespace QoL_Unknown
             containerRect.sizeDelta = new Vector2(24f, 24f);
 
             // Container icon
-            var ciGo = new GameObject("Icon",
+            var iconObject = new GameObject("Icon",
                 typeof(RectTransform), typeof(Image));
-            ciGo.transform.SetParent(containerPreview.transform, false);
+            iconObject.transform.SetParent(containerPreview.transform, false);
 
-            var ciRect = ciGo.GetComponent<RectTransform>();
-            ciRect.anchorMin = Vector2.zero;
-            ciRect.anchorMax = Vector2.one;
+            var iconRect = iconObject.GetComponent<RectTransform>();
+            iconRect.anchorMin = Vector2.zero;
+            iconRect.anchorMax = Vector2.one;
             // A size delta of -8 with stretched anchors insets the icon by 4 on each side.
-            ciRect.sizeDelta = new Vector2(-8f, -8f);
+            iconRect.sizeDelta = new Vector2(-8f, -8f);
 
-            var ciImg = ciGo.GetComponent<Image>();
+            var iconImage = iconObject.GetComponent<Image>();
             if (container.TryGetComponent(out SpriteRenderer sr))
-                ciImg.sprite = sr.sprite;
-            ciImg.preserveAspect = true;
-            ciImg.raycastTarget = false;
+                iconImage.sprite = sr.sprite;
+            iconImage.preserveAspect = true;
+            iconImage.raycastTarget = false;
 
             // Condition of the container item itself
             float containerCondition = 0f;
