@@ -405,8 +405,7 @@ namespace QoL_Unknown
             {
                 if (codes[i].opcode == OpCodes.Ldc_R4)
                 {
-                    var operand = codes[i].operand;
-                    if (operand is float f)
+                    if (codes[i].operand is float f)
                     {
                         if (Math.Abs(f - 20.0f) < 0.001f)
                         {
@@ -416,8 +415,7 @@ namespace QoL_Unknown
                             {
                                 if (codes[j].opcode == OpCodes.Ldc_R4)
                                 {
-                                    var v = codes[j].operand;
-                                    if (v is float vf && Math.Abs(vf - (-1.0f)) < 0.001f)
+                                    if (codes[j].operand is float vf && Math.Abs(vf - (-1.0f)) < 0.001f)
                                     {
                                         nextIsMinusOne = true;
                                         break;
