@@ -131,7 +131,7 @@ namespace QoL_Unknown
         }
 
         internal static int GetTagId(Item item) =>
-            item != null && item.TryGetComponent(out CustomSwatchTag t) ? t.Id : 0;
+            item != null && item.TryGetComponent(out CustomSwatchTag tag) ? tag.Id : 0;
 
         /// <summary>Save order: inventory slots with their container contents, then worn
         /// wearables with theirs. Each stored tag keeps its position in this order.</summary>
@@ -139,10 +139,10 @@ namespace QoL_Unknown
         {
             List<Item> order = new List<Item>();
             if (body == null) return order;
-            for (int s = 0; s < body.slots.Length; s++)
+            for (int slot = 0; slot < body.slots.Length; slot++)
             {
-                if (!body.HoldingItem(s)) continue;
-                Item item = body.GetItem(s);
+                if (!body.HoldingItem(slot)) continue;
+                Item item = body.GetItem(slot);
                 order.Add(item);
                 AddContents(item, order);
             }
@@ -173,16 +173,16 @@ namespace QoL_Unknown
         internal static void WriteToSave(JObject save)
         {
             List<Item> order = SavedOrder(PlayerCamera.main?.body);
-            var arr = new JArray();
+            var tags = new JArray();
             for (int i = 0; i < order.Count; i++)
             {
                 int id = GetTagId(order[i]);
                 // "i" is the position in SavedOrder, "id" is the item's id string used to check
                 // the match on load, and "s" is the palette id. The key is written only when there
                 // is at least one tag.
-                if (id != 0) arr.Add(new JObject { ["i"] = i, ["id"] = order[i].id, ["s"] = id });
+                if (id != 0) tags.Add(new JObject { ["i"] = i, ["id"] = order[i].id, ["s"] = id });
             }
-            if (arr.Count > 0) save[SaveKey] = arr;
+            if (tags.Count > 0) save[SaveKey] = tags;
         }
 
         internal static void ReadFromSave(JObject save) => pendingLoad = save[SaveKey] as JArray;
@@ -193,12 +193,12 @@ namespace QoL_Unknown
         [HarmonyPostfix]
         private static void TryLoadGame_Postfix()
         {
-            JArray arr = pendingLoad;
+            JArray tags = pendingLoad;
             // Cleared before use so a later load without the key can't reapply stale tags.
             pendingLoad = null;
-            if (arr == null) return;
+            if (tags == null) return;
             List<Item> order = SavedOrder(PlayerCamera.main?.body);
-            foreach (JToken e in arr)
+            foreach (JToken e in tags)
             {
                 // A missing "i" becomes -1 and is skipped.
                 int i = e["i"]?.Value<int>() ?? -1;
@@ -545,16 +545,16 @@ namespace QoL_Unknown
             float bestArea = float.MaxValue;
             foreach (Graphic graphic in root.GetComponentsInChildren<Graphic>(true))
             {
-                RectTransform rt = graphic.rectTransform;
-                if (rt == field || rt == star || rt.IsChildOf(field) || rt.IsChildOf(star)) continue;
+                RectTransform graphicRect = graphic.rectTransform;
+                if (graphicRect == field || graphicRect == star || graphicRect.IsChildOf(field) || graphicRect.IsChildOf(star)) continue;
                 Vector3[] corners = new Vector3[4];
-                rt.GetWorldCorners(corners);
-                Rect r = new Rect(corners[0], corners[2] - corners[0]);
-                if (!r.Contains(fieldCenter) || !r.Contains(starCenter)) continue;
-                float area = r.width * r.height;
+                graphicRect.GetWorldCorners(corners);
+                Rect worldRect = new Rect(corners[0], corners[2] - corners[0]);
+                if (!worldRect.Contains(fieldCenter) || !worldRect.Contains(starCenter)) continue;
+                float area = worldRect.width * worldRect.height;
                 if (area >= bestArea) continue;
                 bestArea = area;
-                container = rt;
+                container = graphicRect;
             }
             if (container == null) return;
 
