@@ -57,12 +57,12 @@ namespace QoL_Unknown
             return stored;
         }
 
-        public static void SetMultiplier(string modifier, float val)
+        public static void SetMultiplier(string modifier, float value)
         {
             if (string.IsNullOrWhiteSpace(modifier))
                 return;
 
-            float normalized = NormalizeMultiplier(val);
+            float normalized = NormalizeMultiplier(value);
             Multipliers[modifier] = normalized;
             PlayerPrefs.SetFloat(PrefPrefix + modifier, normalized);
         }
