@@ -124,12 +124,12 @@ namespace QoL_Unknown
 
         public static void RefreshAutofill()
         {
-            var cmd = ConsoleScript.SearchExact("controlrepeat");
-            if (cmd?.argAutofill == null)
+            var command = ConsoleScript.SearchExact("controlrepeat");
+            if (command?.argAutofill == null)
                 return;
 
             // Slot 1 of the controlrepeat autofill holds the names of the active repeats.
-            cmd.argAutofill[1] = entries.Select(e => e.Name).ToList();
+            command.argAutofill[1] = entries.Select(e => e.Name).ToList();
         }
 
         static void ListAll()
@@ -141,13 +141,13 @@ namespace QoL_Unknown
             }
 
             string output = $"<color=green>Active repeat commands ({entries.Count}):</color>";
-            foreach (var e in entries)
+            foreach (var entry in entries)
             {
                 // This count includes the synchronous first run. For example, 5 total with 4
                 // remaining shows 1/5.
-                int done = e.TimesTotal - e.TimesRemaining;
-                output += $"\n<color=yellow>{e.Name}</color> - {(e.Paused ? "<color=orange>paused</color>" : "<color=green>running</color>")}, " +
-                          $"{done}/{e.TimesTotal} repeats done, every {e.Delay}s <color=#888888>[{e.Commands}]</color>";
+                int done = entry.TimesTotal - entry.TimesRemaining;
+                output += $"\n<color=yellow>{entry.Name}</color> - {(entry.Paused ? "<color=orange>paused</color>" : "<color=green>running</color>")}, " +
+                          $"{done}/{entry.TimesTotal} repeats done, every {entry.Delay}s <color=#888888>[{entry.Commands}]</color>";
             }
             ConsoleHelper.LogToConsole(ConsoleScript.instance, output);
         }
@@ -189,23 +189,23 @@ namespace QoL_Unknown
                 // command that runs here are appended past i and wait for the next frame.
                 for (int i = entries.Count - 1; i >= 0; i--)
                 {
-                    var e = entries[i];
+                    var entry = entries[i];
                     // Paused entries build up no time, so unpausing resumes with the time they had
                     // left.
-                    if (e.Paused)
+                    if (entry.Paused)
                         continue;
 
-                    e.Elapsed += dt;
-                    if (e.Elapsed < e.Delay)
+                    entry.Elapsed += dt;
+                    if (entry.Elapsed < entry.Delay)
                         continue;
 
                     // Carry over leftover time so delays stay accurate regardless of frame rate.
-                    e.Elapsed -= e.Delay;
+                    entry.Elapsed -= entry.Delay;
                     // At most one run per entry per frame, even when a frame is longer than the
                     // delay.
-                    ConsoleHelper.RunCommandString(ConsoleScript.instance, e.Commands);
-                    e.TimesRemaining--;
-                    if (e.TimesRemaining <= 0)
+                    ConsoleHelper.RunCommandString(ConsoleScript.instance, entry.Commands);
+                    entry.TimesRemaining--;
+                    if (entry.TimesRemaining <= 0)
                     {
                         entries.RemoveAt(i);
                         RefreshAutofill();
