@@ -370,8 +370,8 @@ namespace QoL_Unknown
             if (!IsActive || !IsWorldGenerated)
                 return NullScope.Instance;
 
-            object lastInventoryState = null;
-            bool hadOldState = false;
+            object previousFlag = null;
+            bool hadFlag = false;
             try
             {
                 // A client first records the body's current inventory as Together's last inventory
@@ -387,8 +387,8 @@ namespace QoL_Unknown
                 {
                     // The previous value is kept rather than assumed false, so nested scopes
                     // restore the outer scope's value.
-                    lastInventoryState = inventoryActionFlagField.GetValue(null);
-                    hadOldState = true;
+                    previousFlag = inventoryActionFlagField.GetValue(null);
+                    hadFlag = true;
                     inventoryActionFlagField.SetValue(null, true);
                 }
             }
@@ -398,7 +398,7 @@ namespace QoL_Unknown
                 // of the gameplay path it is trying to protect.
             }
 
-            return new InventoryMutationScope(hadOldState, lastInventoryState);
+            return new InventoryMutationScope(hadFlag, previousFlag);
         }
 
         /// <summary>
