@@ -58,17 +58,17 @@ namespace QoL_Unknown
 
             // Distance is in the button's local units. 0 gives alpha 1, 100 gives 0.5, and 195 or
             // more gives the floor of 0.025.
-            float num = Mathf.Max(1f - distanceToCursor * 0.005f, 0.025f);
+            float alpha = Mathf.Max(1f - distanceToCursor * 0.005f, 0.025f);
             if (overlay != null)
             {
                 // Unscaled time keeps the fade running while timeScale is zero.
-                overlay.color = Color.Lerp(overlay.color, new Color(1f, 1f, 1f, num), Time.unscaledDeltaTime * 3f);
+                overlay.color = Color.Lerp(overlay.color, new Color(1f, 1f, 1f, alpha), Time.unscaledDeltaTime * 3f);
             }
             // The label shows only while the cursor is inside the button.
-            num = ((distanceToCursor <= 0f) ? 1f : 0f);
+            alpha = ((distanceToCursor <= 0f) ? 1f : 0f);
             if (label != null)
             {
-                label.color = Color.Lerp(label.color, new Color(1f, 1f, 1f, num), Time.unscaledDeltaTime * 3f);
+                label.color = Color.Lerp(label.color, new Color(1f, 1f, 1f, alpha), Time.unscaledDeltaTime * 3f);
             }
             if (Input.GetMouseButtonDown(0) && distanceToCursor <= 0f && !MultiplayerCompat.IsMultiplayerMenuOpen)
             {
