@@ -217,13 +217,13 @@ namespace QoL_Unknown
             state.WasDown = down;
             state.Frame = Time.frameCount;
 
-            bool modLess = mods || carried;
-            state.Held = down && modLess;
+            bool modsSatisfied = mods || carried;
+            state.Held = down && modsSatisfied;
             // A press needs the modifiers held at that moment, while hold and release also accept
             // the carried set. A plain key has no required modifiers, so ModifiersHeld is true and
             // this reduces to the raw edge.
             state.Pressed = edge && mods;
-            state.Released = releaseEdge && modLess;
+            state.Released = releaseEdge && modsSatisfied;
             return state;
         }
 
