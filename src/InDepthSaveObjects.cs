@@ -823,8 +823,8 @@ namespace QoL_Unknown
                     // its whole transform, rotation included.
                     if (offset.sqrMagnitude > 0.0025f)
                     {
-                        Vector3 z = gameObject.transform.position;
-                        gameObject.transform.position = new Vector3(position.x, position.y, z.z);
+                        Vector3 oldPosition = gameObject.transform.position;
+                        gameObject.transform.position = new Vector3(position.x, position.y, oldPosition.z);
                         gameObject.transform.rotation = Quaternion.Euler(0f, 0f, rotation);
 
                         // Only non-static bodies have their velocity and spin cleared after being
@@ -840,8 +840,8 @@ namespace QoL_Unknown
                 // Scale is applied to reused and new objects alike, and z is kept.
                 if (record["s"] is JArray scale && scale.Count >= 2)
                 {
-                    var v = gameObject.transform.localScale;
-                    gameObject.transform.localScale = new Vector3(scale[0].Value<float>(), scale[1].Value<float>(), v.z);
+                    var oldScale = gameObject.transform.localScale;
+                    gameObject.transform.localScale = new Vector3(scale[0].Value<float>(), scale[1].Value<float>(), oldScale.z);
                 }
 
                 GameObject target = gameObject;
