@@ -1170,8 +1170,8 @@ namespace QoL_Unknown
                 for (int dy = -r; dy <= r; dy++)
                 {
                     Vector2Int blockPos = new Vector2Int(centerBlock.x + dx, centerBlock.y + dy);
-                    Vector2 world = WorldGeneration.world.BlockToWorldPos(blockPos);
-                    if ((world - spawnPos).sqrMagnitude > radiusSq)
+                    Vector2 blockCentre = WorldGeneration.world.BlockToWorldPos(blockPos);
+                    if ((blockCentre - spawnPos).sqrMagnitude > radiusSq)
                         continue;
 
                     if (FluidManager.main.HasLiquid(blockPos))
