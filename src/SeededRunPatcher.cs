@@ -1110,9 +1110,9 @@ namespace QoL_Unknown
         /// Trap ids include items. An item the player holds or wears, or one inside a container the
         /// player holds or wears, is kept.
         /// </summary>
-        private static bool ShouldPreserveTrapCandidate(GameObject obj)
+        private static bool ShouldPreserveTrapCandidate(GameObject candidate)
         {
-            Item trapItem = obj != null ? obj.GetComponent<Item>() : null;
+            Item trapItem = candidate != null ? candidate.GetComponent<Item>() : null;
             if (trapItem == null)
                 return false;
 
@@ -1182,16 +1182,16 @@ namespace QoL_Unknown
             }
         }
 
-        private static bool IsTrapObject(GameObject obj)
+        private static bool IsTrapObject(GameObject candidate)
         {
-            if (obj == null)
+            if (candidate == null)
                 return false;
 
-            string objId = NormalizeEntityId(obj.name);
-            if (TrapEntityIds.Contains(objId))
+            string nameId = NormalizeEntityId(candidate.name);
+            if (TrapEntityIds.Contains(nameId))
                 return true;
 
-            BuildingEntity buildingEntity = obj.GetComponent<BuildingEntity>();
+            BuildingEntity buildingEntity = candidate.GetComponent<BuildingEntity>();
             if (buildingEntity != null && !string.IsNullOrEmpty(buildingEntity.id))
             {
                 string buildingId = NormalizeEntityId(buildingEntity.id);
