@@ -579,8 +579,8 @@ namespace QoL_Unknown
             // selected character stays; a save without "character" selects 0.
             try
             {
-                string dec = SaveSystem.Unzip(File.ReadAllBytes(activeSavePath));
-                var save = Newtonsoft.Json.Linq.JObject.Parse(dec);
+                string saveJson = SaveSystem.Unzip(File.ReadAllBytes(activeSavePath));
+                var save = Newtonsoft.Json.Linq.JObject.Parse(saveJson);
                 PreRunScript.characterSelected = ((int?)save["character"]).GetValueOrDefault();
             }
             catch (Exception e)
