@@ -50,8 +50,7 @@ namespace QoL_Unknown
             SaveSlotRegistry.Logger = logger;
             LoadLayerImages();
 
-            Harmony h = new Harmony("org.bepinex.plugins.qol.savesavemenu");
-            h.PatchAll(typeof(SaveSaveMenuPatcher));
+            new Harmony("org.bepinex.plugins.qol.savesavemenu").PatchAll(typeof(SaveSaveMenuPatcher));
             initialized = true;
 
             // The panel and its references die with the scene and are rebuilt by the next

@@ -364,9 +364,8 @@ namespace QoL_Unknown
                 return;
             }
 
-            float mult = StructureSpawnManager.GetMultiplier("Lifepod");
             // Example: amt 10 with multiplier 0.5 becomes 5.
-            amt *= mult;
+            amt *= StructureSpawnManager.GetMultiplier("Lifepod");
             SkippingCurrent = false;
             IsGeneratingComplexStructure = true;
             // Tells the postfix that this prefix set the flag, so only that case is reset.
@@ -396,8 +395,7 @@ namespace QoL_Unknown
                 return;
             }
 
-            float mult = StructureSpawnManager.GetMultiplier("LifepodCollapsed");
-            amt *= mult;
+            amt *= StructureSpawnManager.GetMultiplier("LifepodCollapsed");
             SkippingCurrent = false;
             IsGeneratingComplexStructure = true;
             __state = true;
@@ -426,8 +424,7 @@ namespace QoL_Unknown
                 return;
             }
 
-            float mult = StructureSpawnManager.GetMultiplier("dropcapsule");
-            amt *= mult;
+            amt *= StructureSpawnManager.GetMultiplier("dropcapsule");
             SkippingCurrent = false;
             IsGeneratingComplexStructure = true;
             __state = true;
