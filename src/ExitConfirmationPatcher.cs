@@ -77,7 +77,7 @@ namespace QoL_Unknown
     {
         private class PressState
         {
-            public int Frame = -2;
+            public int Frame = InitialFrame;
             public bool WasDown;
             public bool ModsDuringPress;
             public bool Held;

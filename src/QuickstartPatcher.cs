@@ -415,7 +415,7 @@ namespace QoL_Unknown
                 AccessTools.Method(typeof(Limb), "ApplyProstheticValues"));
         private static void GiveProsthetics(Body body, int layer)
         {
-            if (layer < 3 || body.limbs == null)
+            if (layer < ProstheticMinLayer || body.limbs == null)
                 return;
             float roll = Random.value;
             // 5% of rolls fit two limbs, the next 10% fit one, and the other 85% fit none.
