@@ -50,8 +50,7 @@ namespace QoL_Unknown
             SaveSlotRegistry.Logger = logger;
             LoadLayerImages();
 
-            Harmony h = new Harmony("org.bepinex.plugins.qol.savesavemenu");
-            h.PatchAll(typeof(SaveSaveMenuPatcher));
+            new Harmony("org.bepinex.plugins.qol.savesavemenu").PatchAll(typeof(SaveSaveMenuPatcher));
             initialized = true;
 
             // The panel and its references die with the scene and are rebuilt by the next
@@ -579,8 +578,8 @@ namespace QoL_Unknown
             // selected character stays; a save without "character" selects 0.
             try
             {
-                string dec = SaveSystem.Unzip(File.ReadAllBytes(activeSavePath));
-                var save = Newtonsoft.Json.Linq.JObject.Parse(dec);
+                string saveJson = SaveSystem.Unzip(File.ReadAllBytes(activeSavePath));
+                var save = Newtonsoft.Json.Linq.JObject.Parse(saveJson);
                 PreRunScript.characterSelected = ((int?)save["character"]).GetValueOrDefault();
             }
             catch (Exception e)
