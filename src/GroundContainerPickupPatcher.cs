@@ -49,17 +49,17 @@ namespace QoL_Unknown
                 if (obstructed)
                 {
                     // Draws the blocked line from the body to the target for half a second.
-                    GameObject obj = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Special/PickupLine"), Vector2.zero, Quaternion.identity);
-                    LineRenderer component = obj != null ? obj.GetComponent<LineRenderer>() : null;
-                    if (component != null)
+                    GameObject pickupLine = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Special/PickupLine"), Vector2.zero, Quaternion.identity);
+                    LineRenderer lineRenderer = pickupLine != null ? pickupLine.GetComponent<LineRenderer>() : null;
+                    if (lineRenderer != null)
                     {
-                        component.SetPosition(0, __instance.transform.position);
-                        component.SetPosition(1, pickupTarget);
+                        lineRenderer.SetPosition(0, __instance.transform.position);
+                        lineRenderer.SetPosition(1, pickupTarget);
                     }
 
                     PlayerCamera.main?.DoAlert(Locale.GetOther("alertitemblocked"));
-                    if (obj != null)
-                        UnityEngine.Object.Destroy(obj, 0.5f);
+                    if (pickupLine != null)
+                        UnityEngine.Object.Destroy(pickupLine, 0.5f);
                 }
                 else if (!reachable)
                 {
