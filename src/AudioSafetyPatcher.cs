@@ -58,11 +58,11 @@ namespace QoL_Unknown
                     string[] kv = entry.Split('=');
                     // Entries with a second '=' or an unparsable value are dropped rather than
                     // failing the whole load.
-                    if (kv.Length == 2 && float.TryParse(kv[1], out float val))
+                    if (kv.Length == 2 && float.TryParse(kv[1], out float storedVolume))
                     {
                         // Clamped again because stored prefs can hold values outside the range the
                         // setters allow.
-                        UserVolumeOverrides[kv[0]] = Mathf.Clamp(val, 0f, MaxUserVolumeOverride);
+                        UserVolumeOverrides[kv[0]] = Mathf.Clamp(storedVolume, 0f, MaxUserVolumeOverride);
                     }
                 }
             }
@@ -96,7 +96,7 @@ namespace QoL_Unknown
         }
 
         // kind of hardcoded but works :thumbsup:
-        private static readonly HashSet<string> LOUDNoises = new HashSet<string>
+        private static readonly HashSet<string> LoudNoises = new HashSet<string>
         {
             "sonarmegaouchfixed", "sonarmegaouch", "sonarouch", "explosion", "warningloop", "lobotomy",
             "cuteye", "shotgunshot", "gunrifleshot", "pistolshot", "rifleshot", "pumpend"
@@ -211,11 +211,11 @@ namespace QoL_Unknown
                         if (args.Length < 4)
                             throw new Exception("Missing volume argument. Usage: noise change [name] [volume]");
 
-                        if (float.TryParse(args[3], out float val))
+                        if (float.TryParse(args[3], out float enteredVolume))
                         {
                             // If volume > 5, we assume they want 0-100 scaling (e.g. 100 -> 1.0)
                             // If <= 5, we assume they want direct multiplier (1.2 -> 1.2, 0.5 -> 0.5)
-                            float finalVol = val > 5f ? val / 100f : val;
+                            float finalVol = enteredVolume > 5f ? enteredVolume / 100f : enteredVolume;
                             // Examples: 100 becomes 1.0, 120 becomes 1.2, and 3 clamps to 1.2.
                             // Anything from 1.2 up to 5 is read as a multiplier and clamped to
                             // 1.2.
@@ -299,11 +299,11 @@ namespace QoL_Unknown
 
                 // HashSet order is unspecified. If a name holds several keywords, which multiplier
                 // wins is not fixed.
-                foreach (var keyword in LOUDNoises)
+                foreach (var keyword in LoudNoises)
                 {
                     if (normalized.Contains(keyword))
                     {
-                        // This works only because every firearm keyword is also in LOUDNoises. For
+                        // This works only because every firearm keyword is also in LoudNoises. For
                         // example, "pistolshot" at volume 1.0 becomes 0.35, while "explosion"
                         // becomes 0.15.
                         volume *= FirearmNoises.Contains(keyword) ? FirearmNoiseMultiplier : LoudNoiseMultiplier;
