@@ -169,15 +169,15 @@ namespace QoL_Unknown
             button.onClick.RemoveAllListeners();
             button.onClick.AddListener(() => onClick?.Invoke());
 
-            TextMeshProUGUI text = buttonObject.GetComponentInChildren<TextMeshProUGUI>(true);
-            if (text == null)
+            TextMeshProUGUI labelText = buttonObject.GetComponentInChildren<TextMeshProUGUI>(true);
+            if (labelText == null)
             {
                 GameObject textObject = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI));
                 textObject.transform.SetParent(buttonObject.transform, false);
-                text = textObject.GetComponent<TextMeshProUGUI>();
+                labelText = textObject.GetComponent<TextMeshProUGUI>();
             }
 
-            RectTransform textRect = text.rectTransform;
+            RectTransform textRect = labelText.rectTransform;
             textRect.anchorMin = Vector2.zero;
             textRect.anchorMax = Vector2.one;
             textRect.offsetMin = Vector2.zero;
@@ -185,16 +185,16 @@ namespace QoL_Unknown
 
             if (font != null)
             {
-                text.font = font;
+                labelText.font = font;
             }
 
-            text.text = label;
-            text.fontSize = 24f;
-            text.alignment = TextAlignmentOptions.Center;
-            text.color = Color.white;
+            labelText.text = label;
+            labelText.fontSize = 24f;
+            labelText.alignment = TextAlignmentOptions.Center;
+            labelText.color = Color.white;
             // The label must not take raycasts, or it would block clicks meant for the button
             // image.
-            text.raycastTarget = false;
+            labelText.raycastTarget = false;
 
             return button;
         }
@@ -215,17 +215,17 @@ namespace QoL_Unknown
             rectTransform.anchoredPosition = Vector2.zero;
             rectTransform.sizeDelta = new Vector2(180f, 32f);
 
-            TextMeshProUGUI text = indicatorObject.GetComponent<TextMeshProUGUI>();
+            TextMeshProUGUI indicatorText = indicatorObject.GetComponent<TextMeshProUGUI>();
             if (font != null)
             {
-                text.font = font;
+                indicatorText.font = font;
             }
 
-            text.fontSize = 16f;
-            text.alignment = TextAlignmentOptions.Center;
-            text.color = new Color(0.95f, 0.95f, 0.95f, 0.95f);
-            text.raycastTarget = false;
-            return text;
+            indicatorText.fontSize = 16f;
+            indicatorText.alignment = TextAlignmentOptions.Center;
+            indicatorText.color = new Color(0.95f, 0.95f, 0.95f, 0.95f);
+            indicatorText.raycastTarget = false;
+            return indicatorText;
         }
 
         private static void UpdateNavigationLayout(RectTransform deathStats)
