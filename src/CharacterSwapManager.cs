@@ -127,12 +127,12 @@ namespace QoL_Unknown
             else
             {
                 // Keep the levels, just adopt the destination's training rate.
-                float[] test = Skills.BaseMultipliers(newType);
+                float[] newMults = Skills.BaseMultipliers(newType);
                 // Levels and exp stay as they are; only the rate of future training changes, and
                 // the exp boundaries are recomputed for it.
-                skills.STRGainMult = test[0];
-                skills.RESGainMult = test[1];
-                skills.INTGainMult = test[2];
+                skills.STRGainMult = newMults[0];
+                skills.RESGainMult = newMults[1];
+                skills.INTGainMult = newMults[2];
                 skills.UpdateExpBoundaries();
             }
 
@@ -395,12 +395,12 @@ namespace QoL_Unknown
                     }
                 }
 
-                Wearable item = wearable.GetComponent<Wearable>();
-                if (item != null)
+                Wearable wearableComponent = wearable.GetComponent<Wearable>();
+                if (wearableComponent != null)
                 {
                     // CreateSprites runs even without a WearableSpriteSwap, in which case it
                     // receives null.
-                    item.CreateSprites(body, swap);
+                    wearableComponent.CreateSprites(body, swap);
                 }
             }
         }
