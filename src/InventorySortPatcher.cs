@@ -166,7 +166,7 @@ namespace QoL_Unknown
                 // Lightest items go first. Items already in a tracked container stay there,
                 // because their home is their own container. Loose items go to the container with
                 // the most room.
-                foreach (Placement placement in placements.Where(item => item.SourceContainer != null || !IsSlotBlocked(item.SourceSlot)).OrderBy(item => item.Weight))
+                foreach (Placement placement in placements.Where(candidate => candidate.SourceContainer != null || !IsSlotBlocked(candidate.SourceSlot)).OrderBy(candidate => candidate.Weight))
                 {
                     ContainerInfo target = FindContainerHome(placement);
                     if (target != null)
@@ -191,7 +191,7 @@ namespace QoL_Unknown
                 {
                     bool wantSpecialized = priority == 0;
                     List<ContainerOption> options = new List<ContainerOption>();
-                    foreach (Placement placement in candidates.Where(item => !item.Assigned))
+                    foreach (Placement placement in candidates.Where(candidate => !candidate.Assigned))
                     {
                         ContainerInfo sourceInfo = InfoFor(placement.SourceContainer);
                         foreach (ContainerInfo target in Containers.Where(candidate => candidate.IsSpecialized == wantSpecialized && candidate.CanFit(placement.Item)))
