@@ -432,12 +432,12 @@ namespace QoL_Unknown
 
             // Assumes the MP3 template has "Clickable" and "Text" children; without them this
             // throws.
-            var button = backQoL.transform.Find("Clickable").GetComponent<RectTransform>();
-            var text = backQoL.transform.Find("Text").GetComponent<RectTransform>();
+            var clickableRect = backQoL.transform.Find("Clickable").GetComponent<RectTransform>();
+            var textRect = backQoL.transform.Find("Text").GetComponent<RectTransform>();
 
-            button.anchoredPosition = new Vector2(-621f, -356f);
+            clickableRect.anchoredPosition = new Vector2(-621f, -356f);
             // Keeps the label 110 units below the button.
-            text.anchoredPosition = button.anchoredPosition + new Vector2(0, -110f);
+            textRect.anchoredPosition = clickableRect.anchoredPosition + new Vector2(0, -110f);
 
             // geofruit
             var wrapImg = backQoL.GetComponent<Image>();
