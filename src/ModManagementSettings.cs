@@ -1251,8 +1251,8 @@ namespace QoL_Unknown
                     // only when they were seen before. That means their path or file name is in
                     // the version cache, or a setting ID for their file name was registered this
                     // session. All other DLLs are left out.
-                    var isQolDll = VersionCacheByPluginPath.ContainsKey(dllPath) || VersionCacheByDllName.ContainsKey(Path.GetFileName(dllPath)) || RegisteredSettingIds.Contains(BuildSettingId(guessedGuid));
-                    if (!isQolDll)
+                    var seenBefore = VersionCacheByPluginPath.ContainsKey(dllPath) || VersionCacheByDllName.ContainsKey(Path.GetFileName(dllPath)) || RegisteredSettingIds.Contains(BuildSettingId(guessedGuid));
+                    if (!seenBefore)
                     {
                         continue;
                     }
