@@ -105,16 +105,13 @@ namespace QoL_Unknown
                     continue;
                 }
 
-                var settingName = entry.Name;
-                var settingGuid = entry.Guid;
-                var enabled = entry.IsEnabled;
                 ModOptionsMenu.Register(
                     ModOptionDefinition.Bool(
                         entry.SettingId,
-                        settingName,
-                        settingGuid,
+                        entry.Name,
+                        entry.Guid,
                         CategoryName,
-                        enabled).WithoutSavedValueRestore());
+                        entry.IsEnabled).WithoutSavedValueRestore());
             }
         }
 
