@@ -182,16 +182,7 @@ namespace QoL_Unknown
 
                 // The item is released from its current container, hand or worn slot before
                 // PickUpItem places it.
-                if (item.transform.parent != null)
-                {
-                    var oldContainer = item.transform.parent.GetComponent<Container>();
-                    if (oldContainer)
-                        oldContainer.UnloadItem(item);
-                    else if (body.HoldingItem(item))
-                        body.DropItem(item);
-                    else if (item.Stats.wearable && body.GetWearableBySlotID(item.Stats.wearSlotId) == item)
-                        body.DropWearable(item);
-                }
+                ReleaseFromHolder(body, item);
 
                 body.PickUpItem(item, slot);
                 MultiplayerCompat.MarkItemMoved(item, true);
@@ -385,14 +376,7 @@ namespace QoL_Unknown
             int? firstEmptySlot = FirstEmptyQuickStashSlot(body, item);
             if (firstEmptySlot != null)
             {
-                if (item.transform.parent != null)
-                {
-                    var oldContainer = item.transform.parent.GetComponent<Container>();
-                    if (oldContainer)
-                        oldContainer.UnloadItem(item);
-                    else if (body.HoldingItem(item))
-                        body.DropItem(item);
-                }
+                ReleaseFromHolder(body, item);
 
                 body.PickUpItem(item, firstEmptySlot.Value);
                 MultiplayerCompat.MarkItemMoved(item, true);
@@ -463,16 +447,7 @@ namespace QoL_Unknown
                 .ThenBy(c => c.encumberanceMult)
                 .ThenBy(c => c.maxWeightPerItem)
                 .First();
-            if (item.transform.parent != null)
-            {
-                var oldContainer = item.transform.parent.GetComponent<Container>();
-                if (oldContainer)
-                    oldContainer.UnloadItem(item);
-                else if (body.HoldingItem(item))
-                    body.DropItem(item);
-                else if (item.Stats.wearable && body.GetWearableBySlotID(item.Stats.wearSlotId) == item)
-                    body.DropWearable(item);
-            }
+            ReleaseFromHolder(body, item);
 
             item.transform.position = targetContainer.transform.position;
             targetContainer.LoadItem(item);
@@ -485,6 +460,24 @@ namespace QoL_Unknown
             cam.UpdateWearables();
 
             return true;
+        }
+
+        /// <summary>
+        /// Releases the item from its current container, hand or worn slot before it is placed
+        /// elsewhere.
+        /// </summary>
+        private static void ReleaseFromHolder(Body body, Item item)
+        {
+            if (item.transform.parent != null)
+            {
+                var oldContainer = item.transform.parent.GetComponent<Container>();
+                if (oldContainer)
+                    oldContainer.UnloadItem(item);
+                else if (body.HoldingItem(item))
+                    body.DropItem(item);
+                else if (item.Stats.wearable && body.GetWearableBySlotID(item.Stats.wearSlotId) == item)
+                    body.DropWearable(item);
+            }
         }
 
         private static int StashPriority(Container container)
@@ -502,14 +495,7 @@ namespace QoL_Unknown
             int? firstEmptySlot = FirstEmptyQuickStashSlot(body, item);
             if (firstEmptySlot != null)
             {
-                if (item.transform.parent != null)
-                {
-                    var oldContainer = item.transform.parent.GetComponent<Container>();
-                    if (oldContainer)
-                        oldContainer.UnloadItem(item);
-                    else if (body.HoldingItem(item))
-                        body.DropItem(item);
-                }
+                ReleaseFromHolder(body, item);
 
                 body.PickUpItem(item, firstEmptySlot.Value);
                 MultiplayerCompat.MarkItemMoved(item, true);
